@@ -1,6 +1,6 @@
 namespace BraveVio;
 
-internal static class MidYearDemoScenario
+internal static partial class MidYearDemoScenario
 {
     /// <summary>
     /// Returns the sum of the Merge counts. Relation calls do not add to it.

@@ -5,13 +5,6 @@ namespace BraveVio;
 internal static partial class MidYearDemoScenario
 {
     /// <summary>
-    /// Fixed reference day, so every derived date stays the same across runs and the scenario
-    /// always reads as mid-year.
-    /// </summary>
-    private static readonly DateTime Day = new(2026, 6, 18);
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
-    /// <summary>
     /// Order matters: rooms must exist before the calendars pick rooms, and students must be linked
     /// to groups before attendance reads those links. Group counts are reconciled last because
     /// every group is seeded with "students" = "0".

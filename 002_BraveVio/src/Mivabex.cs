@@ -1,5 +1,6 @@
 namespace BraveVio;
 
+#if WINDOWS
 internal static class TeacherCompensationUi
 {
     internal static void PayForTeacher(
@@ -127,6 +128,7 @@ internal static class TeacherCompensationUi
     private static string Label(string module)
         => ModuleCatalog.Find(module)?.TitleAr ?? module;
 }
+#endif
 
 /// <summary>
 /// One file entry of an update manifest; the attributes fix the JSON key names.

@@ -71,3 +71,13 @@ public static class ModuleBlueprints
     /// </summary>
     private static ModuleBlueprint B(WorkspaceKind kind,IReadOnlyList<string> tabs,IReadOnlyList<string> actions,string description)=>new(kind,tabs,actions,description);
 }
+
+/// <summary>The screen that opens a module, with its tab titles and action buttons.</summary>
+public sealed record ModuleBlueprint(WorkspaceKind Kind, IReadOnlyList<string> Tabs, IReadOnlyList<string> Actions, string Description);
+
+public enum WorkspaceKind
+{
+    Records, Reception, Students, Learning, Registrations, Teachers, Employees, Absences, Events, Notifications,
+    Finance, Cashboxes, Stock, Badges, Scanner, Library, Sms, Rooms, Vouchers, AccessControl, Users, Departments,
+    Analysis, Password, Archive
+}

@@ -1,10 +1,13 @@
+#if WINDOWS
 using System.Windows;
 using System.Windows.Controls;
+#endif
 using System.Text.Json;
 using System.IO;
 
 namespace BraveVio;
 
+#if WINDOWS
 /// <summary>Defers modal messages while the server transaction is open and replays them after commit/rollback.</summary>
 internal static class OnlineDesktopRuntime
 {
@@ -72,6 +75,7 @@ internal static class OnlineMessageBox
         return MessageBox.Show(owner, message, caption, buttons, icon, result, options);
     }
 }
+#endif
 
 internal static class OnlineDesktopSettings
 {

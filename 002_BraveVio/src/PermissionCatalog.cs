@@ -1,7 +1,9 @@
 using System.Text;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+#endif
 
 namespace BraveVio;
 
@@ -360,6 +362,7 @@ internal static class PermissionRuntime
         IsAdministrator || Keys.Contains($"alert:section:{section}") ||
         Keys.Contains($"alert:{section}:{index}");
 
+#if WINDOWS
     internal static void Apply(UIElement root, string module) =>
         Walk(root, module, new HashSet<object>(ReferenceEqualityComparer.Instance));
 
@@ -420,4 +423,5 @@ internal static class PermissionRuntime
                 break;
         }
     }
+#endif
 }

@@ -354,6 +354,10 @@ internal static class DemoDataSeeder
         return record;
     }
 
+    /// <summary>The demo accounts that UserSamples writes, in the same order.</summary>
+    internal static readonly (string User, string Password)[] Accounts =
+        [("finance", "finance123"), ("registration", "register123"), ("office", "office123"), ("director", "director123")];
+
     private static IEnumerable<DataRecord> UserSamples()
     {
         yield return User("DEMO-USR-FIN", "finance", "finance123", "ناصري إيمان", "مسؤولة مالية", "الإدارة المالية",

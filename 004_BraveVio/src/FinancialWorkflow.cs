@@ -507,3 +507,5 @@ internal static class FinancialWorkflow
         store.SetRecords(module, records);
     }
 }
+
+internal sealed record FinancialTotals(decimal Incoming, decimal Outgoing);

@@ -501,3 +501,5 @@ internal static class SessionGenerationService
     private static DateTime Date(string value) => DateTime.TryParse(value, out var date)
         ? date.Date : DateTime.Today;
 }
+
+internal sealed record SessionGenerationResult(int Created, int Skipped, int AttendanceCreated, IReadOnlyList<DataRecord> Sessions);
