@@ -24,7 +24,8 @@ internal static partial class MidYearDemoScenario
             .OrderBy(item => item["code"])
             .ToList();
 
-        var registrations = store.GetRecords("registrations")
+        var allRegistrations = store.GetRecords("registrations");
+        var registrations = allRegistrations
             .Where(DemoDataSeeder.IsDemo)
             .OrderBy(item => item["code"])
             .ToList();
@@ -59,7 +60,7 @@ internal static partial class MidYearDemoScenario
         }
 
         // Saves the status, payment status and year changes before the payments are merged.
-        store.SetRecords("registrations", registrations);
+        store.SetRecords("registrations", allRegistrations);
         changed += DemoDataSeeder.Merge(store, "student-payments", studentPayments);
 
         // Reads the records back after Merge so the relations below use stored Ids, not the Ids of

@@ -68,7 +68,8 @@ internal static partial class MidYearDemoScenario
     private static int SeedPeopleOperations(DataStore store)
     {
         int merged = 0;
-        var students = store.GetRecords("students").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
+        var allStudents = store.GetRecords("students");
+        var students = allStudents.Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
         var teachers = store.GetRecords("teachers").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
         var employees = store.GetRecords("employees").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
         var insurance = students.Take(40).Select((student, index) => R(("code", $"DEMO-INS-{index + 1:000}"), ("parentId", student.Id.ToString(Inv)), ("date", Day.AddMonths(-5).ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("expiry", Day.AddMonths(7).ToString("yyyy-MM-dd", Inv)), ("status", "ساري"))).ToList();
@@ -83,8 +84,8 @@ internal static partial class MidYearDemoScenario
             student["insurance"] = record["expiry"];
             store.AddRelation(student.Id, record.Id, "student-insurance", 0m, "ساري", "");
         }
-        // Writes back the students whose insurance field was set above.
-        store.SetRecords("students", students);
+        // Writes back the students whose insurance field was set above, with the users' own.
+        store.SetRecords("students", allStudents);
         // Amounts step by 400: 2800, 3200, 3600, 4000.
         var teacherExtras = teachers.Take(4).Select((teacher, index) => R(("code", $"DEMO-TEX-{index + 1:000}"), ("parentId", teacher.Id.ToString(Inv)), ("date", Day.AddDays(-index).ToString("yyyy-MM-dd", Inv)), ("person", Display(teacher)), ("type", "حصص إضافية"), ("amount", (2800 + index * 400).ToString(Inv)), ("status", "مدفوع"))).ToList();
         merged += DemoDataSeeder.Merge(store, "teachers:دفعات إضافية", teacherExtras);
