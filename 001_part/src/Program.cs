@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -106,7 +107,10 @@ static class Setup {
   }
 
   static void CreateShortcut(string path) {
-    var type=Type.GetTypeFromProgID("WScript.Shell"); dynamic shell=Activator.CreateInstance(type);
+    // Mono has no COM (GetTypeFromProgID throws NotImplementedException); the class with that ProgId in this assembly stands in.
+    Type type; try { type=Type.GetTypeFromProgID("WScript.Shell"); }
+    catch(NotImplementedException) { type=Array.Find(typeof(Setup).Assembly.GetTypes(),t=>((ProgIdAttribute)Attribute.GetCustomAttribute(t,typeof(ProgIdAttribute)))?.Value=="WScript.Shell"); }
+    dynamic shell=Activator.CreateInstance(type);
     dynamic link=shell.CreateShortcut(path);
     link.TargetPath=Path.Combine(InstallFolder,"BraveVio.exe"); link.WorkingDirectory=InstallFolder;
     link.Description="BraveVio Online — school-portal.example";

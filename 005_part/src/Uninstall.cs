@@ -36,12 +36,12 @@ internal static class Uninstall
      Directory.Delete(installDir,true);
     string shortcut=Path.Combine(
      Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-     "Mivabex School Online.lnk");
+     "BraveVio Online.lnk");
     if(File.Exists(shortcut))
      File.Delete(shortcut);
     string startMenu=Path.Combine(
      Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-     "Mivabex School Online");
+     "BraveVio Online");
     if(Directory.Exists(startMenu))
      Directory.Delete(startMenu,true);
     // With false, a missing key is not an error, so a repeated uninstall still succeeds.
