@@ -73,7 +73,11 @@ public static class ModuleBlueprints
 }
 
 /// <summary>The screen that opens a module, with its tab titles and action buttons.</summary>
-public sealed record ModuleBlueprint(WorkspaceKind Kind, IReadOnlyList<string> Tabs, IReadOnlyList<string> Actions, string Description);
+public sealed record ModuleBlueprint(WorkspaceKind Kind, IReadOnlyList<string> Tabs, IReadOnlyList<string> Actions, string Description)
+{
+    /// <summary>How a form of this screen is used ("editor", "settings", "readonly"); empty for a records screen.</summary>
+    public string Mode { get; init; } = "";
+}
 
 public enum WorkspaceKind
 {

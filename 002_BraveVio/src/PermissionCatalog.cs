@@ -275,6 +275,13 @@ internal static class PermissionRuntime
         }
     }
 
+    /// <summary>
+    /// Permission lines as an editor stages them: trimmed, blanks dropped, each kept once (ignoring
+    /// case), in their first order.
+    /// </summary>
+    internal static List<string> NormalizeStaged(IEnumerable<string> lines) =>
+        lines.Select(line => line.Trim()).Where(line => line.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
     internal static bool CanModule(string module)
     {
         if (IsAdministrator)

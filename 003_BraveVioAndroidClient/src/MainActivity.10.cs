@@ -8,7 +8,6 @@ using Android.Provider;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using Java.Util;
 
 namespace BraveVio.AndroidClient;
 
@@ -21,12 +20,12 @@ public partial class MainActivity : Activity
     /// entries from their base id, so a tab with a suffix never falls back to the plain entry
     /// through this dictionary.
     /// </summary>
-    private static Dictionary<string, BraveVio.AndroidClient.ModuleDefinition> BuildTabStaticDefinitions()
+    private static Dictionary<string, ModuleDefinition> BuildTabStaticDefinitions()
     {
         // Lookups ignore case with an ordinal comparison, so "Agenda" and "agenda" find the same
         // layout. The Arabic suffixes in some keys are compared ordinally as well, so they must
         // match the requesting id exactly apart from casing.
-        var definitions = new Dictionary<string, BraveVio.AndroidClient.ModuleDefinition>(StringComparer.OrdinalIgnoreCase);
+        var definitions = new Dictionary<string, ModuleDefinition>(StringComparer.OrdinalIgnoreCase);
         // Within each layout, fields are listed in alphabetical order of their keys, not in
         // on-screen order, so any column ordering has to come from whatever consumes the
         // definition.
@@ -109,7 +108,7 @@ public partial class MainActivity : Activity
 
         // An exempt student is turned away here instead of being shown a zero-amount form. The
         // message tells staff to remove the exemption from the student's file first.
-        if (WfYes(student["exempt"]))
+        if (TabYes(student["exempt"]))
         {
             Alert("هذا التلميذ معفى من الدفع. ألغِ الإعفاء من ملفه قبل تسجيل وصل.");
             return;
@@ -119,6 +118,7 @@ public partial class MainActivity : Activity
         // The list is built once, before the screen callback runs, so it is not recomputed when
         // the screen content is drawn.
         var targets = StudentPaymentService.GetTargets(Store, student).Where(WfPaymentTargetAllowed).ToList();
+#if UNJOINED
         Screen("دفع التلميذ • " + Display(student), () =>
         {
             AddText("التلميذ: " + Display(student) + "\nالهاتف: " + Safe(student["phone"]));
@@ -207,5 +207,8 @@ public partial class MainActivity : Activity
             });
             AddButton("العودة لملف التلميذ", () => OpenStudent(student));
         }, true);
+#else
+        Screen("دفع التلميذ • " + Display(student), () => StudentPaymentChoice(student, targets), true);
+#endif
     }
 }

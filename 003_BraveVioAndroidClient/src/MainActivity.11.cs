@@ -8,13 +8,9 @@ using Android.OS;
 using Android.Print;
 using Android.Provider;
 using Android.Text;
-using Android.Text.Style;
 using Android.Views;
 using Android.Widget;
 using Android.Webkit;
-using Android.Media;
-using AndroidX.Core.Content;
-using BraveVio.Infrastructure;
 using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
@@ -27,7 +23,7 @@ using System.Text.Json;
 
 namespace BraveVio.AndroidClient;
 
-public partial class MainActivity : Activity
+public partial class MainActivity : global::Android.App.Activity
 {
     /// <summary>
     /// Module keys whose groups take students; any other module sends
@@ -107,7 +103,7 @@ public partial class MainActivity : Activity
                 // Each checked student is unlinked from the source before being linked to the
                 // target, inside one atomic call, so a failure does not leave a student in both
                 // groups or in neither. The audit count is read from the same checkboxes.
-                await RunOnlineAtomicAsync(() => { foreach (var id in checks.Where(c => c.Value.Checked).Select(c => c.Key)) { Store.RemoveRelated(id, module, group.Id); Store.AddRelation(id, target.Id, "student-group"); } Audit("نقل جماعي", module, $"إلى {Display(target)} • {checks.Count(c => c.Value.Checked)} تلميذ"); });
+                await RunOnlineAtomicAsync(() => { foreach (var id in checks.Where(c => c.Value.Checked).Select(c => c.Key)) { Store.RemoveRelation(id, group.Id, "student-group"); Store.AddRelation(id, targets[Math.Max(0, target.SelectedItemPosition)].Id, "student-group"); } Audit("نقل جماعي", module, $"إلى {Display(targets[Math.Max(0, target.SelectedItemPosition)])} • {checks.Count(c => c.Value.Checked)} تلميذ"); });
                 ShowRecord(module, group);
             }
             catch (Exception exception) { Alert(exception.Message); }

@@ -1,5 +1,4 @@
 #nullable enable
-using BraveVio.Domain;
 using Android.App;
 using Android.Views;
 using Android.Widget;
@@ -23,43 +22,8 @@ public partial class MainActivity : Activity
             }
             else record[edit.Key] = value;
         }
-        // Runs after the edits are applied, so a user whose existing password hash was kept passes
-        // this check.
-        if (moduleKey == "users" && (record["username"].Length == 0 || record["password"].Length == 0)) { Alert("أدخل اسم المستخدم وكلمة المرور."); return; }
-        if (moduleKey == "users" && !ValidUserName(record["username"])) { Alert("اسم المستخدم لا يقبل الفواصل أو الأسطر الجديدة."); return; }
-        // Usernames must be unique ignoring case; the record being edited is excluded by Id so
-        // re-saving an unchanged user passes.
-        if (moduleKey == "users" && Rows(moduleKey).Any(r => r.Id != record.Id && r["username"].Equals(record["username"], StringComparison.OrdinalIgnoreCase))) { Alert("اسم المستخدم موجود بالفعل."); return; }
-        // Only the first matching field in the module's field order is checked for a non-blank
-        // value.
-        FieldDefinition? required = module.Fields.FirstOrDefault(f => f.Key is "name" or "lastName" or "title" or "student" or "username");
-        if (required is not null && string.IsNullOrWhiteSpace(record[required.Key])) { Alert("أدخل " + required.Label); return; }
-        foreach (FieldDefinition numeric in module.Fields.Where(f => f.Kind == "number" && record[f.Key].Length > 0))
-        {
-            if (new[] { "fee", "teacherFee", "salary", "amount", "buyPrice", "sellPrice", "price", "discount", "total", "paid", "remaining", "value", "stamp", "tax" }.Contains(numeric.Key))
-            {
-                string raw = record[numeric.Key]; int d = raw.IndexOfAny(new[] { ',', '.', '٫' });
-                // Money fields allow at most two digits after the first separator; "1,000" has
-                // three and is rejected, so a thousands separator is never read as a decimal
-                // point.
-                if (d >= 0 && raw.Length - d - 1 > 2) { Alert("اكتب المبلغ دون فواصل آلاف؛ مثال: 1000 أو 1000.50."); return; }
-            }
-            if (!TryMobileNumber(record[numeric.Key], out decimal decimalValue)) { Alert("أدخل رقمًا واضحًا في " + numeric.Label + "، دون فواصل آلاف."); return; }
-            if (decimalValue < 0) { Alert("القيمة في " + numeric.Label + " يجب ألا تكون سالبة."); return; }
-            // Count fields must be whole numbers; "3.0" passes because it equals its truncation.
-            if ((numeric.Key.Contains("Count", StringComparison.OrdinalIgnoreCase) || numeric.Key is "sessionsPerWeek" or "badgeCount") && decimalValue != decimal.Truncate(decimalValue)) { Alert("أدخل عددًا صحيحًا في " + numeric.Label); return; }
-            // Stored in invariant form with at most two decimals, e.g. "12.50" becomes "12.5" and
-            // "7.00" becomes "7".
-            record[numeric.Key] = decimalValue.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-        }
-        if (isNew)
-        {
-            if (module.Fields.Any(f => f.Key == "date") && record["date"].Length == 0) record["date"] = System.DateTime.Today.ToString("yyyy-MM-dd");
-        }
-
-        // The display name is rebuilt as last name then first name; Trim drops the space when
-        // either part is empty.
-        if (moduleKey is "students" or "teachers" or "employees") record["name"] = (record["lastName"] + " " + record["firstName"]).Trim();
+        if (Validate(moduleKey, module, record) is { } invalid) { Alert(invalid); return; }
+        ApplySchemaDefaults(moduleKey, module, record, isNew);
         List<DataRecord> rows = Store.GetRecords(moduleKey).ToList();
         // The edited record replaces its old row by Id and moves to the front of the list.
         if (original is not null) rows.RemoveAll(r => r.Id == original.Id);
@@ -110,6 +74,63 @@ public partial class MainActivity : Activity
         }
         catch (Exception ex) { Alert(ex.Message); }
     }
+    private string? Validate(string moduleKey, DataRecord record) => Validate(moduleKey, RowDefinition(moduleKey), record);
+
+    /// <summary>
+    /// The save rules of a form: the reason the record may not be saved, or null. Money and number
+    /// fields are rewritten in invariant form on the way.
+    /// </summary>
+    private string? Validate(string moduleKey, ModuleDefinition module, DataRecord record)
+    {
+        // Runs after the edits are applied, so a user whose existing password hash was kept passes
+        // this check.
+        if (moduleKey == "users" && (record["username"].Length == 0 || record["password"].Length == 0)) return "أدخل اسم المستخدم وكلمة المرور.";
+        if (moduleKey == "users" && !ValidUserName(record["username"])) return "اسم المستخدم لا يقبل الفواصل أو الأسطر الجديدة.";
+        // Usernames must be unique ignoring case; the record being edited is excluded by Id so
+        // re-saving an unchanged user passes.
+        if (moduleKey == "users" && Rows(moduleKey).Any(r => r.Id != record.Id && r["username"].Equals(record["username"], StringComparison.OrdinalIgnoreCase))) return "اسم المستخدم موجود بالفعل.";
+        // Only the first matching field in the module's field order is checked for a non-blank
+        // value.
+        FieldDefinition? required = module.Fields.FirstOrDefault(f => f.Key is "name" or "lastName" or "title" or "student" or "username");
+        if (required is not null && string.IsNullOrWhiteSpace(record[required.Key])) return "أدخل " + required.Label;
+        foreach (FieldDefinition numeric in module.Fields.Where(f => f.Kind == "number" && record[f.Key].Length > 0))
+        {
+            if (new[] { "fee", "teacherFee", "salary", "amount", "buyPrice", "sellPrice", "price", "discount", "total", "paid", "remaining", "value", "stamp", "tax" }.Contains(numeric.Key))
+            {
+                string raw = record[numeric.Key]; int d = raw.IndexOfAny(new[] { ',', '.', '٫' });
+                // Money fields allow at most two digits after the first separator; "1,000" has
+                // three and is rejected, so a thousands separator is never read as a decimal
+                // point.
+                if (d >= 0 && raw.Length - d - 1 > 2) return "اكتب المبلغ دون فواصل آلاف؛ مثال: 1000 أو 1000.50.";
+            }
+            if (!TryMobileNumber(record[numeric.Key], out decimal decimalValue)) return "أدخل رقمًا واضحًا في " + numeric.Label + "، دون فواصل آلاف.";
+            if (decimalValue < 0) return "القيمة في " + numeric.Label + " يجب ألا تكون سالبة.";
+            // Count fields must be whole numbers; "3.0" passes because it equals its truncation.
+            if ((numeric.Key.Contains("Count", StringComparison.OrdinalIgnoreCase) || numeric.Key is "sessionsPerWeek" or "badgeCount") && decimalValue != decimal.Truncate(decimalValue)) return "أدخل عددًا صحيحًا في " + numeric.Label;
+            // Stored in invariant form with at most two decimals, e.g. "12.50" becomes "12.5" and
+            // "7.00" becomes "7".
+            record[numeric.Key] = decimalValue.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        }
+        return null;
+    }
+
+    private void ApplySchemaDefaults(string moduleKey, DataRecord record, bool isNew) => ApplySchemaDefaults(moduleKey, RowDefinition(moduleKey), record, isNew);
+
+    /// <summary>A new record's date defaults to today; a person's name is rebuilt from its parts.</summary>
+    private static void ApplySchemaDefaults(string moduleKey, ModuleDefinition module, DataRecord record, bool isNew)
+    {
+        if (isNew)
+        {
+            if (module.Fields.Any(f => f.Key == "date") && record["date"].Length == 0) record["date"] = System.DateTime.Today.ToString("yyyy-MM-dd");
+        }
+
+        // The display name is rebuilt as last name then first name; Trim drops the space when
+        // either part is empty.
+        if (moduleKey is "students" or "teachers" or "employees") record["name"] = (record["lastName"] + " " + record["firstName"]).Trim();
+    }
+
+    /// <summary>A settings form holds one record; every other screen holds many.</summary>
+    private static bool SupportsMultipleRecords(string moduleKey) => ModuleBlueprints.For(moduleKey).Mode is not "settings";
     Func<DataRecord, bool> MatchesField(DataRecord record, FieldDefinition field) => r => Display(r) == record[field.Key];
     Func<string> CheckBoxFor(CheckBox box) => () => box.Checked.ToString().ToLowerInvariant();
     Func<string> Selected(Spinner choices) => () => choices.SelectedItemPosition == 1 ? "نسبة مئوية من المدفوعات" : "أجر ثابت";
@@ -170,9 +191,13 @@ public partial class MainActivity : Activity
                 {
                     // Archived records are passed through RestoreFromArchive before upload, and
                     // only the checked ones are sent.
+#if UNJOINED
                     List<DataRecord> cloned = records.Where(r => checks[r.Id].Checked).Select(r => Store.RestoreFromArchive(module, r)).ToList();
                     int restored = await Store.Online!.SaveRecordsAsync(module, cloned);
                     Alert("تم استيراد " + restored + " سجل إلى الخادم بنفس هوية السجل الأصلية.");
+#else
+                    ImportChecked(archive.Id, module, checks);
+#endif
                 });
             }, true);
             }

@@ -1,14 +1,12 @@
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Media;
 using Android.Net;
 using Android.OS;
 using Android.Provider;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using BraveVio.AndroidClient.Library;
 using AlertDialog = Android.App.AlertDialog;
 using Toast = Android.Widget.Toast;
 using Uri = Android.Net.Uri;
@@ -103,6 +101,7 @@ public partial class MainActivity : Activity
     /// </summary>
     void MarkOne(DataRecord row, Action refresh) { if (TabAllowsAction("notifications", "تعليم كمقروء")) ActionButton("تعليم كمقروء", async () => { try { await RunOnlineAtomicAsync(() => { var rows = Rows("notifications"); rows.First(item => item.Id == row.Id)["status"] = "مقروء"; SaveRows("notifications", rows); Audit("قراءة إشعار", "notifications", row["message"]); }); refresh(); } catch (Exception ex) { Alert(ex.Message); } }); }
 
+#if UNJOINED
     void CashRow(DataRecord? original, DataRecord snapshot, List<DataRecord> users, IEnumerable<DataRecord> teachers, IEnumerable<DataRecord> employees)
     {
         List<(string Id, string Label, string Kind)> custodians = teachers
@@ -286,33 +285,7 @@ public partial class MainActivity : Activity
             catch (Exception ex) { Alert(ex.Message); }
         });
     }
-    void MarkEveryonePresent(string module, DataRecord session)
-    {
-        var actualModule = ModuleCatalog.PairedAttendance(module);
-        ActionButton("الجميع حاضر", async () =>
-        {
-            var count = 0;
-            try
-            {
-                await RunOnlineAtomicAsync(() =>
-                {
-                    if (actualModule == "extra-sessions")
-                    {
-                        var rows = Rows("attendance:extra-sessions");
-                        // An attendance row belongs to the session through either parentId or
-                        // sessionId, so both are matched.
-                        foreach (var r in rows.Where(r => r["parentId"] == session.Id.ToString() || r["sessionId"] == session.Id.ToString()))
-                        { r["presence"] = "حاضر"; r["status"] = "حاضر"; count++; }
-                        SaveRows("attendance:extra-sessions", rows);
-                    }
-                    else count = SessionGenerationService.MarkEveryonePresent(Store, actualModule, session);
-                    Audit("الجميع حاضر", $"attendance:{actualModule}", session["date"]);
-                });
-                Refresh();
-            }
-            catch (Exception ex) { Alert(ex.Message); }
-        });
-    }
+#endif
     async void RecordLibraryLoan(DataRecord current, DataRecord student, DateTime loanDate, DateTime dueDate, EditText note)
     {
         try

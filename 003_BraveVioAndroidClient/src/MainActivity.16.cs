@@ -7,20 +7,15 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Runtime;
 using Android.Text;
-using Android.Text.Method;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using BraveVio.Application;
-using BraveVio.Domain;
 
 namespace BraveVio.AndroidClient;
 
-[Activity(Label="تسيير المدارس",MainLauncher=true,Exported=true,ConfigurationChanges=global::Android.Content.PM.ConfigChanges.ScreenSize|global::Android.Content.PM.ConfigChanges.Orientation)]
 public partial class MainActivity:Activity
 {
     async void TabSaveCashboxSettings(DataRecord? original,List<(string Id,string Name,string AccountType)> custodians,List<DataRecord> users,string[] functions,TextView name,Spinner owner,Spinner linked,Spinner function,Spinner status,CheckBox spending,TextView notes,CheckBox unrestrictedSources,CheckBox unrestrictedTargets,Dictionary<string,CheckBox> sourceChecks,Dictionary<string,CheckBox> targetChecks,List<(string Source,string Destination,CheckBox Checkbox)> permissions)
@@ -192,6 +187,7 @@ public partial class MainActivity:Activity
             }catch(Exception ex){Alert(ex.Message);}
         }));
     }
+#if UNJOINED
     public void TabCreateOrEditBadge(DataRecord? original)
     {
         // The draft is a separate copy of the values, so edits do not touch the original until
@@ -203,6 +199,8 @@ public partial class MainActivity:Activity
         tab.Add(("حفظ البطاقة",()=>TabBadgeEditor(original,draft,person,freeNameAllowed)));
         ShowTabs(original==null?"بطاقات فارغة":"بطاقات",tab.Count-1,tab.ToArray());
     }
+#endif
+#if UNJOINED
     void TabBadgeEditor(DataRecord? original,DataRecord draft,(string Module,DataRecord Row)?person,bool freeNameAllowed)
     {
         Text(draft["code"].Length>0?"الرمز: "+draft["code"]:"يتولد الرمز ورقم البطاقة عند حفظهما فارغين.",null);
@@ -272,4 +270,5 @@ public partial class MainActivity:Activity
         // stored Id.
         if(draft.Id>0)ActionButton("الملف والبصمة والمعاينة",()=>ShowBadgeFile(draft));
     }
+#endif
 }

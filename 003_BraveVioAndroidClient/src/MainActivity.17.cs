@@ -14,12 +14,12 @@ using InvalidOperationException = System.InvalidOperationException;
 using NotSupportedException = System.NotSupportedException;
 using StringComparer = System.StringComparer;
 using StringComparison = System.StringComparison;
-using StringNormalizationExtensions = BraveVio.Domain.StringNormalizationExtensions;
 
 namespace BraveVio.AndroidClient;
 
 public partial class MainActivity : Activity
 {
+#if UNJOINED
 	private void ShowBadgeEditor(DataRecord badge)
 	{
 		bool isNew = badge == null || badge.Id == 0;
@@ -162,6 +162,7 @@ public partial class MainActivity : Activity
 			});
 		}
 	}
+#endif
 
 	private void ShowBadgeDetail(DataRecord badge)
 	{
@@ -262,98 +263,6 @@ public partial class MainActivity : Activity
 			}
 		}));
 	}
-	private void ShowRecord(string module, DataRecord record)
-	{
-		if (module == "attendance")
-		{
-			// An attendance row stores the student id as text, so it is matched against
-			// Id.ToString().
-			if (System.Linq.Enumerable.FirstOrDefault(Store.GetRecords("students"), candidate => candidate.Id.ToString() == record["studentId"]) is { } linkedStudent)
-			{
-				ShowPresence("students", linkedStudent);
-			}
-			else
-			{
-				ShowModule(module);
-			}
-			return;
-		}
-		if (module != "students")
-		{
-			ShowModule(module);
-			return;
-		}
-		var definition = Modules[module];
-		Text(Display(record));
-		Field("ID", record["id"]);
-		foreach (var field in definition.Fields.Where(field => !definition.Hidden.Contains(field.Name) || CanReveal(definition, field)))
-		{
-			ShowDataField(record, field);
-		}
-		var student = record;
-		var groups = new[] { "classGroups" }.SelectMany(m => Store.GetRelated(student.Id, "student-group", m, true).Select(g => (m, g))).ToList();
-		foreach (var group in groups)
-		{
-			ActionButton(Display(group.Item2), () => ChooseSession(group.Item1, group.Item2, session =>
-			{
-				// Sessions whose status marks them as locked or exported refuse attendance edits.
-				if (session["status"].Contains("مقف") || session["status"].Contains("مصد"))
-				{
-					Alert("ألغِ قفل الحصة قبل تعديل الحضور."); return;
-				}
-				string attendanceModule = "attendance:" + group.Item1;
-				// An existing row for the same student and session is reused, so a second check-in
-				// edits that row instead of duplicating it.
-				var current = System.Linq.Enumerable.FirstOrDefault(Rows(attendanceModule), r => r["studentId"] == student.Id.ToString() && r["sessionId"] == session.Id.ToString()) ?? new DataRecord();
-				current["studentId"] = student.Id.ToString();
-				current["student"] = Display(student);
-				current["sessionId"] = session.Id.ToString();
-				current["groupId"] = group.Item2.Id.ToString();
-				current["group"] = Display(group.Item2);
-				current["date"] = session["date"];
-				current["presence"] = "حاضر";
-				EditRecord(attendanceModule, current, new ModuleDefinition(attendanceModule, "تسجيل الحضور", "", "", "", "", "", new[] { new FieldDefinition("presence", "حاضر / غائب / متأخر", "text"), new FieldDefinition("time", "وقت الدخول", "text"), new FieldDefinition("lateMinutes", "دقائق التأخر", "number"), new FieldDefinition("note", "الملاحظة", "text") }), savedRecord => ShowRecord("students", student));
-			}));
-		}
-		ActionButton("حضور هذا التلميذ", () => ShowPresence("students", student));
-		ActionButton("تعديل", () => EditRecord(module, record, definition, saved => ShowRecord(module, saved)));
-		if (IsAdmin || PermissionRuntime.CanCommand("archive", "نقل إلى الأرشيف"))
-		{
-			ActionButton("نقل إلى الأرشيف", () => Confirm("نقل هذا التلميذ إلى ملفات حذف / نقل إلى الأرشيف؟", async () =>
-			{
-				if (IsReadOnly)
-				{
-					Alert("قاعدة بيانات الإدارة أو الفرع للقراءة فقط؛ لا نسخة محلية تُعتمد.");
-				}
-				else
-				{
-					try
-					{
-						await RunOnlineAtomicAsync(() =>
-						{
-							var rows = Rows(module);
-							DataRecord current = rows.First(row => row.Id == record.Id);
-							// Students with this transfer status cannot be archived. The exception
-							// aborts the atomic block before any field changes are saved.
-							if (current["status"] == "محول وطني") throw new InvalidOperationException("لا يُحذف التلميذ المحوّل إلى وزارة التربية ويبقى ضمن الأرشيف لسنة واحدة على الأقل.");
-							current["status"] = "محذوف / أرشفة";
-							// The deletion time is stored in round-trip ISO 8601 UTC, so it sorts
-							// and parses the same on every device.
-							current["deletedAt"] = DateTime.UtcNow.ToString("o");
-							current["deletedBy"] = UserName;
-							SaveRows(module, rows);
-							Audit("نقل إلى الأرشيف", module, Display(current));
-						});
-						ShowModule(module);
-					}
-					catch (Exception ex)
-					{
-						Alert(ex.Message);
-					}
-				}
-			}));
-		}
-	}
 
 	private void AddArchiveRestoreAction(DataRecord student, Action refresh)
 	{
@@ -398,7 +307,7 @@ public partial class MainActivity : Activity
 		Text("النسخ المحلية خاصة بهذا الجهاز. استعادة نسخة مشتركة تتطلب إدارة النسخ في الخادم.");
 	}
 
-	private void TabPermissions(string dataModule, DataRecord user, string section, Action refresh)
+	private void PermissionsScreen(string dataModule, DataRecord user, string section, Action refresh)
 	{
 		Text(Display(user));
 		// Stored permissions are newline-separated paths. Blank lines are dropped and matching
@@ -440,6 +349,6 @@ public partial class MainActivity : Activity
 			Text("إدارة الصلاحيات متاحة للمدير العام.");
 			return;
 		}
-		ActionButton("حفظ الصلاحيات", () => TabSavePermissions(dataModule, user, section, controls, assigned, refresh));
+		ActionButton("حفظ الصلاحيات", () => SavePermissions(dataModule, user, refresh, assigned, controls));
 	}
 }

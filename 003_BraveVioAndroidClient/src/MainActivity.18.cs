@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.App;
 using Android.Widget;
-using BraveVio.Domain;
 
 namespace BraveVio.AndroidClient;
 

@@ -2,16 +2,11 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
-using Android.Graphics.Pdf;
 using Android.OS;
 using Android.Provider;
 using Android.Text;
-using Android.Text.Style;
 using Android.Views;
-using Android.Views.InputMethods;
 using Android.Widget;
-using Java.Net;
-using BraveVio.Domain;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
@@ -109,7 +104,7 @@ System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
 using(var output=System.IO.File.Create(path))_photo!.Compress(Bitmap.CompressFormat.Png!,100,output);
 // The record is looked up again inside the exclusive block rather than taking the picked instance,
 // and the change is saved and audited within the same block.
-var record=Store.Record(module,person.Id)!;record["photoPath"]=path;Store.Save();Audit("إرفاق صورة",module,person.Id.ToString());
+var record=Store.GetRecord(person.Id)!;record["photoPath"]=path;Store.SetRecords(module,Store.GetRecords(module).Select(r=>r.Id==record.Id?record:r).ToList());Audit("إرفاق صورة",module,person.Id.ToString());
         });
         Alert("حُفظت الصورة في الملف.");
     }
@@ -131,7 +126,7 @@ var edits=keys.Where(p=>Store.Data.Settings.ContainsKey(p.Key)).ToDictionary(p=>
 ActionButton("حفظ الإعدادات",()=>
 {
     foreach(var item in edits)Store.Data.Settings[item.Key]=item.Value.Text??"";
-    Store.Save();Audit("تحديث إعدادات المدرسة","settings",Session.Value?.Principal.Username??"");UpdateSchoolCopy();Toast("حُفظت إعدادات المدرسة.");
+    Store.Save();Audit("تحديث إعدادات المدرسة","settings",UserName);LocalSettings.Configure(Store.Data.Settings);Toast("حُفظت إعدادات المدرسة.");
 });
 ActionButton("شعار المدرسة",()=>SettingsImage("schoolLogoPath","school-logo.png"));
 ActionButton("ختم المدرسة",()=>SettingsImage("schoolStampPath","school-stamp.png"));
@@ -218,8 +213,9 @@ Store.StartNewAcademicYear(newYear.Text);Audit("سنة جديدة","archive",new
 });
 });
 foreach(var archive in Store.AcademicYearArchives())
-ActionButton(System.IO.Path.GetFileNameWithoutExtension(archive),()=>ShowArchiveImport(archive));
+ActionButton(System.IO.Path.GetFileNameWithoutExtension(archive),()=>Screen("استيراد من سنة سابقة",()=>PickImportRecords(archive),true));
 },true);
+#if UNJOINED
     private void ShowArchiveImport(string archive)
     {
         Screen("استيراد من سنة سابقة",()=>
@@ -268,6 +264,7 @@ Text("سيُضاف إلى السنة الحالية فقط: التلاميذ و�
 ActionButton("إضافة السنة الكاملة",()=>{Confirm("ستُدمج التلاميذ والأساتذة والمستندات والمعاملات وملفاتها فقط.",()=>{Store.AddPastYearFromArchive(archive,ids);Audit("استيراد سنة سابقة",System.IO.Path.GetFileName(archive),"إضافة");Toast("أُضيفت بيانات السنة.");ShowArchiveImport(archive);});});
 },true);
     }
+#endif
     private void ShowAudit()=>ShowRows("سجل العمليات","audit",Rows("audit"));
     private void ShowAmounts()=>
 Screen("المبالغ",()=>{

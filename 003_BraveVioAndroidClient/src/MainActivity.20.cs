@@ -7,11 +7,9 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 using System.Text.Json;
-using BraveVio.Domain;
 
 namespace BraveVio.AndroidClient;
 
-[Activity(Label = "تسيير المدارس", MainLauncher = true, Exported = true, ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
 public partial class MainActivity : Activity
 {
     /// <summary>
@@ -27,8 +25,22 @@ public partial class MainActivity : Activity
             return;
         }
         ActionButton("دفع إجمالي", () => { _ = WfStudentTotalPaymentAsync(student); });
-        Text(Display(student) + "\n" + Mobile.StudentPayments(Store, student));
+        Text(Display(student) + "\n" + string.Join("\n", StudentPaymentService.GetTargets(Store, student).Select(target => $"{target.Type} • {target.Name} • {TabMoney(target.DueNow)}")));
     }
+
+    /// <summary>
+    /// Records one payment of a period the way the desktop payment window does: the receipt is
+    /// built by StudentPaymentService and posted with its cash box movement.
+    /// </summary>
+    private DataRecord WfPostStudentPayment(DataRecord student, StudentPaymentTarget target, StudentPaymentPeriod period, decimal amount, DateTime date, string note, int paidSessions, int joined)
+    {
+        var payment = StudentPaymentService.CreatePayment(target, period, amount, date, note, PermissionRuntime.CurrentDisplayName, paidSessions, joined);
+        payment["collectorUser"] = UserName;
+        FinancialWorkflow.PostStudentPayment(Store, student, payment, "دفع التلميذ", target.Group);
+        return payment;
+    }
+
+    private bool WfPaymentTargetAllowed(StudentPaymentTarget target) => CanAccessGroup(target.ModuleKey, target.Group);
 
     private List<StudentPaymentTarget> WfStudentPaymentTargets(DataRecord student)
         => StudentPaymentService.GetTargets(Store, student).Where(t => t.Periods.Any(p => p.IsPayable)).ToList();
@@ -53,8 +65,8 @@ public partial class MainActivity : Activity
         // 3 receipts.
         var payable = targets.SelectMany(t => t.Periods.Where(p => p.IsPayable).Select(p => (Target: t, Period: p))).ToList();
         decimal totalDue = payable.Sum(item => item.Period.Due);
-        Text(Display(student) + $"\nالمستحق الحالي: {WfMoney(totalDue)} دج\nسيُحسَب كل فوج حسب طبيعته ويصدر لكل فترة وصل مرتبط بفوجها.", BodyStyle.Large);
-        Confirm($"تأكيد دفع {WfMoney(totalDue)} دج على {payable.Count} فترة بوصولات منفصلة؟", async () =>
+        Text(Display(student) + $"\nالمستحق الحالي: {TabMoney(totalDue)} دج\nسيُحسَب كل فوج حسب طبيعته ويصدر لكل فترة وصل مرتبط بفوجها.").TextSize = 20;
+        Confirm($"تأكيد دفع {TabMoney(totalDue)} دج على {payable.Count} فترة بوصولات منفصلة؟", async () =>
         {
             var receipts = new List<DataRecord>();
             try
@@ -79,14 +91,14 @@ public partial class MainActivity : Activity
                     }
                     // One audit entry covers the whole batch, using the snapshot total. The
                     // per-period checks above make sure it equals the amounts posted.
-                    Audit("دفع إجمالي", "student-payments", Display(student) + " • " + WfMoney(payable.Sum(item => item.Period.Due)));
+                    Audit("دفع إجمالي", "student-payments", Display(student) + " • " + TabMoney(payable.Sum(item => item.Period.Due)));
                 })) return;
             }
             catch (Exception ex) { Alert(ex.Message); return; }
             ClearBody("تم الدفع");
             Text($"تم ترحيل {receipts.Count} وصولات إلى دفتر الدفع والصندوق.");
             foreach (var receipt in receipts)
-                ActionButton($"{receipt["receipt"]} • {receipt["group"]} • {WfMoney(FinancialWorkflow.Number(receipt["amount"]))}", () => ShowRecord("student-payments", receipt));
+                ActionButton($"{receipt["receipt"]} • {receipt["group"]} • {TabMoney(FinancialWorkflow.Number(receipt["amount"]))}", () => ShowRecord("student-payments", receipt));
             ActionButton("ملف التلميذ", () => ShowStudentPayment(student));
         });
     }
@@ -129,7 +141,7 @@ public partial class MainActivity : Activity
         // exceeds the balance. Unparsable session or day input falls back to the full due.
         decimal Amount(StudentPaymentPeriod period)
         {
-            if (!period.IsPayable || WfYes(student["exempt"])) return 0;
+            if (!period.IsPayable || TabYes(student["exempt"])) return 0;
             // The per-session price divides the tariff over at least one session, so a period with
             // zero sessions does not divide by zero.
             if (mode.SelectedItemPosition == 1 && target.ModuleKey == "rotations" && WfWholeNumber(sessions.Text, out int n))
@@ -147,7 +159,7 @@ public partial class MainActivity : Activity
             if (periodSelect.SelectedItemPosition < 0 || periodSelect.SelectedItemPosition >= periods.Count) return;
             var period = periods[periodSelect.SelectedItemPosition];
             decimal amount = Amount(period);
-            summary.Text = $"التعريفة: {WfMoney(period.Tariff)}\nالمدفوع سابقاً: {WfMoney(period.Paid)}\nالباقي قبل الدفع: {WfMoney(period.Due)}\nالمبلغ المحتسب: {WfMoney(amount)}\nالباقي بعد الدفع: {WfMoney(Math.Max(0, period.Due - amount))}\nالحصص المنجزة: {period.CompletedSessions}/{period.TotalSessions} • المدفوعة: {period.PaidSessions}";
+            summary.Text = $"التعريفة: {TabMoney(period.Tariff)}\nالمدفوع سابقاً: {TabMoney(period.Paid)}\nالباقي قبل الدفع: {TabMoney(period.Due)}\nالمبلغ المحتسب: {TabMoney(amount)}\nالباقي بعد الدفع: {TabMoney(Math.Max(0, period.Due - amount))}\nالحصص المنجزة: {period.CompletedSessions}/{period.TotalSessions} • المدفوعة: {period.PaidSessions}";
         }
         periodSelect.ItemSelected += (_, _) => Preview();
         mode.ItemSelected += (_, _) => Preview();
@@ -181,7 +193,7 @@ public partial class MainActivity : Activity
                 if (!WfWholeNumber(day.Text, out joined) || joined < 1 || joined > 31)
                 { Alert("يوم الانضمام يجب أن يكون بين 1 و31."); return; }
             }
-            Confirm($"{Display(student)}\n{target.Name}\n{period.Label}\nالمبلغ: {WfMoney(amount)}", async () =>
+            Confirm($"{Display(student)}\n{target.Name}\n{period.Label}\nالمبلغ: {TabMoney(amount)}", async () =>
             {
                 try {
                     DataRecord? receipt = null;
@@ -195,7 +207,7 @@ public partial class MainActivity : Activity
                         if (current is null || currentPeriod is null || !currentPeriod.IsPayable || currentPeriod.Due != period.Due || currentPeriod.Paid != period.Paid)
                             throw new InvalidOperationException("تغير رصيد الفترة؛ افتح الدفع من جديد.");
                         receipt = WfPostStudentPayment(student, current, currentPeriod, amount, paidDate, note.Text ?? "", paidSessions, joined);
-                        Audit("دفع تلميذ", "student-payments", Display(student) + " • " + target.Name + " • " + period.Label + " • " + WfMoney(amount));
+                        Audit("دفع تلميذ", "student-payments", Display(student) + " • " + target.Name + " • " + period.Label + " • " + TabMoney(amount));
                     })) return;
                     // Printing happens only after a successful commit, so a receipt is never
                     // printed for a payment that was rolled back.
@@ -279,7 +291,7 @@ public partial class MainActivity : Activity
         {
             transferPeriods = TargetPeriods();
             periodSelect.Adapter = new ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleSpinnerDropDownItem,
-                transferPeriods.Count == 0 ? new[] { "لا توجد فترة تستوعب كامل مبلغ الوصل" } : transferPeriods.Select(p => p.Label + " • الباقي: " + WfMoney(p.Due)).ToArray());
+                transferPeriods.Count == 0 ? new[] { "لا توجد فترة تستوعب كامل مبلغ الوصل" } : transferPeriods.Select(p => p.Label + " • الباقي: " + TabMoney(p.Due)).ToArray());
             periodSelect.SetSelection(0);
         }
         RefreshPeriods();
@@ -310,8 +322,8 @@ public partial class MainActivity : Activity
                         var currentPeriod = current?.Periods.FirstOrDefault(p => p.Key == selectedPeriod.Key);
                         if (current is null || currentPeriod is null || !currentPeriod.IsPayable || currentPeriod.Paid != selectedPeriod.Paid || currentPeriod.Due != selectedPeriod.Due)
                             throw new InvalidOperationException("تغير رصيد الفترة المختارة. أعد فتح التحويل.");
-                        updated = workflow.TransferStudentPayment(payment, student, current, currentPeriod);
-                        Audit("تحويل دفع تلميذ", "student-payments", payment["receipt"] + " إلى " + selected.Name + " • " + selectedPeriod.Label + " • " + WfMoney(FinancialWorkflow.Number(payment["amount"])));
+                        updated = FinancialWorkflow.TransferStudentPayment(Store, payment, current.Group, current.ModuleKey, "تحويل من تطبيق أندرويد", currentPeriod) ? Store.GetRecord(payment.Id) : throw new InvalidOperationException("تعذر تحويل الوصل.");
+                        Audit("تحويل دفع تلميذ", "student-payments", payment["receipt"] + " إلى " + selected.Name + " • " + selectedPeriod.Label + " • " + TabMoney(FinancialWorkflow.Number(payment["amount"])));
                     })) return;
                     ShowRecord("student-payments", updated!);
                 }

@@ -51,6 +51,24 @@ public partial class MainActivity : Activity
         catch (Exception exception) { Alert(exception.Message); }
     }
 
+    /// <summary>Registers the student into one of the active groups or courses this account can open.</summary>
+    private void ShowRegistration(DataRecord student) => Screen("تسجيل • " + Display(student), () =>
+        RegisterCurrentStudent(student, TabGroupKeys.Where(key => Can("module:" + key)).SelectMany(key => Rows(key).Where(WfActive).Select(group => (key, group))).ToList()), true);
+
+    /// <summary>The teacher's groups; each opens the pay form over its periods (rounds, months or the whole course).</summary>
+    private void ShowTeacherPayroll(DataRecord teacher) => Screen("أجر الأستاذ • " + Display(teacher), () =>
+    {
+        foreach (var option in TeacherCompensationService.GroupsForTeacher(Store, teacher))
+        {
+            List<(string Key, string Label)> periods = option.ModuleKey == "rotations" ? RotationRoundService.Build(Store, option.Group).GroupBy(row => row["roundNumber"]).Select(group => (group.Key, group.First()["round"])).ToList()
+                : option.ModuleKey == "monthly-groups" ? MonthlyGroupPeriodService.Build(Store, option.Group).Select(row => (row["monthKey"], row["month"])).ToList()
+                : [("course", "كامل الدورة")];
+            ActionButton(WfGroupLabel(option.ModuleKey) + " • " + Display(option.Group), () => Screen("أجر الأستاذ • " + Display(option.Group), () => RecordSalaryPayment(option.ModuleKey, option.Group, teacher, periods), true));
+        }
+    }, true);
+
+    private void ShowEmployeePayroll(DataRecord employee) => Screen("راتب الموظف • " + Display(employee), () => RecordSalary(employee, FinancialWorkflow.Number(employee["salary"])), true);
+
     void RegisterCurrentStudent(DataRecord student, List<(string moduleKey, DataRecord group)> targets)
     {
         if (targets.Count == 0)
@@ -66,7 +84,7 @@ public partial class MainActivity : Activity
         var summary = Text("");
         // The preview clamps the net at 0 for display only; the confirm button enforces a positive
         // net separately.
-        void Preview() => summary.Text = "صافي رسوم التسجيل: " + WfMoney(Math.Max(0,
+        void Preview() => summary.Text = "صافي رسوم التسجيل: " + TabMoney(Math.Max(0,
             FinancialWorkflow.Number(fee.Text ?? "") - FinancialWorkflow.Number(discount.Text ?? "")));
         fee.TextChanged += (_, _) => Preview();
         discount.TextChanged += (_, _) => Preview();
@@ -85,7 +103,7 @@ public partial class MainActivity : Activity
             // SelectedItemPosition is -1 when nothing is selected; clamping to 0 falls back to the
             // first target instead of throwing.
             var choice = targets[Math.Max(0, target.SelectedItemPosition)];
-            Confirm($"تسجيل {Display(student)} في {Display(choice.group)}\nرسوم: {WfMoney(amount)}\nتخفيض: {WfMoney(deducted)}\nصافي: {WfMoney(amount - deducted)}", async () =>
+            Confirm($"تسجيل {Display(student)} في {Display(choice.group)}\nرسوم: {TabMoney(amount)}\nتخفيض: {TabMoney(deducted)}\nصافي: {TabMoney(amount - deducted)}", async () =>
             {
                 try {
                     RegistrationWorkflowResult? result = null;
@@ -116,7 +134,7 @@ public partial class MainActivity : Activity
                     // half-done.
                     if (result?.Payment is null || result.Registration["paymentStatus"] != "مدفوع")
                         throw new InvalidOperationException("تعذر اعتماد التسجيل ورسومه. راجع صندوق التحصيل.");
-                    Audit("تسجيل تلميذ", "registrations", $"{Display(student)} • {Display(choice.group)} • {WfMoney(result.NetAmount)}");
+                    Audit("تسجيل تلميذ", "registrations", $"{Display(student)} • {Display(choice.group)} • {TabMoney(result.NetAmount)}");
                 })) return;
                 ShowRecord("registrations", result!.Registration);
                     }
@@ -135,7 +153,7 @@ public partial class MainActivity : Activity
             // The same clamped index is used for both key and label so they always describe one
             // period.
             var preview = TeacherCompensationService.Calculate(Store, moduleKey, group, teacher, periods[Math.Max(0, period.SelectedItemPosition)].Key, periods[Math.Max(0, period.SelectedItemPosition)].Label);
-            summary.Text = $"الأستاذ: {Display(teacher)}\nالمعيار: {preview.Criterion}\nالحصص الصحيحة: {preview.ValidSessionCount}/{preview.SessionCount}\nالتلاميذ المحتسبون: {preview.StudentCount}\nحضور: {preview.PresentCount} • غياب: {preview.AbsentCount}\nالمستحق: {WfMoney(preview.Expected)}\nالمدفوع: {WfMoney(preview.Paid)}\nالباقي الذي سيصرف: {WfMoney(preview.Outstanding)}\n{preview.Note}";
+            summary.Text = $"الأستاذ: {Display(teacher)}\nالمعيار: {preview.Criterion}\nالحصص الصحيحة: {preview.ValidSessionCount}/{preview.SessionCount}\nالتلاميذ المحتسبون: {preview.StudentCount}\nحضور: {preview.PresentCount} • غياب: {preview.AbsentCount}\nالمستحق: {TabMoney(preview.Expected)}\nالمدفوع: {TabMoney(preview.Paid)}\nالباقي الذي سيصرف: {TabMoney(preview.Outstanding)}\n{preview.Note}";
         }
         period.ItemSelected += (_, _) => RefreshSummary(); RefreshSummary();
         ActionButton("صرف الأجر المحتسب من صندوق الرواتب", () =>
@@ -144,7 +162,7 @@ public partial class MainActivity : Activity
             var calculated = TeacherCompensationService.Calculate(Store, moduleKey, group, teacher, periods[Math.Max(0, period.SelectedItemPosition)].Key, periods[Math.Max(0, period.SelectedItemPosition)].Label);
             // Nothing is paid when outstanding is zero or negative, as with an overpaid period.
             if (calculated.Outstanding <= 0) { Alert("لا يوجد استحقاق متبقٍ لهذه الفترة."); return; }
-            Confirm($"صرف {WfMoney(calculated.Outstanding)} للأستاذ {Display(teacher)}\n{Display(group)} • {calculated.PeriodLabel}", async () =>
+            Confirm($"صرف {TabMoney(calculated.Outstanding)} للأستاذ {Display(teacher)}\n{Display(group)} • {calculated.PeriodLabel}", async () =>
             {
                 try
                 {
@@ -166,7 +184,7 @@ public partial class MainActivity : Activity
                         WfSalaryBox(current.Outstanding);
                         payment = TeacherCompensationService.Post(Store, current, UserName);
                         if (payment is null) throw new InvalidOperationException("تعذر ترحيل أجر الأستاذ إلى صندوق الرواتب.");
-                        Audit("صرف أجر أستاذ", "teachers:دفعات الأساتذة", $"{Display(teacher)} • {Display(group)} • {current.PeriodLabel} • {WfMoney(current.Outstanding)}");
+                        Audit("صرف أجر أستاذ", "teachers:دفعات الأساتذة", $"{Display(teacher)} • {Display(group)} • {current.PeriodLabel} • {TabMoney(current.Outstanding)}");
                     })) return;
                     ShowRecord("teachers:دفعات الأساتذة", payment!);
                 }
@@ -192,7 +210,7 @@ public partial class MainActivity : Activity
         void Preview()
         {
             decimal paid = PaidForMonth(month.Text ?? "");
-            summary.Text = $"الراتب الثابت: {WfMoney(salary)}\nالمدفوع لهذه الفترة: {WfMoney(paid)}\nالباقي: {WfMoney(Math.Max(0, salary - paid))}";
+            summary.Text = $"الراتب الثابت: {TabMoney(salary)}\nالمدفوع لهذه الفترة: {TabMoney(paid)}\nالباقي: {TabMoney(Math.Max(0, salary - paid))}";
         }
         month.TextChanged += (_, _) => Preview(); Preview();
         ActionButton("صرف المتبقي من الراتب", () =>
@@ -205,14 +223,14 @@ public partial class MainActivity : Activity
             decimal outstanding = Math.Max(0, salary - PaidForMonth(key));
             if (outstanding <= 0)
             { Alert("تم سداد راتب هذه الفترة بالكامل."); return; }
-            Confirm($"صرف {WfMoney(outstanding)} للموظف {Display(employee)} عن شهر {key}", async () =>
+            Confirm($"صرف {TabMoney(outstanding)} للموظف {Display(employee)} عن شهر {key}", async () =>
             {
                 try
                 {
                     DataRecord? payment = null;
                     // The amount shown in the confirm is not passed to Pay; it receives only the
                     // employee and month key.
-                    if (!await WfCommitAsync(() => payment = EmployeePayrollService.Pay(Store, employee, UserName, key))) return;
+                    if (!await WfCommitAsync(() => payment = EmployeePayrollService.PostMonthly(Store, employee, key, UserName))) return;
                     ShowRecord("employees:الدفعات", payment!);
                 }
                 catch (Exception exception) { Alert(exception.Message); }

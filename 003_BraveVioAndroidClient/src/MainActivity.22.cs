@@ -10,6 +10,7 @@ namespace BraveVio.AndroidClient;
 
 public partial class MainActivity : Activity
 {
+#if UNJOINED
     private sealed partial class lh
     {
         internal bool bzn(DataRecord r)
@@ -183,7 +184,7 @@ public partial class MainActivity : Activity
             owner.bzi.ActionButton(text, onClick);
         }
     }
-
+#endif
     private sealed class lz
     {
         public string personModule;
@@ -407,6 +408,7 @@ public partial class MainActivity : Activity
         }
     }
 
+#if UNJOINED
     private sealed partial class ms
     {
         public MainActivity cdj;
@@ -417,4 +419,5 @@ public partial class MainActivity : Activity
 
         public Func<DataRecord, CheckBox> cdl;
     }
+#endif
 }

@@ -7,8 +7,6 @@ using Android.Runtime;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using Java.Interop;
-using BraveVio.Domain;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Linq.Expressions;
@@ -62,13 +60,13 @@ public partial class MainActivity : Activity
                     // Reopens the module list so the imported records show up straight away.
                     ShowModule(module);
                 });
-            }, back: true);
+            }, true);
         });
     }
 
     private async Task ChangeRecordStateAsync(string module, DataRecord record, string state)
     {
-        await RunAsync(() =>
+        await RunOnlineAtomicAsync(() =>
         {
             var rows = Rows(module);
             // Single throws if the record is gone or its id appears twice, which stops the save

@@ -14,9 +14,26 @@ public partial class MainActivity:Activity
   WfSalaryBox(outstanding);
   var payment=EmployeePayrollService.PostMonthly(Store,current,key,UserName);
   if(payment is null)throw new InvalidOperationException("تعذر صرف راتب الموظف.");
-  Audit("دفع راتب موظف","employees:الدفعات",$"{Display(employee)} • {key} • {WfMoney(outstanding)}");
+  Audit("دفع راتب موظف","employees:الدفعات",$"{Display(employee)} • {key} • {TabMoney(outstanding)}");
   return payment;
  }
+    private void ShowExtraTeacherPayroll(DataRecord session) => Screen("أجر الحصة الإضافية", () => ExtraSessionPaymentForm(session), true);
+
+    /// <summary>A box's operations: deposit, spend, transfer, and the decision on its pending transfers.</summary>
+    internal void ShowCashboxOperation(DataRecord box) => Screen("عمليات الصندوق • " + Display(box), () =>
+    {
+        var categories = Rows("cashbox-categories").Where(WfActive).ToList();
+        ActionButton("إيداع", () => Screen("إيداع • " + Display(box), () => CashboxMovementForm(box, "إيداع", "deposit", "depositUsers", categories), true));
+        ActionButton("صرف", () => Screen("صرف • " + Display(box), () => CashboxMovementForm(box, "صرف", "spend", "spendUsers", categories), true));
+        ActionButton("تحويل", () => Screen("تحويل • " + Display(box), () => CashboxTransferForm(box, Rows("cashboxes").Where(target => target.Id != box.Id && WfActive(target) && WfTransferTarget(box, target)).ToList()), true));
+        if (WfCashboxManager())
+            foreach (var transfer in Rows("cashbox-transfers").Where(row => row["status"] is not ("معتمد" or "مرفوض") && (row["fromId"] == TabId(box) || row["toId"] == TabId(box))))
+            {
+                ActionButton("اعتماد التحويل • " + Display(transfer), () => DecideCashboxTransfer(transfer, true));
+                ActionButton("رفض التحويل • " + Display(transfer), () => DecideCashboxTransfer(transfer, false));
+            }
+    }, true);
+
  internal void ExtraSessionPaymentForm(DataRecord session)
  {
   Text($"الحصة: {session["date"]} {session["time"]}\nالمادة: {session["subject"]}\nالأستاذ: {session["teacher"]}",null);
@@ -24,13 +41,13 @@ public partial class MainActivity:Activity
   // figure is computed once when the form opens and is shown in the confirmation without being
   // refreshed.
   decimal previous=Store.GetRelated(session.Id,"extra-session-teacher-payment","teachers:دفعات إضافية",true).Where(p=>p["status"].StartsWith("مدفوع",StringComparison.OrdinalIgnoreCase)).Sum(p=>FinancialWorkflow.Number(p["amount"]));
-  Text("أجور سابقة لهذه الحصة: "+WfMoney(previous),null);
+  Text("أجور سابقة لهذه الحصة: "+TabMoney(previous),null);
   Text("هذه دفعة مستقلة متفق عليها للحصة الإضافية. لا تغيّر تعريفة أجر الأفواج أو الراتب الثابت.",null);
   var amount=Input("أجر الحصة الإضافية المتفق عليه","","number",null);var date=Input("تاريخ الصرف YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd"),"date",null);var note=Input("بيان الدفعة","","multiline",null);
   ActionButton("صرف أجر الحصة الإضافية",()=>
   {
    if(!WfAmount(amount.Text,out var value,false)||!WfDate(date.Text,out var paidDate))return;
-   Confirm($"صرف {WfMoney(value)} للأستاذ {session["teacher"]}\nالحصة: {session["date"]} {session["time"]}\nالمدفوع سابقاً: {WfMoney(previous)}",async()=>
+   Confirm($"صرف {TabMoney(value)} للأستاذ {session["teacher"]}\nالحصة: {session["date"]} {session["time"]}\nالمدفوع سابقاً: {TabMoney(previous)}",async()=>
    {
     DataRecord? payment=null;
     try
@@ -46,7 +63,7 @@ public partial class MainActivity:Activity
       if(current["status"].Contains("ملغ",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("لا يقبل الصرف لحصة ملغاة.");
       WfSalaryBox(value);
       payment=AndroidBusinessOnlineWorkflow.PostExtraTeacherPayroll(Store,current,value,paidDate.ToString("yyyy-MM-dd"),note.Text??"",UserName);
-      Audit("دفع أستاذ حصة إضافية","teachers:دفعات إضافية",current["teacher"]+" • "+WfMoney(value));
+      Audit("دفع أستاذ حصة إضافية","teachers:دفعات إضافية",current["teacher"]+" • "+TabMoney(value));
      }))return;
      // Reached only when the commit succeeded, so the payment was assigned inside the committed
      // action.
@@ -71,7 +88,7 @@ public partial class MainActivity:Activity
    // The selected position can be -1 when nothing is chosen, so it is clamped to the first
    // category.
    var selected=categories[Math.Max(0,category.SelectedItemPosition)];
-   Confirm($"{type} {WfMoney(value)} • {Display(box)}\n{selected["name"]}\n{reason.Text}",async()=>
+   Confirm($"{type} {TabMoney(value)} • {Display(box)}\n{selected["name"]}\n{reason.Text}",async()=>
    {
     DataRecord? movement=null;
     try
@@ -83,13 +100,13 @@ public partial class MainActivity:Activity
       if(type=="صرف")
       {
        // Only spending checks the balance and the spending flag. Receipts skip both.
-       if(!WfYes(current["spendingAllowed"])||WfBoxBalance(current)<value)throw new InvalidOperationException("الصرف ممنوع أو الرصيد غير كافٍ.");
+       if(!TabYes(current["spendingAllowed"])||WfBoxBalance(current)<value)throw new InvalidOperationException("الصرف ممنوع أو الرصيد غير كافٍ.");
       }
       // The amount is stored with invariant culture and up to two decimals, so 1250.5 is saved as
       // "1250.5" whatever the phone's locale.
       var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd");row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";row["categoryKey"]=selected["code"];row["category"]=selected["name"];
       movement=CashboxOnlineWorkflow.PostMovement(Store,row,current.Id,type,UserName);
-      Audit(type,"cashbox-movements",$"{Display(box)} • {WfMoney(value)} • {selected["name"]}");
+      Audit(type,"cashbox-movements",$"{Display(box)} • {TabMoney(value)} • {selected["name"]}");
      }))return;
      ShowRecord("cashbox-movements",movement!);
     }
@@ -108,7 +125,7 @@ public partial class MainActivity:Activity
    if(!WfAmount(amount.Text,out var value,false)||!WfDate(date.Text,out var operationDate))return;
    if(string.IsNullOrWhiteSpace(reason.Text)){Alert("اكتب سبب التحويل.");return;}
    var selected=targets[Math.Max(0,target.SelectedItemPosition)];
-   Confirm($"تحويل {WfMoney(value)}\nمن {Display(source)} إلى {Display(selected)}",async()=>
+   Confirm($"تحويل {TabMoney(value)}\nمن {Display(source)} إلى {Display(selected)}",async()=>
    {
     DataRecord? transfer=null;
     try
@@ -125,7 +142,7 @@ public partial class MainActivity:Activity
       if(WfBoxBalance(from)<value)throw new InvalidOperationException("رصيد الصندوق المصدر غير كافٍ.");
       var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd");row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";
       transfer=CashboxOnlineWorkflow.PostTransfer(Store,row,from.Id,to.Id,UserName);
-      Audit("تحويل بين الصناديق","cashbox-transfers",$"{Display(from)} ← {Display(to)} • {WfMoney(value)}");
+      Audit("تحويل بين الصناديق","cashbox-transfers",$"{Display(from)} ← {Display(to)} • {TabMoney(value)}");
      }))return;
      ShowRecord("cashbox-transfers",transfer!);
     }
@@ -152,6 +169,7 @@ public partial class MainActivity:Activity
   }
   catch(Exception ex){Alert(ex.Message);}
  }
+#if UNJOINED
  internal void GroupSessionForm(DataRecord group,List<DataRecord> rooms,string moduleKey)
  {
   Text("الأستاذ: "+group["teacher"]+"\nتوليد التاريخ يعتمد على البرنامج المعتمد للفوج ويمنع المستقبل. توليد حصة ينشئ الحضور المرتبط بها.",null);
@@ -169,4 +187,5 @@ public partial class MainActivity:Activity
   if(WfCanAction(moduleKey,"توليد تاريخ"))ActionButton("توليد جميع حصص الفوج لهذا التاريخ من البرنامج",()=>GenerateGroupDate(group,rooms,moduleKey,date,time,room),null);
   ActionButton("إلغاء",()=>CancelGroupSessionForm(group,rooms,moduleKey),null);
  }
+#endif
 }

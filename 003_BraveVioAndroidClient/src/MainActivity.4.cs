@@ -3,7 +3,6 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using BraveVio.Domain;
 using System.Text;
 
 namespace BraveVio.AndroidClient;
@@ -12,7 +11,7 @@ public partial class MainActivity : Activity
 {
     internal void ShowRecord(string moduleKey, DataRecord record)
     {
-        var definition = RowDefinition(moduleKey, record);
+        var definition = RowDefinition(moduleKey, [record]);
         Screen(Display(record), () =>
         {
             foreach (var field in definition.Fields.Where(field => field.Key != "password" && field.Key != "photo"))
@@ -41,18 +40,20 @@ public partial class MainActivity : Activity
                     var payment = ResolvePayment(record);
                     if (payment is not null)
                     {
-                        if (PermissionRuntime.CanCommand("reception", "إلغاء الدفع")) ActionButton("إلغاء الوصل", () => ShowCancelStudentPayment(payment));
-                        if (PermissionRuntime.CanCommand("reception", "تحويل الدفع")) ActionButton("تحويل الوصل", () => ShowTransferStudentPayment(payment));
+                        if (PermissionRuntime.CanCommand("reception", "إلغاء الدفع")) ActionButton("إلغاء الوصل", () => WfCancelStudentPayment(payment));
+                        if (PermissionRuntime.CanCommand("reception", "تحويل الدفع")) ActionButton("تحويل الوصل", () => WfTransferStudentPayment(payment));
                     }
                 }
             }
-            ActionButton("طباعة الملف", () => PrintRecords(Display(record), definition, record));
+            ActionButton("طباعة الملف", () => PrintRecords(Display(record), definition, [record]));
         }, true);
     }
 
-    internal void EditRecord(string moduleKey, DataRecord original, ModuleDefinition? definition = null, Action<DataRecord>? afterSave = null)
+    internal void EditRecord(string moduleKey, DataRecord? original = null, ModuleDefinition? definition = null, Action<DataRecord>? afterSave = null)
     {
+#if UNJOINED
         if (moduleKey == "cashboxes") { ShowCashboxForm(original); return; }
+#endif
         if (moduleKey == "charges") { ShowExpense(original); return; }
         if (moduleKey == "losses") { ShowLoss(original); return; }
         if (!CanModifyCurrentRecord(moduleKey, original is null || original.Id == 0 ? "إضافة" : "تعديل"))
@@ -88,8 +89,8 @@ public partial class MainActivity : Activity
                 if (validationError is not null) { Alert(validationError); return; }
                 if (!SupportsMultipleRecords(moduleKey))
                 {
-                    if (Store.Data.Get(ModuleCatalog.Find(moduleKey)).Any(item => item.Id != record.Id)) { Alert("لا يقبل هذا النموذج سوى سجل واحد."); return; }
-                    if ((record["main"] == "true" || record["type"] == "main") && Store.Data.Get(ModuleCatalog.Find(moduleKey)).Any(item => item.Id != record.Id && (item["main"] == "true" || item["type"] == "main"))) { Alert("لا يسمح بأكثر من صندوق رئيسي."); return; }
+                    if (Store.GetRecords(moduleKey).Any(item => item.Id != record.Id)) { Alert("لا يقبل هذا النموذج سوى سجل واحد."); return; }
+                    if ((record["main"] == "true" || record["type"] == "main") && Store.GetRecords(moduleKey).Any(item => item.Id != record.Id && (item["main"] == "true" || item["type"] == "main"))) { Alert("لا يسمح بأكثر من صندوق رئيسي."); return; }
                 }
                 var list = Rows(moduleKey);
                 var index = list.FindIndex(r => r.Id == record.Id);
@@ -110,7 +111,7 @@ public partial class MainActivity : Activity
         if (module is "charges" or "losses" or "sales" or "purchases" or "invoices" || module.StartsWith("teachers:") && module.Contains("دفعات") || module == "employees:الدفعات" || module.StartsWith("document-payments:")) { ShowDeleteFinancial(module, record); return; }
         if (module is "cashboxes" or "users" && !IsAdmin) { Alert("الإجراء خاص بالمدير العام."); return; }
         if (module == "cashboxes" && (record["main"] == "true" || record["type"] == "main" || FinancialWorkflow.Number(record["balance"]) != 0)) { Alert("الصندوق الرئيسي أو الصندوق الذي له رصيد لا يُحذف."); return; }
-        Confirm($"حذف «{Display(record)}»؟", () => { OpRun(() => { Rows(module).RemoveAll(r => r.Id == record.Id); SaveRows(module, Rows(module)); Audit("حذف", module, Display(record)); }); Back(); });
+        Confirm($"حذف «{Display(record)}»؟", () => { OpRun(() => { var rows = Rows(module); rows.RemoveAll(r => r.Id == record.Id); SaveRows(module, rows); Audit("حذف", module, Display(record)); }); Back(); });
     }
 
     private bool CanModifyCurrentRecord(string module, string action)
@@ -164,12 +165,12 @@ public partial class MainActivity : Activity
         {
             _ = Input("إضافة صلاحية تدريجياً", "package:permission", onText: _ => Refresh());
             Text("الصلاحيات معطلة افتراضياً وتُظهر العمليات والتبويبات المسموح بها فقط.");
-            var rows = user.Get("permissions").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var rows = user["permissions"].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
             var staged = PermissionRuntime.NormalizeStaged(rows);
             if (staged.Count != rows.Count) { rows = staged; user["permissions"] = string.Join("\n", rows); }
             var current = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissions"] = value);
             _ = current;
-            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { Rows("users").Single(r => r.Id == user.Id)["permissions"] = user.Get("permissions"); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
+            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); users.Single(r => r.Id == user.Id)["permissions"] = user["permissions"]; SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
             ActionButton("إلغاء", Back);
         }, true);
     }
@@ -216,6 +217,74 @@ public partial class MainActivity : Activity
         try { await RunOnlineAtomicAsync(operation); return true; }
         catch (Exception e) { Alert(e.Message); return false; }
     }
+
+    private bool WfCanAction(string module, string caption) => TabAllowsAction(module, caption);
+
+    private bool WfCashboxManager() => IsAdmin || Can("extra:cashbox:manage");
+
+    /// <summary>
+    /// A box the user may work on for this action: the box is active and the user holds the general
+    /// right (extra:cashbox:deposit or :spend) and is its custodian or listed in the box's field.
+    /// </summary>
+    private bool WfCanOperateBox(DataRecord box, string action, string field) => WfActive(box) && !box["status"].Contains("مغلق") &&
+        (IsAdmin || (action == "transfer" || Can("extra:cashbox:" + action)) &&
+         (box["custodianUser"].Equals(UserName, StringComparison.OrdinalIgnoreCase) || TabTokens(box[field]).Contains(UserName)));
+
+    private decimal WfBoxBalance(DataRecord box) => SecondaryWorkflowService.BoxBalance(Store, box);
+
+    /// <summary>A box with no listed transfer targets may send to any box; otherwise only to those listed (by id or code).</summary>
+    private static bool WfTransferTarget(DataRecord from, DataRecord to) => TabTokens(from["transferTargets"]) is var targets && (targets.Count == 0 || targets.Contains(to.Id.ToString()) || targets.Contains(to["code"]));
+
+    /// <summary>The salary box (setting salaryCashbox, "FIN" by default) must be active and hold the amount.</summary>
+    private void WfSalaryBox(decimal amount)
+    {
+        var code = Store.Data.Settings.GetValueOrDefault("salaryCashbox", "FIN");
+        var box = Store.GetRecords("cashboxes").FirstOrDefault(b => b["code"].Equals(code, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("صندوق الأجور غير موجود.");
+        if (!WfActive(box) || WfBoxBalance(box) < amount) throw new InvalidOperationException("صندوق الأجور متوقف أو رصيده غير كافٍ.");
+    }
+
+    /// <summary>The box that collects this source (setting studentPaymentCashbox, "REG" by default) must accept it.</summary>
+    private void WfCollectionBox(string source)
+    {
+        var code = Store.Data.Settings.GetValueOrDefault("studentPaymentCashbox", "REG");
+        var box = Store.GetRecords("cashboxes").FirstOrDefault(b => b["code"].Equals(code, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("صندوق القبض غير موجود.");
+        if (!SecondaryWorkflowService.CanOperateBox(box, UserName, false, source)) throw new InvalidOperationException("صندوق القبض متوقف أو لا يقبل هذا المصدر.");
+    }
+
+    private bool WfSettingBool(string key) => TabYes(Store.Data.Settings.GetValueOrDefault(key, ""));
+
+    private bool WfPaymentPermission() => WfCanAction("reception", "دفع التلميذ") || WfCanAction("students", "الدفع");
+
+    /// <summary>A date typed as YYYY-MM-DD; anything else is refused with a message.</summary>
+    private bool WfDate(string? text, out DateTime date)
+    {
+        if (DateTime.TryParseExact(WfAsciiDigits((text ?? "").Trim()), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date)) return true;
+        Alert("اكتب التاريخ بالشكل YYYY-MM-DD.");
+        return false;
+    }
+
+    /// <summary>An amount above zero (or zero when allowed); anything else is refused with a message.</summary>
+    private bool WfAmount(string? text, out decimal amount, bool allowZero = false)
+    {
+        if (TryMobileNumber(text ?? "", out amount) && (amount > 0 || allowZero && amount == 0)) return true;
+        Alert(allowZero ? "اكتب مبلغًا صحيحًا غير سالب." : "اكتب مبلغًا صحيحًا أكبر من صفر.");
+        return false;
+    }
+
+    private static bool WfWholeNumber(string? text, out int value) =>
+        int.TryParse(WfAsciiDigits((text ?? "").Trim()), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value);
+
+    /// <summary>Arabic-Indic and Extended Arabic-Indic digits become ASCII digits.</summary>
+    private static string WfAsciiDigits(string value) => new((value ?? "").Select(ch =>
+        ch is >= '\u0660' and <= '\u0669' ? (char)('0' + ch - '\u0660') :
+        ch is >= '\u06F0' and <= '\u06F9' ? (char)('0' + ch - '\u06F0') : ch).ToArray());
+
+    /// <summary>A record in use: not switched off (active false/لا/0) and not disabled, blocked or struck off.</summary>
+    private static bool WfActive(DataRecord record) =>
+        !(record["active"].Equals("false", StringComparison.OrdinalIgnoreCase) || record["active"] is "لا" or "0") &&
+        !record["status"].Contains("معطل") && !record["status"].Contains("محظور") && !record["status"].Contains("مشطوب");
+
+    private static string WfGroupLabel(string moduleKey) => ModuleCatalog.Find(moduleKey)?.TitleAr ?? moduleKey;
 
     private async Task<T> RunOnlineServiceAsync<T>(Func<T> operation)
     {
@@ -314,12 +383,13 @@ public partial class MainActivity : Activity
             {
                 var archives = await Store.Online!.ListYearsAsync();
                 foreach (var archive in archives)
-                    ActionButton(archive.Name, () => ShowOnlineArchiveImport(archive));
+                    ActionButton(archive.Name, () => Screen("استيراد من " + archive.Name, () => Archives(archive), true));
             }
             catch (Exception error) { Text("تعذر تحميل الأرشيف: " + error.Message); }
         }, true);
     }
 
+#if UNJOINED
     private void ShowOnlineArchiveImport(OnlineYearArchive archive)
     {
         Screen("استيراد من " + archive.Name, () =>
@@ -336,6 +406,7 @@ public partial class MainActivity : Activity
             }));
         }, true);
     }
+#endif
 
     private void ShowDeleteFinancial(string module, DataRecord record)
     {
@@ -385,7 +456,7 @@ public partial class MainActivity : Activity
         Screen(original is null ? "تسجيل مصروف وصرفه" : "تعديل مصروف معتمد", () =>
         {
             if (!OpBoxesAvailable(boxes)) return;
-            var box = Choices("الصندوق", boxes.Select(b => $"{Display(b)} • {WfMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
+            var box = Choices("الصندوق", boxes.Select(b => $"{Display(b)} • {TabMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
             if (original is not null) box.SetSelection(Math.Max(0, boxes.FindIndex(b => b.Id.ToString() == original["cashboxId"])));
             var title = Input("بيان المصروف", original?["title"] ?? "");
             var type = Input("نوع المصروف", original?["type"] ?? "");
@@ -398,7 +469,7 @@ public partial class MainActivity : Activity
                 if (!WfAmount(amount.Text, out var value) || !WfDate(date.Text, out var operationDate)) return;
                 if (string.IsNullOrWhiteSpace(title.Text)) { Alert("اكتب بيان المصروف."); return; }
                 var chosenBox = boxes[Math.Max(0, box.SelectedItemPosition)];
-                Confirm($"صرف {WfMoney(value)} من {Display(chosenBox)}\n{title.Text}", async () =>
+                Confirm($"صرف {TabMoney(value)} من {Display(chosenBox)}\n{title.Text}", async () =>
                 {
                     try
                     {
@@ -412,7 +483,7 @@ public partial class MainActivity : Activity
                             record["date"] = operationDate.ToString("yyyy-MM-dd");
                             record["reference"] = reference.Text?.Trim() ?? ""; record["note"] = note.Text?.Trim() ?? "";
                             result = SecondaryWorkflowService.PostExpense(Store, record, chosenBox["code"], UserName);
-                            Audit(original is null ? "صرف مصروف" : "تعديل مصروف وصرفه", "charges", $"{result!["title"]} • {WfMoney(value)}");
+                            Audit(original is null ? "صرف مصروف" : "تعديل مصروف وصرفه", "charges", $"{result!["title"]} • {TabMoney(value)}");
                         })) return;
                         ShowRecord("charges", result!);
                     }
@@ -431,7 +502,7 @@ public partial class MainActivity : Activity
         Screen($"{caption} • {Display(credit)}", () =>
         {
             if (!OpBoxesAvailable(boxes)) return;
-            var box = Choices(repayment ? "صندوق الوارد" : "صندوق الخارج", boxes.Select(b => $"{Display(b)} • {WfMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
+            var box = Choices(repayment ? "صندوق الوارد" : "صندوق الخارج", boxes.Select(b => $"{Display(b)} • {TabMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
             var amount = Input("المبلغ", "", "number");
             var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
             var reference = Input("المرجع");
@@ -440,7 +511,7 @@ public partial class MainActivity : Activity
             {
                 if (!WfAmount(amount.Text, out var value) || !WfDate(date.Text, out var operationDate)) return;
                 var chosenBox = boxes[Math.Max(0, box.SelectedItemPosition)];
-                Confirm($"{caption} {WfMoney(value)} في {Display(chosenBox)}؟", async () =>
+                Confirm($"{caption} {TabMoney(value)} في {Display(chosenBox)}؟", async () =>
                 {
                     try
                     {
@@ -448,8 +519,8 @@ public partial class MainActivity : Activity
                         if (!await WfCommitAsync(() =>
                         {
                             OpRequire("credits", caption);
-                            result = SecondaryWorkflowService.RecordCreditOperation(Store, credit["code"], repayment, value, chosenBox["code"], operationDate, reference.Text?.Trim() ?? "", note.Text?.Trim() ?? "", UserName);
-                            Audit(caption, "credit-operations", $"{Display(credit)} • {WfMoney(value)}");
+                            result = SecondaryWorkflowService.PostCredit(Store, credit, repayment, value, operationDate.ToString("yyyy-MM-dd"), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
+                            Audit(caption, "credit-operations", $"{Display(credit)} • {TabMoney(value)}");
                         })) return;
                         ShowRecord("credit-operations", result!);
                     }
@@ -468,7 +539,7 @@ public partial class MainActivity : Activity
         Screen("دفعة المستند • " + Display(document), () =>
         {
             if (!OpBoxesAvailable(boxes)) return;
-            var box = Choices(outgoing ? "الصندوق الخارج" : "الصندوق الوارد", boxes.Select(b => $"{Display(b)} • {WfMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
+            var box = Choices(outgoing ? "الصندوق الخارج" : "الصندوق الوارد", boxes.Select(b => $"{Display(b)} • {TabMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
             var amount = Input("المبلغ", "", "number");
             var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
             var reference = Input("المرجع");
@@ -477,7 +548,7 @@ public partial class MainActivity : Activity
             {
                 if (!WfAmount(amount.Text, out var value) || !WfDate(date.Text, out var operationDate)) return;
                 var chosenBox = boxes[Math.Max(0, box.SelectedItemPosition)];
-                Confirm($"دفعة {WfMoney(value)}{(outgoing ? " خارج" : " واردة")} من {Display(chosenBox)}؟", async () =>
+                Confirm($"دفعة {TabMoney(value)}{(outgoing ? " خارج" : " واردة")} من {Display(chosenBox)}؟", async () =>
                 {
                     try
                     {
@@ -485,8 +556,8 @@ public partial class MainActivity : Activity
                         if (!await WfCommitAsync(() =>
                         {
                             OpRequire(module, "دفعة");
-                            result = SecondaryWorkflowService.RecordDocumentPayment(Store, module, document["code"], value, chosenBox["code"], operationDate, reference.Text?.Trim() ?? "", note.Text?.Trim() ?? "", UserName);
-                            Audit("دفعة مستند", module, $"{Display(document)} • {WfMoney(value)}");
+                            result = SecondaryWorkflowService.PostDocumentPayment(Store, module, document, value, operationDate.ToString("yyyy-MM-dd"), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
+                            Audit("دفعة مستند", module, $"{Display(document)} • {TabMoney(value)}");
                         })) return;
                         ShowRecord(module + ":دفعات", result!);
                     }
@@ -510,7 +581,7 @@ public partial class MainActivity : Activity
                     ActionButton("إرجاع هذه النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                     {
                         OpRequire("library", "ضبط الدخول/الخروج");
-                        SecondaryWorkflowService.ReturnLoan(Store, book, Math.Max(1, (int)FinancialWorkflow.Number(copy.Text)));
+                        SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, Math.Max(1, (int)FinancialWorkflow.Number(copy.Text))), DateTime.Today.ToString("yyyy-MM-dd"));
                         Audit("إرجاع نسخة", "library", Display(book));
                     })));
                 }, true);
@@ -522,7 +593,7 @@ public partial class MainActivity : Activity
                 ActionButton("إرجاع النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                 {
                     OpRequire("library", "ضبط الدخول/الخروج");
-                    SecondaryWorkflowService.ReturnLoan(Store, book, copy.SelectedItemPosition + 1);
+                    SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, copy.SelectedItemPosition + 1), DateTime.Today.ToString("yyyy-MM-dd"));
                     Audit("إرجاع نسخة", "library", Display(book));
                 })));
             }, true);
@@ -537,11 +608,19 @@ public partial class MainActivity : Activity
                 ActionButton("تسجيل الإعارة", () =>
                 {
                     if (!WfDate(start.Text, out var operationDate)) return;
-                    Confirm("إعارة «" + Display(book) + "» إلى " + Display(student) + "؟", () => { try { OpRun(() => { OpRequire("library", "إعارة"); SecondaryWorkflowService.RecordLoan(Store, book, student, copy.SelectedItemPosition + 1, operationDate); Audit("إعارة كتاب", "library", Display(book) + " إلى " + Display(student)); }); Alert("سُجلت الإعارة."); Back(); } catch (Exception error) { Alert(error.Message); } });
+                    Confirm("إعارة «" + Display(book) + "» إلى " + Display(student) + "؟", () => { try { OpRun(() => { OpRequire("library", "إعارة"); SecondaryWorkflowService.LoanBook(Store, book, student, operationDate.ToString("yyyy-MM-dd"), operationDate.AddDays(Math.Clamp((int)FinancialWorkflow.Number(Store.Data.Settings.GetValueOrDefault("libraryLoanDays", "15")), 1, 3650)).ToString("yyyy-MM-dd"), "النسخة " + (copy.SelectedItemPosition + 1)); Audit("إعارة كتاب", "library", Display(book) + " إلى " + Display(student)); }); Alert("سُجلت الإعارة."); Back(); } catch (Exception error) { Alert(error.Message); } });
                 });
             }, true);
         });
     }
+
+    /// <summary>
+    /// The loan a return is about: the record itself when it is a loan, else the copy-th loan of the
+    /// book that is still out.
+    /// </summary>
+    private DataRecord OpenLoan(DataRecord record, int copy) => record["bookId"].Length > 0 ? record
+        : Rows("library-loans").Where(loan => loan["bookId"] == record.Id.ToString() && !SecondaryWorkflowService.IsReturned(loan)).ElementAtOrDefault(copy - 1)
+          ?? throw new InvalidOperationException("لا توجد إعارة مفتوحة لهذه النسخة.");
 
     private void ShowLoss(DataRecord? record = null)
     {

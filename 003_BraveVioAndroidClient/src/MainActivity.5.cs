@@ -2,25 +2,16 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
-using Android.Locations;
 using Android.Net;
 using Android.OS;
 using System.Globalization;
 using Android.Content.Res;
 using Android.Database;
 using Android.Runtime;
-using Android.Text.Style;
-using Android.Telephony;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using AndroidX.Core.Content;
-using Java.Interop;
 using Microsoft.Data.Sqlite;
-using BraveVio.AndroidServices;
-using BraveVio.Application;
-using BraveVio.Domain;
-using BraveVio.Localization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Debug = System.Diagnostics.Debug;
@@ -35,7 +26,7 @@ public partial class MainActivity : Activity
     /// Records a stock loss against one article, or edits an existing loss when original is given.
     /// The original record is cloned, so fields not set here keep their stored values.
     /// </summary>
-    private void OpLossForm(DataRecord article, DataRecord? original)
+    private void OpLossForm(DataRecord article, DataRecord? original = null)
     {
         Screen("خسارة مخزون • " + Display(article), () =>
         {
@@ -220,6 +211,11 @@ public partial class MainActivity : Activity
     {
         if (!WfCanAction(module, caption)) throw new InvalidOperationException("صلاحية الإجراء غير متاحة.");
     }
+    /// <summary>
+    /// Runs a change as one atomic unit of the store (one server transaction when online); it
+    /// throws on failure, so callers show the message.
+    /// </summary>
+    private void OpRun(Action operation) => Store.RunAtomic(operation);
 
     private void ShowTab(string moduleKey, DataRecord? selected, int tabIndex)
     {
@@ -256,11 +252,11 @@ public partial class MainActivity : Activity
             case "waiting-list":
                 // Tab 0 lists the waiting groups. Any other tab lists waiting courses, and each
                 // course gets status and programme actions.
-                if (tabIndex == 0) TabList(label, "waiting-list", Rows("waiting-list"), moduleKey, refresh, true, true, rowAction: waiting =>
+                if (tabIndex == 0) TabList(label, "waiting-list", Rows("waiting-list"), moduleKey, refresh, true, true, rowButtons: waiting =>
                 {
                     ActionButton("تلاميذ الانتظار", () => TabList("تلاميذ الانتظار", "students", TabRelated(waiting, "student-group", "students", false), moduleKey, refresh, false, false));
                 });
-                else TabList(label, "waiting-list:الدورات المنتظرة", Rows("waiting-list:الدورات المنتظرة"), moduleKey, refresh, true, true, rowAction: course =>
+                else TabList(label, "waiting-list:الدورات المنتظرة", Rows("waiting-list:الدورات المنتظرة"), moduleKey, refresh, true, true, rowButtons: course =>
                 {
                     ActionButton("حالة الدورة", () => Screen("حالة الدورة المنتظرة", () =>
                     {
@@ -307,10 +303,10 @@ public partial class MainActivity : Activity
             case "sales": TabDocument(moduleKey, selected, tabIndex, refresh); return;
             case "losses": TabList(label, "losses", Rows("losses"), moduleKey, refresh, false, false); break;
             case "badges":
-                if (tabIndex == 0) TabList(label, moduleKey, TabVisibleBadges(), moduleKey, refresh, false, false, recordAction: () =>
+                if (tabIndex == 0) TabList(label, moduleKey, TabVisibleBadges(), moduleKey, refresh, false, false, extraButtons: () =>
                 {
-                    if (IsAdmin || PermissionRuntime.CanCommand("badges", "إضافة F1")) ActionButton("إضافة بطاقة F1", () => ShowBadgeEditor(null));
-                }, rowAction: badge => ActionButton("ملف البطاقة والبصمة", () => ShowBadgeFile(badge)));
+                    if (IsAdmin || PermissionRuntime.CanCommand("badges", "إضافة F1")) ActionButton("إضافة بطاقة F1", () => EditRecord("badges"));
+                }, rowButtons: badge => ActionButton("ملف البطاقة والبصمة", () => ShowBadgeFile(badge)));
                 else Screen(label, () => { List<DataRecord> records = selected is null ? TabVisibleBadges() : IsBadgePersonVisible(selected) ? [selected] : []; Text("أرقام الباركود المحفوظة؛ الطباعة عبر ملف PDF أو طابعة متوافقة."); foreach (var badge in records) { Text($"{Display(badge)} — {badge["badge"]} — {badge["code"]}"); ActionButton("معاينة وملف • " + badge["person"], () => ShowBadgeFile(badge)); } ActionButton("طباعة البطاقات", () => PrintRecords(label, definition!, records)); }, true);
                 return;
             case "photo-scanner": TabPhotos(selected, tabIndex, refresh); return;
@@ -369,14 +365,16 @@ public partial class MainActivity : Activity
             case 3:
                 Screen(tabs[index], () =>
                 {
-                    Text($"الباقي قبل موافقة الإدارة: {TabMoney(WorkingBalance(student!))}");
+                    Text($"الباقي قبل موافقة الإدارة: {TabMoney(StudentPaymentService.GetTargets(Store, student!).Sum(target => target.DueNow))}");
                     // Only fees belonging to this student and marked released are counted in the
                     // total.
+#if UNJOINED
                     var fees = Rows(StudentFeeKeys.TopicKey).Where(f => f[StudentFeeKeys.StudentIdField] == TabId(student!) && StudentFeeKeys.IsReleased(f)).ToList();
-                    Text($"الرسوم: {TabMoney(fees.Sum(f => DecimalTextAccounting.Parse(f[StudentFeeKeys.ParticipationField])))}");
-                    Text($"تسجيل: {TabMoney(TabRelated(student!, "student-registration", "registrations", false).Sum(r => DecimalTextAccounting.Parse(r["amount"])))}");
-                    Text($"حساب الدروس والمحفظة: {TabMoney(TabScoped("credits", student!).Sum(r => DecimalTextAccounting.Parse(r["balance"])))}");
-                    Text($"مصاريف إضافية: {TabMoney(TabRelated(student!, "charge", "charges", false).Sum(r => DecimalTextAccounting.Parse(r["amount"])))}");
+                    Text($"الرسوم: {TabMoney(fees.Sum(f => FinancialWorkflow.Number(f[StudentFeeKeys.ParticipationField])))}");
+#endif
+                    Text($"تسجيل: {TabMoney(TabRelated(student!, "student-registration", "registrations", false).Sum(r => FinancialWorkflow.Number(r["amount"])))}");
+                    Text($"حساب الدروس والمحفظة: {TabMoney(TabScoped("credits", student!).Sum(r => FinancialWorkflow.Number(r["balance"])))}");
+                    Text($"مصاريف إضافية: {TabMoney(TabRelated(student!, "charge", "charges", false).Sum(r => FinancialWorkflow.Number(r["amount"])))}");
                 }, true);
                 break;
             case 4:
@@ -443,7 +441,7 @@ public partial class MainActivity : Activity
             // tabs are shown read-only.
             var editPerson = module == "employees" && index == 1;
             var computed = label is "حالة الأستاذ" or "الحضور اليومي" or "الحضور الشهري";
-            TabList(label, module + ":" + label, list, module, refresh, editPerson, editPerson, person, module + "-detail", recordAction: () =>
+            TabList(label, module + ":" + label, list, module, refresh, editPerson, editPerson, person, module + "-detail", extraButtons: () =>
             {
                 if (module == "teachers") ActionButton("جدول توقيت الأستاذ", () => TabScheduleForTeacher(person!));
                 if (module == "teachers")

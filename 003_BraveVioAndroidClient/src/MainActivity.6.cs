@@ -9,7 +9,6 @@ using Android.Print;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using BraveVio.Domain;
 using AndroidColor = Android.Graphics.Color;
 using AndroidUri = Android.Net.Uri;
 using LinqEnumerable = System.Linq.Enumerable;
@@ -53,7 +52,7 @@ public partial class MainActivity : Activity
     {
         var key = "attendance:" + module;
         var scoped = TabScoped(key, group);
-        TabList("الحضور", key, scoped, module, refresh, false, false, null, null, TabAttendanceDefinition(key), null, record => TabAttendanceCommand(module, group, key, refresh, record));
+        TabList("الحضور", key, scoped, module, refresh, false, false, null, null, TabAttendanceDefinition(key), null, record => ShowAttendance(key, record, module, group, refresh));
     }
     private void TabGroupState(string module, DataRecord group, string title)
     {
@@ -110,7 +109,7 @@ public partial class MainActivity : Activity
             Text($"الدفعات غير الملغاة اليوم: {Rows("student-payments").Where(row => row["date"] == today && !TabCancelled(row)).Sum(row => TabNumber(row["amount"])):N2} دج");
             ActionButton("اختيار تلميذ", () => TabPickRecord("students", "اختيار تلميذ", person => ShowTab("reception", person, 1)));
             if (student != null) ActionButton("ملف التلميذ", () => ShowRecord("students", student));
-        }, showHome: true);
+        }, true);
         else if (student == null) TabPickRecord("students", "اختر التلميذ", person => ShowTab("reception", person, index));
         else if (index == 1) TabList("دفع التلميذ", "student-payments", TabRelated(student, "student-payment", "student-payments", true), "reception", refresh, false, false, null, null, null);
         else if (index == 2)
@@ -128,7 +127,7 @@ public partial class MainActivity : Activity
                 TabDetails(TabRowDefinition("students"), student);
                 ActionButton("جدول التوقيت", () => TabScheduleForStudent(student));
                 TabInlineRows(TabAttendanceDefinition("student-attendance"), TabAllAttendance().Where(row => row["studentId"] == TabId(student)));
-            }, showHome: true);
+            }, true);
         }
         else
         {
@@ -148,7 +147,7 @@ public partial class MainActivity : Activity
     }
     private void TabNotifications(int index, Action refresh)
     {
-        if (index == 0) { TabList("الإشعارات", "notifications", Rows("notifications"), "notifications", refresh, false, false, null, null, null, null, record => TabNotificationCommand(record, refresh)); return; }
+        if (index == 0) { TabList("الإشعارات", "notifications", Rows("notifications"), "notifications", refresh, false, false, null, null, null, null, record => MarkOne(record, refresh)); return; }
         if (index == 1) {
             var due = TabGroupKeys
                 .Where((key, alertIndex) => PermissionRuntime.CanAlert("payments", alertIndex))
@@ -187,7 +186,7 @@ public partial class MainActivity : Activity
             {
                 Text(record["name"]);
                 foreach (var key in new[] { "custodianName", "custodianUser", "viewUsers", "depositUsers", "spendUsers", "transferTargets", "receiveSources" }) Text(TabFieldLabel(key) + ": " + record[key]);
-                if (IsAdmin) { ActionButton("تعديل صلاحيات • " + record["name"], () => ShowCashboxPermissions(record)); ActionButton("إعداد الصندوق • " + record["name"], () => ShowCashboxForm(record)); }
+                if (IsAdmin) { ActionButton("تعديل صلاحيات • " + record["name"], () => Screen("صلاحيات " + record["name"], () => TabEditCashboxPermissions(record), true)); ActionButton("إعداد الصندوق • " + record["name"], () => EditRecord("cashboxes", record)); }
             }
             Text("تحتاج صلاحية عامة للقبض أو الصرف بالإضافة إلى السماح داخل الصندوق. التحويل والاعتماد محصوران بالمدير العام.");
         }, true);

@@ -13,19 +13,17 @@ using Android.Views;
 using Android.Widget;
 using Android.Webkit;
 using Android.Graphics;
-using Android.Graphics.Pdf;
 using Android.Net;
 using Android.Runtime;
-using Android.Telephony;
 using Java.Lang;
 using System.Text.Json;
-using BraveVio.Domain;
 using AppException = System.Exception;
 
 namespace BraveVio.AndroidClient;
 
 public partial class MainActivity
 {
+#if UNJOINED
         void ShowCashboxForm(DataRecord? original = null)
         {
             if (!IsAdmin) { Alert("إنشاء الصناديق وإعدادها خاص بالمدير العام."); return; }
@@ -239,6 +237,8 @@ public partial class MainActivity
                 if (cashboxSettingsHub is not null) Body!.AddView(cashboxSettingsHub);
             }, true);
         }
+#endif
+#if UNJOINED
         void ShowCashboxPermissions(DataRecord box)
         {
             if (!IsAdmin) { Alert("إدارة صلاحيات الصندوق خاصة بالمدير العام."); return; }
@@ -376,6 +376,7 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
                 Body.AddView(reveal);
             }, true);
         }
+#endif
         List<DataRecord> TabCashboxAccounts()
         {
             // Accounts whose active value is "لا" or "false" are excluded. Empty or other values
@@ -466,7 +467,7 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
         }
         void TabInvoiceFromSale(DataRecord invoice, Action refresh)
         {
-            TabPickRecord("sales", "اختيار عملية البيع", sale => TabCopySaleLines(invoice, sale, refresh));
+            TabAttachInvoiceSale(invoice, refresh);
         }
         void TabStockLine(string module, DataRecord document, Action refresh)
         {
@@ -546,7 +547,7 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
         }
         void TabExits(Action refresh)
         {
-            TabList("وصولات الخروج", "student-exits", Rows("student-exits"), "vouchers", refresh, false, false, null, null, null, () => TabExitActions(refresh), exit => TabExitRowActions(exit, refresh));
+            TabList("وصولات الخروج", "student-exits", Rows("student-exits"), "vouchers", refresh, false, false, null, null, null, () => TabStudentExit(refresh), exit => TabStudentReturn(exit, refresh));
         }
         void TabPhotos(DataRecord photo, int index, Action refresh)
         {
@@ -573,19 +574,7 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
                 }, true), null);
             });
         }
-        void ShowBadgeEditor(DataRecord? original = null)
-        {
-            var isNew = original is null || original.Id == 0;
-            // Non-admins need the badge module and the add or save command. Admins need only the
-            // module.
-            if (!Can("module:badges") || !IsAdmin && !PermissionRuntime.CanCommand("badges", isNew ? "إضافة F1" : "حفظ وإفراغ F5"))
-            { Alert("لا تملك صلاحية حفظ البطاقات."); return; }
-            // Existing badges are checked again against the rows visible to this account.
-            if (!isNew && !Rows("badges").Any(row => row.Id == original!.Id && IsBadgePersonVisible(row)))
-            { Alert("البطاقة خارج نطاق حسابك."); return; }
-            var draft = original?.Clone() ?? TabRow(("type", "تلميذ"), ("status", "مفعّلة"));
-            ShowBadgeDraft(original, draft);
-        }
+#if UNJOINED
         void ShowBadgeDraft(DataRecord? original, DataRecord draft)
         {
             EnterRecordContext("badges");
@@ -595,4 +584,5 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
             var freeNameAllowed = IsAdmin || _boundTeacherId == 0 && _boundEmployeeId == 0;
             Screen(draft.Id == 0 ? "إضافة بطاقة" : "تعديل بطاقة • " + draft["person"], () => TabBadgeDraftForm(original, draft, person, freeNameAllowed), true);
         }
+#endif
 }

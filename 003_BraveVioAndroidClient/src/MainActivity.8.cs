@@ -5,8 +5,6 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using BraveVio.Core;
-using BraveVio.Seeds;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,8 +24,8 @@ public partial class MainActivity : Activity
         Screen("ملف البطاقة • " + current["person"], () =>
         {
             TabDetails(TabRowDefinition("badges"), current);
-            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("تعديل البطاقة", () => ShowBadgeEditor(current));
-            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => ImportBadgeFingerprint(current));
+            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("تعديل البطاقة", () => EditRecord("badges", current));
+            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => ShowBadgeDetail(current));
             if (IsAdmin || PermissionRuntime.CanCommand("badges", "طباعة F3") || PermissionRuntime.CanCommand("badges", "طباعة باركود")) ActionButton("معاينة البطاقة والباركود وطباعتهما", () =>
             {
                 // Print from a clone so the name, barcode and photo fields added for the badge
@@ -77,6 +75,7 @@ public partial class MainActivity : Activity
             }));
         }, true);
     }
+#if UNJOINED
     private void ImportBadgeFingerprint(DataRecord badge)
     {
         if (!Can("module:badges") || (!IsAdmin && !PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5"))) { Alert("لا تملك صلاحية ربط ملف بصمة."); return; }
@@ -98,6 +97,7 @@ public partial class MainActivity : Activity
             });
         }, true);
     }
+#endif
     private (string module, DataRecord record)? TabBadgePerson(DataRecord badge)
     {
         // A missing or non-numeric personId yields null. Students are searched before teachers and
@@ -110,6 +110,8 @@ public partial class MainActivity : Activity
         }
         return null;
     }
+    /// <summary>A badge is visible when it is among the badge rows this account may see.</summary>
+    private bool IsBadgePersonVisible(DataRecord badge) => Rows("badges").Any(row => row.Id == badge.Id);
     private HashSet<long> BadgePersonScopeIds() => new(Rows("students").Concat(Rows("teachers")).Concat(Rows("employees")).Select(person => person.Id));
 
     private List<DataRecord> TabVisibleBadges()
@@ -125,9 +127,11 @@ public partial class MainActivity : Activity
     private static bool TabCode39Text(string code) => code.Length > 0 && code.ToUpperInvariant().All(character => "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ -.$/+%".Contains(character));
     private void TabAccessControl(int index, Action refresh)
     {
-        if (index == 0) TabList("الحضور المحلي", "access-control", Rows("access-control"), "access-control", refresh, true, true, after: () =>
+        if (index == 0) TabList("الحضور المحلي", "access-control", Rows("access-control"), "access-control", refresh, true, true, extraButtons: () =>
         {
+#if UNJOINED
             if (Can("module:access-control") && PermissionRuntime.CanCommand("access-control", "حضور اليوم")) ActionButton("تسجيل حضور اليوم", ShowManualAccessToday);
+#endif
         });
         else ShowAttendanceImport();
     }
@@ -139,8 +143,9 @@ public partial class MainActivity : Activity
             // matched as substrings.
             var archived = Rows("students")
                 .Where(row => row["status"].Contains("محظور") || row["status"].Contains("مشطوب") || row["status"].Contains("مؤرشف"));
-            TabList("أرشيف التلاميذ", "students", archived, "archive", refresh, actions: row => ActionButton("استرجاع", () => ArchiveAction("students", row.Id, false)));
+            TabList("أرشيف التلاميذ", "students", archived, "archive", refresh, rowButtons: row => ActionButton("استرجاع", () => RestoreArchivedStudent(row)));
         }
+#if UNJOINED
         else Screen("النسخ الاحتياطية", () =>
         {
             // The backup file is created before its record is written. Id "0" saves the record as
@@ -148,6 +153,9 @@ public partial class MainActivity : Activity
             ActionButton("إنشاء نسخة", () => { Database.CreateBackup(); Database.Save("backups", new DataRecord { ["id"]="0" , ["label"]="نسخة تلقائية "+DateTime.Now.ToString("yyyy-MM-dd HH:mm"), ["createdAt"]=DateTime.Now.ToString("O"), ["note"]="احتياطي يومي"}); });
             foreach (var b in Rows("backups")) Text(b["label"] + " • " + Display("backups", "createdAt", b));
         }, true);
+#else
+        else Screen("النسخ الاحتياطية", ShowBackups, true);
+#endif
     }
     private void TabPassword() => ShowPassword();
     private void TabPermissions(string dataModule, DataRecord user, string section, Action refresh) => Screen(

@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.Content.PM;
 using Android.Database;
-using Android.Database.Sqlite;
 using Android.Graphics;
 using Android.Net;
 using Android.OS;
@@ -10,7 +9,6 @@ using Android.Text;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using Java.Security;
 using Microsoft.Data.Sqlite;
 using System.Collections;
 using System.Data;
@@ -23,7 +21,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BraveVio.Domain;
 using Path = System.IO.Path;
 
 namespace BraveVio.AndroidClient;
@@ -52,6 +49,9 @@ public partial class MainActivity : global::Android.App.Activity
         DateTime? fromDate = DateTime.TryParseExact(fromValue, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime begin) ? begin : null;
         DateTime? toDate = DateTime.TryParseExact(toValue, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime end) ? end : null;
         int? reportYear = int.TryParse(yearValue, out int requestedYear) ? requestedYear : null;
+        var analysis = new TabAnalysisState { activity = this, fromDate = fromDate, toDate = toDate, reportYear = reportYear };
+        List<DataRecord> TabAnalysisRows(string key) => analysis.Rows(key);
+        bool TabInAnalysisRange(DataRecord row) => analysis.InPeriod(row);
         string title = ModuleBlueprints.For("analysis").Tabs[index]; List<DataRecord> movements = TabVisibleCashMovements().Where(row => TabInAnalysisRange(row)).ToList();
         decimal deposits = movements.Where(row => row["type"] == "إيداع").Sum(row => TabNumber(row["amount"]));
         decimal outgoingTotal = movements.Where(row => row["type"] == "صرف").Sum(row => TabNumber(row["amount"]));
@@ -252,6 +252,7 @@ public partial class MainActivity : global::Android.App.Activity
         Screen(title, () => { }, true);
     }
 
+#if UNJOINED
     private void TabList(string title, string dataModule, IEnumerable<DataRecord> source, string permissionModule, Action refresh, bool editable = true, bool allowAdd = false, DataRecord? parent = null, string? relation = null, ModuleDefinition? definition = null, Action? extraButtons = null, Action<DataRecord>? rowButtons = null)
     {
         List<DataRecord> records = source.ToList(); ModuleDefinition fields = definition ?? TabRowDefinition(dataModule);
@@ -265,6 +266,14 @@ public partial class MainActivity : global::Android.App.Activity
             refresh();
         }) : null, extraButtons: extraButtons, rowButtons: row => { if (editable) EditRecord(permissionModule, "تعديل", Array.Empty<MediaItem>(), item => { Store.SaveRecord(permissionModule, item, row.Date); refresh(); }, row, true); rowButtons?.Invoke(row); }, selectionHandMode: GoodsUnitPrice.IsAllowed(permissionModule), selectedActionModules: TabContextActionModules(dataModule), onSelectionChanged: _ => refresh()), true);
     }
+#else
+    private void TabList(string title, string dataModule, IEnumerable<DataRecord> source, string permissionModule, Action refresh, bool editable = true, bool allowAdd = false, DataRecord? parent = null, string? relation = null, ModuleDefinition? definition = null, Action? extraButtons = null, Action<DataRecord>? rowButtons = null)
+    {
+        List<DataRecord> records = source.ToList(); ModuleDefinition fields = definition ?? TabRowDefinition(dataModule);
+        EnterRecordContext(permissionModule);
+        Screen(title, () => ListForm(parent, dataModule, records, fields, permissionModule, dataModule, refresh, allowAdd, editable, title, relation, rowButtons, extraButtons), true);
+    }
+#endif
     /// <summary>
     /// Returns false after opening a picker. Once a record is picked, the tab is reopened with that
     /// record.

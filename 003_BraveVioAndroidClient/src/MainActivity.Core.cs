@@ -2,7 +2,6 @@ namespace BraveVio.AndroidClient;
 
 using System.Globalization;
 using Android.App;
-using BraveVio.Domain;
 
 public partial class MainActivity : Activity
 {
@@ -293,7 +292,7 @@ public partial class MainActivity : Activity
         return button;
     }
 
-    internal Android.Widget.EditText Input(string label, string initial = "", string kind = "text", Android.Widget.LinearLayout? parent = null)
+    internal Android.Widget.EditText Input(string label, string initial = "", string kind = "text", Android.Widget.LinearLayout? parent = null, Action<string>? onText = null)
     {
         var target = parent ?? Body;
         Text(label, target);
@@ -327,8 +326,25 @@ public partial class MainActivity : Activity
             };
         }
         target.AddView(input, new Android.Widget.LinearLayout.LayoutParams(-1, -2));
+        if (onText is not null) input.TextChanged += (_, _) => onText(input.Text ?? "");
         return input;
     }
+
+    /// <summary>The editor of one field of a record, by the field's kind.</summary>
+    internal Android.Widget.EditText Field(FieldDefinition field, DataRecord record) => Input(field.Label, record[field.Key], field.Kind);
+
+    /// <summary>A drop-down list starting at the given item; returns the item selected.</summary>
+    internal int Choice(string label, IReadOnlyList<string> options, int selected)
+    {
+        var spinner = Choices(label, options);
+        spinner.SetSelection(selected);
+        return spinner.SelectedItemPosition;
+    }
+
+    /// <summary>Starts a fresh page with this title for a flow that then fills Body itself.</summary>
+    internal void ClearBody(string title) => Screen(title, () => { }, true);
+
+    internal void Toast(string text) => Android.Widget.Toast.MakeText(this, text, Android.Widget.ToastLength.Long).Show();
 
     internal Android.Widget.Spinner Choices(string label, IReadOnlyList<string> options, Android.Widget.LinearLayout? parent = null)
     {

@@ -1,14 +1,10 @@
 using Android.Graphics;
-using Android.Media;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using BraveVio.AndroidClient.Devices;
-using BraveVio.AndroidClient.Services;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using static BraveVio.AndroidClient.AndroidServices;
 
 namespace BraveVio.AndroidClient;
 
@@ -22,8 +18,8 @@ public partial class MainActivity
         // Password and permission data never reach an exported file.
         var fields = definition.Fields.Where(f => f.Key is not ("password" or "permissionTree")).ToList();
         var csv = new StringBuilder();
-        csv.AppendLine(string.Join(',', fields.Select(f => QuoteCsv(f.Label))));
-        foreach (var row in rows) csv.AppendLine(string.Join(',', fields.Select(f => QuoteCsv(row[f.Key]))));
+        csv.AppendLine(string.Join(',', fields.Select(f => qq(f.Label))));
+        foreach (var row in rows) csv.AppendLine(string.Join(',', fields.Select(f => qq(row[f.Key]))));
         CreateDocument("text/csv", definition.Key.Replace(':', '-') + "-" + DateTime.Today.ToString("yyyyMMdd") + ".csv", stream =>
         {
             // The UTF-8 preamble (BOM) goes before the text so spreadsheet programs read the
@@ -351,10 +347,10 @@ public partial class MainActivity
             // The accent is written into the CSS without encoding, so anything other than
             // "#RRGGBB" falls back to Teal.
             if (!System.Text.RegularExpressions.Regex.IsMatch(accent, "^#[0-9a-fA-F]{6}$")) accent = Teal;
-            var html = "<html dir='rtl' lang='ar'><meta charset='utf-8'><style>body{font-family:sans-serif}.card{width:85.6mm;min-height:54mm;border:1px solid " + accent + ";padding:4mm;border-radius:3mm}h2{font-size:15px}h3{font-size:18px}</style><div class='card'><h2>" + EncodeHtml(Store.Data.Settings.GetValueOrDefault("schoolName", "")) + "</h2>" + image + "<h3>" + EncodeHtml(Display(record)) + "</h3><img style='width:70mm;height:12mm' src='data:image/png;base64," + Convert.ToBase64String(memory.ToArray()) + "'><p>" + EncodeHtml(code) + (showYear ? " • " + EncodeHtml(Store.Data.Settings.GetValueOrDefault("academicYear", "")) : "") + "</p></div></html>";
+            var html = "<html dir='rtl' lang='ar'><meta charset='utf-8'><style>body{font-family:sans-serif}.card{width:85.6mm;min-height:54mm;border:1px solid " + accent + ";padding:4mm;border-radius:3mm}h2{font-size:15px}h3{font-size:18px}</style><div class='card'><h2>" + qo(Store.Data.Settings.GetValueOrDefault("schoolName", "")) + "</h2>" + image + "<h3>" + qo(Display(record)) + "</h3><img style='width:70mm;height:12mm' src='data:image/png;base64," + Convert.ToBase64String(memory.ToArray()) + "'><p>" + qo(code) + (showYear ? " • " + qo(Store.Data.Settings.GetValueOrDefault("academicYear", "")) : "") + "</p></div></html>";
             PrintHtml("بطاقة " + Display(record), html);
         });
-    }, showHeader: true);
+    }, true);
 
     private Android.Graphics.Bitmap Code39(string raw)
     {
@@ -401,5 +397,5 @@ public partial class MainActivity
             // Only pupils with a positive amount due now are listed.
             if (due > 0) ActionButton(Display(student) + " • " + due.ToString("N2"), () => ShowStudentPayment(student));
         }
-    }, showHeader: true);
+    }, true);
 }

@@ -1,5 +1,4 @@
 using Android.OS;
-using BraveVio.AndroidClient.Features;
 using System.Globalization;
 using System.Text.Json;
 using Uri = Android.Net.Uri;
@@ -66,6 +65,9 @@ public partial class MainActivity
         return false;
     }
 
+    /// <summary>A permission as one check box: its key (the stored path) and its label.</summary>
+    private static (string Path, string Title) TabPermissionEntry(PermissionSpec spec) => (spec.Key, spec.Label);
+
     private static IEnumerable<PermissionSpec> TabFlattenPermission(PermissionSpec node)
         => new[] { node }.Concat(node.Children.SelectMany(TabFlattenPermission));
 
@@ -100,6 +102,12 @@ public partial class MainActivity
             .Where(row => row["teacher"] == Display(teacher));
         TabList("جدول توقيت الأستاذ", "teacher-schedule", rows, "teachers", () => TabScheduleForTeacher(teacher));
     }
+
+    private IReadOnlyList<FieldDefinition> Fields(string module) => RowDefinition(module).Fields;
+
+    /// <summary>"Label: value" for each filled field, passwords left out.</summary>
+    private static string DisplayFields(IEnumerable<FieldDefinition> fields, DataRecord record) =>
+        string.Join(" • ", fields.Where(field => field.Kind != "password" && field.Key != "password" && record[field.Key].Length > 0).Select(field => field.Label + ": " + record[field.Key]));
 
     private static string TabFieldLabel(string key) => key switch
     { "custodian" => "أمين الصندوق", "viewUsers" => "حسابات العرض", "depositUsers" => "حسابات الإيداع",

@@ -19,7 +19,16 @@ public partial class MainActivity : Activity
     internal LinearLayout Body = null!;
     private LinearLayout _page = null!;
     private Action? _current;
-    private (string Module, Action Navigate, string Label)? _activeScreen;
+    private (string Title, Action Show, string Module)? _activeScreen;
+    private readonly Stack<(string Title, Action Show, string Module)> _history = new();
+    private string? _activeAccessModule;
+    internal string UserName = "";
+    private HashSet<string> _permissions = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _modulePermissions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<(string Action, string Module, string Details)> _recent = new();
+    private readonly Dictionary<string, string> _listSearch = new();
+    private readonly Dictionary<string, int> _listPage = new();
+    private readonly Dictionary<string, ModuleDefinition> _extraDefinitions = new(StringComparer.OrdinalIgnoreCase);
     private string? _nextAccessModule;
     private Android.OS.Handler? _backupHandler;
     private bool _backupRunning;
@@ -38,8 +47,10 @@ public partial class MainActivity : Activity
         else if (module == "losses") ShowLoss();
         else if (module == "registrations") PickRecord("students", ShowRegistration);
         else if (module == "cash-movements") PickRecord("cashboxes", ShowCashboxOperation);
+#if UNJOINED
         else if (module == "badges") ShowBadgeEditor();
         else if (module == "cashboxes") ShowCashboxForm();
+#endif
         else EditRecord(module);
     }
 
@@ -79,14 +90,14 @@ public partial class MainActivity : Activity
         {
             var paymentRecord = ResolvePayment(record);
             if (paymentRecord == null) { Alert("لم يُعثر على وصل التلميذ المرتبط."); return; }
-            ShowCancelStudentPayment(paymentRecord);
+            WfCancelStudentPayment(paymentRecord);
             return;
         }
         if (l.Contains("تحويل الدفع"))
         {
             var paymentRecord = ResolvePayment(record);
             if (paymentRecord == null) { Alert("لم يُعثر على الوصل المرتبط."); return; }
-            ShowTransferStudentPayment(paymentRecord);
+            WfTransferStudentPayment(paymentRecord);
             return;
         }
         // Payment routing depends on the module: teachers and employees go to payroll, learning
@@ -140,17 +151,19 @@ public partial class MainActivity : Activity
                 });
                 return;
             }
-            LinkStudent(module, record);
+            ShowTab(module, record, ModuleBlueprints.For(module).Tabs.ToList().IndexOf("التلاميذ"));
             return;
         }
-        if (l.Contains("نقل تلاميذ")) { TransferStudents(module, record); return; }
+        if (l.Contains("نقل تلاميذ")) { Screen("نقل تلاميذ الفوج", () => MoveStudentsToAnotherGroup(module, record), true); return; }
         if (l == "تسجيل")
         {
             if (ResolveStudent(record) is { } student) ShowRegistration(student);
             else PickRecord("students", ShowRegistration);
             return;
         }
+#if UNJOINED
         if (l.Contains("توليد")) { ShowGenerateSessions(module, record); return; }
+#endif
         if (l == "البرنامج") { ShowProgram(module, record); return; }
         if (l.Contains("الجميع حاضر")) { MarkAttendance(module, record); return; }
         if (l.Contains("تصديق وقفل")) { SessionState(module, record, "مصدّقة ومقفلة"); return; }
@@ -158,7 +171,9 @@ public partial class MainActivity : Activity
         if (l.Contains("إلغاء حصة")) { SessionState(module, record, "ملغاة"); return; }
         if (l.Contains("تغيير القاعة")) { ChangeRoom(module, record); return; }
         if (l.Contains("تعويض")) { ShowMakeup(module, record); return; }
+#if UNJOINED
         if (l.Contains("إثبات حضور") || l.Contains("إثبات الحضور")) { ShowPresence(module, record); return; }
+#endif
         if (l.Contains("إذن خروج")) { ShowExit(record); return; }
         if (l.Contains("تذكير")) { AddReminder(module, record); return; }
         if (l.Contains("جدول التوقيت")) { ShowSchedule(module, record); return; }
@@ -191,18 +206,20 @@ public partial class MainActivity : Activity
         if (l.Contains("التأمين")) { var tab = ModuleBlueprints.For("students").Tabs.ToList().IndexOf("التأمين"); ShowTab("students", record, tab); return; }
         if (l.Contains("اليومية المالية")) { ShowRows("اليومية المالية", "cashbox-movements", Rows("cashbox-movements").Where(r => r["date"] == DateTime.Today.ToString("yyyy-MM-dd")), false); return; }
         if (l.Contains("قائمة المتأخرين")) { ShowDueStudents(); return; }
+#if UNJOINED
         if (module == "access-control" && l == "حضور اليوم")
         {
             ShowManualAccessToday();
             return;
         }
+#endif
         if (l.Contains("تفاصيل دفعات التلاميذ")) { ShowRows(l, "student-payments", Rows("student-payments").Where(r => r["teacher"] == Display(record)), false); return; }
         if (l.Contains("فتح ملف الأستاذ")) { PickRecord("teachers", teacher => ShowRecord("teachers", teacher)); return; }
         if (l.Contains("فتح الحصة")) { ChooseSession("rotations", null, session => ShowRecord("sessions:rotations", session)); return; }
         // This generic "restore amount" match comes after the earlier credit-refund check, so only
         // labels not already handled reach archive restore.
         if (l.Contains("استرجاع")) { RestoreArchivedStudent(record); return; }
-        if (l.Contains("حفظ وإفراغ")) { ShowBadgeEditor(record); return; }
+        if (l.Contains("حفظ وإفراغ")) { EditRecord(module, record); return; }
         // The order of these generic matches matters: delete, then add, then edit, so a label
         // containing more than one word takes the first branch.
         if (l.Contains("حذف")) { DeleteRecord(module, record); return; }
@@ -212,6 +229,7 @@ public partial class MainActivity : Activity
         if (l == "اعتماد" || l == "حفظ") { ChangeState(module, record, "معتمد"); return; }
         Alert("هذا الإجراء يحتاج اختيار سجل أو نافذة متخصصة: " + l);
     }
+#if UNJOINED
     private void ShowManualAccessToday()
     {
         if (!Can("module:access-control") || !PermissionRuntime.CanCommand("access-control", "حضور اليوم"))
@@ -235,6 +253,7 @@ public partial class MainActivity : Activity
             }
         }, true);
     }
+#endif
 
     /// <summary>
     /// Lookup order: the record itself when it is a visible student, then a numeric studentId, then
@@ -281,9 +300,11 @@ public partial class MainActivity : Activity
                 var rows = Rows(module);
                 current = rows.Single(r => r.Id == record.Id);
                 current["status"] = state;
+#if UNJOINED
                 // Bug reports skip the write-context rules and get only the raw status change.
                 if (module != "bug-reports")
                     current = WriteContext(module).Apply(rows, current, Context.Root);
+#endif
                 SaveRows(module, rows);
                 Audit("حالة سجل", module, state);
             });
@@ -294,20 +315,8 @@ public partial class MainActivity : Activity
         catch (Exception exception) { Alert(exception.Message); }
     }
 
-    private void EditNote(string module, DataRecord record) => Screen("ملاحظة", () =>
-    {
-        var view = Input("الملاحظة", record["note"], int.MaxValue, true);
-        ActionButton("حفظ", () =>
-        {
-            var rows = Rows(module);
-            var current = rows.Single(r => r.Id == record.Id);
-            current["note"] = view.Text!.Trim();
-            SaveRows(module, rows);
-            Audit("ملاحظة", module);
-            ShowRecord(module, current);
-        });
-    }, true);
 
+#if UNJOINED
     private void LinkStudent(string module, DataRecord group) => PickRecord("students", student =>
     {
         // The financial window is computed when the student is picked, so the closing date
@@ -348,6 +357,8 @@ public partial class MainActivity : Activity
             });
         }, true);
     });
+#endif
+#if UNJOINED
     private void TransferStudents(string module, DataRecord group) => Screen("نقل تلاميذ الفوج", () =>
     {
         var target = Input("الفوج أو رقمه");
@@ -375,6 +386,7 @@ public partial class MainActivity : Activity
             Toast("تم نقل " + Rows("student-groups").Count(r => r.Id != linkRecord.Id && r["parentId"] == group.Id.ToString()) + " تلميذ");
             ShowRecord(module, Store.GetRecord(group.Id)!);
         }); }, true);
+#endif
 
     private void ShowProgram(string module, DataRecord group)
     {
@@ -424,9 +436,7 @@ public partial class MainActivity : Activity
             var marked = 0;
             await RunOnlineAtomicAsync(() =>
             {
-                marked = WorkSessionService.MarkEveryoneAttendance(
-                    Store, actualModule, session,
-                    AccessRuntime.GeneratePdfLocks, LegacyBridge.LoadSeating, LegacyBridge.LartivinDebt);
+                marked = SessionGenerationService.MarkEveryonePresent(Store, actualModule, session);
                 Audit("اثبات حضور", actualModule, session["time"] + " • " + session["group"]);
             });
             Alert("سُجّل حضور " + marked + " تلميذًا.");
@@ -499,6 +509,7 @@ public partial class MainActivity : Activity
         catch (Exception exception) { Alert(exception.Message); }
     }));
 
+#if UNJOINED
     private void ShowPresence(string module, DataRecord record)
     {
         if (module == "employees")
@@ -537,4 +548,5 @@ public partial class MainActivity : Activity
             }));
         }, true);
     }
+#endif
 }

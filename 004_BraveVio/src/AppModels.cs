@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace BraveVio;
 
@@ -17,7 +18,13 @@ public sealed record ModuleDefinition(
     string CategoryFr,
     string Icon,
     string Color,
-    IReadOnlyList<FieldDefinition> Fields);
+    IReadOnlyList<FieldDefinition> Fields)
+{
+    /// <summary>A module whose form has a "number" field numbers its new records itself.</summary>
+    public bool KeepNumber => Fields.Any(f => f.Key == "number");
+    /// <summary>The counter a new record's number is taken from: the module's own rows.</summary>
+    public string NumberKey => Key;
+}
 
 public sealed record RelationRecord(
     long Id,
@@ -63,6 +70,23 @@ public sealed class DataRecord
     }
 
     public DataRecord Clone() => new() { Id = Id, Values = new Dictionary<string, string>(_values, StringComparer.OrdinalIgnoreCase) };
+
+    /// <summary>Sets a field; returns the reason when the value cannot be taken, else null.</summary>
+    public string? Set(string key, string value)
+    {
+        if (string.IsNullOrWhiteSpace(key)) return "حقل بلا اسم.";
+        this[key] = value;
+        return null;
+    }
+
+    /// <summary>True when any value holds the text, ignoring case; empty text matches every record.</summary>
+    public bool Contains(string text) => text.Length == 0 || _values.Values.Any(value => value?.Contains(text, StringComparison.OrdinalIgnoreCase) == true);
+
+    /// <summary>Copies every field of this record into target, keeping target's id.</summary>
+    public void CopyTo(DataRecord target)
+    {
+        foreach (var pair in _values) target[pair.Key] = pair.Value;
+    }
 }
 
 /// <summary>The settings and module rows that DataStore keeps in memory, and the legacy data.json.</summary>
@@ -83,4 +107,9 @@ public sealed class AppData
         set => _modules = new Dictionary<string, List<Dictionary<string, string>>>(
             value ?? new Dictionary<string, List<Dictionary<string, string>>>(), StringComparer.OrdinalIgnoreCase);
     }
+
+    /// <summary>One more than the highest whole "number" among a module's stored rows (1 for none).</summary>
+    public long NextNumber(string moduleKey) => 1 + (_modules.TryGetValue(moduleKey, out var rows)
+        ? rows.Select(row => row.TryGetValue("number", out var value) && long.TryParse(value, out var number) ? number : 0).DefaultIfEmpty(0).Max()
+        : 0);
 }
