@@ -93,9 +93,7 @@ internal sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Opens a module of the catalogue by the workspace kind of its blueprint. Issue 6 routes the
-    /// Learning and Stock kinds to LearningStockWorkspaces.Create; until then they open as plain
-    /// record lists.
+    /// Opens a module of the catalogue by the workspace kind of its blueprint.
     /// </summary>
     internal void OpenModule(string key)
     {
@@ -133,7 +131,7 @@ internal sealed class MainWindow : Window
             WorkspaceKind.Analysis => SystemWorkspaces.CreateAnalysis(this, _store, module, audit),
             WorkspaceKind.Archive => SystemWorkspaces.CreateArchive(this, _store, module, audit),
             WorkspaceKind.Password => SystemWorkspaces.CreatePassword(this, _store, module, audit, currentUser),
-            WorkspaceKind.Learning or WorkspaceKind.Stock => SystemWorkspaces.CreateRecords(this, _store, module, audit),
+            WorkspaceKind.Learning or WorkspaceKind.Stock => LearningStockWorkspaces.Create(this, _store, module, audit),
             _ => SystemWorkspaces.CreateRecords(this, _store, module, audit)
         };
         Present(module.Key, module.TitleAr, root);

@@ -282,7 +282,7 @@ internal static class WorkspaceUi
     }
 #endif
 }
-internal static class LearningStockWorkspaces
+internal static partial class LearningStockWorkspaces
 {
     internal static bool BelongsToGroup(DataRecord record, DataRecord group)
     {

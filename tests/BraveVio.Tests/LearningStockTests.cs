@@ -53,10 +53,14 @@ public sealed class LearningStockTests : IDisposable
     public void AWaitingGroupIsLaunchedOnceIntoAGroup()
     {
         var waiting = _store.GetRecords("waiting-list").First(row => string.IsNullOrWhiteSpace(row["launchedGroupId"]) && !row["status"].Contains("إطلاق"));
+        // A student the screen's "إضافة تلميذ" links to the entry goes into the launched group.
+        var joined = _store.GetRecords("students").First(student => student["code"] != waiting["studentCode"]);
+        _store.AddRelation(joined.Id, waiting.Id, "student-group");
         var teacher = _store.GetRecords("teachers").First();
         var group = SecondaryWorkflowService.LaunchWaitingGroup(_store, waiting, "rotations", "فوج الانتظار الجديد", teacher, "2026-03-01", 1800);
 
         Assert.Contains(_store.GetRecords("rotations"), row => row.Id == group.Id && row["teacherId"] == teacher.Id.ToString());
+        Assert.Contains(_store.GetRelated(group.Id, "student-group", "students", false), student => student.Id == joined.Id);
         Assert.Equal(group.Id.ToString(), _store.GetRecord(waiting.Id)!["launchedGroupId"]);
         var again = Assert.Throws<InvalidOperationException>(() =>
             SecondaryWorkflowService.LaunchWaitingGroup(_store, waiting, "rotations", "مرة ثانية", teacher, "2026-03-01", 1800));
