@@ -22,7 +22,7 @@ internal static class CashboxWorkspaces
         var permissions = new ObservableCollection<DataRecord>();
         var reports = new ObservableCollection<DataRecord>();
         var categories = new ObservableCollection<DataRecord>();
-        EnsureCategoryDefaults(store);
+        CashboxOnlineWorkflow.EnsureCategoryDefaults(store);
         var boxModule = WorkspaceUi.SubModule("cashbox-view", "الصناديق", module.Color,
             new FieldDefinition("name", "الصندوق", "text"), new FieldDefinition("custodian", "أمين الصندوق", "text"),
             new FieldDefinition("function", "وظيفة الصندوق", "text"),
@@ -604,37 +604,6 @@ internal static class CashboxWorkspaces
     /// targets.
     /// </summary>
     private static HashSet<string> SplitUsers(string value) => new(value.Split(new[] { ',', ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.OrdinalIgnoreCase);
-
-    private static void EnsureCategoryDefaults(DataStore store)
-    {
-        // Default categories are seeded only in offline mode. Online stores are left untouched
-        // here.
-        if (store.Online is not null) return;
-        var categories = store.GetRecords(CategoriesKey).ToList();
-        DataRecord Category(string code, string name, string direction, bool fixedItem, string note) => new()
-        {
-            ["code"] = code, ["name"] = name, ["direction"] = direction,
-            ["fixed"] = fixedItem ? "نعم" : "لا", ["status"] = "نشط", ["note"] = note
-        };
-        var defaults = new[]
-        {
-            Category("student-payments", "مدفوعات التلاميذ", "دخول", true, "مصدر ثابت لدفعات التلاميذ."),
-            Category("registrations", "التسجيلات", "دخول", true, "مصدر ثابت لرسوم التسجيل."),
-            Category("external", "مدفوعات خارجية", "دخول", true, "مصدر ثابت للمداخيل الخارجية."),
-            Category("external-expenses", "مصاريف خارجية", "خروج", true, "مخرج ثابت للمصاريف."),
-            Category("food", "التغذية", "خروج", false, ""), Category("cleaning", "التنظيف", "خروج", false, ""),
-            Category("rent", "الكراء", "خروج", false, "")
-        };
-        bool changed = false;
-        foreach (var item in defaults)
-        {
-            // Defaults are matched by code, so a default the user renamed is not added again,
-            // while a deleted non-fixed default comes back.
-            if (categories.Any(existing => existing["code"].Equals(item["code"], StringComparison.OrdinalIgnoreCase))) continue;
-            categories.Add(item); changed = true;
-        }
-        if (changed) store.SetRecords(CategoriesKey, categories);
-    }
 
     private static string DisplayUsers(string value) => string.IsNullOrWhiteSpace(value) ? "—" : value.Replace(",", "، ");
     private static bool IsYes(string value) => value.Equals("نعم", StringComparison.OrdinalIgnoreCase) || value.Equals("true", StringComparison.OrdinalIgnoreCase);

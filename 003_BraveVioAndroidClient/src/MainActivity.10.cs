@@ -208,7 +208,7 @@ public partial class MainActivity : Activity
             AddButton("العودة لملف التلميذ", () => OpenStudent(student));
         }, true);
 #else
-        Screen("دفع التلميذ • " + Display(student), () => StudentPaymentChoice(student, targets), true);
+        Screen("دفع التلميذ • " + Display(student), () => { _ = WfStudentPaymentPeriodsAsync(student); StudentPaymentChoice(student, targets); }, true);
 #endif
     }
 }

@@ -101,7 +101,19 @@ public partial class MainActivity : Activity
     /// </summary>
     void MarkOne(DataRecord row, Action refresh) { if (TabAllowsAction("notifications", "تعليم كمقروء")) ActionButton("تعليم كمقروء", async () => { try { await RunOnlineAtomicAsync(() => { var rows = Rows("notifications"); rows.First(item => item.Id == row.Id)["status"] = "مقروء"; SaveRows("notifications", rows); Audit("قراءة إشعار", "notifications", row["message"]); }); refresh(); } catch (Exception ex) { Alert(ex.Message); } }); }
 
-#if UNJOINED
+    /// <summary>The cashbox settings form (general manager only): CashRow's fields, saved by TabSaveCashboxSettings.</summary>
+    void ShowCashboxSettings(DataRecord? original = null)
+    {
+        if (!IsAdmin) { Alert("إنشاء الصناديق وإعدادها خاص بالمدير العام."); return; }
+        EnterRecordContext("cashboxes");
+        var admin = Store.Data.Settings.GetValueOrDefault("defaultUser", "admin");
+        // A new cashbox starts with the manager alone allowed to view, deposit and spend.
+        var snapshot = original?.Clone() ?? TabRow(("status", "نشط"), ("spendingAllowed", "نعم"), ("function", "مدفوعات التلاميذ"), ("receiveSources", "student-payments,registrations,external"), ("viewUsers", admin), ("depositUsers", admin), ("spendUsers", admin));
+        Screen(original is null ? "إضافة صندوق" : "إعداد الصندوق • " + original["name"], () => CashRow(original, snapshot, TabCashboxAccounts(), Rows("teachers"), Rows("employees")), true);
+    }
+
+    private static string UserOption(DataRecord user) => user["displayName"] + " • " + user["username"];
+
     void CashRow(DataRecord? original, DataRecord snapshot, List<DataRecord> users, IEnumerable<DataRecord> teachers, IEnumerable<DataRecord> employees)
     {
         List<(string Id, string Label, string Kind)> custodians = teachers
@@ -143,7 +155,8 @@ public partial class MainActivity : Activity
         Body.AddView(spending);
         var sourceChoices = Rows("cashbox-categories")
             .Where(category => !category["status"].Contains("معطل"))
-            .Select(category => (Id: TabId(category), Label: category["name"]))
+            // Boxes keep sources by category code (as movements carry categoryKey), not by record Id.
+            .Select(category => (Id: category["code"], Label: category["name"]))
             .ToList();
         sourceChoices.AddRange(new[] {
             ("student-payments", "مدفوعات التلاميذ"),
@@ -167,7 +180,8 @@ public partial class MainActivity : Activity
         // target.
         var boxChoices = Rows("cashboxes")
             .Where(box => original is null || box.Id != original.Id)
-            .Select(box => (TabId(box), box["name"]))
+            // Targets are kept by box code, as the desktop's cashbox editor keeps them.
+            .Select(box => (box["code"], box["name"]))
             .ToList();
         var unrestrictedTargets = new CheckBox(this) { Text = "السماح بالتحويل إلى جميع الصناديق" };
         unrestrictedTargets.Checked = string.IsNullOrWhiteSpace(snapshot["transferTargets"]);
@@ -176,6 +190,7 @@ public partial class MainActivity : Activity
             boxChoices, snapshot["transferTargets"]);
         var permissions = TabBuildCashboxPermissionControls(users, snapshot);
         var notes = Input("ملاحظات", snapshot["note"], "multiline");
+#if UNJOINED
         ActionButton("حفظ الصندوق", async () =>
         {
             if (string.IsNullOrWhiteSpace(name.Text)) { Text("اسم الصندوق مطلوب."); return; }
@@ -284,8 +299,10 @@ public partial class MainActivity : Activity
             }
             catch (Exception ex) { Alert(ex.Message); }
         });
-    }
+#else
+        ActionButton("حفظ الصندوق", () => TabSaveCashboxSettings(original, custodians, users, functions, name, owner, linkedUser, function, status, spending, notes, unrestrictedSources, unrestrictedTargets, sourceChecks, targetChecks, permissions));
 #endif
+    }
     async void RecordLibraryLoan(DataRecord current, DataRecord student, DateTime loanDate, DateTime dueDate, EditText note)
     {
         try

@@ -19,8 +19,7 @@ namespace BraveVio.AndroidClient;
 
 public partial class MainActivity : Activity
 {
-#if UNJOINED
-	private void ShowBadgeEditor(DataRecord badge)
+	private void ShowBadgeEditor(DataRecord? badge = null)
 	{
 		bool isNew = badge == null || badge.Id == 0;
 		if (!Can("module:badges") || !IsAdmin && !PermissionRuntime.CanCommand("badges", isNew ? "إضافة F1" : "تعديل"))
@@ -28,12 +27,32 @@ public partial class MainActivity : Activity
 			Alert("صلاحيات هذا الجهاز لا تتيح فتح بطاقة الاقتراع.");
 			return;
 		}
-		Text(isNew ? "بطاقة جديدة" : badge["badge"], null);
 		// The draft and original are separate clones, so picker edits never touch the caller's
 		// record, and the original keeps the pre-edit person link for comparison on save.
 		DataRecord draft = badge == null ? new DataRecord() : badge.Clone();
 		DataRecord original = badge == null ? null : badge.Clone();
+		EnterRecordContext("badges");
+		// The form is drawn from the draft, so coming back to it after the picker shows the chosen person.
+		Screen(isNew ? "إضافة بطاقة" : "تعديل بطاقة • " + badge["person"], () => {
+		Text(isNew ? "بطاقة جديدة" : badge["badge"], null);
 		var freeNameAllowed = PermissionRuntime.CanCommand("badges", "اسم غير مرتبط");
+		string[] types = { "تلميذ", "أستاذ", "موظف" };
+		var name = Input("اسم صاحب البطاقة", draft["person"]);
+		name.Enabled = freeNameAllowed && draft["personId"].Length == 0;
+		var type = Choices("الصفة", types);
+		type.SetSelection(Math.Max(0, Array.IndexOf(types, draft["type"])));
+		var number = Input("رقم البطاقة / الباركود (يتولد عند تركه فارغًا)", draft["badge"]);
+		var status = Input("الحالة", draft["status"]);
+		void TabPersistEditorDraft()
+		{
+			if (draft["personId"].Length == 0) draft["person"] = (name.Text ?? "").Trim();
+			draft["type"] = types[Math.Max(0, type.SelectedItemPosition)];
+			draft["badge"] = (number.Text ?? "").Trim();
+			draft["status"] = (status.Text ?? "").Trim();
+		}
+		// The person is picked from the module of the chosen kind; another kind redraws the form for it.
+		string TabBadgePickSourceModule() => draft["type"] == "أستاذ" ? "teachers" : draft["type"] == "موظف" ? "employees" : "students";
+		type.ItemSelected += (_, _) => { if (types[type.SelectedItemPosition] != draft["type"]) { TabPersistEditorDraft(); Refresh(); } };
 
 		string module = TabBadgePickSourceModule();
 		Text("مصدر الاسم/التلميذ/الأستاذ/العون", () => {
@@ -46,7 +65,8 @@ public partial class MainActivity : Activity
 				draft["personModule"] = module;
 				draft["person"] = Display(picked);
 				draft["type"] = TabBadgeType(module);
-				ShowBadgeDraft(original, draft);
+				// Back to the form, which draws the draft again (ShowBadgeDraft's job).
+				Back();
 			});
 		});
 
@@ -161,8 +181,8 @@ public partial class MainActivity : Activity
 				}
 			});
 		}
+		}, true);
 	}
-#endif
 
 	private void ShowBadgeDetail(DataRecord badge)
 	{
@@ -300,7 +320,7 @@ public partial class MainActivity : Activity
 			return;
 		}
 		// Backups are listed newest first by UTC write time, while the shown time is local.
-		foreach (string backup in System.IO.Directory.GetFiles(backupFolder, "*.zip").OrderByDescending(path => System.IO.File.GetLastWriteTimeUtc(path)))
+		foreach (string backup in System.IO.Directory.GetFiles(backupFolder, "*.rsbackup").OrderByDescending(path => System.IO.File.GetLastWriteTimeUtc(path)))
 		{
 			Text($"{System.IO.Path.GetFileName(backup)} — {System.IO.File.GetLastWriteTime(backup):yyyy-MM-dd HH:mm}");
 		}

@@ -52,14 +52,14 @@ ActionButton("حفظ الصورة",()=>
 {
 if(_photo is null){Alert("اختر صورة أولًا.");return;}
 var path=System.IO.Path.Combine(Store.DataDirectory,"Photos","scan-"+Guid.NewGuid().ToString("N")+".png");
-// The file is written under the store's exclusive lock, and only then copied to the location the
-// user picks.
-Store.RunExclusive(()=>{System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);using var output=System.IO.File.Create(path);_photo.Compress(Bitmap.CompressFormat.Png!,100,output);});
-CreateDocument("image/png","school-photo.png",output=>
-{using var input=System.IO.File.OpenRead(path);input.CopyTo(output);});
+// The file is written and listed in the scanner's records (mf, MainActivity.22.cs), and then copied
+// to the location the user picks.
+var scan=new mf{ccb=this,path=path};scan.ccd();
+CreateDocument("image/png","school-photo.png",scan.ccf);
 });
-ActionButton("إرفاق بملف تلميذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("students",person=>SavePersonPhoto("students",person));});
-ActionButton("إرفاق بملف أستاذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("teachers",person=>SavePersonPhoto("teachers",person));});
+// The photo goes into the person's file through mh (MainActivity.22.cs): one atomic save of its "photo".
+ActionButton("إرفاق بملف تلميذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("students",person=>new mh{cci=this,module="students",person=person}.cck());});
+ActionButton("إرفاق بملف أستاذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("teachers",person=>new mh{cci=this,module="teachers",person=person}.cck());});
 ActionButton("مسح الصورة",()=>{_photo=null;_photoView.SetImageBitmap(null);});
 },true);
     private static Bitmap DecodePhotoFile(string path)

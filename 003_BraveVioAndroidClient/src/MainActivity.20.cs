@@ -25,8 +25,17 @@ public partial class MainActivity : Activity
             return;
         }
         ActionButton("دفع إجمالي", () => { _ = WfStudentTotalPaymentAsync(student); });
-        Text(Display(student) + "\n" + string.Join("\n", StudentPaymentService.GetTargets(Store, student).Select(target => $"{target.Type} • {target.Name} • {TabMoney(target.DueNow)}")));
+        Text(Display(student) + "\n" + StudentPayments(student));
     }
+
+    /// <summary>
+    /// The student's receipts, newest first, found the way the reception desk finds them: by the
+    /// student's Id, or by the name on receipts that carry no Id.
+    /// </summary>
+    private string StudentPayments(DataRecord student) => string.Join("\n", Store.GetRecords("student-payments")
+        .Where(item => item["studentId"] == TabId(student) || item["student"].Equals(Display(student), StringComparison.OrdinalIgnoreCase))
+        .OrderByDescending(item => DateTime.TryParse(item["date"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date) ? date.Date : DateTime.MinValue).ThenByDescending(item => item.Id)
+        .Select(item => $"{item["date"]} • {item["receipt"]} • {item["group"]} • {TabMoney(FinancialWorkflow.Number(item["amount"]))} • {item["status"]}"));
 
     /// <summary>
     /// Records one payment of a period the way the desktop payment window does: the receipt is
@@ -306,29 +315,10 @@ public partial class MainActivity : Activity
                 return;
             }
             var selectedPeriod = transferPeriods[Math.Max(0, periodSelect.SelectedItemPosition)];
-            Confirm($"تحويل {payment["amount"]} دج إلى {selected.Name}\nالفترة: {selectedPeriod.Label}\nالدفعة: {payment["receipt"]}", () => _ = Async());
-            async Task Async()
-            {
-                try
-                {
-                    DataRecord? updated = null;
-                    if (!await WfCommitAsync(() =>
-                    {
-                        // Recomputes the targets inside the commit, filtered to payable periods
-                        // the same way the list was built. Paid and Due must both still match the
-                        // option that was chosen.
-                        var currentTargets = WfStudentPaymentTargets(student);
-                        var current = currentTargets.FirstOrDefault(t => t.ModuleKey == selected.ModuleKey && t.Group.Id == selected.Group.Id);
-                        var currentPeriod = current?.Periods.FirstOrDefault(p => p.Key == selectedPeriod.Key);
-                        if (current is null || currentPeriod is null || !currentPeriod.IsPayable || currentPeriod.Paid != selectedPeriod.Paid || currentPeriod.Due != selectedPeriod.Due)
-                            throw new InvalidOperationException("تغير رصيد الفترة المختارة. أعد فتح التحويل.");
-                        updated = FinancialWorkflow.TransferStudentPayment(Store, payment, current.Group, current.ModuleKey, "تحويل من تطبيق أندرويد", currentPeriod) ? Store.GetRecord(payment.Id) : throw new InvalidOperationException("تعذر تحويل الوصل.");
-                        Audit("تحويل دفع تلميذ", "student-payments", payment["receipt"] + " إلى " + selected.Name + " • " + selectedPeriod.Label + " • " + TabMoney(FinancialWorkflow.Number(payment["amount"])));
-                    })) return;
-                    ShowRecord("student-payments", updated!);
-                }
-                catch (Exception ex) { Alert(ex.Message); }
-            }
+            Confirm($"تحويل {payment["amount"]} دج إلى {selected.Name}\nالفترة: {selectedPeriod.Label}\nالدفعة: {payment["receipt"]}",
+                // TransferPayment holds the commit: the receipt re-read by its Id, its status, the
+                // target and period re-checked, then FinancialWorkflow.TransferStudentPayment.
+                () => TransferPayment(student, p => p.Id == payment.Id, selected, selectedPeriod));
         });
         ActionButton("إلغاء", () => ShowRecord("student-payments", payment));
     }

@@ -79,7 +79,8 @@ public partial class MainActivity : Activity
         var target = Choices("الفوج / الدورة", targets.Select(t => $"{WfGroupLabel(t.moduleKey)} • {Display(t.group)}").ToList());
         var fee = Input("رسوم التسجيل", Store.Data.Settings.GetValueOrDefault("registrationFee", "500"), "number");
         var discount = Input("التخفيض", "0", "number");
-        string today = Store.Data.Settings.GetValueOrDefault("registrationDate", DateTime.Today.ToString("yyyy-MM-dd"));
+        // The store keeps the setting as an empty text until one is chosen; empty means today.
+        string today = Store.Data.Settings.GetValueOrDefault("registrationDate") is { Length: > 0 } setDate ? setDate : DateTime.Today.ToString("yyyy-MM-dd");
         var date = Input("تاريخ التسجيل YYYY-MM-DD", today, "date");
         var summary = Text("");
         // The preview clamps the net at 0 for display only; the confirm button enforces a positive
@@ -228,9 +229,9 @@ public partial class MainActivity : Activity
                 try
                 {
                     DataRecord? payment = null;
-                    // The amount shown in the confirm is not passed to Pay; it receives only the
-                    // employee and month key.
-                    if (!await WfCommitAsync(() => payment = EmployeePayrollService.PostMonthly(Store, employee, key, UserName))) return;
+                    // The amount shown in the confirm goes along only as a check: PostEmployeeSalary
+                    // recalculates the month and refuses the payout when it no longer matches.
+                    if (!await WfCommitAsync(() => payment = PostEmployeeSalary(employee, key, outstanding))) return;
                     ShowRecord("employees:الدفعات", payment!);
                 }
                 catch (Exception exception) { Alert(exception.Message); }

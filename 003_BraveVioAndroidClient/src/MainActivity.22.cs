@@ -10,7 +10,6 @@ namespace BraveVio.AndroidClient;
 
 public partial class MainActivity : Activity
 {
-#if UNJOINED
     private sealed partial class lh
     {
         internal bool bzn(DataRecord r)
@@ -184,7 +183,6 @@ public partial class MainActivity : Activity
             owner.bzi.ActionButton(text, onClick);
         }
     }
-#endif
     private sealed class lz
     {
         public string personModule;
@@ -408,7 +406,6 @@ public partial class MainActivity : Activity
         }
     }
 
-#if UNJOINED
     private sealed partial class ms
     {
         public MainActivity cdj;
@@ -419,5 +416,4 @@ public partial class MainActivity : Activity
 
         public Func<DataRecord, CheckBox> cdl;
     }
-#endif
 }

@@ -22,9 +22,11 @@ public partial class MainActivity:Activity
     /// <summary>A box's operations: deposit, spend, transfer, and the decision on its pending transfers.</summary>
     internal void ShowCashboxOperation(DataRecord box) => Screen("عمليات الصندوق • " + Display(box), () =>
     {
-        var categories = Rows("cashbox-categories").Where(WfActive).ToList();
-        ActionButton("إيداع", () => Screen("إيداع • " + Display(box), () => CashboxMovementForm(box, "إيداع", "deposit", "depositUsers", categories), true));
-        ActionButton("صرف", () => Screen("صرف • " + Display(box), () => CashboxMovementForm(box, "صرف", "spend", "spendUsers", categories), true));
+        // The fixed sources and outlets are added the way the desktop's cashbox workspace adds them.
+        CashboxOnlineWorkflow.EnsureCategoryDefaults(Store);
+        List<DataRecord> Categories(string direction) => Rows("cashbox-categories").Where(category => WfActive(category) && category["direction"] == direction).ToList();
+        ActionButton("إيداع", () => Screen("إيداع • " + Display(box), () => CashboxMovementForm(box, "إيداع", "deposit", "depositUsers", Categories("دخول")), true));
+        ActionButton("صرف", () => Screen("صرف • " + Display(box), () => CashboxMovementForm(box, "صرف", "spend", "spendUsers", Categories("خروج")), true));
         ActionButton("تحويل", () => Screen("تحويل • " + Display(box), () => CashboxTransferForm(box, Rows("cashboxes").Where(target => target.Id != box.Id && WfActive(target) && WfTransferTarget(box, target)).ToList()), true));
         if (WfCashboxManager())
             foreach (var transfer in Rows("cashbox-transfers").Where(row => row["status"] is not ("معتمد" or "مرفوض") && (row["fromId"] == TabId(box) || row["toId"] == TabId(box))))
@@ -169,7 +171,6 @@ public partial class MainActivity:Activity
   }
   catch(Exception ex){Alert(ex.Message);}
  }
-#if UNJOINED
  internal void GroupSessionForm(DataRecord group,List<DataRecord> rooms,string moduleKey)
  {
   Text("الأستاذ: "+group["teacher"]+"\nتوليد التاريخ يعتمد على البرنامج المعتمد للفوج ويمنع المستقبل. توليد حصة ينشئ الحضور المرتبط بها.",null);
@@ -187,5 +188,4 @@ public partial class MainActivity:Activity
   if(WfCanAction(moduleKey,"توليد تاريخ"))ActionButton("توليد جميع حصص الفوج لهذا التاريخ من البرنامج",()=>GenerateGroupDate(group,rooms,moduleKey,date,time,room),null);
   ActionButton("إلغاء",()=>CancelGroupSessionForm(group,rooms,moduleKey),null);
  }
-#endif
 }

@@ -51,9 +51,7 @@ public partial class MainActivity : Activity
 
     internal void EditRecord(string moduleKey, DataRecord? original = null, ModuleDefinition? definition = null, Action<DataRecord>? afterSave = null)
     {
-#if UNJOINED
-        if (moduleKey == "cashboxes") { ShowCashboxForm(original); return; }
-#endif
+        if (moduleKey == "cashboxes") { ShowCashboxSettings(original); return; }
         if (moduleKey == "charges") { ShowExpense(original); return; }
         if (moduleKey == "losses") { ShowLoss(original); return; }
         if (!CanModifyCurrentRecord(moduleKey, original is null || original.Id == 0 ? "إضافة" : "تعديل"))
@@ -95,7 +93,7 @@ public partial class MainActivity : Activity
                 var list = Rows(moduleKey);
                 var index = list.FindIndex(r => r.Id == record.Id);
                 if (index >= 0) list[index] = record; else list.Add(record);
-                if (isNew && ModuleCatalog.Find(moduleKey).KeepNumber) record.Set("number", (Store.Data.NextNumber(ModuleCatalog.Find(moduleKey).NumberKey)).ToString());
+                if (isNew && ModuleCatalog.Find(moduleKey)?.KeepNumber == true) record.Set("number", (Store.Data.NextNumber(ModuleCatalog.Find(moduleKey).NumberKey)).ToString());
                 SaveRows(moduleKey, list);
                 Audit(isNew ? "إضافة" : "تعديل", moduleKey, Display(record));
                 if (afterSave is not null) afterSave(record);
@@ -165,12 +163,12 @@ public partial class MainActivity : Activity
         {
             _ = Input("إضافة صلاحية تدريجياً", "package:permission", onText: _ => Refresh());
             Text("الصلاحيات معطلة افتراضياً وتُظهر العمليات والتبويبات المسموح بها فقط.");
-            var rows = user["permissions"].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var rows = user["permissionTree"].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
             var staged = PermissionRuntime.NormalizeStaged(rows);
-            if (staged.Count != rows.Count) { rows = staged; user["permissions"] = string.Join("\n", rows); }
-            var current = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissions"] = value);
+            if (staged.Count != rows.Count) { rows = staged; user["permissionTree"] = string.Join("\n", rows); }
+            var current = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissionTree"] = value);
             _ = current;
-            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); users.Single(r => r.Id == user.Id)["permissions"] = user["permissions"]; SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
+            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); users.Single(r => r.Id == user.Id)["permissionTree"] = user["permissionTree"]; SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
             ActionButton("إلغاء", Back);
         }, true);
     }
@@ -533,7 +531,7 @@ public partial class MainActivity : Activity
 
     private void ShowDocumentPayment(string module, DataRecord document)
     {
-        if (!OpAllowed(module, "دفعة")) return;
+        if (!OpAllowed(module, "إضافة دفعة")) return;
         var outgoing = module == "purchases";
         var boxes = OpBoxes(outgoing, module, outgoing ? "expenseCashbox" : "salesCashbox");
         Screen("دفعة المستند • " + Display(document), () =>
@@ -555,11 +553,11 @@ public partial class MainActivity : Activity
                         DataRecord? result = null;
                         if (!await WfCommitAsync(() =>
                         {
-                            OpRequire(module, "دفعة");
+                            OpRequire(module, "إضافة دفعة");
                             result = SecondaryWorkflowService.PostDocumentPayment(Store, module, document, value, operationDate.ToString("yyyy-MM-dd"), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
                             Audit("دفعة مستند", module, $"{Display(document)} • {TabMoney(value)}");
                         })) return;
-                        ShowRecord(module + ":دفعات", result!);
+                        ShowRecord("document-payments:" + module, result!);
                     }
                     catch (Exception error) { Alert(error.Message); }
                 });
@@ -570,7 +568,7 @@ public partial class MainActivity : Activity
 
     private void ShowLoan(DataRecord book, bool returning)
     {
-        if (!OpAllowed("library", returning ? "ضبط الدخول/الخروج" : "إعارة")) return;
+        if (!OpAllowed("library", returning ? "إرجاع" : "إعارة")) return;
         if (returning)
         {
             if (string.IsNullOrWhiteSpace(book["bookId"]))
@@ -580,7 +578,7 @@ public partial class MainActivity : Activity
                     var copy = Input("رقم النسخة");
                     ActionButton("إرجاع هذه النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                     {
-                        OpRequire("library", "ضبط الدخول/الخروج");
+                        OpRequire("library", "إرجاع");
                         SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, Math.Max(1, (int)FinancialWorkflow.Number(copy.Text))), DateTime.Today.ToString("yyyy-MM-dd"));
                         Audit("إرجاع نسخة", "library", Display(book));
                     })));
@@ -592,7 +590,7 @@ public partial class MainActivity : Activity
                 var copy = Choices("النسخة", Enumerable.Range(1, (int)Math.Max(1, FinancialWorkflow.Number(book["copies"]))).Select(value => $"النسخة {value}").ToList());
                 ActionButton("إرجاع النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                 {
-                    OpRequire("library", "ضبط الدخول/الخروج");
+                    OpRequire("library", "إرجاع");
                     SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, copy.SelectedItemPosition + 1), DateTime.Today.ToString("yyyy-MM-dd"));
                     Audit("إرجاع نسخة", "library", Display(book));
                 })));
@@ -624,7 +622,7 @@ public partial class MainActivity : Activity
 
     private void ShowLoss(DataRecord? record = null)
     {
-        if (!OpAllowed("losses", record is null ? "إضافة خسارة" : "تعديل")) return;
+        if (!OpAllowed("losses", record is null ? "إضافة" : "تعديل")) return;
         if (record is null)
         {
             PickRecord("articles", article => OpLossForm(article));

@@ -55,7 +55,7 @@ public partial class MainActivity : Activity
                             // opened. A denial throws InvalidOperationException, which the
                             // surrounding catch shows as an alert. An edit needs the edit right,
                             // while a new loss needs the add right.
-                            OpRequire("losses", original is null ? "إضافة خسارة" : "تعديل");
+                            OpRequire("losses", original is null ? "إضافة" : "تعديل");
                             var data = original?.Clone() ?? new DataRecord();
                             // "0.##" keeps at most two decimals and drops trailing zeros: 3
                             // becomes "3", 2.5 becomes "2.5", and 1.234 becomes "1.23".
@@ -137,7 +137,7 @@ public partial class MainActivity : Activity
     /// </summary>
     private void ShowAttendanceImport()
     {
-        if (!OpAllowed("access-control", "استيراد ملف")) return;
+        if (!OpAllowed("access-control", "قراءة ملف")) return;
         ReadTextDocument(content =>
         {
             var rows = SecondaryWorkflowService.ParseAttendanceFile(content);
@@ -155,7 +155,7 @@ public partial class MainActivity : Activity
                         var count = 0;
                         if (!await WfCommitAsync(() =>
                         {
-                            OpRequire("access-control", "استيراد ملف");
+                            OpRequire("access-control", "قراءة ملف");
                             // count comes from ImportAttendance rather than rows.Count. Per the
                             // screen's note, rows matching existing records are skipped, so this
                             // number can be lower.
@@ -305,7 +305,7 @@ public partial class MainActivity : Activity
             case "badges":
                 if (tabIndex == 0) TabList(label, moduleKey, TabVisibleBadges(), moduleKey, refresh, false, false, extraButtons: () =>
                 {
-                    if (IsAdmin || PermissionRuntime.CanCommand("badges", "إضافة F1")) ActionButton("إضافة بطاقة F1", () => EditRecord("badges"));
+                    if (IsAdmin || PermissionRuntime.CanCommand("badges", "إضافة F1")) ActionButton("إضافة بطاقة F1", () => ShowBadgeEditor(null));
                 }, rowButtons: badge => ActionButton("ملف البطاقة والبصمة", () => ShowBadgeFile(badge)));
                 else Screen(label, () => { List<DataRecord> records = selected is null ? TabVisibleBadges() : IsBadgePersonVisible(selected) ? [selected] : []; Text("أرقام الباركود المحفوظة؛ الطباعة عبر ملف PDF أو طابعة متوافقة."); foreach (var badge in records) { Text($"{Display(badge)} — {badge["badge"]} — {badge["code"]}"); ActionButton("معاينة وملف • " + badge["person"], () => ShowBadgeFile(badge)); } ActionButton("طباعة البطاقات", () => PrintRecords(label, definition!, records)); }, true);
                 return;

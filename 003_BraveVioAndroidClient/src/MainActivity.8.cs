@@ -24,8 +24,8 @@ public partial class MainActivity : Activity
         Screen("ملف البطاقة • " + current["person"], () =>
         {
             TabDetails(TabRowDefinition("badges"), current);
-            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("تعديل البطاقة", () => EditRecord("badges", current));
-            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => ShowBadgeDetail(current));
+            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("تعديل البطاقة", () => ShowBadgeEditor(current));
+            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => Screen("استيراد ملف بصمة", () => ShowBadgeDetail(current), true));
             if (IsAdmin || PermissionRuntime.CanCommand("badges", "طباعة F3") || PermissionRuntime.CanCommand("badges", "طباعة باركود")) ActionButton("معاينة البطاقة والباركود وطباعتهما", () =>
             {
                 // Print from a clone so the name, barcode and photo fields added for the badge
@@ -129,9 +129,7 @@ public partial class MainActivity : Activity
     {
         if (index == 0) TabList("الحضور المحلي", "access-control", Rows("access-control"), "access-control", refresh, true, true, extraButtons: () =>
         {
-#if UNJOINED
             if (Can("module:access-control") && PermissionRuntime.CanCommand("access-control", "حضور اليوم")) ActionButton("تسجيل حضور اليوم", ShowManualAccessToday);
-#endif
         });
         else ShowAttendanceImport();
     }
@@ -143,7 +141,7 @@ public partial class MainActivity : Activity
             // matched as substrings.
             var archived = Rows("students")
                 .Where(row => row["status"].Contains("محظور") || row["status"].Contains("مشطوب") || row["status"].Contains("مؤرشف"));
-            TabList("أرشيف التلاميذ", "students", archived, "archive", refresh, rowButtons: row => ActionButton("استرجاع", () => RestoreArchivedStudent(row)));
+            TabList("أرشيف التلاميذ", "students", archived, "archive", refresh, rowButtons: row => AddArchiveRestoreAction(row, refresh));
         }
 #if UNJOINED
         else Screen("النسخ الاحتياطية", () =>

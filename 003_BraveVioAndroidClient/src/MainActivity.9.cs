@@ -249,7 +249,13 @@ public partial class MainActivity : global::Android.App.Activity
             definition = TabDefinition("analysis-groups", title, ("name", "الفوج/الدورة", "text"), ("type", "النوع", "text"), ("teacher", "الأستاذ", "text"),
                 ("students", "التلاميذ", "number"), ("sessions", "الحصص", "number"), ("status", "الحالة", "text"));
         }
-        Screen(title, () => { }, true);
+        // The state draws the period form, the notes on cost and the rows (PeriodLayout).
+        analysis.index = index; analysis.title = title; analysis.definition = definition; analysis.rows = rows;
+        analysis.fromValue = fromValue; analysis.toValue = toValue; analysis.yearValue = yearValue; analysis.reference = reference;
+        analysis.hasPeriod = hasPeriod; analysis.payments = payments; analysis.saleIds = saleIds; analysis.soldLines = soldLines;
+        analysis.activeStudentIds = activeStudentIds; analysis.activeGroupIds = activeGroupIds; analysis.activeTeacherIds = activeTeacherIds;
+        analysis.estimatedCostLines = estimatedCostLines; analysis.missingCostLines = missingCostLines;
+        Screen(title, analysis.PeriodLayout, true);
     }
 
 #if UNJOINED

@@ -114,7 +114,7 @@ public partial class MainActivity
 		}
 	}
 
-    // From MainActivity.7.cs. The fuller copy is MainActivity.17.cs ShowBadgeEditor (under #if UNJOINED there: its form is defined nowhere).
+    // From MainActivity.7.cs. Built copy: MainActivity.17.cs ShowBadgeEditor (the full editor, with its form).
         void ShowBadgeEditor(DataRecord? original = null)
         {
             var isNew = original is null || original.Id == 0;

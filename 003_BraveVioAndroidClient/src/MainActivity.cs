@@ -47,10 +47,8 @@ public partial class MainActivity : Activity
         else if (module == "losses") ShowLoss();
         else if (module == "registrations") PickRecord("students", ShowRegistration);
         else if (module == "cash-movements") PickRecord("cashboxes", ShowCashboxOperation);
-#if UNJOINED
         else if (module == "badges") ShowBadgeEditor();
-        else if (module == "cashboxes") ShowCashboxForm();
-#endif
+        else if (module == "cashboxes") ShowCashboxSettings();
         else EditRecord(module);
     }
 
@@ -161,9 +159,7 @@ public partial class MainActivity : Activity
             else PickRecord("students", ShowRegistration);
             return;
         }
-#if UNJOINED
         if (l.Contains("توليد")) { ShowGenerateSessions(module, record); return; }
-#endif
         if (l == "البرنامج") { ShowProgram(module, record); return; }
         if (l.Contains("الجميع حاضر")) { MarkAttendance(module, record); return; }
         if (l.Contains("تصديق وقفل")) { SessionState(module, record, "مصدّقة ومقفلة"); return; }
@@ -206,13 +202,11 @@ public partial class MainActivity : Activity
         if (l.Contains("التأمين")) { var tab = ModuleBlueprints.For("students").Tabs.ToList().IndexOf("التأمين"); ShowTab("students", record, tab); return; }
         if (l.Contains("اليومية المالية")) { ShowRows("اليومية المالية", "cashbox-movements", Rows("cashbox-movements").Where(r => r["date"] == DateTime.Today.ToString("yyyy-MM-dd")), false); return; }
         if (l.Contains("قائمة المتأخرين")) { ShowDueStudents(); return; }
-#if UNJOINED
         if (module == "access-control" && l == "حضور اليوم")
         {
             ShowManualAccessToday();
             return;
         }
-#endif
         if (l.Contains("تفاصيل دفعات التلاميذ")) { ShowRows(l, "student-payments", Rows("student-payments").Where(r => r["teacher"] == Display(record)), false); return; }
         if (l.Contains("فتح ملف الأستاذ")) { PickRecord("teachers", teacher => ShowRecord("teachers", teacher)); return; }
         if (l.Contains("فتح الحصة")) { ChooseSession("rotations", null, session => ShowRecord("sessions:rotations", session)); return; }
@@ -229,7 +223,6 @@ public partial class MainActivity : Activity
         if (l == "اعتماد" || l == "حفظ") { ChangeState(module, record, "معتمد"); return; }
         Alert("هذا الإجراء يحتاج اختيار سجل أو نافذة متخصصة: " + l);
     }
-#if UNJOINED
     private void ShowManualAccessToday()
     {
         if (!Can("module:access-control") || !PermissionRuntime.CanCommand("access-control", "حضور اليوم"))
@@ -253,7 +246,6 @@ public partial class MainActivity : Activity
             }
         }, true);
     }
-#endif
 
     /// <summary>
     /// Lookup order: the record itself when it is a visible student, then a numeric studentId, then
@@ -485,7 +477,7 @@ public partial class MainActivity : Activity
             var key = actualModule == "extra-sessions" ? actualModule : "sessions:" + actualModule;
             var rows = Rows(key);
             var target = rows.Single(r => r.Id == session.Id);
-            target["hall"] = Display(room);
+            target["room"] = Display(room);
             SaveRows(key, rows);
             Audit("تغيير قاعة", actualModule, Display(room));
             ShowRecord(key, target);

@@ -69,6 +69,41 @@ internal static class CashboxOnlineWorkflow
         return posted;
     }
 
+    /// <summary>
+    /// The fixed sources and outlets of money that cashbox movements are booked under, added when
+    /// missing (moved here from the desktop's cashbox workspace so the Android client seeds the same).
+    /// </summary>
+    internal static void EnsureCategoryDefaults(DataStore store)
+    {
+        // Default categories are seeded only in offline mode. Online stores are left untouched
+        // here.
+        if (store.Online is not null) return;
+        var categories = store.GetRecords("cashbox-categories").ToList();
+        DataRecord Category(string code, string name, string direction, bool fixedItem, string note) => new()
+        {
+            ["code"] = code, ["name"] = name, ["direction"] = direction,
+            ["fixed"] = fixedItem ? "نعم" : "لا", ["status"] = "نشط", ["note"] = note
+        };
+        var defaults = new[]
+        {
+            Category("student-payments", "مدفوعات التلاميذ", "دخول", true, "مصدر ثابت لدفعات التلاميذ."),
+            Category("registrations", "التسجيلات", "دخول", true, "مصدر ثابت لرسوم التسجيل."),
+            Category("external", "مدفوعات خارجية", "دخول", true, "مصدر ثابت للمداخيل الخارجية."),
+            Category("external-expenses", "مصاريف خارجية", "خروج", true, "مخرج ثابت للمصاريف."),
+            Category("food", "التغذية", "خروج", false, ""), Category("cleaning", "التنظيف", "خروج", false, ""),
+            Category("rent", "الكراء", "خروج", false, "")
+        };
+        bool changed = false;
+        foreach (var item in defaults)
+        {
+            // Defaults are matched by code, so a default the user renamed is not added again,
+            // while a deleted non-fixed default comes back.
+            if (categories.Any(existing => existing["code"].Equals(item["code"], StringComparison.OrdinalIgnoreCase))) continue;
+            categories.Add(item); changed = true;
+        }
+        if (changed) store.SetRecords("cashbox-categories", categories);
+    }
+
     private static void RequireManager()
     {
         if (!PermissionRuntime.IsAdministrator) throw new InvalidOperationException("التحويل بين الصناديق متاح للمدير العام فقط.");

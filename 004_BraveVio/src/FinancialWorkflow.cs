@@ -57,9 +57,11 @@ internal static class FinancialWorkflow
         }
         // The first save gives a new record its Id. The PAY-/REC- codes are made from that Id,
         // which is why the record is saved a second time after they are set. For example, Id 42
-        // gives "PAY-000042".
+        // gives "PAY-000042". Whether it needs them is read before that save, which fills a
+        // blank code with the store's own numbering.
+        var numbered = string.IsNullOrWhiteSpace(payment["code"]);
         PersistPayment(store, payment);
-        if (string.IsNullOrWhiteSpace(payment["code"]))
+        if (numbered)
         {
             payment["code"] = $"PAY-{payment.Id:000000}";
             payment["receipt"] = string.IsNullOrWhiteSpace(payment["receipt"]) ? $"REC-{payment.Id:000000}" : payment["receipt"];
@@ -122,8 +124,9 @@ internal static class FinancialWorkflow
         groupPayment["date"] = Date(groupPayment["date"]);
         groupPayment["status"] = string.IsNullOrWhiteSpace(groupPayment["status"]) ? "مدفوع" : groupPayment["status"];
         var groupPaymentsKey = $"group-payments:{groupModule}";
+        var numbered = string.IsNullOrWhiteSpace(groupPayment["code"]);
         Persist(store, groupPaymentsKey, groupPayment);
-        if (string.IsNullOrWhiteSpace(groupPayment["code"]))
+        if (numbered)
         {
             groupPayment["code"] = $"GPAY-{groupPayment.Id:000000}";
             groupPayment["receipt"] = string.IsNullOrWhiteSpace(groupPayment["receipt"]) ? $"REC-{groupPayment.Id:000000}" : groupPayment["receipt"];

@@ -1,6 +1,6 @@
 // Stand-in, not the real thing: Android.Graphics. A bitmap keeps ARGB pixels in memory; a canvas
 // draws filled rectangles into it; Compress writes a real PNG. Decoding reads the size from a
-// PNG, JPEG or BMP header and keeps the pixels blank (white).
+// PNG, JPEG or BMP header and the pixels through the StbImageSharp package.
 using System;
 using System.Buffers.Binary;
 using System.IO;
@@ -202,7 +202,20 @@ namespace Android.Graphics
             var sample = Math.Max(1, opts?.InSampleSize ?? 1);
             width = Math.Max(1, width / sample); height = Math.Max(1, height / sample);
             if (opts is not null) { opts.OutWidth = width; opts.OutHeight = height; }
-            return opts?.InJustDecodeBounds == true ? null : new Bitmap(width, height, unchecked((int)0xFFFFFFFF));
+            if (opts?.InJustDecodeBounds == true) return null;
+            StbImageSharp.ImageResult image;
+            try { image = StbImageSharp.ImageResult.FromMemory(buffer.ToArray(), StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return null; }
+            // Every sample-th pixel of every sample-th row, as Android's InSampleSize does.
+            var bitmap = new Bitmap(width, height, 0);
+            for (var y = 0; y < height; y++)
+                for (var x = 0; x < width; x++)
+                {
+                    var offset = (Math.Min(image.Height - 1, y * sample) * image.Width + Math.Min(image.Width - 1, x * sample)) * 4;
+                    var data = image.Data;
+                    bitmap.Pixels[y * width + x] = data[offset + 3] << 24 | data[offset] << 16 | data[offset + 1] << 8 | data[offset + 2];
+                }
+            return bitmap;
         }
 
         private static (int, int)? Size(byte[] data)

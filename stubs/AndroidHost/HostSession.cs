@@ -5,6 +5,7 @@
 //   type <n> <text>     type <text> into field <n> (replacing what it holds)
 //   pick <n> <item>     choose <item> (its text or its 1-based number) in list <n>
 //   back                the back key
+//   file <path>         the file picker or save dialog the app opened returns this file
 using System.Text;
 using Android.App;
 using Android.StandIn;
@@ -73,8 +74,16 @@ public sealed class HostSession
             case "back":
                 Device.Run(Back);
                 return null;
+            case "file":
+                // The other app the client asked for (a file picker, a save dialog) answers with this file.
+                var asked = Device.StartedActivities.LastOrDefault(started => started.RequestCode is not null);
+                if (asked.Intent is null || rest.Length == 0) return "لا يوجد تطبيق آخر ينتظر ملفًا.";
+                Device.StartedActivities.Remove(asked);
+                var answer = new Android.Content.Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(Path.GetFullPath(rest))) };
+                Device.Run(() => Activity.DispatchActivityResult(asked.RequestCode!.Value, Result.Ok, answer));
+                return null;
             default:
-                return "الأوامر: tap <نص> | type <رقم> <نص> | pick <رقم> <عنصر> | back";
+                return "الأوامر: tap <نص> | type <رقم> <نص> | pick <رقم> <عنصر> | back | file <مسار>";
         }
     }
 
@@ -158,7 +167,7 @@ public sealed class HostSession
             var cells = row.Children.Where(child => child.Visibility == ViewStates.Visible).Select(Cell).Where(cell => cell.Length > 0).ToList();
             if (cells.Count > 0) output.AppendLine(string.Join("  ", cells));
         }
-        else if (view is ViewGroup group) foreach (var child in group.Children) RenderView(child, output, depth + 1);
+        else if (view is ViewGroup group and not Spinner) foreach (var child in group.Children) RenderView(child, output, depth + 1);
         else if (Cell(view) is { Length: > 0 } cell) output.AppendLine(cell);
     }
 

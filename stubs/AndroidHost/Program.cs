@@ -1,6 +1,6 @@
 // Stand-in, not the real thing: the Android system's part for the client, on a console. Runs
 // MainActivity on the stand-in device and reads one line of input at a time from standard input
-// (tap <text> | type <n> <text> | pick <n> <item> | back); "quit" or end of input closes the app.
+// (tap <text> | type <n> <text> | pick <n> <item> | back | file <path>); "quit" or end of input closes the app.
 // The app's private files live under --data <folder> (by default a folder in the user's local data).
 using AndroidHost;
 
