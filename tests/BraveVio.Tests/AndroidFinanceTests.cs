@@ -10,36 +10,8 @@ namespace BraveVio.Tests;
 /// losses, credits, document payments, library loans), driven through the host in demo mode.
 /// </summary>
 [Collection(nameof(AndroidTests))]
-public sealed class AndroidFinanceTests : IDisposable
+public sealed class AndroidFinanceTests : AndroidSession
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bravevio-android-finance-" + Guid.NewGuid().ToString("N"));
-    private readonly HostSession _app;
-
-    public AndroidFinanceTests()
-    {
-        _app = new HostSession(Path.Combine(_folder, "device"));
-        _app.Start();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        PermissionRuntime.Configure(false, []);
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_folder, true); } catch (IOException) { }
-    }
-
-    private DataStore Store => _app.Activity.Store;
-
-    private string Do(params string[] lines)
-    {
-        foreach (var line in lines) Assert.Null(_app.Execute(line));
-        return _app.Render();
-    }
-
-    private void DemoLogIn(string user = "director", string password = "director123") =>
-        Do("tap فتح بيئة التجربة", "type 1 " + user, "type 2 " + password, "tap دخول");
-
     private DataRecord Box(string code) => Store.GetRecords("cashboxes").Single(box => box["code"] == code);
 
     /// <summary>Pays the open round of قدور سارة's rotation group (2500) and returns the receipt.</summary>

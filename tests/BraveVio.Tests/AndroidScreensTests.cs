@@ -13,36 +13,11 @@ namespace BraveVio.Tests;
 /// screens in demo mode, driven through the host as a user would.
 /// </summary>
 [Collection(nameof(AndroidTests))]
-public sealed class AndroidScreensTests : IDisposable
+public sealed class AndroidScreensTests : AndroidSession
 {
     private const string Group = "فوج الرياضيات الثانية متوسط";
-    private readonly string _folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bravevio-screens-" + Guid.NewGuid().ToString("N"));
-    private readonly HostSession _app;
 
-    public AndroidScreensTests()
-    {
-        _app = new HostSession(System.IO.Path.Combine(_folder, "device"));
-        _app.Start();
-        Do("tap فتح بيئة التجربة");
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        PermissionRuntime.Configure(false, []);
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_folder, true); } catch (IOException) { }
-    }
-
-    private DataStore Store => _app.Activity.Store;
-
-    private string Do(params string[] lines)
-    {
-        foreach (var line in lines) Assert.Null(_app.Execute(line));
-        return _app.Render();
-    }
-
-    private string LogIn(string user, string password) => Do("type 1 " + user, "type 2 " + password, "tap دخول");
+    public AndroidScreensTests() => Do("tap فتح بيئة التجربة");
 
     /// <summary>Generates the group's sessions of its last programme day, marks everyone present and opens its attendance.</summary>
     private DataRecord GenerateLastProgrammeDay(out string screen)

@@ -14,13 +14,12 @@ public sealed class AndroidCollection;
 /// host's input lines (tap / type / pick / back). Alone in its collection: signing in sets the
 /// process-wide PermissionRuntime that other tests read.
 /// </summary>
-[Collection(nameof(AndroidTests))]
-public sealed class AndroidTests : IDisposable
+public abstract class AndroidSession : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "bravevio-android-" + Guid.NewGuid().ToString("N"));
-    private readonly HostSession _app;
+    protected readonly string _folder = Path.Combine(Path.GetTempPath(), "bravevio-android-" + Guid.NewGuid().ToString("N"));
+    protected readonly HostSession _app;
 
-    public AndroidTests()
+    protected AndroidSession()
     {
         _app = new HostSession(Path.Combine(_folder, "device"));
         _app.Start();
@@ -34,14 +33,21 @@ public sealed class AndroidTests : IDisposable
         try { Directory.Delete(_folder, true); } catch (IOException) { }
     }
 
-    private string Do(params string[] lines)
+    protected DataStore Store => _app.Activity.Store;
+
+    protected string Do(params string[] lines)
     {
         foreach (var line in lines) Assert.Null(_app.Execute(line));
         return _app.Render();
     }
 
-    private string LogIn(string user, string password) => Do("type 1 " + user, "type 2 " + password, "tap دخول");
-    private string DemoLogIn(string user, string password) { Do("tap فتح بيئة التجربة"); return LogIn(user, password); }
+    protected string LogIn(string user, string password) => Do("type 1 " + user, "type 2 " + password, "tap دخول");
+    protected string DemoLogIn(string user = "director", string password = "director123") { Do("tap فتح بيئة التجربة"); return LogIn(user, password); }
+}
+
+[Collection(nameof(AndroidTests))]
+public sealed class AndroidTests : AndroidSession
+{
 
     [Fact]
     public void StartsOnTheLoginScreen()
