@@ -20,8 +20,11 @@ public sealed record ModuleDefinition(
     string Color,
     IReadOnlyList<FieldDefinition> Fields)
 {
-    /// <summary>A module whose form has a "number" field numbers its new records itself.</summary>
-    public bool KeepNumber => Fields.Any(f => f.Key == "number");
+    /// <summary>
+    /// No module keeps a counter of its own: the store numbers new records when it saves them
+    /// (RecordIdentifierService fills a blank "number" with the module's prefix and next free number).
+    /// </summary>
+    public bool KeepNumber => false;
     /// <summary>The counter a new record's number is taken from: the module's own rows.</summary>
     public string NumberKey => Key;
 }
