@@ -82,7 +82,7 @@ public partial class MainActivity : Activity
     /// </summary>
     private void ShowWaitingLaunch(DataRecord group)
     {
-        if (!OpAllowed("waiting-list", "إطلاق فوج")) return;
+        if (!OpAllowed("waiting-list", "إطلاق الفوج")) return;
         // Modules the user cannot open are removed, so the chosen index always maps to a permitted
         // module.
         var targetModules = new[] { "rotations", "monthly-groups", "formations" }.Where(m => Can("module:" + m)).ToList();
@@ -116,7 +116,7 @@ public partial class MainActivity : Activity
                             // Both the waiting-list launch right and the add right on the target
                             // module are rechecked at commit time. Either failure throws and
                             // aborts the launch.
-                            OpRequire("waiting-list", "إطلاق فوج");
+                            OpRequire("waiting-list", "إطلاق الفوج");
                             OpRequire(module, "إضافة");
                             result = SecondaryWorkflowService.LaunchWaitingGroup(Store, group, module, title.Text?.Trim() ?? "", selectedTeacher, startDate.ToString("yyyy-MM-dd"), tariff);
                             Audit("إطلاق فوج الانتظار", "waiting-list", Display(group) + " ← " + Display(result!));
