@@ -116,7 +116,7 @@ internal static partial class MidYearDemoScenario
         added += DemoDataSeeder.Merge(store, "photo-scanner", photos);
         foreach (var photo in store.GetRecords("photo-scanner").Where(DemoDataSeeder.IsDemo)) if (long.TryParse(photo["personId"], out var person)) store.AddRelation(person, photo.Id, "person-photo", 0, photo["status"]);
         var books = new[] { ("أساسيات الرياضيات","لجنة التأليف المدرسي",8), ("التجارب الفيزيائية المبسطة","أحمد سالم",6), ("قواعد اللغة العربية","محمد البشير",10), ("قاموس فرنسي عربي","مجموعة مؤلفين",5), ("تعلم الإنجليزية للمبتدئين","دار المعرفة",7), ("مبادئ البرمجة","سمير قاسم",4), ("قصص علمية للشباب","نادية أمين",9), ("التحضير لشهادة التعليم المتوسط","فريق تربوي",12) }.Select((row, index) =>
-            R(("code", $"DEMO-BOOK-{index + 1:000}"), ("title", row.Item1 + " - طبعة مدرسية"), ("category", row.Item1), ("author", row.Item2), ("stock", row.Item3.ToString(Inv)), ("location", $"الرف {index + 1}"), ("status", "متاح"))).ToList();
+            R(("code", $"DEMO-BOOK-{index + 1:000}"), ("title", row.Item1 + " - طبعة مدرسية"), ("category", row.Item1), ("author", row.Item2), ("quantity", row.Item3.ToString(Inv)), ("location", $"الرف {index + 1}"), ("status", "متاح"))).ToList();
         added += DemoDataSeeder.Merge(store, "library", books);
         // Loans cycle through the students by index. An empty student list makes the modulo throw.
         var loans = store.GetRecords("library").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).Take(6).Select((book, index) => R(

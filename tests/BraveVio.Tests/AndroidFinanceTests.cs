@@ -172,7 +172,6 @@ public sealed class AndroidFinanceTests : AndroidSession
     public void BookIsLentAndReturned()
     {
         DemoLogIn();
-        Do("tap المكتبة", "tap مبادئ البرمجة", "tap تعديل", "type 4 2", "tap حفظ", "tap حسنًا", "tap الرئيسية");
         Assert.Contains("سُجلت الإعارة.", Do("tap المكتبة", "tap مبادئ البرمجة", "tap إعارة", "tap قدور سارة", "tap تسجيل الإعارة", "tap تأكيد"));
         DataRecord Book() => Store.GetRecords("library").Single(row => row["code"] == "DEMO-BOOK-006");
         var loan = Store.GetRecords("library-loans").Single(row => row["bookId"] == Book().Id.ToString() && row["student"] == "قدور سارة");
