@@ -168,7 +168,7 @@ public partial class MainActivity : Activity
             if (staged.Count != rows.Count) { rows = staged; user["permissionTree"] = string.Join("\n", rows); }
             var current = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissionTree"] = value);
             _ = current;
-            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); users.Single(r => r.Id == user.Id)["permissionTree"] = user["permissionTree"]; SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
+            ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); var target = users.Single(r => r.Id == user.Id); target["permissionTree"] = user["permissionTree"]; var tree = user["permissionTree"].Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(); target["permissions"] = string.Join(',', ModuleCatalog.All.Where(module => HasModuleAccess(tree, module)).Select(module => module.Key)); SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
             ActionButton("إلغاء", Back);
         }, true);
     }
@@ -587,7 +587,7 @@ public partial class MainActivity : Activity
             }
             Screen("إرجاع كتاب • " + book["book"], () =>
             {
-                var copy = Choices("النسخة", Enumerable.Range(1, (int)Math.Max(1, FinancialWorkflow.Number(book["copies"]))).Select(value => $"النسخة {value}").ToList());
+                var copy = Choices("النسخة", Enumerable.Range(1, (int)Math.Max(1, FinancialWorkflow.Number(book["quantity"]))).Select(value => $"النسخة {value}").ToList());
                 ActionButton("إرجاع النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                 {
                     OpRequire("library", "إرجاع");
@@ -601,7 +601,7 @@ public partial class MainActivity : Activity
         {
             Screen("تسليم إعارة", () =>
             {
-                var copy = Choices("النسخة", Enumerable.Range(1, Math.Max(1, (int)FinancialWorkflow.Number(book["copies"]))).Select(value => "النسخة " + value).ToList());
+                var copy = Choices("النسخة", Enumerable.Range(1, Math.Max(1, (int)FinancialWorkflow.Number(book["quantity"]))).Select(value => "النسخة " + value).ToList());
                 var start = Input("بداية الإعارة YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
                 ActionButton("تسجيل الإعارة", () =>
                 {

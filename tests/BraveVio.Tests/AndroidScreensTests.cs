@@ -111,6 +111,22 @@ public sealed class AndroidScreensTests : AndroidSession
     }
 
     [Fact]
+    public void CopiedPermissionsReplaceTheTargetsModules()
+    {
+        LogIn("admin", "admin");
+        Do("tap المستخدمون والصلاحيات", "tap خليفي رضا", "tap نسخ الصلاحيات", "tap ناصري إيمان", "tap اعتماد الصلاحيات");
+        DataRecord User(string name) => Store.GetRecords("users").Single(row => row["username"] == name);
+        Assert.Equal(User("finance")["permissions"].Split(',').Order(), User("office")["permissions"].Split(',').Order());
+    }
+
+    [Fact]
+    public void LoanOffersEveryCopyOfTheBook()
+    {
+        LogIn("director", "director123");
+        Assert.Contains("8:النسخة 8)", Do("tap المكتبة", "tap أساسيات الرياضيات", "tap إعارة", "tap قدور سارة"));
+    }
+
+    [Fact]
     public void LocalBackupIsMadeAndRestored()
     {
         var backup = System.IO.Path.Combine(_folder, "school.rsbackup");

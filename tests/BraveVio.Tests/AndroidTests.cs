@@ -82,6 +82,16 @@ public sealed class AndroidTests : AndroidSession
     }
 
     [Fact]
+    public void ListPagesForwardAndBack()
+    {
+        DemoLogIn("registration", "register123");
+        Store.SetRecords("students", Store.GetRecords("students").Append(new DataRecord { ["name"] = "جديد أمين" }));
+        Assert.Contains("51 نتيجة • الصفحة 1 من 2", Do("tap التلاميذ"));
+        Assert.Contains("الصفحة 2 من 2", Do("tap التالي"));
+        Assert.Contains("الصفحة 1 من 2", Do("tap السابق"));
+    }
+
+    [Fact]
     public void EditedStudentIsStillThereAfterARestart()
     {
         DemoLogIn("registration", "register123");
