@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -71,16 +72,19 @@ internal static class AcademicYearWorkspaces
             WorkspaceUi.BrushOf("#FF6C767C"));
         rolling.Children.Add(archiveHint);
 
-        var archive = WorkspaceUi.ActionButton("▣ أرشفة السنة الحالية الآن", "#FF4A72A8", (_, _) =>
+        // Online the server archives its own data through its year calls, which run after the
+        // click's first await, outside its transaction; the newest archive is the one just made.
+        async Task<string> ServerArchive(Func<Task> call) { await call(); return (await store.Online!.ListYearsAsync()).FirstOrDefault()?.Name ?? ""; }
+        var archive = WorkspaceUi.ActionButton("▣ أرشفة السنة الحالية الآن", "#FF4A72A8", async (_, _) =>
         {
             try
             {
-                string file = store.ArchiveCurrentAcademicYear();
+                string file = store.Online is null ? store.ArchiveCurrentAcademicYear() : await ServerArchive(() => store.Online.ArchiveYearAsync());
                 // The combo is refreshed so the new archive can be chosen at once as an import
                 // source.
-                RefreshArchives();
+                await RefreshArchives();
                 audit("أرشفة سنة دراسية", file);
-                OnlineMessageBox.Show(owner, "تم حفظ أرشيف السنة الحالية محلياً:\n" + file, "السنوات الدراسية");
+                OnlineMessageBox.Show(owner, (store.Online is null ? "تم حفظ أرشيف السنة الحالية محلياً:\n" : "تم حفظ أرشيف السنة الحالية في الخادم:\n") + file, "السنوات الدراسية");
             }
             catch (Exception ex)
             {
@@ -108,7 +112,7 @@ internal static class AcademicYearWorkspaces
             selectedCountText.Text = $"المحدد: {count} سجل — ابحث واختر، وسيبقى اختيارك محفوظاً";
         }
 
-        void ImportCurrent()
+        async void ImportCurrent()
         {
             if (archiveYearCombo.SelectedItem is not ArchiveItem archive)
             {
@@ -132,7 +136,8 @@ internal static class AcademicYearWorkspaces
             }
             try
             {
-                int imported = store.ImportRecordsFromArchive(archive.Path, module.Key, selected);
+                int imported = store.Online is null ? store.ImportRecordsFromArchive(archive.Path, module.Key, selected)
+                    : await store.Online.ImportArchiveAsync(archive.Path, module.Key, selected.ToArray());
                 audit("استيراد من سنة سابقة", $"{archive.Year} — {module.TitleAr}: أضيف {imported}");
                 OnlineMessageBox.Show(owner, $"تم استيراد {imported} سجلاً. السجلات المكررة تُتجاوز تلقائياً.", "استيراد السنة السابقة");
                 // After a successful import the set is cleared and the list reloaded, so the same
@@ -146,7 +151,7 @@ internal static class AcademicYearWorkspaces
             }
         }
 
-        var startYear = WorkspaceUi.ActionButton("✓ أرشفة وبدء سنة جديدة", "#FF8B1E2D", (_, _) =>
+        var startYear = WorkspaceUi.ActionButton("✓ أرشفة وبدء سنة جديدة", "#FF8B1E2D", async (_, _) =>
         {
             string yearName = nextYear.Text.Trim();
             // Names shorter than four characters after trimming are refused before any
@@ -162,14 +167,14 @@ internal static class AcademicYearWorkspaces
                 return;
             try
             {
-                string file = store.StartNewAcademicYear(yearName);
+                string file = store.Online is null ? store.StartNewAcademicYear(yearName) : await ServerArchive(() => store.Online.StartYearAsync(yearName));
                 // The current-year box and header badge are updated only after
                 // StartNewAcademicYear returns, so a failure leaves them showing the old year.
                 current.Text = yearName;
                 currentBadge.Text = yearName;
                 // Archives are refreshed before the source list, because RefreshSource reads the
                 // archive selected in the combo.
-                RefreshArchives();
+                await RefreshArchives();
                 RefreshSource();
                 audit("بدء سنة دراسية جديدة", yearName + " — الأرشيف: " + file);
                 OnlineMessageBox.Show(owner, "بدأت السنة " + yearName + " بنجاح.\nالأرشيف: " + file, "السنوات الدراسية");
@@ -253,13 +258,13 @@ internal static class AcademicYearWorkspaces
         Grid.SetRow(buttonRow, 2);
         root.Children.Add(buttonRow);
 
-        void RefreshArchives()
+        async Task RefreshArchives()
         {
             string? previous = (archiveYearCombo.SelectedItem as ArchiveItem)?.Year;
             // Archives are grouped by the derived year, so when several files map to the same year
             // only the first one listed by the store is offered; newest year comes first by
-            // ordinal text order.
-            var files = store.AcademicYearArchives()
+            // ordinal text order. Online the server's archives are listed by their ids.
+            var files = (store.Online is null ? store.AcademicYearArchives() : (await store.Online.ListYearsAsync()).Select(year => year.Id).ToList())
                 .Select(path => new ArchiveItem(path, ArchiveYear(path), Path.GetFileNameWithoutExtension(path)))
                 .GroupBy(item => item.Year, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
@@ -272,7 +277,7 @@ internal static class AcademicYearWorkspaces
             archiveYearCombo.SelectedItem = files.FirstOrDefault(item => item.Year == previous) ?? files.FirstOrDefault();
         }
 
-        void RefreshSource()
+        async void RefreshSource()
         {
             if (sourceList == null || moduleCombo == null) return;
             if (moduleCombo.SelectedItem is not ModuleDefinition module) return;
@@ -286,7 +291,7 @@ internal static class AcademicYearWorkspaces
             if (archiveYearCombo.SelectedItem is not ArchiveItem archive) { UpdateSelectionSummary(); return; }
             try
             {
-                allSourceItems = store.ReadRecordsFromArchive(archive.Path, module.Key)
+                allSourceItems = (store.Online is null ? store.ReadRecordsFromArchive(archive.Path, module.Key) : await store.Online.ReadArchiveAsync(archive.Path, module.Key))
                     .Select(record => new ImportItem(record, WorkspaceUi.Display(record) + "  •  " + record["code"]))
                     .ToList();
                 FilterSource();
@@ -327,7 +332,7 @@ internal static class AcademicYearWorkspaces
         archiveYearCombo.SelectionChanged += (_, _) => { if (searchBox != null) searchBox.Text = string.Empty; RefreshSource(); };
         // Loading the archives selects a year, which raises SelectionChanged and fills the source
         // list for the first module.
-        RefreshArchives();
+        _ = RefreshArchives();
         Grid.SetRow(root, 0);
         return root;
     }

@@ -1297,6 +1297,8 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value
         var backupPath = Path.Combine(backupDirectory,
             $"MIVABEX_BEFORE_EMPTY_{DateTime.Now:yyyy_MM_dd_HH_mm_ss_fff}.rsbackup");
         if (createBackup) CreateBackup(backupPath);
+        // Online the emptying is the store's own writes, which reach the server as one transaction.
+        if (OnlineNeedsAtomic) { RunAtomic(() => EmptySchoolData(false)); return backupPath; }
 
         var defaultUsername = Data.Settings.GetValueOrDefault("defaultUser", "admin");
         var users = GetRecords("users")
@@ -1322,6 +1324,13 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value
                 }
             });
 
+        if (Online is not null)
+            foreach (var module in Data.Modules.Keys.ToList())
+            {
+                foreach (var record in GetRecords(module)) RemoveRelationsFor(record.Id);
+                SetRecords(module, []);
+            }
+        else
         using (var connection = Open())
         using (var transaction = connection.BeginTransaction())
         {
@@ -1346,7 +1355,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value
         Data.Settings["schoolDataMode"] = "empty";
         Data.Settings["demoDataVersion"] = "0";
         Data.Settings["schoolDataLastEmptied"] = DateTime.Now.ToString("O", CultureInfo.InvariantCulture);
-        SaveSettings();
+        Save();
         return backupPath;
     }
 

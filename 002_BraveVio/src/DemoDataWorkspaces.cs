@@ -79,7 +79,9 @@ internal static class DemoDataWorkspaces
             // anything is deleted; any other answer returns without touching the store.
             if (OnlineMessageBox.Show(owner, "سيُحذف جميع ما أُدخل في البرنامج: التلاميذ والأساتذة والأفواج والدفعات والصناديق والمخزون والسجلات.\n\nستبقى إعدادات المدرسة وحساب المدير، وستُنشأ نسخة احتياطية تلقائياً قبل الحذف. هل تريد المتابعة؟", "تفريغ البرنامج", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign) != MessageBoxResult.Yes) return;
             if (OnlineMessageBox.Show(owner, "تأكيد أخير: سيصبح البرنامج فارغاً وجاهزاً لبداية العمل الحقيقي. لن تعود بيانات التجربة تلقائياً بعد إعادة التشغيل. هل أنت متأكد؟", "التأكيد النهائي للتفريغ", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.No, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign) != MessageBoxResult.Yes) return;
-            try
+            // The backup can't be made inside the click's server transaction, so the wipe runs
+            // after it, as a transaction of its own.
+            OnlineDesktopRuntime.AfterCommit(() => { try
             {
                 // The true argument asks EmptySchoolData for a backup first; the returned string
                 // is shown to the user as the backup location, so it must stay a readable path.
@@ -90,7 +92,7 @@ internal static class DemoDataWorkspaces
                 // when the wipe throws, so the user stays on this screen after a failure.
                 goHome();
             }
-            catch (Exception ex) { OnlineMessageBox.Show(owner, "لم يتم تفريغ البرنامج:\n" + ex.Message, "فشل التفريغ", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { OnlineMessageBox.Show(owner, "لم يتم تفريغ البرنامج:\n" + ex.Message, "فشل التفريغ", MessageBoxButton.OK, MessageBoxImage.Error); } });
         }, 235));
         Grid.SetRow(commands, 2);
         root.Children.Add(commands);

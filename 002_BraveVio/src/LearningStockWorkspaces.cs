@@ -133,17 +133,20 @@ internal static partial class LearningStockWorkspaces
         }
         late.AddAction("$ دفع المتأخر", "#FF4D9D78", (_, _) => Settle(late, "late:" + key, false), 140);
         extraLate.AddAction("$ دفع الحصة الإضافية", "#FF4D9D78", (_, _) => Settle(extraLate, extraLateKey, true), 170);
-        // The same follow-up the reception writes for a late payer.
+        // The same follow-up the reception writes for a late payer, kept in the group's own
+        // reminders tab where the module has one.
+        var remindersKey = ModuleBlueprints.For(key).Tabs.Contains("تذكير الدفعات") ? key + ":تذكير الدفعات" : "payment-reminders";
         late.AddAction("⏰ تذكير", "#FFB07345", (_, _) =>
         {
             if (late.Selected is not DataRecord due) return;
-            var reminders = store.GetRecords("payment-reminders");
+            var reminders = store.GetRecords(remindersKey);
             reminders.Insert(0, new DataRecord
             {
                 ["code"] = $"REM-{DateTime.Now:yyyyMMddHHmmssfff}", ["date"] = Today(), ["student"] = due["student"], ["studentId"] = due["studentId"],
                 ["group"] = due["group"], ["amount"] = due["amount"], ["status"] = "بانتظار المتابعة", ["note"] = due["periodLabel"]
             });
-            store.SetRecords("payment-reminders", reminders);
+            store.SetRecords(remindersKey, reminders);
+            RefreshTabs();
             audit("تذكير بالدفع", due["student"] + " • " + due["periodLabel"]);
             Tell(owner, "أُضيف التذكير إلى تذكيرات الدفع.", title);
         }, 120);
@@ -395,6 +398,16 @@ internal static partial class LearningStockWorkspaces
     {
         var root = new TabControl { Margin = new Thickness(10), FlowDirection = FlowDirection.RightToLeft };
         var articles = new RecordListPanel(owner, store, module, audit);
+        // The blueprint's status commands, as the Android client runs them: block toggles the
+        // blocked status, stop disables the article.
+        void SetStatus(string action, Func<DataRecord, string> status)
+        {
+            if (articles.Selected is not DataRecord article) return;
+            article["status"] = status(article);
+            articles.Write(article, false, action + ": " + module.TitleAr);
+        }
+        articles.AddAction("⊘ حظر", "#FF777C82", (_, _) => SetStatus("حظر", article => article["status"].Contains("محظور") ? "نشط" : "محظور"), 120);
+        articles.AddAction("■ إيقاف", "#FF777C82", (_, _) => SetStatus("إيقاف", _ => "معطل"), 120);
         articles.AddAction("⇩ جرد", "#FF4A72A8", (_, _) => WorkspaceUi.ExportRecords(owner, "جرد المخزون.csv", module, articles.Records), 120);
         articles.AddAction("▣ طباعة", "#FF4D9D78", (_, _) => WorkspaceUi.PrintRecords(owner, module.TitleAr, module, articles.Records), 120);
         var movements = WorkspaceUi.DataGridFor(WorkspaceUi.SubModule("article-movements", "حركة المخزون", module.Color,
@@ -489,14 +502,18 @@ internal static partial class LearningStockWorkspaces
                 Reselect(documents, document.Id);
             }, 120);
         var print = key switch { "purchases" => "▣ طباعة الوصل", "sales" => "▣ طباعة", _ => "▣ طباعة بالعربية" };
-        documents.AddAction(print, "#FF4D9D78", (_, _) =>
+        // The invoice also prints with French labels.
+        void Print(bool french)
         {
             if (documents.Selected is not DataRecord document) return;
             var party = key == "purchases" ? document["supplier"] : document["customer"];
-            WorkspaceUi.PrintRecords(owner, $"{module.TitleAr} {document["number"]} • {party} • المجموع {document["total"]} دج",
-                WorkspaceUi.SubModule("lines:" + key, tabTitles[1], color, F("article", "الصنف"), F("quantity", "الكمية", "number"), F("price", "السعر", "number"), F("total", "المجموع", "number")),
+            WorkspaceUi.PrintRecords(owner, french ? $"Facture N° {document["number"]} • Client : {party} • Total : {document["total"]} DA" : $"{module.TitleAr} {document["number"]} • {party} • المجموع {document["total"]} دج",
+                french ? WorkspaceUi.SubModule("lines:" + key, "Détails", color, F("article", "Désignation"), F("quantity", "Quantité", "number"), F("price", "Prix unitaire", "number"), F("total", "Montant", "number"))
+                    : WorkspaceUi.SubModule("lines:" + key, tabTitles[1], color, F("article", "الصنف"), F("quantity", "الكمية", "number"), F("price", "السعر", "number"), F("total", "المجموع", "number")),
                 store.GetRecords("lines:" + key).Where(Belongs));
-        }, 150);
+        }
+        documents.AddAction(print, "#FF4D9D78", (_, _) => Print(false), 150);
+        if (key == "invoices") documents.AddAction("▣ طباعة بالفرنسية", "#FF4D9D78", (_, _) => Print(true), 160);
 
         if (key == "invoices")
             lines.AddAction("＋ إضافة من بيع", color, (_, _) =>

@@ -38,13 +38,17 @@ internal sealed class MainWindow : Window
         topGrid.Children.Add(identity);
         var bar = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
         bar.Children.Add(TopButton("⌂ الرئيسية", (_, _) => GoHome()));
-        bar.Children.Add(TopButton("⚙ الإعدادات", (_, _) => Present("settings", "إعدادات البرنامج", SettingsWorkspaces.Create(this, _store, Audit("settings"), Saved, GoHome))));
-        bar.Children.Add(TopButton("📅 السنوات الدراسية", (_, _) => Present("academic-years", "السنوات الدراسية", AcademicYearWorkspaces.Create(this, _store, Audit("academic-years"), GoHome))));
-        bar.Children.Add(TopButton("◫ بيانات التجربة", (_, _) => Present("demo-data", "بيانات البداية والتجربة", DemoDataWorkspaces.Create(this, _store, Audit("demo-data"), GoHome, OpenModule))));
+        // Settings, academic years, demo data and the update package are the administrator's.
+        if (PermissionRuntime.IsAdministrator)
+        {
+            bar.Children.Add(TopButton("⚙ الإعدادات", (_, _) => Present("settings", "إعدادات البرنامج", SettingsWorkspaces.Create(this, _store, Audit("settings"), Saved, GoHome))));
+            bar.Children.Add(TopButton("📅 السنوات الدراسية", (_, _) => Present("academic-years", "السنوات الدراسية", AcademicYearWorkspaces.Create(this, _store, Audit("academic-years"), GoHome))));
+            bar.Children.Add(TopButton("◫ بيانات التجربة", (_, _) => Present("demo-data", "بيانات البداية والتجربة", DemoDataWorkspaces.Create(this, _store, Audit("demo-data"), GoHome, OpenModule))));
+        }
         bar.Children.Add(TopButton("↻ تحديث", RefreshFromServer));
         if (PermissionRuntime.HasExtra("backup")) bar.Children.Add(TopButton("⇩ نسخة احتياطية", DownloadBackup));
         if (PermissionRuntime.HasExtra("restore")) bar.Children.Add(TopButton("⇧ استعادة نسخة", RestoreBackup));
-        bar.Children.Add(TopButton("⬆ حزمة تحديث", InstallUpdate));
+        if (PermissionRuntime.IsAdministrator) bar.Children.Add(TopButton("⬆ حزمة تحديث", InstallUpdate));
         bar.Children.Add(TopButton("⎋ خروج", (_, _) => { _store.Online?.Logout(); FinishCentralLogout(); }));
         Grid.SetColumn(bar, 1);
         topGrid.Children.Add(bar);

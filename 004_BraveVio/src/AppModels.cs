@@ -84,12 +84,6 @@ public sealed class DataRecord
 
     /// <summary>True when any value holds the text, ignoring case; empty text matches every record.</summary>
     public bool Contains(string text) => text.Length == 0 || _values.Values.Any(value => value?.Contains(text, StringComparison.OrdinalIgnoreCase) == true);
-
-    /// <summary>Copies every field of this record into target, keeping target's id.</summary>
-    public void CopyTo(DataRecord target)
-    {
-        foreach (var pair in _values) target[pair.Key] = pair.Value;
-    }
 }
 
 /// <summary>The settings and module rows that DataStore keeps in memory, and the legacy data.json.</summary>

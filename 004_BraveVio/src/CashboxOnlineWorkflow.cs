@@ -71,7 +71,7 @@ internal static class CashboxOnlineWorkflow
 
     /// <summary>
     /// The fixed sources and outlets of money that cashbox movements are booked under, added when
-    /// missing (moved here from the desktop's cashbox workspace so the Android client seeds the same).
+    /// missing, for the desktop's cashbox workspace and the Android client alike.
     /// </summary>
     internal static void EnsureCategoryDefaults(DataStore store)
     {

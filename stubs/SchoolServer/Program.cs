@@ -24,6 +24,7 @@ internal sealed class SchoolServer
         "LatePaymentWorkflow", "SecondaryWorkflowService", "RotationRoundService", "EmployeePayrollService",
         "TeacherCompensationService", "OnlineStudentWorkflow", "AndroidBusinessOnlineWorkflow"
     ];
+    private static readonly string[] LocalOnly = ["defaultPassword", "photosFolder", "autoBackupPath"];
     private readonly object _gate = new();
     private readonly DataStore _store;
     private readonly string _statePath;
@@ -223,7 +224,8 @@ internal sealed class SchoolServer
     private OnlineState State()
     {
         var state = new OnlineState { Revision = _revision, ServerEpoch = _epoch };
-        foreach (var setting in _store.Data.Settings.Where(s => !s.Key.Equals("defaultPassword", StringComparison.OrdinalIgnoreCase)))
+        // The server's own folders stay with it: a client keeps its photos and backups in its own folders.
+        foreach (var setting in _store.Data.Settings.Where(s => !LocalOnly.Contains(s.Key, StringComparer.OrdinalIgnoreCase)))
             state.Settings[setting.Key] = setting.Value;
         using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         {

@@ -155,6 +155,22 @@ public sealed class ServerTests : IAsyncLifetime
         Assert.Equal("سارة", Assert.Single(await store.Online.ReadArchiveAsync(year.Id, "students"))["name"]);
     }
 
+    [Fact]
+    public async Task EmptyingTheSchoolReachesTheServerAfterABackupAndKeepsTheAdmin()
+    {
+        var store = await Admin("a");
+        var student = Save(store, "students", "سارة");
+        store.AddRelation(student.Id, Save(store, "rotations", "فوج").Id, "student-group");
+        Assert.True(File.Exists(store.EmptySchoolData()));
+        var other = await Admin("b");
+        Assert.Empty(other.GetRecords("students"));
+        Assert.Empty(other.GetRelated(student.Id, "student-group", "rotations"));
+        Assert.Equal("admin", Assert.Single(other.GetRecords("users"))["username"]);
+        Assert.Equal("empty", other.Data.Settings["schoolDataMode"]);
+        // The server's own folders are not handed to its clients.
+        Assert.False(other.Data.Settings.ContainsKey("photosFolder"));
+    }
+
     /// <summary>The server gets and commits the transaction; its answer never comes back.</summary>
     private sealed class LosesTransactionAnswers : DelegatingHandler
     {
