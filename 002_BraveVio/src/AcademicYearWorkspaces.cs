@@ -284,7 +284,9 @@ internal static class AcademicYearWorkspaces
             // An empty ID set is created for the module here, so later lookups in FilterSource and
             // the selection handler always find one.
             if (!selectedByModule.TryGetValue(module.Key, out _)) selectedByModule[module.Key] = [];
+            refreshingSource = true;
             sourceList.ItemsSource = null;
+            refreshingSource = false;
             allSourceItems = [];
             // With no archive chosen, the list stays empty and the summary is still updated so the
             // count reflects the current module.
