@@ -621,7 +621,7 @@ CREATE TABLE IF NOT EXISTS audit_log (
         Data.Settings.TryAdd("slogan", string.Empty);
         Data.Settings.TryAdd("address", string.Empty);
         Data.Settings.TryAdd("headerDisplay", "الشعار");
-        Data.Settings["phone"] = string.Empty;
+        Data.Settings.TryAdd("phone", string.Empty);
         Data.Settings.TryAdd("schoolStampPath", string.Empty);
         Data.Settings.TryAdd("reportFooterText", "الختم المعتمد");
         Data.Settings.TryAdd("reportPrinter", string.Empty);
@@ -989,7 +989,7 @@ WHERE l.target_id=$id AND l.relation_type=$type AND r.module_key=$module ORDER B
     {
         if (Online is not null)
             return new HashSet<string>(Online.Principal?.ModulePermissions ?? [], StringComparer.OrdinalIgnoreCase);
-        if (string.Equals(username.Trim(), Data.Settings["defaultUser"], StringComparison.OrdinalIgnoreCase))
+        if (IsAdministrator(username))
             return new HashSet<string>(ModuleCatalog.All.Select(module => module.Key), StringComparer.OrdinalIgnoreCase);
         var keys = PermissionKeysFor(username);
         return new HashSet<string>(

@@ -35,13 +35,25 @@ public sealed class CoreTests : IDisposable
             var store = Open();
             id = Student(store, "سارة بن علي").Id;
             Assert.True(id > 0);
+            store.Data.Settings["phone"] = "0550 12 34 56";
+            store.Save();
         }
         var reopened = Open();
+        Assert.Equal("0550 12 34 56", reopened.Data.Settings["phone"]);
         var student = Assert.Single(reopened.GetRecords("students"));
         Assert.Equal(id, student.Id);
         Assert.Equal("سارة بن علي", student["name"]);
         Assert.StartsWith("STU-", student["code"]);
         Assert.Equal("", student["missing"]);
+    }
+
+    [Fact]
+    public void AnAccountWithTheAdministratorRoleOpensEveryModule()
+    {
+        var store = Open();
+        store.SetRecords("users", [new DataRecord { ["username"] = "nadia", ["password"] = "secret", ["role"] = "admin" }]);
+        Assert.True(store.IsAdministrator("nadia"));
+        Assert.Equal(ModuleCatalog.All.Count, store.PermissionsFor("nadia").Count);
     }
 
     [Fact]
