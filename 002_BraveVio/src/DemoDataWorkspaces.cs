@@ -66,12 +66,16 @@ internal static class DemoDataWorkspaces
         commands.Children.Add(WorkspaceUi.ActionButton("× حذف التجريبي فقط", "#FFD9534F", (_, _) =>
         {
             if (OnlineMessageBox.Show(owner, "سيُحذف فقط ما يحمل علامة بيانات التجربة، ولن تُمس أي بيانات حقيقية. هل تريد المتابعة؟", "حذف بيانات التجربة", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign) != MessageBoxResult.Yes) return;
-            // Unlike Load and the wipe, Remove is not wrapped in try/catch, so an exception here
-            // propagates out of the click handler.
-            DemoDataSummary removed = DemoDataSeeder.Remove(store);
-            Refresh();
-            audit("حذف بيانات التجربة", $"حُذف {removed.Total} سجلاً تجريبياً");
-            OnlineMessageBox.Show(owner, $"حُذف {removed.Total} سجلاً تجريبياً فقط.", "بيانات التجربة", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Like Load and the wipe, Remove is wrapped in try/catch, so an exception here is
+            // shown to the user instead of leaving the click handler.
+            try
+            {
+                DemoDataSummary removed = DemoDataSeeder.Remove(store);
+                Refresh();
+                audit("حذف بيانات التجربة", $"حُذف {removed.Total} سجلاً تجريبياً");
+                OnlineMessageBox.Show(owner, $"حُذف {removed.Total} سجلاً تجريبياً فقط.", "بيانات التجربة", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex) { OnlineMessageBox.Show(owner, "تعذر حذف بيانات التجربة:\n" + ex.Message, "بيانات التجربة", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign); }
         }, 185));
         commands.Children.Add(WorkspaceUi.ActionButton("⚠ تفريغ جميع بيانات المدرسة", "#FF8B1E2D", (_, _) =>
         {
