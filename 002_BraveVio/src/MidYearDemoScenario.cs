@@ -118,7 +118,7 @@ internal static partial class MidYearDemoScenario
         var groups = store.GetRecords(moduleKey).Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
         var rooms = store.GetRecords("rooms").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["name"]).ToList();
         var n = 0;
-        var weekDays = new[] { "السبت", "الأحد", "الاثنين", "الثلاثاء", "الأربعاء", "الخميس", "الجمعة" };
+        var weekDays = new[] { "الأحد", "الاثنين", "الثلاثاء", "الأربعاء", "الخميس", "الجمعة", "السبت" };
         var programmes = groups.SelectMany((group, index) => Enumerable.Range(0, sessionCount).Select(number =>
         {
             // Sessions of one group fall weekly from a per-group offset. For example, group index
@@ -186,7 +186,7 @@ internal static partial class MidYearDemoScenario
             // Students come from the "student-group" links, so a group with no linked students
             // gets no attendance rows.
             var assigned = store.GetRelated(group.Id, "student-group", "students").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
-            foreach (var (session, position) in savedSessions.Values.Where(item => item["groupId"] == group.Id.ToString(Inv)).OrderBy(item => item["sessionNumber"]).Take(attendanceSessions).ToList().Select((item, value) => (item, value)))
+            foreach (var (session, position) in savedSessions.Values.Where(item => item["groupId"] == group.Id.ToString(Inv)).OrderBy(item => int.Parse(item["sessionNumber"], Inv)).Take(attendanceSessions).ToList().Select((item, value) => (item, value)))
             {
                 foreach (var (student, order) in assigned.Select((item, value) => (item, value)))
                 {
