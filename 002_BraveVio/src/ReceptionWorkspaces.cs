@@ -116,7 +116,8 @@ internal static class ReceptionWorkspaces
             // above 3 opens the unpaid-rounds page.
             host.Child = Math.Max(0, menu.SelectedIndex) switch
             {
-                0 => Dashboard(owner, store, student, module, audit, navigate, currentUser, refreshSelection),
+                0 => Dashboard(owner, store, student, module, audit, navigate, currentUser,
+                    () => reloadStudents((selector.SelectedItem as DataRecord)?.Id ?? 0)),
                 1 => Payments(owner, store, student, module, audit, refreshSelection),
                 2 => Sessions(owner, store, module, audit, refreshSelection),
                 3 => StudentTimeline(owner, store, student, module),
