@@ -112,13 +112,14 @@ internal static class RegistrationWorkspaces
             // left alone.
             long.TryParse(registration["studentId"], out var studentId);
             long.TryParse(registration["targetId"], out var targetId);
-            // Every payment linked to this registration is cancelled with a reason before the
+            // Every payment linked to this registration is cancelled with a reason once the
             // record itself is deleted.
-            foreach (var payment in store.GetRelated(registration.Id, "registration-payment", "student-payments"))
+            var payments = store.GetRelated(registration.Id, "registration-payment", "student-payments");
+            if (!registrations.Delete()) return;
+            foreach (var payment in payments)
             {
                 FinancialWorkflow.CancelStudentPayment(store, payment, "إلغاء التسجيل");
             }
-            if (!registrations.Delete()) return;
             // The pupil–group link is removed only when both ids parsed to positive values.
             if (studentId > 0 && targetId > 0) store.RemoveRelation(studentId, targetId, "student-group");
             // This clears any remaining relations of the deleted registration, including its link
