@@ -114,6 +114,14 @@ internal static class SettingsWorkspaces
             tabs.Items.Add(new TabItem{Header=group.Key,Content=new ScrollViewer{Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}});
         }
         Grid.SetRow(tabs,1);root.Children.Add(tabs);
+        // After the badge designer closes, its keys are reloaded into the form so a later Save
+        // keeps what the designer stored.
+        if(editors.TryGetValue("badgeDesigner",out var designerEditor))
+            designerEditor.Element.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent,new RoutedEventHandler((_,_)=>
+            {
+                foreach(var key in new[]{"badgeStudentColor","badgeEmployeeColor","showYearOnBadge"})
+                    if(editors.TryGetValue(key,out var keyEditor)&&store.Data.Settings.TryGetValue(key,out var stored))keyEditor.Write(stored);
+            }));
         var actions=new StackPanel{Orientation=Orientation.Horizontal,FlowDirection=FlowDirection.RightToLeft,Margin=new Thickness(16)};
         actions.Children.Add(WorkspaceUi.ActionButton("← الرئيسية","#FF59636F",(_,_)=>goHome(),135));
         actions.Children.Add(WorkspaceUi.ActionButton("✓ حفظ الإعدادات","#FF006667",(_,_)=>
