@@ -21,7 +21,7 @@ public partial class MainActivity : Activity
         var checks = new Dictionary<long, CheckBox>();
         // Every student starts checked, and only the boxes still checked when the action runs are
         // moved.
-        foreach (var student in students) { var box = new CheckBox(this) { Text = Display(student), Checked = true }; checks[student.Id] = box; _scroll.AddView(box); }
+        foreach (var student in students) { var box = new CheckBox(this) { Text = Display(student), Checked = true }; checks[student.Id] = box; Body.AddView(box); }
         ActionButton("نقل التلاميذ المحددين", () => Confirm("نقل التلاميذ المحددين دون تغيير الوصولات السابقة؟", async () =>
         { try { var destination = targets[target.SelectedItemPosition]; await RunOnlineAtomicAsync(() => { foreach (var student in students.Where(s => checks[s.Id].Checked)) { Store.RemoveRelation(student.Id, current.Id, "student-group"); Store.AddRelation(student.Id, destination.Id, "student-group", 0m, "نشط"); } Audit("نقل تلاميذ", moduleKey, Display(current) + " → " + Display(destination)); }); ShowRecord(moduleKey, destination); } catch (Exception ex) { Alert(ex.Message); } }));
     }
