@@ -121,7 +121,7 @@ public partial class MainActivity : Activity
     {
         if (isNew)
         {
-            if (module.Fields.Any(f => f.Key == "date") && record["date"].Length == 0) record["date"] = System.DateTime.Today.ToString("yyyy-MM-dd");
+            if (module.Fields.Any(f => f.Key == "date") && record["date"].Length == 0) record["date"] = System.DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // The display name is rebuilt as last name then first name; Trim drops the space when
@@ -192,9 +192,13 @@ public partial class MainActivity : Activity
                     // Archived records are passed through RestoreFromArchive before upload, and
                     // only the checked ones are sent.
 #if UNJOINED
+                    try
+                    {
                     List<DataRecord> cloned = records.Where(r => checks[r.Id].Checked).Select(r => Store.RestoreFromArchive(module, r)).ToList();
                     int restored = await Store.Online!.SaveRecordsAsync(module, cloned);
                     Alert("تم استيراد " + restored + " سجل إلى الخادم بنفس هوية السجل الأصلية.");
+                    }
+                    catch (Exception ex) { Alert(ex.Message); }
 #else
                     ImportChecked(archive.Id, module, checks);
 #endif
