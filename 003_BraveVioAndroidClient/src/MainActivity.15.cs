@@ -127,8 +127,8 @@ public partial class MainActivity : Activity
             choice.Id.Equals(snapshot["custodianRef"], StringComparison.OrdinalIgnoreCase) ||
             choice.Id.Equals(snapshot["custodian"], StringComparison.OrdinalIgnoreCase));
         // A stored custodian that matches no teacher or employee (index -1) falls back to the
-        // first entry; with no teachers and no employees at all, the save handler's indexing into
-        // custodians throws.
+        // first entry; with no teachers and no employees at all, the save handler asks for a
+        // custodian instead of saving.
         owner.SetSelection(Math.Max(0, matchingCustodian));
         var linkedUser = Choices("حساب أمين الصندوق المرتبط",
             ["بدون حساب مرتبط", .. users.Select(UserOption)]);
@@ -194,6 +194,7 @@ public partial class MainActivity : Activity
         ActionButton("حفظ الصندوق", async () =>
         {
             if (string.IsNullOrWhiteSpace(name.Text)) { Text("اسم الصندوق مطلوب."); return; }
+            if (owner.SelectedItemPosition < 0 || owner.SelectedItemPosition >= custodians.Count) { Text("أمين الصندوق مطلوب."); return; }
             var selectedCustodian = custodians[owner.SelectedItemPosition];
             var custodian = selectedCustodian.Label;
             // The -1 undoes the leading "no linked account" entry, so position 0 gives null and

@@ -34,6 +34,11 @@ public partial class MainActivity:Activity
                 Alert("اسم الصندوق إلزامي.");
                 return;
             }
+            if(custodians.Count==0)
+            {
+                Alert("أمين الصندوق مطلوب.");
+                return;
+            }
             (string Id,string Name,string AccountType)chosen=custodians[Math.Max(0,owner.SelectedItemPosition)];
             // An empty string here stands for "all sources allowed". Otherwise this is the
             // comma-joined keys of the ticked boxes.
