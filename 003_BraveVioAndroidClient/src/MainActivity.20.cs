@@ -67,7 +67,7 @@ public partial class MainActivity : Activity
             return;
         }
         var targets = WfStudentPaymentTargets(student);
-        if (targets.Count == 0) { Alert("لا يوجد رصيد مستحق لهذا التلميذ."); return; }
+        if (targets.Count == 0 || TabYes(student["exempt"])) { Alert("لا يوجد رصيد مستحق لهذا التلميذ."); return; }
         ClearBody("دفع إجمالي");
         // Flattens the targets into (target, period) pairs so the confirmation can show a single
         // total and a count of periods. For example, two groups with 1 and 2 payable periods give
