@@ -1094,7 +1094,7 @@ WHERE l.target_id=$id AND l.relation_type=$type AND r.module_key=$module ORDER B
         }
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["date"] = DateTime.Today.ToString("yyyy-MM-dd"),
+            ["date"] = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["time"] = DateTime.Now.ToString("HH:mm:ss"),
             ["user"] = user,
             ["action"] = action,

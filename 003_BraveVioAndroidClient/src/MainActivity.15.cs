@@ -317,7 +317,7 @@ public partial class MainActivity : Activity
                 // written.
                 OpRequire("library", "إعارة");
                 result = SecondaryWorkflowService.LoanBook(Store, current, student,
-                    loanDate.ToString("yyyy-MM-dd"), dueDate.ToString("yyyy-MM-dd"), note.Text?.Trim() ?? "");
+                    loanDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), dueDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), note.Text?.Trim() ?? "");
                 Audit("إعارة كتاب", "library-loans", Display(current) + " • " + Display(student));
             })) return;
             ShowRecord("library-loans", result);

@@ -167,7 +167,7 @@ public partial class MainActivity:Activity
     void TabStudentExit(Action refresh)
     {
         if(TabAllowsAction("vouchers","إضافة"))ActionButton("خروج تلميذ",()=>TabPickRecord("students","اختيار التلميذ",student=>{
-            DataRecord draft=TabRow(("studentId",TabId(student)),("student",Display(student)),("date",DateTime.Today.ToString("yyyy-MM-dd")),("time",DateTime.Now.ToString("HH:mm")),("status","خارج المؤسسة"));
+            DataRecord draft=TabRow(("studentId",TabId(student)),("student",Display(student)),("date",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),("time",DateTime.Now.ToString("HH:mm")),("status","خارج المؤسسة"));
             // The student-exit relation is created only after the exit record is saved, because it
             // needs created.Id.
             EditRecord("student-exits",draft,TabRowDefinition("student-exits"),created=>{Store.AddRelation(student.Id,created.Id,"student-exit",0,"","");refresh();});

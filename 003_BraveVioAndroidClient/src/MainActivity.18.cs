@@ -47,7 +47,7 @@ public partial class MainActivity : Activity
   var programme=records.FirstOrDefault(row=>(row["parentId"]==session["parentId"]||row["parentId"]==session["groupId"])&&(string.IsNullOrWhiteSpace(row["time"])||row["time"]==session["time"]))?.Clone()??session.Clone();
   programme["date"]=session["date"];programme["time"]=session["time"];programme["room"]=session["room"];programme["teacher"]=session["teacher"];
   // DayOfWeek starts at Sunday = 0, which matches the order of this array.
-  if(DateTime.TryParse(session["date"],out var sessionDate))programme["day"]=new[]{"الأحد","الاثنين","الثلاثاء","الأربعاء","الخميس","الجمعة","السبت"}[(int)sessionDate.DayOfWeek];
+  if(DateTime.TryParse(session["date"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var sessionDate))programme["day"]=new[]{"الأحد","الاثنين","الثلاثاء","الأربعاء","الخميس","الجمعة","السبت"}[(int)sessionDate.DayOfWeek];
   return programme;
  }
  private sealed class TabAnalysisState
@@ -98,7 +98,7 @@ public partial class MainActivity : Activity
      return activity.Rows($"sessions:{scope}").Where(row=>InPeriod(row)).ToList().Select(session=>{
       var programme=records.FirstOrDefault(row=>(row["parentId"]==session["parentId"]||row["parentId"]==session["groupId"])&&(string.IsNullOrWhiteSpace(row["time"])||row["time"]==session["time"]))?.Clone()??session.Clone();
       programme["date"]=session["date"];programme["time"]=session["time"];programme["room"]=session["room"];programme["teacher"]=session["teacher"];
-      if(DateTime.TryParse(session["date"],out var sessionDate))programme["day"]=new[]{"الأحد","الاثنين","الثلاثاء","الأربعاء","الخميس","الجمعة","السبت"}[(int)sessionDate.DayOfWeek];
+      if(DateTime.TryParse(session["date"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var sessionDate))programme["day"]=new[]{"الأحد","الاثنين","الثلاثاء","الأربعاء","الخميس","الجمعة","السبت"}[(int)sessionDate.DayOfWeek];
       return programme;
      }).ToList();
     }
@@ -128,7 +128,7 @@ public partial class MainActivity : Activity
   /// <summary>
   /// With no period, only rows dated on the reference day count.
   /// </summary>
-  internal bool IsReferenceDay(DataRecord row)=>InPeriod(row)&&(fromDate.HasValue||toDate.HasValue||reportYear.HasValue||row["date"]==reference.ToString("yyyy-MM-dd"));
+  internal bool IsReferenceDay(DataRecord row)=>InPeriod(row)&&(fromDate.HasValue||toDate.HasValue||reportYear.HasValue||row["date"]==reference.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
   internal DataRecord StudentRow(DataRecord student)=>TabRow(("code",student["code"]),("name",activity.Display(student)),("school",student["school"]),("groups",TabGroupKeys.Sum(key=>activity.TabRelated(student,"student-group",key,true).Count).ToString()),("payments",TabMoney(payments.Where(row=>row["studentId"]==TabId(student)).Sum(row=>TabNumber(row["amount"])))),("status",student["status"]));
   internal IEnumerable<DataRecord> GroupRows(string key)=>Rows(key).Where(IsActiveGroup).Select(group=>TabRow(("name",activity.Display(group)),("type",ModuleCatalog.Find(key).TitleAr),("teacher",group["teacher"]),("students",activity.TabRelated(group,"student-group","students",false).Count.ToString()),("sessions",activity.TabScoped("sessions:"+key,group).Count(row=>InPeriod(row)).ToString()),("status",group["status"])));
   internal bool IsActiveGroup(DataRecord group)=>!hasPeriod||activeGroupIds.Contains(TabId(group))||InPeriod(group,"start");
@@ -144,7 +144,7 @@ public partial class MainActivity : Activity
    // Choosing a year fills in the full year range. Reselecting the current year leaves edited
    // dates untouched.
    year.ItemSelected+=(_,_)=>{if(year.SelectedItemPosition>0&&yearOptions[year.SelectedItemPosition]!=yearValue){from.Text=yearOptions[year.SelectedItemPosition]+"-01-01";to.Text=yearOptions[year.SelectedItemPosition]+"-12-31";}};
-   if(fromDate.HasValue||toDate.HasValue||reportYear.HasValue)activity.Text($"الفترة: {(fromDate.HasValue?fromDate.Value.ToString("yyyy-MM-dd"):"البداية")} إلى {(toDate.HasValue?toDate.Value.ToString("yyyy-MM-dd"):"النهاية")}{(reportYear.HasValue?" • السنة "+reportYear:"")}");
+   if(fromDate.HasValue||toDate.HasValue||reportYear.HasValue)activity.Text($"الفترة: {(fromDate.HasValue?fromDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture):"البداية")} إلى {(toDate.HasValue?toDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture):"النهاية")}{(reportYear.HasValue?" • السنة "+reportYear:"")}");
    if(index is 0 or 1&&estimatedCostLines>0)activity.Text($"{estimatedCostLines} بنود بيع قديمة تستخدم سعر الشراء الحالي لغياب تكلفة محفوظة وقت البيع؛ الربح لهذه البنود تقديري.");
    if(index is 0 or 1&&missingCostLines>0)activity.Text($"لا تتوفر تكلفة شراء لـ{missingCostLines} بنود؛ لا يمكن اعتماد الربح قبل استكمال تكلفتها.");
    // An empty field is allowed and means an open bound. A non-empty field must be exactly

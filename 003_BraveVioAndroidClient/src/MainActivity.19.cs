@@ -41,7 +41,7 @@ public partial class MainActivity : Activity {
                 if(record.Id>0&&ModuleCatalog.Find(dataModule)is not null) ActionButton("فتح الملف",()=>{if(editable) ShowRecord(dataModule,record);else ShowReadOnlyRecord(fields,record);},section); if(rowButtons is not null){var old=Body;Body=section;try{rowButtons(record);}finally{Body=old;}} } if(filtered.Count==0) Text("لا توجد سجلات مطابقة في هذا النطاق.",host); if(page>0) ActionButton("السابق",()=>{page--;draw();},host); if(page+1<pages) ActionButton("التالي",()=>{page++;draw();},host); };
         // Any search change resets to the first page before redrawing.
         search.TextChanged+=(_,_)=>{page=0;draw();}; draw();
-        if(allowAdd&&TabAllowsAction(permissionModule,"إضافة")) ActionButton("إضافة",()=>{var created=TabRow(("date",DateTime.Today.ToString("yyyy-MM-dd")));
+        if(allowAdd&&TabAllowsAction(permissionModule,"إضافة")) ActionButton("إضافة",()=>{var created=TabRow(("date",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
             // A new child record is linked to the parent with keys chosen by permissionModule:
             // students, then teachers or employees, then anything else treated as a group.
             if(parent is not null){created["parentId"]=TabId(parent);if(permissionModule=="students"){created["studentId"]=TabId(parent);created["student"]=Display(parent);}else if(permissionModule is"teachers"or"employees"){created["personId"]=TabId(parent);created["person"]=Display(parent);}else{created["groupId"]=TabId(parent);created["group"]=Display(parent);created["teacher"]=parent["teacher"];}};

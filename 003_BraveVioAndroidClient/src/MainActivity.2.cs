@@ -181,7 +181,7 @@ ActionButton("إنشاء نسخة احتياطية كاملة",()=>
 {
     var temp=System.IO.Path.Combine(CacheDir!.AbsolutePath,"backup-"+Guid.NewGuid().ToString("N")+".rsbackup");
     Store.CreateBackup(temp);
-    CreateDocument("application/zip","school-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".rsbackup",stream=>
+    CreateDocument("application/zip","school-"+DateTime.Now.ToString("yyyyMMdd-HHmm", System.Globalization.CultureInfo.InvariantCulture)+".rsbackup",stream=>
     {
         using var source=System.IO.File.OpenRead(temp);source.CopyTo(stream);
     });
@@ -315,7 +315,7 @@ for(int i=0;i<blueprint.Tabs.Count;i++)
                 {
                     _backupRunning=true;
                     var folder=System.IO.Path.Combine(Store.DataDirectory,"Backups");System.IO.Directory.CreateDirectory(folder);
-                    var path=System.IO.Path.Combine(folder,"AUTO-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".rsbackup");
+                    var path=System.IO.Path.Combine(folder,"AUTO-"+DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture)+".rsbackup");
                     // The store is captured so that the backup and timestamp go to the same store
                     // even if Store changes during the await.
                     var backupStore=Store;

@@ -138,11 +138,11 @@ public partial class MainActivity : Activity
         Body.AddView(dayBox);
         // The join day defaults to the day of the student's registration date. If that date does
         // not parse, it defaults to 1.
-        var day = Input("يوم الانضمام (1–31)", DateTime.TryParse(student["registrationDate"], out var registered) ? registered.Day.ToString() : "1", "number", dayBox);
+        var day = Input("يوم الانضمام (1–31)", DateTime.TryParse(student["registrationDate"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var registered) ? registered.Day.ToString() : "1", "number", dayBox);
         dayBox.Visibility = target.ModuleKey == "monthly-groups" ? ViewStates.Visible : ViewStates.Gone;
         if (target.ModuleKey == "monthly-groups")
             Text("إلى يوم 7: كامل؛ إلى 15: 75%؛ إلى 21: 50%؛ بعده: 25%. يطرح المدفوع سابقاً.");
-        var date = Input("تاريخ الدفع YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
+        var date = Input("تاريخ الدفع YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "date");
         var note = Input("ملاحظة", "", "multiline");
         var summary = Text("");
         // Gives the amount for the current UI state. It is 0 for a non-payable period or an exempt

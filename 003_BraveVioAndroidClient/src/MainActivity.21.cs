@@ -80,7 +80,7 @@ public partial class MainActivity : Activity
         var fee = Input("رسوم التسجيل", Store.Data.Settings.GetValueOrDefault("registrationFee", "500"), "number");
         var discount = Input("التخفيض", "0", "number");
         // The store keeps the setting as an empty text until one is chosen; empty means today.
-        string today = Store.Data.Settings.GetValueOrDefault("registrationDate") is { Length: > 0 } setDate ? setDate : DateTime.Today.ToString("yyyy-MM-dd");
+        string today = Store.Data.Settings.GetValueOrDefault("registrationDate") is { Length: > 0 } setDate ? setDate : DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         var date = Input("تاريخ التسجيل YYYY-MM-DD", today, "date");
         var summary = Text("");
         // The preview clamps the net at 0 for display only; the confirm button enforces a positive
@@ -129,7 +129,7 @@ public partial class MainActivity : Activity
                     var currentStudent = Store.GetRecords("students").FirstOrDefault(s => s.Id == student.Id)
                         ?? throw new InvalidOperationException("ملف التلميذ غير موجود.");
                     result = RegistrationWorkflow.Create(Store, currentStudent, choice.group, choice.moduleKey, amount, deducted,
-                        registrationDate.ToString("yyyy-MM-dd"), UserName, "تطبيق أندرويد");
+                        registrationDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), UserName, "تطبيق أندرويد");
                     // A registration without a payment, or whose paymentStatus is not "مدفوع", is
                     // treated as a failure; throwing inside the commit keeps it from being saved
                     // half-done.
@@ -197,7 +197,7 @@ public partial class MainActivity : Activity
 
     void RecordSalary(DataRecord employee, decimal salary)
     {
-        var month = Input("شهر الراتب YYYY-MM", DateTime.Today.ToString("yyyy-MM"), "text");
+        var month = Input("شهر الراتب YYYY-MM", DateTime.Today.ToString("yyyy-MM", CultureInfo.InvariantCulture), "text");
         var summary = Text("");
         decimal PaidForMonth(string key)
         {

@@ -233,7 +233,7 @@ public partial class MainActivity : Activity
                 await owner.cbj.RunOnlineAtomicAsync(Save);
                 // The list is filtered by today's date string, so it must use the same yyyy-MM-dd
                 // format the record was saved with.
-                owner.cbj.ShowRows("حضور اليوم", "access-control", owner.cbj.Rows("access-control").Where((DataRecord row) => row["date"] == DateTime.Today.ToString("yyyy-MM-dd")), false);
+                owner.cbj.ShowRows("حضور اليوم", "access-control", owner.cbj.Rows("access-control").Where((DataRecord row) => row["date"] == DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), false);
             }
             catch (Exception ex)
             {
@@ -296,8 +296,8 @@ public partial class MainActivity : Activity
         {
             DataRecord dataRecord = new DataRecord();
             dataRecord["file"] = path;
-            dataRecord["name"] = "صورة " + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-            dataRecord["date"] = DateTime.Today.ToString("yyyy-MM-dd");
+            dataRecord["name"] = "صورة " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+            dataRecord["date"] = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             dataRecord["ownerUser"] = ccb.UserName;
             // The full list is copied, appended to and written back, so the module's stored list
             // is replaced as a whole.

@@ -45,7 +45,7 @@ public partial class MainActivity:Activity
   decimal previous=Store.GetRelated(session.Id,"extra-session-teacher-payment","teachers:دفعات إضافية",true).Where(p=>p["status"].StartsWith("مدفوع",StringComparison.OrdinalIgnoreCase)).Sum(p=>FinancialWorkflow.Number(p["amount"]));
   Text("أجور سابقة لهذه الحصة: "+TabMoney(previous),null);
   Text("هذه دفعة مستقلة متفق عليها للحصة الإضافية. لا تغيّر تعريفة أجر الأفواج أو الراتب الثابت.",null);
-  var amount=Input("أجر الحصة الإضافية المتفق عليه","","number",null);var date=Input("تاريخ الصرف YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd"),"date",null);var note=Input("بيان الدفعة","","multiline",null);
+  var amount=Input("أجر الحصة الإضافية المتفق عليه","","number",null);var date=Input("تاريخ الصرف YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),"date",null);var note=Input("بيان الدفعة","","multiline",null);
   ActionButton("صرف أجر الحصة الإضافية",()=>
   {
    if(!WfAmount(amount.Text,out var value,false)||!WfDate(date.Text,out var paidDate))return;
@@ -64,7 +64,7 @@ public partial class MainActivity:Activity
       // and plural forms.
       if(current["status"].Contains("ملغ",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("لا يقبل الصرف لحصة ملغاة.");
       WfSalaryBox(value);
-      payment=AndroidBusinessOnlineWorkflow.PostExtraTeacherPayroll(Store,current,value,paidDate.ToString("yyyy-MM-dd"),note.Text??"",UserName);
+      payment=AndroidBusinessOnlineWorkflow.PostExtraTeacherPayroll(Store,current,value,paidDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),note.Text??"",UserName);
       Audit("دفع أستاذ حصة إضافية","teachers:دفعات إضافية",current["teacher"]+" • "+TabMoney(value));
      }))return;
      // Reached only when the commit succeeded, so the payment was assigned inside the committed
@@ -82,7 +82,7 @@ public partial class MainActivity:Activity
   // select.
   if(categories.Count==0){Text("أنشئ مصدر/مخرج مال نشطاً لهذا الاتجاه في إعدادات الصناديق.",null);return;}
   var category=Choices("مصدر / مخرج المال",categories.Select(c=>c["name"]).ToList(),null);
-  var amount=Input("المبلغ","","number",null);var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd"),"date",null);var reference=Input("المرجع","","text",null);var reason=Input("سبب / بيان العملية","","multiline",null);
+  var amount=Input("المبلغ","","number",null);var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),"date",null);var reference=Input("المرجع","","text",null);var reason=Input("سبب / بيان العملية","","multiline",null);
   ActionButton("حفظ واعتماد "+type,()=>
   {
    if(!WfAmount(amount.Text,out var value,false)||!WfDate(date.Text,out var operationDate))return;
@@ -106,7 +106,7 @@ public partial class MainActivity:Activity
       }
       // The amount is stored with invariant culture and up to two decimals, so 1250.5 is saved as
       // "1250.5" whatever the phone's locale.
-      var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd");row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";row["categoryKey"]=selected["code"];row["category"]=selected["name"];
+      var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";row["categoryKey"]=selected["code"];row["category"]=selected["name"];
       movement=CashboxOnlineWorkflow.PostMovement(Store,row,current.Id,type,UserName);
       Audit(type,"cashbox-movements",$"{Display(box)} • {TabMoney(value)} • {selected["name"]}");
      }))return;
@@ -121,7 +121,7 @@ public partial class MainActivity:Activity
  {
   if(targets.Count==0){Text("لا توجد وجهة تحويل مسموحة لهذا الصندوق.",null);return;}
   var target=Choices("إلى صندوق",targets.Select(Display).ToList(),null);
-  var amount=Input("مبلغ التحويل","","number",null);var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd"),"date",null);var reference=Input("المرجع","","text",null);var reason=Input("بيان التحويل","","multiline",null);
+  var amount=Input("مبلغ التحويل","","number",null);var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),"date",null);var reference=Input("المرجع","","text",null);var reason=Input("بيان التحويل","","multiline",null);
   ActionButton("تأكيد التحويل",()=>
   {
    if(!WfAmount(amount.Text,out var value,false)||!WfDate(date.Text,out var operationDate))return;
@@ -142,7 +142,7 @@ public partial class MainActivity:Activity
       // The balance is checked inside the commit against the fresh source row, not the one shown
       // when the form opened.
       if(WfBoxBalance(from)<value)throw new InvalidOperationException("رصيد الصندوق المصدر غير كافٍ.");
-      var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd");row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";
+      var row=new DataRecord();row["date"]=operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);row["amount"]=value.ToString("0.##",CultureInfo.InvariantCulture);row["reference"]=reference.Text??"";row["reason"]=reason.Text??"";
       transfer=CashboxOnlineWorkflow.PostTransfer(Store,row,from.Id,to.Id,UserName);
       Audit("تحويل بين الصناديق","cashbox-transfers",$"{Display(from)} ← {Display(to)} • {TabMoney(value)}");
      }))return;
@@ -174,7 +174,7 @@ public partial class MainActivity:Activity
  internal void GroupSessionForm(DataRecord group,List<DataRecord> rooms,string moduleKey)
  {
   Text("الأستاذ: "+group["teacher"]+"\nتوليد التاريخ يعتمد على البرنامج المعتمد للفوج ويمنع المستقبل. توليد حصة ينشئ الحضور المرتبط بها.",null);
-  var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd"),"date",null);
+  var date=Input("التاريخ YYYY-MM-DD",DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),"date",null);
   // Falls back to 16:00 when the group has no stored time.
   var time=Input("الوقت HH:MM",string.IsNullOrWhiteSpace(group["time"])?"16:00":group["time"],"text",null);
   var room=Choices("القاعة",new[]{"بدون قاعة"}.Concat(rooms.Select(Display)).ToList(),null);

@@ -356,7 +356,7 @@ public partial class MainActivity : Activity
                 try
                 {
                     var bytes = await Store.Online!.DownloadServerBackupAsync();
-                    CreateDocument("application/zip", "fentatro-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".rsbackup",
+                    CreateDocument("application/zip", "fentatro-" + DateTime.Now.ToString("yyyyMMdd-HHmm", System.Globalization.CultureInfo.InvariantCulture) + ".rsbackup",
                         stream => stream.Write(bytes));
                 }
                 catch (Exception error) { Alert(error.Message); }
@@ -459,7 +459,7 @@ public partial class MainActivity : Activity
             var title = Input("بيان المصروف", original?["title"] ?? "");
             var type = Input("نوع المصروف", original?["type"] ?? "");
             var amount = Input("المبلغ", original?["amount"] ?? "", "number");
-            var date = Input("التاريخ YYYY-MM-DD", original?["date"] ?? DateTime.Today.ToString("yyyy-MM-dd"), "date");
+            var date = Input("التاريخ YYYY-MM-DD", original?["date"] ?? DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "date");
             var reference = Input("مرجع المصروف", original?["reference"] ?? "");
             var note = Input("ملاحظات", original?["note"] ?? "", "multiline");
             ActionButton("اعتماد المصروف وترحيل الصرف", () =>
@@ -478,7 +478,7 @@ public partial class MainActivity : Activity
                             var record = original?.Clone() ?? new DataRecord();
                             record["title"] = title.Text.Trim(); record["type"] = type.Text?.Trim() ?? "";
                             record["amount"] = value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-                            record["date"] = operationDate.ToString("yyyy-MM-dd");
+                            record["date"] = operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                             record["reference"] = reference.Text?.Trim() ?? ""; record["note"] = note.Text?.Trim() ?? "";
                             result = SecondaryWorkflowService.PostExpense(Store, record, chosenBox["code"], UserName);
                             Audit(original is null ? "صرف مصروف" : "تعديل مصروف وصرفه", "charges", $"{result!["title"]} • {TabMoney(value)}");
@@ -502,7 +502,7 @@ public partial class MainActivity : Activity
             if (!OpBoxesAvailable(boxes)) return;
             var box = Choices(repayment ? "صندوق الوارد" : "صندوق الخارج", boxes.Select(b => $"{Display(b)} • {TabMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
             var amount = Input("المبلغ", "", "number");
-            var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
+            var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "date");
             var reference = Input("المرجع");
             var note = Input("ملاحظات", "", "multiline");
             ActionButton($"تنفيذ {caption}", () =>
@@ -517,7 +517,7 @@ public partial class MainActivity : Activity
                         if (!await WfCommitAsync(() =>
                         {
                             OpRequire("credits", caption);
-                            result = SecondaryWorkflowService.PostCredit(Store, credit, repayment, value, operationDate.ToString("yyyy-MM-dd"), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
+                            result = SecondaryWorkflowService.PostCredit(Store, credit, repayment, value, operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
                             Audit(caption, "credit-operations", $"{Display(credit)} • {TabMoney(value)}");
                         })) return;
                         ShowRecord("credit-operations", result!);
@@ -539,7 +539,7 @@ public partial class MainActivity : Activity
             if (!OpBoxesAvailable(boxes)) return;
             var box = Choices(outgoing ? "الصندوق الخارج" : "الصندوق الوارد", boxes.Select(b => $"{Display(b)} • {TabMoney(SecondaryWorkflowService.BoxBalance(Store, b))}").ToList());
             var amount = Input("المبلغ", "", "number");
-            var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
+            var date = Input("التاريخ YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "date");
             var reference = Input("المرجع");
             var note = Input("ملاحظات", "", "multiline");
             ActionButton("تسجيل الدفعة وتصحيح الرصيد", () =>
@@ -554,7 +554,7 @@ public partial class MainActivity : Activity
                         if (!await WfCommitAsync(() =>
                         {
                             OpRequire(module, "إضافة دفعة");
-                            result = SecondaryWorkflowService.PostDocumentPayment(Store, module, document, value, operationDate.ToString("yyyy-MM-dd"), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
+                            result = SecondaryWorkflowService.PostDocumentPayment(Store, module, document, value, operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), $"{reference.Text?.Trim()} {note.Text?.Trim()}".Trim(), chosenBox["code"], UserName);
                             Audit("دفعة مستند", module, $"{Display(document)} • {TabMoney(value)}");
                         })) return;
                         ShowRecord("document-payments:" + module, result!);
@@ -579,7 +579,7 @@ public partial class MainActivity : Activity
                     ActionButton("إرجاع هذه النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                     {
                         OpRequire("library", "إرجاع");
-                        SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, Math.Max(1, (int)FinancialWorkflow.Number(copy.Text))), DateTime.Today.ToString("yyyy-MM-dd"));
+                        SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, Math.Max(1, (int)FinancialWorkflow.Number(copy.Text))), DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                         Audit("إرجاع نسخة", "library", Display(book));
                     })));
                 }, true);
@@ -591,7 +591,7 @@ public partial class MainActivity : Activity
                 ActionButton("إرجاع النسخة", () => Confirm("إرجاع هذه النسخة؟", () => OpRun(() =>
                 {
                     OpRequire("library", "إرجاع");
-                    SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, copy.SelectedItemPosition + 1), DateTime.Today.ToString("yyyy-MM-dd"));
+                    SecondaryWorkflowService.ReturnBook(Store, OpenLoan(book, copy.SelectedItemPosition + 1), DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                     Audit("إرجاع نسخة", "library", Display(book));
                 })));
             }, true);
@@ -602,11 +602,11 @@ public partial class MainActivity : Activity
             Screen("تسليم إعارة", () =>
             {
                 var copy = Choices("النسخة", Enumerable.Range(1, Math.Max(1, (int)FinancialWorkflow.Number(book["quantity"]))).Select(value => "النسخة " + value).ToList());
-                var start = Input("بداية الإعارة YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
+                var start = Input("بداية الإعارة YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "date");
                 ActionButton("تسجيل الإعارة", () =>
                 {
                     if (!WfDate(start.Text, out var operationDate)) return;
-                    Confirm("إعارة «" + Display(book) + "» إلى " + Display(student) + "؟", () => { try { OpRun(() => { OpRequire("library", "إعارة"); SecondaryWorkflowService.LoanBook(Store, book, student, operationDate.ToString("yyyy-MM-dd"), operationDate.AddDays(Math.Clamp((int)FinancialWorkflow.Number(Store.Data.Settings.GetValueOrDefault("libraryLoanDays", "15")), 1, 3650)).ToString("yyyy-MM-dd"), "النسخة " + (copy.SelectedItemPosition + 1)); Audit("إعارة كتاب", "library", Display(book) + " إلى " + Display(student)); }); Alert("سُجلت الإعارة."); Back(); } catch (Exception error) { Alert(error.Message); } });
+                    Confirm("إعارة «" + Display(book) + "» إلى " + Display(student) + "؟", () => { try { OpRun(() => { OpRequire("library", "إعارة"); SecondaryWorkflowService.LoanBook(Store, book, student, operationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), operationDate.AddDays(Math.Clamp((int)FinancialWorkflow.Number(Store.Data.Settings.GetValueOrDefault("libraryLoanDays", "15")), 1, 3650)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "النسخة " + (copy.SelectedItemPosition + 1)); Audit("إعارة كتاب", "library", Display(book) + " إلى " + Display(student)); }); Alert("سُجلت الإعارة."); Back(); } catch (Exception error) { Alert(error.Message); } });
                 });
             }, true);
         });

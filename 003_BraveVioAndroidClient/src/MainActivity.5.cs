@@ -32,7 +32,7 @@ public partial class MainActivity : Activity
         {
             Text("المخزون الحالي: " + article["quantity"] + "\nتكلفة الوحدة: " + article["buyPrice"] + " دج");
             var quantity = Input("الكمية المفقودة / التالفة", original?["quantity"] ?? "", "number");
-            var date = Input("التاريخ YYYY-MM-DD", original?["date"] ?? DateTime.Today.ToString("yyyy-MM-dd"), "date");
+            var date = Input("التاريخ YYYY-MM-DD", original?["date"] ?? DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "date");
             var reason = Input("سبب الخسارة", original?["reason"] ?? "", "multiline");
             ActionButton("اعتماد الخسارة وتحديث المخزون", () =>
             {
@@ -60,7 +60,7 @@ public partial class MainActivity : Activity
                             // "0.##" keeps at most two decimals and drops trailing zeros: 3
                             // becomes "3", 2.5 becomes "2.5", and 1.234 becomes "1.23".
                             data["quantity"] = count.ToString("0.##", CultureInfo.InvariantCulture);
-                            data["date"] = operationDate.ToString("yyyy-MM-dd");
+                            data["date"] = operationDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                             data["reason"] = reason.Text?.Trim() ?? "";
                             data["responsible"] = UserName;
                             result = SecondaryWorkflowService.PostLoss(Store, article, data);
@@ -97,7 +97,7 @@ public partial class MainActivity : Activity
             // entry's own name is used.
             var title = Input("اسم الفوج / الدورة", string.IsNullOrWhiteSpace(group["requested"]) ? group["name"] : group["requested"], "text");
             var teacher = Choices("الأستاذ", teachers.Select(Display).ToList());
-            var start = Input("تاريخ البداية YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd"), "date");
+            var start = Input("تاريخ البداية YYYY-MM-DD", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "date");
             var fee = Input("تعريفة التلميذ", group["fee"], "number");
             ActionButton("إطلاق الفوج وربط تلاميذ الانتظار", () =>
             {
@@ -118,7 +118,7 @@ public partial class MainActivity : Activity
                             // aborts the launch.
                             OpRequire("waiting-list", "إطلاق الفوج");
                             OpRequire(module, "إضافة");
-                            result = SecondaryWorkflowService.LaunchWaitingGroup(Store, group, module, title.Text?.Trim() ?? "", selectedTeacher, startDate.ToString("yyyy-MM-dd"), tariff);
+                            result = SecondaryWorkflowService.LaunchWaitingGroup(Store, group, module, title.Text?.Trim() ?? "", selectedTeacher, startDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), tariff);
                             Audit("إطلاق فوج الانتظار", "waiting-list", Display(group) + " ← " + Display(result!));
                             return;
                         })) return;

@@ -104,7 +104,7 @@ public partial class MainActivity : Activity
             Text($"التلاميذ: {Rows("students").Count} — الأساتذة: {Rows("teachers").Count}");
             // The date is formatted to match the stored yyyy-MM-dd strings, which are compared as
             // exact text.
-            var today = DateTime.Today.ToString ("yyyy-MM-dd");
+            var today = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             Text($"حصص اليوم: {TabGroupKeys.SelectMany(key => Rows("sessions:" + key)).Count(row => row["date"] == today)}");
             Text($"الدفعات غير الملغاة اليوم: {Rows("student-payments").Where(row => row["date"] == today && !TabCancelled(row)).Sum(row => TabNumber(row["amount"])):N2} دج");
             ActionButton("اختيار تلميذ", () => TabPickRecord("students", "اختيار تلميذ", person => ShowTab("reception", person, 1)));

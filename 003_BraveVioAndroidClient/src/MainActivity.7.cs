@@ -533,7 +533,7 @@ cashboxSafetyLayout!.Visibility = gateExplanation.Visibility = gateStatus.Visibi
                     if (!TabAllowsAction("sms", "إضافة تلميذ")) return;
                     ActionButton("إضافة مستلم من التلاميذ", () => TabPickRecord("students", "اختيار تلميذ", student =>
                     {
-                        var row = TabRow(("date", DateTime.Today.ToString("yyyy-MM-dd")), ("studentId", TabId(student)), ("recipient", Display(student)), ("phone", student["phone"]), ("status", "في صندوق التصدير المحلي"));
+                        var row = TabRow(("date", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)), ("studentId", TabId(student)), ("recipient", Display(student)), ("phone", student["phone"]), ("status", "في صندوق التصدير المحلي"));
                         EditRecord("sms", row, TabRowDefinition("sms"), _ => refresh());
                     }), null);
                 }, null);

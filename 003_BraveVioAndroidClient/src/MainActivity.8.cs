@@ -148,7 +148,7 @@ public partial class MainActivity : Activity
         {
             // The backup file is created before its record is written. Id "0" saves the record as
             // a new row.
-            ActionButton("إنشاء نسخة", () => { Database.CreateBackup(); Database.Save("backups", new DataRecord { ["id"]="0" , ["label"]="نسخة تلقائية "+DateTime.Now.ToString("yyyy-MM-dd HH:mm"), ["createdAt"]=DateTime.Now.ToString("O"), ["note"]="احتياطي يومي"}); });
+            ActionButton("إنشاء نسخة", () => { Database.CreateBackup(); Database.Save("backups", new DataRecord { ["id"]="0" , ["label"]="نسخة تلقائية "+DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture), ["createdAt"]=DateTime.Now.ToString("O"), ["note"]="احتياطي يومي"}); });
             foreach (var b in Rows("backups")) Text(b["label"] + " • " + Display("backups", "createdAt", b));
         }, true);
 #else

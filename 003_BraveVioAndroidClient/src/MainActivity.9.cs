@@ -31,7 +31,7 @@ public partial class MainActivity : global::Android.App.Activity
     {
         // A saved demo scenario date replaces today. When the setting is missing or does not
         // parse, the real current date is used.
-        DateTime demoReferenceDate = DateTime.TryParse(Store.Data.Settings.GetValueOrDefault("demoScenarioDate"), out DateTime savedDemoDate) ? savedDemoDate : DateTime.Today;
+        DateTime demoReferenceDate = DateTime.TryParse(Store.Data.Settings.GetValueOrDefault("demoScenarioDate"), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime savedDemoDate) ? savedDemoDate : DateTime.Today;
 
         // Only the first tab, with no period given at all, defaults to a date range. The other
         // tabs, or any explicit input, keep whatever range was passed, and that range may be
@@ -39,10 +39,10 @@ public partial class MainActivity : global::Android.App.Activity
         if (index == 0 && fromValue.Length == 0 && toValue.Length == 0 && yearValue.Length == 0)
         {
             // يمكن تغيير شهر التحليل للاطلاع على الفترات القديمة، لكن الفتح العادي يعرض الشهر الجاري حتى نهايته.
-            fromValue = new DateTime(demoReferenceDate.Year, demoReferenceDate.Month, 1).ToString("yyyy-MM-dd");
+            fromValue = new DateTime(demoReferenceDate.Year, demoReferenceDate.Month, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // Last day of the month: the first day, plus one month, minus one day. For 2024-02
             // this gives 2024-02-29.
-            toValue = new DateTime(demoReferenceDate.Year, demoReferenceDate.Month, 1).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd");
+            toValue = new DateTime(demoReferenceDate.Year, demoReferenceDate.Month, 1).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
         // The date inputs must be exact yyyy-MM-dd in the invariant culture. Anything else becomes
         // null and does not count as a period.
@@ -136,13 +136,13 @@ public partial class MainActivity : global::Android.App.Activity
                     DateTime day = reference.AddDays(step - 6);
                     // Matching compares date strings exactly, so a movement date stored in any
                     // other format never lands on a day.
-                    IEnumerable<DataRecord> dayMovements = movements.Where(row => row["date"] == day.ToString("yyyy-MM-dd"));
+                    IEnumerable<DataRecord> dayMovements = movements.Where(row => row["date"] == day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                     // Tab 4 sums student payments per day. Tab 3 gives net cash per day, deposits
                     // minus withdrawals.
                     decimal amount = index == 4
-                        ? payments.Where(row => row["date"] == day.ToString("yyyy-MM-dd")).Sum(row => TabNumber(row["amount"]))
+                        ? payments.Where(row => row["date"] == day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Sum(row => TabNumber(row["amount"]))
                         : dayMovements.Where(row => row["type"] == "إيداع").Sum(row => TabNumber(row["amount"])) - dayMovements.Where(row => row["type"] == "صرف").Sum(row => TabNumber(row["amount"]));
-                    rowsData.Add((day.ToString("yyyy-MM-dd"), amount));
+                    rowsData.Add((day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), amount));
                 }
             }
             rows = rowsData.Select(item => TabRow(("source", item.Source), ("amount", TabMoney(item.Amount)))).ToList();

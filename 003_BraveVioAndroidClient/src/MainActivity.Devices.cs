@@ -20,7 +20,7 @@ public partial class MainActivity
         var csv = new StringBuilder();
         csv.AppendLine(string.Join(',', fields.Select(f => qq(f.Label))));
         foreach (var row in rows) csv.AppendLine(string.Join(',', fields.Select(f => qq(row[f.Key]))));
-        CreateDocument("text/csv", definition.Key.Replace(':', '-') + "-" + DateTime.Today.ToString("yyyyMMdd") + ".csv", stream =>
+        CreateDocument("text/csv", definition.Key.Replace(':', '-') + "-" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".csv", stream =>
         {
             // The UTF-8 preamble (BOM) goes before the text so spreadsheet programs read the
             // Arabic labels and values as UTF-8.
@@ -47,7 +47,7 @@ public partial class MainActivity
             html.Append("<img style='width:25mm;max-height:25mm;object-fit:contain' src='data:image/png;base64,")
                 .Append(Convert.ToBase64String(File.ReadAllBytes(logoPath))).Append("'>");
         html.Append("<h1>").Append(E(Store.Data.Settings.GetValueOrDefault("schoolName", "تسيير المدارس"))).Append("</h1>")
-            .Append("<h2>").Append(E(title)).Append("</h2><p>").Append(E(DateTime.Today.ToString("yyyy-MM-dd"))).Append("</p><table><thead><tr>");
+            .Append("<h2>").Append(E(title)).Append("</h2><p>").Append(E(DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))).Append("</p><table><thead><tr>");
         if (receipt) html.Append("<th>البيان</th><th>التفاصيل</th>"); else foreach (var f in fields) html.Append("<th>").Append(E(f.Label)).Append("</th>");
         html.Append("</tr></thead><tbody>");
         foreach (var record in rows)
@@ -230,13 +230,13 @@ public partial class MainActivity
     {
         var student = ResolveStudent(record);
         if (student is null) { PickRecord("students", ShowExit); return; }
-        var values = new DataRecord { ["studentId"] = student.Id.ToString(), ["student"] = Display(student), ["date"] = DateTime.Today.ToString("yyyy-MM-dd"), ["time"] = DateTime.Now.ToString("HH:mm") };
+        var values = new DataRecord { ["studentId"] = student.Id.ToString(), ["student"] = Display(student), ["date"] = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), ["time"] = DateTime.Now.ToString("HH:mm") };
         EditRecord("student-exits", values, new ModuleDefinition("student-exits", "إذن خروج", "", "", "", "", "", [new("date", "التاريخ", "date"), new("time", "وقت الخروج", "text"), new("reason", "السبب", "text"), new("authorizedBy", "المصرّح", "text"), new("note", "ملاحظات", "text")]), saved =>
             PrintRecords("إذن خروج", RowDefinition("student-exits", [saved]), [saved]));
     }
     private void AddReminder(string module, DataRecord record)
     {
-        var values = new DataRecord { ["parentId"] = record.Id.ToString(), ["person"] = Display(record), ["date"] = DateTime.Today.ToString("yyyy-MM-dd") };
+        var values = new DataRecord { ["parentId"] = record.Id.ToString(), ["person"] = Display(record), ["date"] = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) };
         EditRecord("payment-reminders", values, new ModuleDefinition("payment-reminders", "تذكير", "", "", "", "", "", [new("date", "التاريخ", "date"), new("message", "الرسالة", "multiline"), new("status", "الحالة", "text")]), _ => ShowRecord(module, record));
     }
     private void ShowSchedule(string module, DataRecord person)

@@ -200,7 +200,7 @@ public partial class MainActivity : Activity
         if (l.Contains("طباعة")) { PrintRecords(l, RowDefinition(module, [record]), [record]); return; }
         if (l.Contains("تصدير") || l.Contains("جرد")) { ExportRecords(l, RowDefinition(module), Rows(module)); return; }
         if (l.Contains("التأمين")) { var tab = ModuleBlueprints.For("students").Tabs.ToList().IndexOf("التأمين"); ShowTab("students", record, tab); return; }
-        if (l.Contains("اليومية المالية")) { ShowRows("اليومية المالية", "cashbox-movements", Rows("cashbox-movements").Where(r => r["date"] == DateTime.Today.ToString("yyyy-MM-dd")), false); return; }
+        if (l.Contains("اليومية المالية")) { ShowRows("اليومية المالية", "cashbox-movements", Rows("cashbox-movements").Where(r => r["date"] == DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), false); return; }
         if (l.Contains("قائمة المتأخرين")) { ShowDueStudents(); return; }
         if (module == "access-control" && l == "حضور اليوم")
         {
@@ -315,7 +315,7 @@ public partial class MainActivity : Activity
         // reflects the group's state at that moment and not at the moment of saving.
         var current = LearningWorkspaces.RefreshFinancialState(Store, group, Clock.CompactStamp);
         var link = new DataRecord { ["parentId"] = group.Id.ToString() };
-        link["studentJoinDate"] = System.DateTime.Today.ToString("yyyy-MM-dd");
+        link["studentJoinDate"] = System.DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         link["studentLeaveDate"] = StudentAcademicTransferService.openCurriculumEnd;
         link["paused"] = "false";
         link["status"] = LearningModuleKeys.Active;
@@ -507,7 +507,7 @@ public partial class MainActivity : Activity
         if (module == "employees")
         {
             var presenceModule = "employees:الحضور";
-            var value = new DataRecord { ["employeeId"] = record.Id.ToString(), ["employee"] = Display(record), ["person"] = Display(record), ["date"] = DateTime.Today.ToString("yyyy-MM-dd"), ["presence"] = "حاضر" };
+            var value = new DataRecord { ["employeeId"] = record.Id.ToString(), ["employee"] = Display(record), ["person"] = Display(record), ["date"] = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["presence"] = "حاضر" };
             var definition = new ModuleDefinition(presenceModule, "حضور الموظف", "", "", "", "", "", new[]{new FieldDefinition("date", "التاريخ", "date"), new FieldDefinition("time", "وقت الدخول", "text"),
                 new FieldDefinition("outTime", "وقت الخروج", "text"), new FieldDefinition("presence", "الحالة", "text"), new FieldDefinition("note", "الملاحظة", "text")});
             EditRecord(presenceModule, value, definition, ShowPresencePrintDialog);
@@ -521,7 +521,7 @@ public partial class MainActivity : Activity
             ActionButton("تحديد فوج الحصة ضمن البرنامج", () => PickFromRecords("البرنامج", groups.Select(g => g.r), group =>
             {
                 var definition = RowDefinition("sessions:" + group["program"]);
-                var today = DateTime.Today.ToString("yyyy-MM-dd");
+                var today = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 var matching = Rows("sessions:" + group["program"])
                     .Where(r => r["groupId"] == group["programId"]).ToList();
                 // Session choice goes in order: today's session, then the next upcoming one, then

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AndroidHost;
 using BraveVio;
 using Microsoft.Data.Sqlite;
@@ -118,9 +119,18 @@ public sealed class AndroidFinanceTests : AndroidSession
     public void ExpenseIsSpentFromTheChosenBox()
     {
         DemoLogIn();
-        var screen = Do("tap المصاريف", "tap إضافة", "pick 1 صندوق الإدارة", "type 2 أقلام", "type 4 1500", "tap اعتماد المصروف", "tap تأكيد");
+        // A device set to a locale of another calendar still offers and writes the Gregorian date.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+        string screen;
+        try
+        {
+            screen = Do("tap المصاريف", "tap إضافة", "pick 1 صندوق الإدارة", "type 2 أقلام", "type 4 1500", "tap اعتماد المصروف", "tap تأكيد");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Contains("البيان: أقلام", screen);
         var expense = Store.GetRecords("charges").Single(row => row["title"] == "أقلام");
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), expense["date"]);
         Assert.Contains(Store.GetRecords("cashbox-movements"), row => row["type"] == "صرف" && row["amount"] == "1500" && row["cashboxId"] == Box("ADM").Id.ToString() && row["sourceId"] == expense.Id.ToString());
     }
 
