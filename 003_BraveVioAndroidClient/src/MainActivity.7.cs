@@ -169,7 +169,7 @@ public partial class MainActivity
                             row["receiveSources"] = SchoolSchema.PersistStrings(sources);
                         else row["spendingAllowed"] = "نعم";
                         row["spendingAllowed"] = dailyCashbox || spendingAllowed.Checked ? TabFlag(spendingAllowed.Checked) : "لا";
-                        if (!dailyCashbox && separateExpenses.Visibility == ViewStates.Gone)
+                        if (!dailyCashbox && separateExpenses.Visibility == ViewStates.Gone && separateExpenses.Checked)
                             errs.Add("لا يقبل هذا الصندوق إضافة أبواب صرف جديدة.");
                         // A box needs at least one receive source unless it is an independent
                         // ledger that allows spending.
@@ -185,16 +185,15 @@ public partial class MainActivity
                         if (separateExpenses.Visibility == ViewStates.Visible && spendingAllowed.Checked && !expenseUsers.Any())
                             errs.Add("صندوق الصرف الخاص يحتاج إلى مستخدم واحد على الأقل في صلاحيات الصرف.");
                         row["depositUsers"] = SchoolSchema.PersistStrings(dailyCashbox ? checks.Keys : depositUsers);
-                        // When spending is on, or the box is daily, every listed user becomes a
-                        // spender. The separately collected expense users are kept only when
-                        // spending is off.
-                        row["spendUsers"] = SchoolSchema.PersistStrings(dailyCashbox || spendingAllowed.Checked ? checks.Keys : expenseUsers);
+                        // When the box is daily, every listed user becomes a spender. Otherwise the
+                        // separately collected expense users are kept only when spending is on.
+                        row["spendUsers"] = SchoolSchema.PersistStrings(dailyCashbox ? checks.Keys : spendingAllowed.Checked ? expenseUsers : []);
                         foreach (KeyValuePair<string, string> source in dailyCashbox ? CashboxProfiles.DailySourcePermissions : [])
                             row[source.Key] = string.Join(',', checks.Keys);
-                        // An admin with any listed users replaces viewUsers with every listed
-                        // account, checked or not.
+                        // An admin with any listed users replaces viewUsers with the checked
+                        // listed accounts.
                         if (IsAdmin && checks.Count > 0)
-                            row["viewUsers"] = string.Join(',', checks.Keys);
+                            row["viewUsers"] = string.Join(',', checks.Where(pair => pair.Value.Checked).Select(pair => pair.Key));
                         else
                         {
                             // Otherwise the first stored viewer other than "all" is kept and
