@@ -160,7 +160,7 @@ public partial class MainActivity
             for (var index = 0; index < fields.Length; index++) row[fields[index]] = values[index];
             // The date is rewritten as yyyy-MM-dd, so different input date formats give the same
             // stored text and the same signature.
-            row["date"] = moment.ToString("yyyy-MM-dd");
+            row["date"] = moment.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             result.Add(row);
         }
         return result;
