@@ -361,22 +361,24 @@ public partial class MainActivity : Activity
             var destination = groups.FirstOrDefault(r => Display(r).Equals(target.Text, StringComparison.OrdinalIgnoreCase) || r[map["id"]] == target.Text);
             if (destination == null || destination.Id == group.Id) { Alert("حدد فوجًا مختلفًا موجودًا."); return; }
             DataRecord linkRecord = null!;
-            // linkRecord is only set if EditRecord calls back synchronously; otherwise it stays
-            // null and the transfer stops here.
-            EditRecord(LearningWorkspaces.GroupEnrollmentModule, null, null, student => linkRecord = student);
-            if (linkRecord == null) return;
-            var source = LearningWorkspaces.RefreshFinancialState(Store, group, Clock.CompactStamp);
-            var targetState = LearningWorkspaces.RefreshFinancialState(Store, destination, Clock.CompactStamp);
-            // The transfer goes ahead only when neither group has a financial state and the link
-            // is marked as attendance blocked.
-            if (source != null || linkRecord["attendanceBlocked"] != "true" || targetState != null) { Alert("النقل المجاني يتطلب منع التسجيل في كلا الفوجين."); return; }
-            if (StudentAcademicTransferService.StudentIds(Rows("student-groups"), group).Count == 0) { Alert("لا يوجد تلاميذ ناشطون بالفوج."); return; }
-            StudentAcademicTransferService.MoveToTeacherGroup(Store.GetRecords("students"), LearningWorkspaces.WorkspaceModuleFor("groups"), group, destination, linkRecord, Clock.NowFields());
-            Audit("نقل جماعي بين الأفواج", Display(group) + " → " + Display(destination));
-            // The count is taken after the move, from links still pointing at the source group,
-            // and the new link record is excluded.
-            Toast("تم نقل " + Rows("student-groups").Count(r => r.Id != linkRecord.Id && r["parentId"] == group.Id.ToString()) + " تلميذ");
-            ShowRecord(module, Store.GetRecord(group.Id)!);
+            // The transfer continues once EditRecord calls back with the saved link record.
+            EditRecord(LearningWorkspaces.GroupEnrollmentModule, null, null, student =>
+            {
+                linkRecord = student;
+                if (linkRecord == null) return;
+                var source = LearningWorkspaces.RefreshFinancialState(Store, group, Clock.CompactStamp);
+                var targetState = LearningWorkspaces.RefreshFinancialState(Store, destination, Clock.CompactStamp);
+                // The transfer goes ahead only when both groups have a financial state marked as
+                // attendance blocked.
+                if (source == null || source["attendanceBlocked"] != "true" || targetState == null || targetState["attendanceBlocked"] != "true") { Alert("النقل المجاني يتطلب منع التسجيل في كلا الفوجين."); return; }
+                if (StudentAcademicTransferService.StudentIds(Rows("student-groups"), group).Count == 0) { Alert("لا يوجد تلاميذ ناشطون بالفوج."); return; }
+                StudentAcademicTransferService.MoveToTeacherGroup(Store.GetRecords("students"), LearningWorkspaces.WorkspaceModuleFor("groups"), group, destination, linkRecord, Clock.NowFields());
+                Audit("نقل جماعي بين الأفواج", Display(group) + " → " + Display(destination));
+                // The count is taken after the move, from links still pointing at the source group,
+                // and the new link record is excluded.
+                Toast("تم نقل " + Rows("student-groups").Count(r => r.Id != linkRecord.Id && r["parentId"] == group.Id.ToString()) + " تلميذ");
+                ShowRecord(module, Store.GetRecord(group.Id)!);
+            });
         }); }, true);
 #endif
 
