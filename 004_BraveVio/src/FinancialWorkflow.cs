@@ -37,7 +37,8 @@ internal static class FinancialWorkflow
         payment["student"] = WorkspaceUi.Display(student);
         payment["studentId"] = student.Id.ToString(CultureInfo.InvariantCulture);
         payment["date"] = Date(payment["date"]);
-        payment["status"] = string.IsNullOrWhiteSpace(payment["status"]) ? "مدفوع" : payment["status"];
+        payment["status"] = string.IsNullOrWhiteSpace(payment["status"])
+                            || payment["status"] == "معلّق - لا يوجد صندوق تحصيل نشط" ? "مدفوع" : payment["status"];
         payment["kind"] = string.IsNullOrWhiteSpace(payment["kind"]) ? "نقدي" : payment["kind"];
         payment["source"] = sourceLabel;
         var collectorUser = payment["collectorUser"].Trim();
