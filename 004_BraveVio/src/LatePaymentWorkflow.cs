@@ -149,13 +149,14 @@ internal static class LatePaymentWorkflow
         var groups = store.GetRecords(moduleKey);
         // An id match is accepted only when it agrees with the current selection, so a changed
         // selection cannot silently redirect the payment.
-        if (long.TryParse(record["groupId"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) &&
-            groups.FirstOrDefault(item => item.Id == id) is { } byId &&
-            (selectedGroup is null || selectedGroup.Id == byId.Id))
+        var byId = long.TryParse(record["groupId"], NumberStyles.Integer, CultureInfo.InvariantCulture, out var id)
+            ? groups.FirstOrDefault(item => item.Id == id)
+            : null;
+        if (byId is not null && (selectedGroup is null || selectedGroup.Id == byId.Id))
             return byId;
         // The selection is used as a fallback only when the record names no group or names that
         // same group.
-        if (selectedGroup is not null && (string.IsNullOrWhiteSpace(record["group"]) ||
+        if (selectedGroup is not null && byId is null && (string.IsNullOrWhiteSpace(record["group"]) ||
             record["group"].Equals(WorkspaceUi.Display(selectedGroup), StringComparison.OrdinalIgnoreCase)))
             return groups.FirstOrDefault(item => item.Id == selectedGroup.Id);
         return groups.FirstOrDefault(item =>
