@@ -9,7 +9,8 @@ internal static partial class MidYearDemoScenario
         int d = 0;
         var students = store.GetRecords("students").Where(DemoDataSeeder.IsDemo).OrderBy(x => x["code"]).ToList();
         var rotations = store.GetRecords("rotations").Where(DemoDataSeeder.IsDemo).OrderBy(x => x["code"]).ToList();
-        var registrations = store.GetRecords("registrations").Where(DemoDataSeeder.IsDemo).OrderBy(x => x["code"]).ToList();
+        var allRegistrations = store.GetRecords("registrations");
+        var registrations = allRegistrations.Where(DemoDataSeeder.IsDemo).OrderBy(x => x["code"]).ToList();
         var registrationPayments = new List<DataRecord>();
         foreach (var item in registrations.Select((item, i) => (item, i)))
         {
@@ -23,7 +24,7 @@ internal static partial class MidYearDemoScenario
             var s = students[i];
             registrationPayments.Add(R(("code", $"DEMO-REGPAY-{(i + 1):000}"), ("date", r["date"]), ("student", Display(s)), ("studentId", s.Id.ToString(Inv)), ("group", r["group"]), ("amount", r["amount"]), ("kind", "رسوم التسجيل"), ("method", "نقداً"), ("receipt", $"REG-REC-{(i + 1):000}"), ("period", "تسجيل 2025/2026"), ("status", "مدفوع"), ("collectedBy", "سليم بن عمر"), ("collectorName", "سليم بن عمر"), ("collectorUser", "registration")));
         }
-        store.SetRecords("registrations", registrations);
+        store.SetRecords("registrations", allRegistrations);
         d += DemoDataSeeder.Merge(store, "student-payments", registrationPayments);
         // Re-read after Merge so each payment carries its stored Id; relations below need those
         // Ids, not the unsaved objects built above.
