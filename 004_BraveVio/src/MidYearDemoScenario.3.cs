@@ -109,11 +109,11 @@ internal static partial class MidYearDemoScenario
         // back.
         var lateMonthly = monthly.Select((item, index) => index % 5 == 0
             ? R(("code", $"DEMO-LATE-MON-{index + 1:000}"), ("date", Day.AddDays(-20).ToString("yyyy-MM-dd", Inv)), ("groupCode", item["code"]), ("group", item["name"]), ("teacher", item["teacher"]), ("status", "متأخر"), ("revenue", item["revenue"]), ("charges", item["charges"]))
-            : item).ToList();
+            : null).OfType<DataRecord>().ToList();
         // The same applies to formations at every fourth index. Revenue and charges come from
         // price and expenses.
         var lateFormations = formations.Select((item, index) => index % 4 == 0
-            ? R(("code", $"DEMO-LATE-FRM-{index + 1:000}"), ("date", Day.AddDays(-18).ToString("yyyy-MM-dd", Inv)), ("groupCode", item["code"]), ("formation", item["name"]), ("teacher", item["teacher"]), ("status", "متأخرة"), ("revenue", item["price"]), ("charges", item["expenses"]), ("profit", item["profit"])) : item).ToList();
+            ? R(("code", $"DEMO-LATE-FRM-{index + 1:000}"), ("date", Day.AddDays(-18).ToString("yyyy-MM-dd", Inv)), ("groupCode", item["code"]), ("formation", item["name"]), ("teacher", item["teacher"]), ("status", "متأخرة"), ("revenue", item["price"]), ("charges", item["expenses"]), ("profit", item["profit"])) : null).OfType<DataRecord>().ToList();
         created += DemoDataSeeder.Merge(store, "late:monthly-groups", lateMonthly); created += DemoDataSeeder.Merge(store, "late:formations", lateFormations);
         return created;
     }
