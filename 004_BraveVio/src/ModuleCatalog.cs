@@ -30,8 +30,8 @@ public static class ModuleCatalog
     /// category must spell it exactly the same, or they will not group together. Colours are ARGB
     /// hex strings with full alpha, and all modules in a category share one colour. Field kinds
     /// used are text, date, number, bool, phone, multiline and password. The "password" module's
-    /// own password field has no kind, so it falls back to "text", while the "users" password field
-    /// is marked "password".
+    /// password and confirmation fields and the "users" password field
+    /// are marked "password".
     /// </summary>
     public static IReadOnlyList<ModuleDefinition> All { get; } = new List<ModuleDefinition>
     {
@@ -69,7 +69,7 @@ public static class ModuleCatalog
         M("internal-rules","القانون الداخلي","Règlement Interne","النظام","Système","§","#FF006667",F("title","العنوان"),F("condition","النص/الشرط"),F("category","التصنيف"),F("status","الحالة")),
         M("archive","الأرشيف","Archive","النظام","Système","▦","#FF006667",F("date","التاريخ","date"),F("student","التلميذ"),F("type","النوع"),F("reference","المرجع"),F("note","ملاحظات")),
         M("analysis","مركز التحليل","Centre d'analyse","النظام","Système","▥","#FF006667",F("period","الفترة"),F("report","التقرير"),F("value","القيمة","number"),F("note","ملاحظات")),
-        M("password","كلمة المرور","Mot de passe","النظام","Système","●","#FF006667",F("username","المستخدم"),F("password","كلمة المرور"),F("confirmation","التأكيد")),
+        M("password","كلمة المرور","Mot de passe","النظام","Système","●","#FF006667",F("username","المستخدم"),F("password","كلمة المرور","password"),F("confirmation","التأكيد","password")),
         M("users","المستخدمون والصلاحيات","Utilisateurs","النظام","Système","⚙","#FF006667",F("username","اسم المستخدم"),F("password","كلمة المرور","password"),F("displayName","الاسم الظاهر"),F("role","الدور"),F("department","الفرع"),F("phone","الهاتف","phone"),F("active","مفعّل","bool"),F("note","ملاحظات","multiline")),
         M("audit","سجل العمليات","Journal","النظام","Système","≡","#FF006667",F("date","التاريخ","date"),F("time","الوقت"),F("user","المستخدم"),F("action","العملية"),F("module","القسم"),F("details","التفاصيل"))
     };
