@@ -135,10 +135,12 @@ public sealed partial class OnlineCoordinator : IDisposable
         // The request is on disk before it is sent. If the response is lost, recovery can still
         // find out what the server did with it.
         SavePending(pending);
+        var sent = false;
         try
         {
             var result = _transport.SendAsync<OnlineTransactionResult>(
                 HttpMethod.Post, "api/transactions", request).GetAwaiter().GetResult();
+            sent = true;
             ApplyStateSync(result.State);
             // Touched records get the server's committed values, which now hold materialized
             // attachment paths instead of what the caller wrote.
@@ -153,14 +155,14 @@ public sealed partial class OnlineCoordinator : IDisposable
             _committedPending = true;
             _journal.Clear();
         }
-        catch (OnlineApiException)
+        catch (OnlineApiException) when (!sent)
         {
             // The server answered with an error, so the transaction is known to be rejected and
             // nothing is left to replay.
             File.Delete(_pendingPath);
             throw;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException || (sent && ex is OnlineApiException))
         {
             throw new InvalidOperationException(
                 "تعذر تأكيد نتيجة الحفظ من الخادم. احتُفظ بالطلب لاستعادة نتيجته عند عودة الاتصال؛ لا تعِد إدخال العملية.", ex);
