@@ -78,6 +78,7 @@ internal static class Uninstall
    tempCopy,
    "--cleanup "+Process.GetCurrentProcess().Id);
   startInfo.UseShellExecute=false;
+  startInfo.WorkingDirectory=Path.GetTempPath();
   startInfo.CreateNoWindow=true;
   startInfo.WindowStyle=ProcessWindowStyle.Hidden;
   Process.Start(startInfo);
