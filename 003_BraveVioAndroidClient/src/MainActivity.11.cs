@@ -46,12 +46,12 @@ public partial class MainActivity : global::Android.App.Activity
     /// <summary>
     /// HTML-encodes text before it is placed in generated page markup.
     /// </summary>
-    internal static string qo(string value) => WebUtility.HtmlEncode(value);
+    internal static string EscapeHtml(string value) => WebUtility.HtmlEncode(value);
     /// <summary>
     /// Quotes one CSV field: inner double quotes are doubled and CR/LF become spaces so a value
     /// stays on one row, e.g. a"b becomes "a""b".
     /// </summary>
-    internal static string qq(string value) => "\"" + value.Replace("\"", "\"\"").Replace("\r", " ").Replace("\n", " ") + "\"";
+    internal static string QuoteCsv(string value) => "\"" + value.Replace("\"", "\"\"").Replace("\r", " ").Replace("\n", " ") + "\"";
 
     /// <summary>
     /// OnPageFinished can fire more than once for one WebView, so the flag makes the ready callback

@@ -18,8 +18,8 @@ public partial class MainActivity
         // Password and permission data never reach an exported file.
         var fields = definition.Fields.Where(f => f.Key is not ("password" or "permissionTree")).ToList();
         var csv = new StringBuilder();
-        csv.AppendLine(string.Join(',', fields.Select(f => qq(f.Label))));
-        foreach (var row in rows) csv.AppendLine(string.Join(',', fields.Select(f => qq(row[f.Key]))));
+        csv.AppendLine(string.Join(',', fields.Select(f => QuoteCsv(f.Label))));
+        foreach (var row in rows) csv.AppendLine(string.Join(',', fields.Select(f => QuoteCsv(row[f.Key]))));
         CreateDocument("text/csv", definition.Key.Replace(':', '-') + "-" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".csv", stream =>
         {
             // The UTF-8 preamble (BOM) goes before the text so spreadsheet programs read the
@@ -347,7 +347,7 @@ public partial class MainActivity
             // The accent is written into the CSS without encoding, so anything other than
             // "#RRGGBB" falls back to Teal.
             if (!System.Text.RegularExpressions.Regex.IsMatch(accent, "^#[0-9a-fA-F]{6}$")) accent = Teal;
-            var html = "<html dir='rtl' lang='ar'><meta charset='utf-8'><style>body{font-family:sans-serif}.card{width:85.6mm;min-height:54mm;border:1px solid " + accent + ";padding:4mm;border-radius:3mm}h2{font-size:15px}h3{font-size:18px}</style><div class='card'><h2>" + qo(Store.Data.Settings.GetValueOrDefault("schoolName", "")) + "</h2>" + image + "<h3>" + qo(Display(record)) + "</h3><img style='width:70mm;height:12mm' src='data:image/png;base64," + Convert.ToBase64String(memory.ToArray()) + "'><p>" + qo(code) + (showYear ? " • " + qo(Store.Data.Settings.GetValueOrDefault("academicYear", "")) : "") + "</p></div></html>";
+            var html = "<html dir='rtl' lang='ar'><meta charset='utf-8'><style>body{font-family:sans-serif}.card{width:85.6mm;min-height:54mm;border:1px solid " + accent + ";padding:4mm;border-radius:3mm}h2{font-size:15px}h3{font-size:18px}</style><div class='card'><h2>" + EscapeHtml(Store.Data.Settings.GetValueOrDefault("schoolName", "")) + "</h2>" + image + "<h3>" + EscapeHtml(Display(record)) + "</h3><img style='width:70mm;height:12mm' src='data:image/png;base64," + Convert.ToBase64String(memory.ToArray()) + "'><p>" + EscapeHtml(code) + (showYear ? " • " + EscapeHtml(Store.Data.Settings.GetValueOrDefault("academicYear", "")) : "") + "</p></div></html>";
             PrintHtml("بطاقة " + Display(record), html);
         });
     }, true);

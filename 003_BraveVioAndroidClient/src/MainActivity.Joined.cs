@@ -13,25 +13,25 @@ public partial class MainActivity
     private void ShowGenerateSessions(string module, DataRecord group) =>
         Screen("توليد الحصص • " + Display(group), () => GroupSessionForm(group, Rows("rooms"), module), true);
 
-    /// <summary>The other half of the closure lh (MainActivity.22.cs): the group whose session form is open.</summary>
-    private sealed partial class lh
+    /// <summary>The other half of the closure SessionFormContext (MainActivity.22.cs): the group whose session form is open.</summary>
+    private sealed partial class SessionFormContext
     {
-        public MainActivity bzi = null!;
+        public MainActivity activity = null!;
         public DataRecord group = null!;
         public string moduleKey = "";
         public List<DataRecord> rooms = [];
-        public Action? bzk;
+        public Action? cachedShowGroup;
     }
 
-    private lh SessionFormOwner(DataRecord group, List<DataRecord> rooms, string moduleKey) => new() { bzi = this, group = group, moduleKey = moduleKey, rooms = rooms };
-    private li SessionFormInputs(DataRecord group, List<DataRecord> rooms, string moduleKey, EditText date, EditText time, Spinner room) =>
-        new() { date = date, time = time, room = room, bzq = SessionFormOwner(group, rooms, moduleKey) };
-    private bool IsGroupRoom(DataRecord group, DataRecord room) => SessionFormOwner(group, [], "").bzn(room);
+    private SessionFormContext SessionFormOwner(DataRecord group, List<DataRecord> rooms, string moduleKey) => new() { activity = this, group = group, moduleKey = moduleKey, rooms = rooms };
+    private SessionFormFields SessionFormInputs(DataRecord group, List<DataRecord> rooms, string moduleKey, EditText date, EditText time, Spinner room) =>
+        new() { date = date, time = time, room = room, owner = SessionFormOwner(group, rooms, moduleKey) };
+    private bool IsGroupRoom(DataRecord group, DataRecord room) => SessionFormOwner(group, [], "").MatchesGroupRoom(room);
     private void GenerateGroupSession(DataRecord group, List<DataRecord> rooms, string moduleKey, EditText date, EditText time, Spinner room) =>
-        SessionFormInputs(group, rooms, moduleKey, date, time, room).bzr();
+        SessionFormInputs(group, rooms, moduleKey, date, time, room).GenerateSession();
     private void GenerateGroupDate(DataRecord group, List<DataRecord> rooms, string moduleKey, EditText date, EditText time, Spinner room) =>
-        SessionFormInputs(group, rooms, moduleKey, date, time, room).bzs();
-    private void CancelGroupSessionForm(DataRecord group, List<DataRecord> rooms, string moduleKey) => SessionFormOwner(group, rooms, moduleKey).bzp();
+        SessionFormInputs(group, rooms, moduleKey, date, time, room).GenerateDate();
+    private void CancelGroupSessionForm(DataRecord group, List<DataRecord> rooms, string moduleKey) => SessionFormOwner(group, rooms, moduleKey).CancelForm();
 
     /// <summary>A line of text that the user can touch.</summary>
     internal TextView Text(string text, Action click, LinearLayout? parent = null)
