@@ -537,16 +537,16 @@ internal static class SystemWorkspaces
             var box = new PasswordBox { Height = 38, Margin = new Thickness(10, 5, 10, 5) }; Grid.SetColumn(box, 1); pair.Children.Add(box);
             Grid.SetRow(pair, row); form.Children.Add(pair); return box;
         }
-        var old = Box("كلمة المرور الحالية", 1); var new1 = Box("كلمة المرور الجديدة", 2); var new2 = Box("تأكيد كلمة المرور", 3);
+        var currentPasswordBox = Box("كلمة المرور الحالية", 1); var newPasswordBox = Box("كلمة المرور الجديدة", 2); var confirmPasswordBox = Box("تأكيد كلمة المرور", 3);
         async void Save(object? a, RoutedEventArgs b)
         {
             if (store.Online != null)
             {
-                if (new1.Password.Length < 12 || new1.Password != new2.Password) { OnlineMessageBox.Show(owner, "اكتب كلمة مرور جديدة من 12 حرفاً على الأقل وتحقق من التأكيد.", "تنبيه"); return; }
+                if (newPasswordBox.Password.Length < 12 || newPasswordBox.Password != confirmPasswordBox.Password) { OnlineMessageBox.Show(owner, "اكتب كلمة مرور جديدة من 12 حرفاً على الأقل وتحقق من التأكيد.", "تنبيه"); return; }
                 try
                 {
-                    await store.Online.ChangePasswordAsync(old.Password, new1.Password);
-                    old.Clear(); new1.Clear(); new2.Clear();
+                    await store.Online.ChangePasswordAsync(currentPasswordBox.Password, newPasswordBox.Password);
+                    currentPasswordBox.Clear(); newPasswordBox.Clear(); confirmPasswordBox.Clear();
                     if (owner is MainWindow main) main.FinishCentralLogout();
                     OnlineMessageBox.Show(owner, "تم تغيير كلمة المرور في الخادم.", "تم");
                 }
@@ -557,11 +557,11 @@ internal static class SystemWorkspaces
             var users = store.GetRecords("users");
             var row = users.FirstOrDefault(record=>record["username"].Equals(currentUser,StringComparison.OrdinalIgnoreCase));
             var expected = isDefault ? store.Data.Settings["defaultPassword"] : row?["password"] ?? string.Empty;
-            if (old.Password != expected) { OnlineMessageBox.Show(owner, "كلمة المرور الحالية غير صحيحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            if (new1.Password.Length < 4 || new1.Password != new2.Password) { OnlineMessageBox.Show(owner, "تحقق من كلمة المرور الجديدة والتأكيد (4 أحرف على الأقل).", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            if (isDefault) { store.Data.Settings["defaultPassword"] = new1.Password; store.Save(); }
-            else if (row != null) { row["password"] = new1.Password; store.SetRecords("users", users); }
-            audit("تغيير كلمة المرور", "الحساب المحلي"); old.Clear(); new1.Clear(); new2.Clear(); OnlineMessageBox.Show(owner, "تم تغيير كلمة المرور محليا.", "تم");
+            if (currentPasswordBox.Password != expected) { OnlineMessageBox.Show(owner, "كلمة المرور الحالية غير صحيحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            if (newPasswordBox.Password.Length < 4 || newPasswordBox.Password != confirmPasswordBox.Password) { OnlineMessageBox.Show(owner, "تحقق من كلمة المرور الجديدة والتأكيد (4 أحرف على الأقل).", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            if (isDefault) { store.Data.Settings["defaultPassword"] = newPasswordBox.Password; store.Save(); }
+            else if (row != null) { row["password"] = newPasswordBox.Password; store.SetRecords("users", users); }
+            audit("تغيير كلمة المرور", "الحساب المحلي"); currentPasswordBox.Clear(); newPasswordBox.Clear(); confirmPasswordBox.Clear(); OnlineMessageBox.Show(owner, "تم تغيير كلمة المرور محليا.", "تم");
         }
         var button = WorkspaceUi.ActionButton("✓ حفظ في الخادم", module.Color, Save, 150); Grid.SetRow(button, 4); button.HorizontalAlignment = HorizontalAlignment.Left; form.Children.Add(button);
         return WorkspaceUi.Card(form, new Thickness(0), Brushes.White);
