@@ -49,7 +49,7 @@ internal static class AndroidBusinessOnlineWorkflow
         // Existing documents get total and remaining recomputed from their saved lines. For
         // example, lines of 100 and 50 with a discount of 30 give a total of 120, and paid 130
         // gives remaining 0 because it is clamped at zero.
-        if(old!=null){decimal gross=store.GetRecords("lines:"+module).Where(r=>r["parentId"]==target.Id.ToString()).Sum(r=>Number(r["total"]));decimal disc=Number(target["discount"]);if(disc>gross)throw new InvalidOperationException("التخفيض أكبر من مجموع البنود.");target["total"]=Money(gross-disc);target["remaining"]=Money(Math.Max(0,gross-disc-Number(target["paid"])));}
+        if(old!=null){decimal gross=store.GetRecords("lines:"+module).Where(r=>r["parentId"]==target.Id.ToString()).Sum(r=>Number(r["total"]));decimal discount=Number(target["discount"]);if(discount>gross)throw new InvalidOperationException("التخفيض أكبر من مجموع البنود.");target["total"]=Money(gross-discount);target["remaining"]=Money(Math.Max(0,gross-discount-Number(target["paid"])));}
         if(old==null){target["total"]="0";target["paid"]="0";target["remaining"]="0";target["status"]="غير مدفوع";all.Insert(0,target);}
         else all[all.IndexOf(old)]=target;
         store.SetRecords(module,all);
@@ -68,7 +68,7 @@ internal static class AndroidBusinessOnlineWorkflow
         // Gross already includes the new line, so the discount check below is made against the
         // total as it will be after this line is added.
         var lines=store.GetRecords("lines:"+module);decimal gross=lines.Where(r=>r["parentId"]==d.Id.ToString()).Sum(r=>Number(r["total"]))+quantity*unitPrice;
-        decimal disc=Number(d["discount"]);if(disc<0||disc>gross)throw new InvalidOperationException("التخفيض غير صالح.");
+        decimal discount=Number(d["discount"]);if(discount<0||discount>gross)throw new InvalidOperationException("التخفيض غير صالح.");
         // For purchases the cost price is the unit price. The caller's costPrice is kept only on
         // sale lines.
         var row=new DataRecord{["parentId"]=d.Id.ToString(),["articleId"]=a.Id.ToString(),["article"]=WorkspaceUi.Display(a),["quantity"]=Money(quantity),["price"]=Money(unitPrice),["costPrice"]=Money(module=="sales"?costPrice:unitPrice),["total"]=Money(quantity*unitPrice),["note"]=note};
@@ -76,7 +76,7 @@ internal static class AndroidBusinessOnlineWorkflow
         // Purchases add to stock and sales subtract from it. Selling 3 from 10 leaves 7, and the
         // check above stops a sale from going below zero.
         a["quantity"]=Money(available+(module=="purchases"?quantity:-quantity));store.SetRecords("articles",articles);
-        d["total"]=Money(gross-disc);d["remaining"]=Money(Math.Max(0,gross-disc-Number(d["paid"])));store.SetRecords(module,docs);
+        d["total"]=Money(gross-discount);d["remaining"]=Money(Math.Max(0,gross-discount-Number(d["paid"])));store.SetRecords(module,docs);
         store.AddRelation(d.Id,row.Id,"document-line",quantity*unitPrice);store.AddRelation(a.Id,row.Id,module=="purchases"?"article-purchase-line":"article-sale-line",quantity*unitPrice);
         return row;
     }

@@ -67,12 +67,12 @@ internal static partial class MidYearDemoScenario
                 var batch = m == 0 ? $"DEMO-GPAY-{(index + 1):000}" : $"DEMO-GPAY-{(index + 1):000}-{(m + 1):00}";
                 // Payment day runs from 5 to 22 depending on the student index, so it is always a
                 // valid day in every month.
-                var ms = new DateTime(int.Parse(months[m][..4], Inv), int.Parse(months[m][5..], Inv), 5 + (index % 18));
+                var paymentDate = new DateTime(int.Parse(months[m][..4], Inv), int.Parse(months[m][5..], Inv), 5 + (index % 18));
                 var roundLabel = $"الجولة {(m + 1)}";
                 var status = partial ? "دفع جزئي" : "مدفوع";
                 var payReceipt = $"REC-{(index + 1):000}-{(m + 1):00}";
-                rotationPayments.Add(R(("code", batch), ("parentId", rotation.Id.ToString(Inv)), ("studentId", student.Id.ToString(Inv)), ("date", ms.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("group", Display(rotation)), ("amount", amount.ToString("0.##", Inv)), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status)));
-                studentPayments.Add(R(("code", receipt), ("date", ms.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("studentId", student.Id.ToString(Inv)), ("group", Display(rotation)), ("groupId", rotation.Id.ToString(Inv)), ("kind", "دفع فوج"), ("amount", amount.ToString("0.##", Inv)), ("method", "نقداً"), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status), ("collectedBy", "سليم بن عمر"), ("collectorName", "سليم بن عمر"), ("collectorUser", "registration")));
+                rotationPayments.Add(R(("code", batch), ("parentId", rotation.Id.ToString(Inv)), ("studentId", student.Id.ToString(Inv)), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("group", Display(rotation)), ("amount", amount.ToString("0.##", Inv)), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status)));
+                studentPayments.Add(R(("code", receipt), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("studentId", student.Id.ToString(Inv)), ("group", Display(rotation)), ("groupId", rotation.Id.ToString(Inv)), ("kind", "دفع فوج"), ("amount", amount.ToString("0.##", Inv)), ("method", "نقداً"), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status), ("collectedBy", "سليم بن عمر"), ("collectorName", "سليم بن عمر"), ("collectorUser", "registration")));
             }
         }
         d += DemoDataSeeder.Merge(store, "group-payments:rotations", rotationPayments);

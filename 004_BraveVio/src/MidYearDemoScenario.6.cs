@@ -106,23 +106,23 @@ internal static partial class MidYearDemoScenario
             foreach (var record in store.GetRecords(key).Where(DemoDataSeeder.IsDemo))
                 if (long.TryParse(record["parentId"], out var employeeId)) store.AddRelation(employeeId, record.Id, "employees-detail", 0M, record["status"]);
         var rotations = store.GetRecords("rotations").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
-        // Gi is the rotation's position and Si is the student's position inside that rotation.
+        // RotationIndex is the rotation's position and StudentIndex is the student's position inside that rotation.
         // Both feed the codes and dates below.
-        var extras = new List<(DataRecord Rot, DataRecord Student, int Gi, int Si, string Code, string Date, decimal Fee)>();
-        foreach (var (rot, gi) in rotations.Select((item, index) => (item, index)))
-            foreach (var (student, si) in store.GetRelated(rot.Id, "student-group", "students").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).Take(gi % 2 + 1).Select((item, index) => (item, index)))
-                extras.Add((rot, student, gi, si, $"DEMO-ROTEXTRA-{gi + 1:000}-{si + 1:00}", Day.AddDays(-(gi + si + 1)).ToString("yyyy-MM-dd", Inv), 400 + si * 100));
+        var extras = new List<(DataRecord Rotation, DataRecord Student, int RotationIndex, int StudentIndex, string Code, string Date, decimal Fee)>();
+        foreach (var (rotation, rotationIndex) in rotations.Select((item, index) => (item, index)))
+            foreach (var (student, studentIndex) in store.GetRelated(rotation.Id, "student-group", "students").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).Take(rotationIndex % 2 + 1).Select((item, index) => (item, index)))
+                extras.Add((rotation, student, rotationIndex, studentIndex, $"DEMO-ROTEXTRA-{rotationIndex + 1:000}-{studentIndex + 1:00}", Day.AddDays(-(rotationIndex + studentIndex + 1)).ToString("yyyy-MM-dd", Inv), 400 + studentIndex * 100));
         var supplemental = extras.Select(spec => R(
             ("code", spec.Code),
-            ("name", "حصة إضافية " + Display(spec.Rot) + " — " + Display(spec.Student)),
+            ("name", "حصة إضافية " + Display(spec.Rotation) + " — " + Display(spec.Student)),
             ("date", spec.Date),
             ("student", Display(spec.Student)),
             ("studentId", spec.Student.Id.ToString(Inv)),
             ("studentCode", spec.Student["code"]),
-            ("sourceGroup", Display(spec.Rot)),
-            ("sourceGroupId", spec.Rot.Id.ToString(Inv)),
-            ("teacher", spec.Rot["teacher"]),
-            ("subject", spec.Rot["module"]),
+            ("sourceGroup", Display(spec.Rotation)),
+            ("sourceGroupId", spec.Rotation.Id.ToString(Inv)),
+            ("teacher", spec.Rotation["teacher"]),
+            ("subject", spec.Rotation["module"]),
             ("fee", spec.Fee.ToString(Inv)),
             ("amount", spec.Fee.ToString(Inv)),
             ("teacherFee", Math.Round(spec.Fee * 0.55M).ToString(Inv)),
@@ -142,16 +142,16 @@ internal static partial class MidYearDemoScenario
             // used for ordinary groups.
             store.AddRelation(spec.Student.Id, session.Id, "student-group", 0M, "حاضر", "حصة إضافية مثبتة");
             // The group link carries the fee as an unpaid amount dated on the session day.
-            store.AddRelation(spec.Rot.Id, session.Id, "group-extra-session", spec.Fee, "غير مسدد", spec.Date);
+            store.AddRelation(spec.Rotation.Id, session.Id, "group-extra-session", spec.Fee, "غير مسدد", spec.Date);
             return R(
-                ("code", $"DEMO-ROTEXLATE-{spec.Gi + 1:000}-{spec.Si + 1:00}"),
-                ("parentId", spec.Rot.Id.ToString(Inv)),
-                ("groupId", spec.Rot.Id.ToString(Inv)),
+                ("code", $"DEMO-ROTEXLATE-{spec.RotationIndex + 1:000}-{spec.StudentIndex + 1:00}"),
+                ("parentId", spec.Rotation.Id.ToString(Inv)),
+                ("groupId", spec.Rotation.Id.ToString(Inv)),
                 ("extraSessionId", session.Id.ToString(Inv)),
                 ("date", spec.Date),
                 ("student", Display(spec.Student)),
                 ("studentId", spec.Student.Id.ToString(Inv)),
-                ("group", Display(spec.Rot)),
+                ("group", Display(spec.Rotation)),
                 ("session", Display(session)),
                 ("teacher", session["teacher"]),
                 ("tariff", spec.Fee.ToString(Inv)),
