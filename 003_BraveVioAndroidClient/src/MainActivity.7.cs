@@ -124,13 +124,13 @@ public partial class MainActivity
                 var checks = TabCashboxChecks("مستخدمون يرون الصندوق", users.Select(u => (u["username"], u["displayName"] + " • " + u["username"])), usersValue);
                 void savePurchaseAccounting()
                 {
-                    const int fn = 11; // cashbox
+                    const int cashboxKind = 11; // cashbox
                     var row = original?.Clone() ?? new DataRecord { SchemaVersion = DataRecord.CurrentSchemaVersion };
                     // Before saving, every stored field is checked for values that look like raw
                     // tokens, so internal codes are reported and never shown to the user as
                     // entered text.
-                    List<string> errs = []; foreach (var k in new[] { "name", "code", "details", "reason", "function", "receiveSources", "spendingAllowed", "depositUsers", "spendUsers", "transferUsers", "defCode", "purchaseId", "saleId", "accountId", "status", "viewUsers" })
-                        if (CashboxProfiles.LooksLikeRawToken((((LabeledField)Fld("office_field_" + k, ((LabeledField)Fld(k, "", "", "text")).Label ?? k, "", "text")).Value) ?? "")) errs.Add((((LabeledField)Fld("office_field_" + k, ((LabeledField)Fld(k, "", "", "text")).Label ?? k, "", "text")).Label ?? k) + ": لا تظهر قيمة مخزنة إلى المستخدم");
+                    List<string> errors = []; foreach (var k in new[] { "name", "code", "details", "reason", "function", "receiveSources", "spendingAllowed", "depositUsers", "spendUsers", "transferUsers", "defCode", "purchaseId", "saleId", "accountId", "status", "viewUsers" })
+                        if (CashboxProfiles.LooksLikeRawToken((((LabeledField)Fld("office_field_" + k, ((LabeledField)Fld(k, "", "", "text")).Label ?? k, "", "text")).Value) ?? "")) errors.Add((((LabeledField)Fld("office_field_" + k, ((LabeledField)Fld(k, "", "", "text")).Label ?? k, "", "text")).Label ?? k) + ": لا تظهر قيمة مخزنة إلى المستخدم");
                     try
                     {
                         const int deposits = 1, spends = 2;
@@ -141,12 +141,12 @@ public partial class MainActivity
                         {
                             row[name] = Value("office_field_" + name, name);
                             if (row[name].Length == 0)
-                                errs.Add((((LabeledField)Fld("office_field_" + name, name, "", "text")).Label ?? name) + ": أدخل قيمة.");
+                                errors.Add((((LabeledField)Fld("office_field_" + name, name, "", "text")).Label ?? name) + ": أدخل قيمة.");
                         }
 
                         var functionValue = CashboxProfiles.NormalizeFunction(profile.Value);
                         if (functionValue is null)
-                            errs.Add("اختر نوع الصندوق.");
+                            errors.Add("اختر نوع الصندوق.");
                         else row["function"] = functionValue;
                         var dailyCashbox = functionValue == CashboxProfiles.DailyFunction;
                         // A daily cashbox always uses the fixed daily sources. Other boxes combine
@@ -163,27 +163,27 @@ public partial class MainActivity
                             sources.Clear();
                             foreach (var manualBox in spendingAllowed.Checked ? new[] { 1L, 2L } : new[] { 1L })
                                 if (SchoolSchema.NormalizeJournal(original).Lines.Any(line => line.Id.Box == manualBox && line.Debit > 0))
-                                    errs.Add("لا يمكن إلغاء القبول من صندوق تحتوي حركاته على عمليات قبول؛ استعمل حركة تسوية بعد مراجعة السجل.");
+                                    errors.Add("لا يمكن إلغاء القبول من صندوق تحتوي حركاته على عمليات قبول؛ استعمل حركة تسوية بعد مراجعة السجل.");
                         }
                         if (!dailyCashbox)
                             row["receiveSources"] = SchoolSchema.PersistStrings(sources);
                         else row["spendingAllowed"] = "نعم";
                         row["spendingAllowed"] = dailyCashbox || spendingAllowed.Checked ? TabFlag(spendingAllowed.Checked) : "لا";
                         if (!dailyCashbox && separateExpenses.Visibility == ViewStates.Gone && separateExpenses.Checked)
-                            errs.Add("لا يقبل هذا الصندوق إضافة أبواب صرف جديدة.");
+                            errors.Add("لا يقبل هذا الصندوق إضافة أبواب صرف جديدة.");
                         // A box needs at least one receive source unless it is an independent
                         // ledger that allows spending.
                         if (!sources.Any() && !(independentChoice == CashboxProfiles.IndependentLedgerFunction && spendingAllowed.Checked))
-                            errs.Add("اختر مصدرًا واحدًا أو أكثر للعمليات التي يستقبلها الصندوق، أو اجعله صندوقًا مستقلاً قابلاً للصرف.");
+                            errors.Add("اختر مصدرًا واحدًا أو أكثر للعمليات التي يستقبلها الصندوق، أو اجعله صندوقًا مستقلاً قابلاً للصرف.");
                         // Deposit users are read only when deposits are allowed and either the
                         // manual rule applies or the deposit summary is visible. Otherwise the
                         // list stays empty.
                         var depositUsers = depositsAllowed && (manual || depositPermissions.Visibility == ViewStates.Visible) ? TabUsers(checks, deposits) : [];
                         var expenseUsers = TabUsers(checks, spends);
                         if (!dailyCashbox && depositsAllowed && manual && !depositUsers.Any())
-                            errs.Add("الصندوق الذي يحتاج إلى إيداع مباشر يجب أن يحدد مستخدمًا واحدًا على الأقل يمكنه عرضه وإيداع المبالغ فيه. الإيداع من التلاميذ وشؤون العمال والأداء الخارجي حساب داخلي لا يحتج إلى خانة قديمة.");
+                            errors.Add("الصندوق الذي يحتاج إلى إيداع مباشر يجب أن يحدد مستخدمًا واحدًا على الأقل يمكنه عرضه وإيداع المبالغ فيه. الإيداع من التلاميذ وشؤون العمال والأداء الخارجي حساب داخلي لا يحتج إلى خانة قديمة.");
                         if (separateExpenses.Visibility == ViewStates.Visible && spendingAllowed.Checked && !expenseUsers.Any())
-                            errs.Add("صندوق الصرف الخاص يحتاج إلى مستخدم واحد على الأقل في صلاحيات الصرف.");
+                            errors.Add("صندوق الصرف الخاص يحتاج إلى مستخدم واحد على الأقل في صلاحيات الصرف.");
                         row["depositUsers"] = SchoolSchema.PersistStrings(dailyCashbox ? checks.Keys : depositUsers);
                         // When the box is daily, every listed user becomes a spender. Otherwise the
                         // separately collected expense users are kept only when spending is on.
@@ -212,13 +212,13 @@ public partial class MainActivity
                         row["cashAccountId"] = accountId.Value;
                         // All validation messages are gathered first and shown once, deduplicated.
                         // Nothing is saved when any check fails.
-                        if (errs.Count > 0) { Alert(string.Join("\r\n", errs.Distinct())); return; }
-                        EnsureKind(row, fn);
+                        if (errors.Count > 0) { Alert(string.Join("\r\n", errors.Distinct())); return; }
+                        EnsureKind(row, cashboxKind);
                         // The record as it was before editing is kept under "cb_<id>" so later
                         // validation can compare against it.
                         if (original?.Id is { } boxId)
-                            validationOriginals[fn == 11 ? "cb_" + boxId : "fs_" + boxId] = original.Clone();
-                        Store.Save(fn, row);
+                            validationOriginals[cashboxKind == 11 ? "cb_" + boxId : "fs_" + boxId] = original.Clone();
+                        Store.Save(cashboxKind, row);
                         // A linked cash account, record kind 3, is created only when none exists
                         // with the same id. Saving again therefore never duplicates it.
                         if (!Store.Data.Records.Any(record => record.Fn == 3 && record.Id == row.Id))
