@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Globalization;
@@ -228,7 +227,7 @@ internal static class SystemWorkspaces
         }
         void Copy(object? a, RoutedEventArgs b)
         {
-            DataRecord? target = users.Selected; if (target == null) return; var source = WorkspaceUi.ChooseRecord(owner, "نسخ صلاحيات مستخدم", users.Records.Where(record => !ReferenceEquals(record, target)).Select(record => ("مستخدم", record))); if (source == null) return; foreach (var key in new[] { "permissions", "alertPermissions", "analysisPermissions", "extraPermissions", "permissionTree" }) target[key] = source[key]; users.Persist("نسخ صلاحيات", WorkspaceUi.Display(source) + " ← " + WorkspaceUi.Display(target)); ((CollectionView)users.Grid.Items).Refresh(); }
+            DataRecord? target = users.Selected; if (target == null) return; var source = WorkspaceUi.ChooseRecord(owner, "نسخ صلاحيات مستخدم", users.Records.Where(record => !ReferenceEquals(record, target)).Select(record => ("مستخدم", record))); if (source == null) return; foreach (var key in new[] { "permissions", "alertPermissions", "analysisPermissions", "extraPermissions", "permissionTree" }) target[key] = source[key]; users.Persist("نسخ صلاحيات", WorkspaceUi.Display(source) + " ← " + WorkspaceUi.Display(target)); users.Grid.Items.Refresh(); }
         users.AddAction("نسخ الصلاحيات", "#FF59636F", Copy, 160);
         users.SelectionChanged += BindSelected; TabControl permissionTabs = new TabControl { FlowDirection = FlowDirection.RightToLeft }; permissionTabs.Items.Add(new TabItem { Header = "الوحدات والتبويبات والأوامر", Content = generalTree.View }); permissionTabs.Items.Add(new TabItem { Header = "التنبيهات: القسم والبند", Content = alertsTree.View }); permissionTabs.Items.Add(new TabItem { Header = "مركز التحليل: التقرير", Content = reportsTree.View }); permissionTabs.Items.Add(new TabItem { Header = "الصلاحيات الإضافية", Content = extrasTree.View }); Grid.SetRow(permissionTabs, 1); right.Children.Add(permissionTabs); var save = WorkspaceUi.ActionButton("حفظ الصلاحيات", module.Color, Save, 160); save.HorizontalAlignment = HorizontalAlignment.Left; Grid.SetRow(save, 2); right.Children.Add(save);
         var card = WorkspaceUi.Card(right, new Thickness(14, 0, 0, 0)); Grid.SetColumn(card, 1); grid.Children.Add(card); return grid;
@@ -384,7 +383,7 @@ internal static class SystemWorkspaces
         loans.AddAction("↕ ضبط الدخول/الخروج", "#FF4D9D78", (_,_)=>{if(loans.Selected==null)return;if(SecondaryWorkflowService.IsReturned(loans.Selected)){OnlineMessageBox.Show(owner,"أُرجع هذا الكتاب بالفعل. استخدم إضافة إعارة لتسجيل خروج جديد.","المكتبة");return;}SecondaryWorkflowService.ReturnBook(store,loans.Selected,DateTime.Today.ToString("yyyy-MM-dd"));loans.Reload();books.Reload();},120);
         loans.AddAction("× حذف", "#FFD9534F", (_,_)=>{var loan=loans.Selected;if(loan==null)return;if(!SecondaryWorkflowService.IsReturned(loan))SecondaryWorkflowService.ReturnBook(store,loan,DateTime.Today.ToString("yyyy-MM-dd"));if(loans.Delete()){store.RemoveRelationsFor(loan.Id);books.Reload();}},120);
         foreach (var loan in loans.Records.Where(record => record["status"] != "مُرجع" && DateTime.TryParse(record["dueDate"], out var due) && due.Date < DateTime.Today)) loan["status"] = "متأخر";
-        ((CollectionView)loans.Grid.Items).Refresh();
+        loans.Grid.Items.Refresh();
         return tabs;
     }
 

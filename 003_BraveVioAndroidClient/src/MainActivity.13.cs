@@ -155,7 +155,7 @@ public partial class MainActivity : Activity
             {
                 CheckBox box = new CheckBox(this) { Text = new string(' ', depth * 2) + spec.Label, Checked = selected.Contains(spec.Key) };
                 // Children are added right after their parent, indented two spaces per level.
-                controls[spec.Key] = box; ((ViewGroup)Body).AddView(box); add(spec.Children, depth + 1);
+                controls[spec.Key] = box; Body.AddView(box); add(spec.Children, depth + 1);
             }
         }
         add(PermissionCatalog.General(), 0); add(PermissionCatalog.Analysis(), 0); add(PermissionCatalog.Alerts(), 0); add(PermissionCatalog.Extras(), 0);
@@ -184,7 +184,7 @@ public partial class MainActivity : Activity
                 Dictionary<long, CheckBox> checks = records.ToDictionary(r => r.Id, r => new CheckBox(this) { Text = Display(r) });
                 EditText search = Input("بحث");
                 TextView count = Text("0 سجل محدد");
-                foreach (CheckBox c in checks.Values) { ((ViewGroup)Body).AddView(c); c.CheckedChange += (_, _) => count.Text = checks.Values.Count(box => box.Checked) + " سجل محدد"; }
+                foreach (CheckBox c in checks.Values) { Body.AddView(c); c.CheckedChange += (_, _) => count.Text = checks.Values.Count(box => box.Checked) + " سجل محدد"; }
                 // Filtering only hides boxes; hidden boxes that are checked are still imported.
                 search.TextChanged += (_, _) => { foreach (DataRecord r in records) checks[r.Id].Visibility = r.Contains(search.Text ?? "") ? ViewStates.Visible : ViewStates.Gone; };
                 ActionButton("استيراد المحدد إلى الخادم", async () =>

@@ -125,9 +125,8 @@ internal static partial class MidYearDemoScenario
         var employees = store.GetRecords("employees").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
         var insurances = students.Take(40).Select((student, index) => R(("code", $"DEMO-INS-{index + 1:000}"), ("parentId", student.Id.ToString(Inv)), ("date", Day.AddMonths(-5).ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("expiry", Day.AddMonths(7).ToString("yyyy-MM-dd", Inv)), ("status", "ساري"))).ToList();
         created += DemoDataSeeder.Merge(store, "student-insurance", insurances);
-        // The saved records are read back to obtain their ids. The key is cast to string so the
-        // lookup by formatted code matches.
-        var savedInsurance = store.GetRecords("student-insurance").Where(DemoDataSeeder.IsDemo).ToDictionary(item => (string)item["code"]);
+        // The saved records are read back to obtain their ids.
+        var savedInsurance = store.GetRecords("student-insurance").Where(DemoDataSeeder.IsDemo).ToDictionary(item => item["code"]);
         foreach (var (student, index) in students.Take(40).Select((item, i) => (item, i)))
         {
             var insurance = savedInsurance[$"DEMO-INS-{index + 1:000}"];
@@ -185,7 +184,7 @@ internal static partial class MidYearDemoScenario
         int created = DemoDataSeeder.Merge(store, "reception", reception);
         // Records are keyed by code before linking, and ToDictionary throws on a duplicate code.
         // Visits whose studentId does not parse get no relation.
-        foreach (var item in store.GetRecords("reception").Where(DemoDataSeeder.IsDemo).ToDictionary(item => (string)item["code"]).Values)
+        foreach (var item in store.GetRecords("reception").Where(DemoDataSeeder.IsDemo).ToDictionary(item => item["code"]).Values)
         { if (long.TryParse(item["studentId"], out var studentId)) { store.AddRelation(studentId, item.Id, "student-reception", 0m, item["status"], ""); } }
         var events = new[] { ("اجتماع أولياء تلاميذ الرابعة متوسط", -4, "17:00", "قاعة الاجتماعات", "المدير العام"),
             ("اختبار تجريبي لشهادة التعليم المتوسط", 3, "09:00", "القاعات 1-4", "مسؤول البيداغوجيا"),
