@@ -172,15 +172,9 @@ public partial class MainActivity : Activity
                 });
             }
             SessionFormContext owner = form.owner;
-            string groupFileLabel = "ملف الفوج";
-            Action showGroup;
             // The handler is cached on the owner so repeated result screens reuse the same
             // delegate instance.
-            if ((showGroup = owner.cachedShowGroup) == null)
-            {
-                showGroup = (owner.cachedShowGroup = owner.ShowGroup);
-            }
-            owner.activity.ActionButton(groupFileLabel, showGroup);
+            owner.activity.ActionButton("ملف الفوج", owner.cachedShowGroup ??= owner.ShowGroup);
         }
     }
     private sealed class ManualCheckInPicker

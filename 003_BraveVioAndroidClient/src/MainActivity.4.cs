@@ -166,8 +166,7 @@ public partial class MainActivity : Activity
             var rows = user["permissionTree"].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
             var staged = PermissionRuntime.NormalizeStaged(rows);
             if (staged.Count != rows.Count) { rows = staged; user["permissionTree"] = string.Join("\n", rows); }
-            var current = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissionTree"] = value);
-            _ = current;
+            _ = Input("الصلاحيات کسجل قابل للتعديل", string.Join("\n", rows), onText: value => user["permissionTree"] = value);
             ActionButton("اعتماد الصلاحيات", () => { OpRun(() => { var users = Rows("users"); var target = users.Single(r => r.Id == user.Id); target["permissionTree"] = user["permissionTree"]; var tree = user["permissionTree"].Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(); target["permissions"] = string.Join(',', ModuleCatalog.All.Where(module => HasModuleAccess(tree, module)).Select(module => module.Key)); SaveRows("users", users); Audit("تعديل الصلاحيات", "users", user["username"]); }); done(); Back(); });
             ActionButton("إلغاء", Back);
         }, true);
