@@ -260,7 +260,7 @@ public partial class MainActivity : Activity
         Body.SetPadding(Dp(16), Dp(12), Dp(16), Dp(24));
         scroll.AddView(Body);
         // Height 0 with weight 1 lets the scroll area fill the space below the header.
-        _page.AddView(scroll, new Android.Widget.LinearLayout.LayoutParams(-1, 0, 1));
+        _page.AddView(scroll, new Android.Widget.LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, 0, 1));
         SetContentView(_page);
         // Build errors are shown inline on the page instead of crashing, leaving the header usable
         // to go back.
@@ -272,7 +272,7 @@ public partial class MainActivity : Activity
         var label = new Android.Widget.TextView(this) { Text = text, TextSize = 16 * FontScale, Gravity = Android.Views.GravityFlags.Start };
         label.SetTextColor(Android.Graphics.Color.ParseColor(DarkTheme ? "#F0F5F6" : "#233840"));
         label.SetPadding(0, Dp(5), 0, Dp(7));
-        (parent ?? Body).AddView(label, new Android.Widget.LinearLayout.LayoutParams(-1, -2));
+        (parent ?? Body).AddView(label, new Android.Widget.LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, Android.Views.ViewGroup.LayoutParams.WrapContent));
         return label;
     }
 
@@ -288,7 +288,7 @@ public partial class MainActivity : Activity
             try { action(); }
             catch (Exception exception) { Alert("لم تكتمل العملية: " + exception.Message); }
         };
-        (parent ?? Body).AddView(button, new Android.Widget.LinearLayout.LayoutParams(-1, -2));
+        (parent ?? Body).AddView(button, new Android.Widget.LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, Android.Views.ViewGroup.LayoutParams.WrapContent));
         return button;
     }
 
@@ -325,7 +325,7 @@ public partial class MainActivity : Activity
                 new Android.App.DatePickerDialog(this, (_, args) => input.Text = args.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), current.Year, current.Month - 1, current.Day).Show();
             };
         }
-        target.AddView(input, new Android.Widget.LinearLayout.LayoutParams(-1, -2));
+        target.AddView(input, new Android.Widget.LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, Android.Views.ViewGroup.LayoutParams.WrapContent));
         if (onText is not null) input.TextChanged += (_, _) => onText(input.Text ?? "");
         return input;
     }
@@ -352,7 +352,7 @@ public partial class MainActivity : Activity
         Text(label, target);
         var spinner = new Android.Widget.Spinner(this);
         spinner.Adapter = new Android.Widget.ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleSpinnerDropDownItem, options.ToArray());
-        target.AddView(spinner, new Android.Widget.LinearLayout.LayoutParams(-1, Dp(54)));
+        target.AddView(spinner, new Android.Widget.LinearLayout.LayoutParams(Android.Views.ViewGroup.LayoutParams.MatchParent, Dp(54)));
         return spinner;
     }
 

@@ -333,7 +333,7 @@ public partial class MainActivity
         var barcode = Code39(code);
         var barcodeView = new ImageView(this);
         barcodeView.SetImageBitmap(barcode);
-        Body.AddView(barcodeView, new LinearLayout.LayoutParams(-1, Dp(120)));
+        Body.AddView(barcodeView, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, Dp(120)));
         ActionButton("حفظ الباركود", () => CreateDocument("image/png", code + "-barcode.png", s => barcode.Compress(Android.Graphics.Bitmap.CompressFormat.Png!, 100, s)));
         ActionButton("طباعة البطاقة", () =>
         {
