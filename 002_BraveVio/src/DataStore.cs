@@ -146,7 +146,7 @@ public sealed class DataStore
         var attachmentInstalls = new List<(string Temp, string Target, string? Backup)>();
         var databaseInstalled = false;
         var installedPaths = new List<(string Path, string? Backup)>();
-        var databaseBackup = Path.Combine(rollbackDirectory, "bravevio.db");
+        var databaseBackup = Path.Combine(rollbackDirectory, AppIdentity.DatabaseFileName);
 
         try
         {
@@ -165,7 +165,7 @@ public sealed class DataStore
                         throw new InvalidDataException("لا تُقبل الروابط الرمزية داخل النسخة الاحتياطية.");
                     if (!normalized.Add(name))
                         throw new InvalidDataException("النسخة الاحتياطية تحتوي مسارات مكررة.");
-                    if (name is "bravevio.db" or "oecole-local.db")
+                    if (name is AppIdentity.DatabaseFileName or "oecole-local.db")
                     {
                         if (database is not null)
                             throw new InvalidDataException("النسخة تحتوي أكثر من قاعدة بيانات.");
@@ -257,7 +257,7 @@ public sealed class DataStore
             name.Contains('\0') || name.Split('/').Any(part => part is "." or "..") ||
             name.TrimEnd('/').Split('/').Any(part => part.Length == 0))
             throw new InvalidDataException("مسار غير آمن داخل النسخة الاحتياطية.");
-        if (name is "bravevio.db" or "oecole-local.db" or "metadata.txt")
+        if (name is AppIdentity.DatabaseFileName or "oecole-local.db" or "metadata.txt")
             return name;
         if (AttachmentBackupFolders.Any(folder => name == folder + "/" ||
                 name.StartsWith(folder + "/", StringComparison.Ordinal)))
@@ -429,7 +429,7 @@ public sealed class DataStore
         ArgumentException.ThrowIfNullOrWhiteSpace(dataDirectory);
         _dataDirectory = Path.GetFullPath(dataDirectory);
         Directory.CreateDirectory(_dataDirectory);
-        _databaseFile = Path.Combine(_dataDirectory, "bravevio.db");
+        _databaseFile = Path.Combine(_dataDirectory, AppIdentity.DatabaseFileName);
         var oldDatabase = Path.Combine(_dataDirectory, "oecole-local.db");
         if (!File.Exists(_databaseFile) && File.Exists(oldDatabase)) File.Copy(oldDatabase, _databaseFile);
         _connectionString = new SqliteConnectionStringBuilder
@@ -1167,7 +1167,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value
         {
             using (var archive = ZipFile.Open(temporary, ZipArchiveMode.Create))
             {
-                archive.CreateEntryFromFile(_databaseFile, "bravevio.db", CompressionLevel.Optimal);
+                archive.CreateEntryFromFile(_databaseFile, AppIdentity.DatabaseFileName, CompressionLevel.Optimal);
                 AddAttachmentBackupEntries(archive);
                 var metadata = archive.CreateEntry("metadata.txt", CompressionLevel.Optimal);
                 using var writer = new StreamWriter(metadata.Open());
@@ -1225,7 +1225,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value
         {
             using (var archive = ZipFile.OpenRead(archivePath))
             {
-                var entry = archive.GetEntry("bravevio.db") ?? archive.GetEntry("oecole-local.db")
+                var entry = archive.GetEntry(AppIdentity.DatabaseFileName) ?? archive.GetEntry("oecole-local.db")
                     ?? throw new InvalidDataException("أرشيف السنة غير صالح.");
                 entry.ExtractToFile(temporary, overwrite: true);
             }

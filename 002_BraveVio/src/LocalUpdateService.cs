@@ -21,7 +21,7 @@ public static class LocalUpdateService
             throw new FileNotFoundException("اختر ملف تحديث محلياً أولاً.", packagePath);
 
         var extension = Path.GetExtension(packagePath);
-        if (!extension.Equals(".rsupdate", StringComparison.OrdinalIgnoreCase) &&
+        if (!extension.Equals(AppIdentity.UpdateExtension, StringComparison.OrdinalIgnoreCase) &&
             !extension.Equals(".zip", StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("صيغة الحزمة غير مدعومة. اختر ملف .rsupdate أو .zip صالحاً.");
@@ -42,7 +42,7 @@ public static class LocalUpdateService
                        ?? throw new InvalidDataException("تعذر قراءة بيانات تعريف التحديث.");
         }
 
-        if (!manifest.ProductId.Equals("bravevio-online", StringComparison.OrdinalIgnoreCase))
+        if (!manifest.ProductId.Equals(AppIdentity.ProductId, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("هذه الحزمة مخصصة لبرنامج آخر.");
 
         if (!Version.TryParse(manifest.Version, out var packageVersion))

@@ -80,7 +80,7 @@ internal static class OnlineMessageBox
 internal static class OnlineDesktopSettings
 {
     internal const string DefaultEndpoint = "https://api.school.example";
-    internal static string CacheDirectory => Path.Combine(Environment.GetEnvironmentVariable("MIVABEX_ONLINE_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BraveVioOnline"), "Cache");
+    internal static string CacheDirectory => Path.Combine(Environment.GetEnvironmentVariable("MIVABEX_ONLINE_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppIdentity.DataFolderName), "Cache");
     /// <summary>
     /// connection.json sits beside the Cache folder, in its parent directory.
     /// </summary>

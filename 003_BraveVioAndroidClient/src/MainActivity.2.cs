@@ -383,5 +383,5 @@ ActionButton("اختيار ملف التحديث",()=>
         return apk?.Select(s=>SHA256.HashData(s.ToByteArray())).ToArray()??[];
     }
     private bool HasPreviousLocalSchool()
-    {return System.IO.File.Exists(System.IO.Path.Combine(FilesDir!.AbsolutePath,"school","bravevio.db"));}
+    {return System.IO.File.Exists(System.IO.Path.Combine(FilesDir!.AbsolutePath,"school",AppIdentity.DatabaseFileName));}
 }

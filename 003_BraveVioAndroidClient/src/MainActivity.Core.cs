@@ -21,12 +21,12 @@ public partial class MainActivity : Activity
                 Directory.CreateDirectory(copy);
                 using (var source = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
                 {
-                    DataSource = Path.Combine(original, "bravevio.db"),
+                    DataSource = Path.Combine(original, AppIdentity.DatabaseFileName),
                     Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,
                 }.ToString()))
                 using (var target = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
                 {
-                    DataSource = Path.Combine(copy, "bravevio.db"),
+                    DataSource = Path.Combine(copy, AppIdentity.DatabaseFileName),
                 }.ToString()))
                 {
                     source.Open();
