@@ -5,7 +5,7 @@ namespace BraveVio.AndroidClient;
 
 public partial class MainActivity
 {
-    // From MainActivity.cs. Built copy: MainActivity.23.cs EditNote (saves inside RunOnlineAtomicAsync).
+    // From MainActivity.cs. Built copy: MainActivity.ArchiveImportNotes.cs EditNote (saves inside RunOnlineAtomicAsync).
     private void EditNote(string module, DataRecord record) => Screen("ملاحظة", () =>
     {
         var view = Input("الملاحظة", record["note"], int.MaxValue, true);
@@ -20,7 +20,7 @@ public partial class MainActivity
         });
     }, true);
 
-    // From MainActivity.17.cs. Built copy: MainActivity.4.cs ShowRecord (the general record screen).
+    // From MainActivity.BadgeEditor.cs. Built copy: MainActivity.RecordsAndOnline.cs ShowRecord (the general record screen).
 	private void ShowRecord(string module, DataRecord record)
 	{
 		if (module == "attendance")
@@ -114,7 +114,7 @@ public partial class MainActivity
 		}
 	}
 
-    // From MainActivity.7.cs. Built copy: MainActivity.17.cs ShowBadgeEditor (the full editor, with its form).
+    // From MainActivity.CashboxStockTabs.cs. Built copy: MainActivity.BadgeEditor.cs ShowBadgeEditor (the full editor, with its form).
         void ShowBadgeEditor(DataRecord? original = null)
         {
             var isNew = original is null || original.Id == 0;
@@ -129,7 +129,7 @@ public partial class MainActivity
             ShowBadgeDraft(original, draft);
         }
 
-    // From MainActivity.15.cs. Built copy: MainActivity.cs MarkAttendance (SessionGenerationService.MarkEveryonePresent).
+    // From MainActivity.StudentCashbox.cs. Built copy: MainActivity.cs MarkAttendance (SessionGenerationService.MarkEveryonePresent).
     void MarkEveryonePresent(string module, DataRecord session)
     {
         var actualModule = ModuleCatalog.PairedAttendance(module);

@@ -4,7 +4,7 @@ namespace BraveVio.AndroidClient;
 
 /// <summary>
 /// Members that the screens call and that had no body anywhere, written from their callers. Where a
-/// body existed under another name (the decompiled closures of MainActivity.22.cs), these only point
+/// body existed under another name (the decompiled closures of MainActivity.Closures.cs), these only point
 /// the call at it.
 /// </summary>
 public partial class MainActivity
@@ -13,7 +13,7 @@ public partial class MainActivity
     private void ShowGenerateSessions(string module, DataRecord group) =>
         Screen("توليد الحصص • " + Display(group), () => GroupSessionForm(group, Rows("rooms"), module), true);
 
-    /// <summary>The other half of the closure SessionFormContext (MainActivity.22.cs): the group whose session form is open.</summary>
+    /// <summary>The other half of the closure SessionFormContext (MainActivity.Closures.cs): the group whose session form is open.</summary>
     private sealed partial class SessionFormContext
     {
         public MainActivity activity = null!;

@@ -52,12 +52,12 @@ ActionButton("حفظ الصورة",()=>
 {
 if(_photo is null){Alert("اختر صورة أولًا.");return;}
 var path=System.IO.Path.Combine(Store.DataDirectory,"Photos","scan-"+Guid.NewGuid().ToString("N")+".png");
-// The file is written and listed in the scanner's records (ScannedPhoto, MainActivity.22.cs), and then copied
+// The file is written and listed in the scanner's records (ScannedPhoto, MainActivity.Closures.cs), and then copied
 // to the location the user picks.
 var scan=new ScannedPhoto{activity=this,path=path};scan.SavePhoto();
 CreateDocument("image/png","school-photo.png",scan.WriteTo);
 });
-// The photo goes into the person's file through PersonPhotoAttachment (MainActivity.22.cs): one atomic save of its "photo".
+// The photo goes into the person's file through PersonPhotoAttachment (MainActivity.Closures.cs): one atomic save of its "photo".
 ActionButton("إرفاق بملف تلميذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("students",person=>new PersonPhotoAttachment{activity=this,module="students",person=person}.AttachPhoto());});
 ActionButton("إرفاق بملف أستاذ",()=>{if(_photo is null){Alert("اختر صورة أولًا.");return;}PickRecord("teachers",person=>new PersonPhotoAttachment{activity=this,module="teachers",person=person}.AttachPhoto());});
 ActionButton("مسح الصورة",()=>{_photo=null;_photoView.SetImageBitmap(null);});
