@@ -9,7 +9,6 @@ using AndroidColor = Android.Graphics.Color;
 using ArgumentException = System.ArgumentException;
 using ArgumentNullException = System.ArgumentNullException;
 using ArgumentOutOfRangeException = System.ArgumentOutOfRangeException;
-using DateOnly = System.DateTime;
 using InvalidOperationException = System.InvalidOperationException;
 using NotSupportedException = System.NotSupportedException;
 using StringComparer = System.StringComparer;
@@ -184,7 +183,7 @@ public partial class MainActivity : Activity
 		}, true);
 	}
 
-	private void ShowBadgeDetail(DataRecord badge)
+	private void ShowFingerprintImport(DataRecord badge)
 	{
 		Text(badge["person"] + " • " + badge["badge"]);
 		DataStore expectedStore = Store;

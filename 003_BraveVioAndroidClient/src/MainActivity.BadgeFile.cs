@@ -25,7 +25,7 @@ public partial class MainActivity : Activity
         {
             TabDetails(TabRowDefinition("badges"), current);
             if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("تعديل البطاقة", () => ShowBadgeEditor(current));
-            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => Screen("استيراد ملف بصمة", () => ShowBadgeDetail(current), true));
+            if (IsAdmin || PermissionRuntime.CanCommand("badges", "حفظ وإفراغ F5")) ActionButton("استيراد ملف بصمة", () => Screen("استيراد ملف بصمة", () => ShowFingerprintImport(current), true));
             if (IsAdmin || PermissionRuntime.CanCommand("badges", "طباعة F3") || PermissionRuntime.CanCommand("badges", "طباعة باركود")) ActionButton("معاينة البطاقة والباركود وطباعتهما", () =>
             {
                 // Print from a clone so the name, barcode and photo fields added for the badge

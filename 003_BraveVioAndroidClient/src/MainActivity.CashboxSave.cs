@@ -18,7 +18,7 @@ namespace BraveVio.AndroidClient;
 
 public partial class MainActivity:Activity
 {
-    async void TabSaveCashboxSettings(DataRecord? original,List<(string Id,string Name,string AccountType)> custodians,List<DataRecord> users,string[] functions,TextView name,Spinner owner,Spinner linked,Spinner function,Spinner status,CheckBox spending,TextView notes,CheckBox unrestrictedSources,CheckBox unrestrictedTargets,Dictionary<string,CheckBox> sourceChecks,Dictionary<string,CheckBox> targetChecks,List<(string Source,string Destination,CheckBox Checkbox)> permissions)
+    async void TabSaveCashboxSettings(DataRecord? original,List<(string Id,string Name,string AccountType)> custodians,List<DataRecord> users,string[] functions,TextView name,Spinner custodianChoice,Spinner linked,Spinner function,Spinner status,CheckBox spending,TextView notes,CheckBox unrestrictedSources,CheckBox unrestrictedTargets,Dictionary<string,CheckBox> sourceChecks,Dictionary<string,CheckBox> targetChecks,List<(string Source,string Destination,CheckBox Checkbox)> permissions)
     {
         try
         {
@@ -39,7 +39,7 @@ public partial class MainActivity:Activity
                 Alert("أمين الصندوق مطلوب.");
                 return;
             }
-            (string Id,string Name,string AccountType)chosen=custodians[Math.Max(0,owner.SelectedItemPosition)];
+            (string Id,string Name,string AccountType)chosen=custodians[Math.Max(0,custodianChoice.SelectedItemPosition)];
             // An empty string here stands for "all sources allowed". Otherwise this is the
             // comma-joined keys of the ticked boxes.
             string receive=unrestrictedSources.Checked?"":string.Join(',',sourceChecks.Where(item=>item.Value.Checked).Select(item=>item.Key));

@@ -122,7 +122,7 @@ public partial class MainActivity
                 var accountId = (LabeledField)Fld("accountId", "رقم الحساب المالي", "", "number");
                 var usersValue = snapshot["viewUsers"];
                 var checks = TabCashboxChecks("مستخدمون يرون الصندوق", users.Select(u => (u["username"], u["displayName"] + " • " + u["username"])), usersValue);
-                void savePurchaseAccounting()
+                void saveCashbox()
                 {
                     const int cashboxKind = 11; // cashbox
                     var row = original?.Clone() ?? new DataRecord { SchemaVersion = DataRecord.CurrentSchemaVersion };
@@ -229,10 +229,10 @@ public partial class MainActivity
                     }
                     catch (AppException exception) { Alert(exception.Message); }
                 };
-                if (original is null) ActionButton("حفظ الصندوق", savePurchaseAccounting, false);
-                else RunWhenLocalServerReady(() => { Rows("cashboxes"); ActionButton("حفظ الصندوق", savePurchaseAccounting, false); });
+                if (original is null) ActionButton("حفظ الصندوق", saveCashbox, false);
+                else RunWhenLocalServerReady(() => { Rows("cashboxes"); ActionButton("حفظ الصندوق", saveCashbox, false); });
                 // The item links exist only for saved boxes; a new box has no id to scope them to.
-                var cashboxSettingsHub = TabDestinationHub("cashboxes", savePurchaseAccounting, ("cb_" + original?["id"], "تعديل بنود الصندوق", "gauge", original is null ? null : () => ShowCashboxDepositForm(Rows("cashboxes").First(row => Same(row["id"], original?["id"])))), (original is null ? null : "fs_" + original["id"], "تعديل بنود الأصناف/الأجهزة", "package", original is null ? null : () => ShowOperatingAccountingForm(Rows("operating-sources").First(row => TabId(row) == original["id"]))));
+                var cashboxSettingsHub = TabDestinationHub("cashboxes", saveCashbox, ("cb_" + original?["id"], "تعديل بنود الصندوق", "gauge", original is null ? null : () => ShowCashboxDepositForm(Rows("cashboxes").First(row => Same(row["id"], original?["id"])))), (original is null ? null : "fs_" + original["id"], "تعديل بنود الأصناف/الأجهزة", "package", original is null ? null : () => ShowOperatingAccountingForm(Rows("operating-sources").First(row => TabId(row) == original["id"]))));
                 if (cashboxSettingsHub is not null) Body!.AddView(cashboxSettingsHub);
             }, true);
         }

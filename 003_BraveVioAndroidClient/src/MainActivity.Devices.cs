@@ -243,13 +243,13 @@ public partial class MainActivity
     {
         // Pupils find groups through their relations. Teachers match a group by display name or by
         // id.
-        var groups = (module == "students" ?
+        var programmes = (module == "students" ?
             LearningModules.SelectMany(m => Store.GetRelated(person.Id, "student-group", m, true).Select(g => (Module: m, Group: g))) :
             LearningModules.SelectMany(m => Rows(m).Where(g => g["teacher"] == Display(person) || g["teacherId"] == person.Id.ToString()).Select(g => (Module: m, Group: g))))
             .SelectMany(g => Rows("programmes:" + g.Module)
                 .Where(p => LearningStockWorkspaces.BelongsToGroup(p, g.Group)))
             .ToList();
-        ShowRows("جدول توقيت " + Display(person), "programmes:rotations", groups);
+        ShowRows("جدول توقيت " + Display(person), "programmes:rotations", programmes);
     }
     private void ShowUserPermissions(string module, DataRecord record, bool copy)
     {

@@ -56,14 +56,14 @@ public partial class MainActivity : Activity
                 // saving the same extra session again adds no duplicate.
                 if (!attendance.Any(a => a["studentId"] == studentId.ToString() && a["sessionId"] == record.Id.ToString()))
                 {
-                    DataRecord session = new DataRecord();
-                    session["studentId"] = studentId.ToString(); session["student"] = record["student"]; session["sessionId"] = record.Id.ToString(); session["groupId"] = record.Id.ToString(); session["parentId"] = record.Id.ToString(); session["date"] = record["date"]; session["time"] = record["time"]; session["presence"] = record["presence"];
-                    attendance.Add(session);
+                    DataRecord attendanceRow = new DataRecord();
+                    attendanceRow["studentId"] = studentId.ToString(); attendanceRow["student"] = record["student"]; attendanceRow["sessionId"] = record.Id.ToString(); attendanceRow["groupId"] = record.Id.ToString(); attendanceRow["parentId"] = record.Id.ToString(); attendanceRow["date"] = record["date"]; attendanceRow["time"] = record["time"]; attendanceRow["presence"] = record["presence"];
+                    attendance.Add(attendanceRow);
                     Store.SetRecords("attendance:extra-sessions", attendance);
                     // The new row's Id is read after SetRecords, which the relations expect to be
                     // assigned by then.
-                    Store.AddRelation(record.Id, session.Id, "session-attendance", 0m, "", "");
-                    Store.AddRelation(studentId, session.Id, "student-attendance", 0m, "", "");
+                    Store.AddRelation(record.Id, attendanceRow.Id, "session-attendance", 0m, "", "");
+                    Store.AddRelation(studentId, attendanceRow.Id, "student-attendance", 0m, "", "");
                 }
             }
             Audit(isNew ? "إضافة" : "تعديل", moduleKey, Display(record));

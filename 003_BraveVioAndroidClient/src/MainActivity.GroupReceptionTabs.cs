@@ -42,10 +42,10 @@ public partial class MainActivity : Activity
             // The extra-session late list merges two sources that can hold the same record. Rows
             // are grouped by Id and only the first is kept, so each debt is listed once.
             if (label == "تأخر دفع الحصص الإضافية") scopedRows = TabScoped(module + ":تأخر الحصص الإضافية", group!).Concat(TabScoped("late:" + module + ":extra-sessions", group!)).GroupBy(row => row.Id).Select(rows => rows.First()).ToList();
-            bool hideGroupField = label == "البرنامج" || label is "تذكير الدفعات" or "الإعفاءات";
+            bool allowAdd = label == "البرنامج" || label is "تذكير الدفعات" or "الإعفاءات";
             // The payment note explains that edits go through the payment action so the cash box
             // stays balanced.
-            TabList(label, source, scopedRows, module, refresh, label == "البرنامج", hideGroupField, group!, label == "البرنامج" ? "group-programme" : null, null, () => { if (label == "دفعات التلاميذ") Text("دفعات مرتبطة بالفوج؛ تغيير الدفع يتم من إجراء الدفع لضمان توازن الصندوق."); });
+            TabList(label, source, scopedRows, module, refresh, label == "البرنامج", allowAdd, group!, label == "البرنامج" ? "group-programme" : null, null, () => { if (label == "دفعات التلاميذ") Text("دفعات مرتبطة بالفوج؛ تغيير الدفع يتم من إجراء الدفع لضمان توازن الصندوق."); });
         }
     }
     private void TabAttendance(string module, DataRecord group, Action refresh)
@@ -147,7 +147,7 @@ public partial class MainActivity : Activity
     }
     private void TabNotifications(int index, Action refresh)
     {
-        if (index == 0) { TabList("الإشعارات", "notifications", Rows("notifications"), "notifications", refresh, false, false, null, null, null, null, record => MarkOne(record, refresh)); return; }
+        if (index == 0) { TabList("الإشعارات", "notifications", Rows("notifications"), "notifications", refresh, false, false, null, null, null, null, record => AddMarkReadAction(record, refresh)); return; }
         if (index == 1) {
             var due = TabGroupKeys
                 .Where((key, alertIndex) => PermissionRuntime.CanAlert("payments", alertIndex))

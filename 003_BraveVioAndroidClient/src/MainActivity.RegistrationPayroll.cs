@@ -80,8 +80,8 @@ public partial class MainActivity : Activity
         var fee = Input("رسوم التسجيل", Store.Data.Settings.GetValueOrDefault("registrationFee", "500"), "number");
         var discount = Input("التخفيض", "0", "number");
         // The store keeps the setting as an empty text until one is chosen; empty means today.
-        string today = Store.Data.Settings.GetValueOrDefault("registrationDate") is { Length: > 0 } setDate ? setDate : DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        var date = Input("تاريخ التسجيل YYYY-MM-DD", today, "date");
+        string defaultDate = Store.Data.Settings.GetValueOrDefault("registrationDate") is { Length: > 0 } setDate ? setDate : DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var date = Input("تاريخ التسجيل YYYY-MM-DD", defaultDate, "date");
         var summary = Text("");
         // The preview clamps the net at 0 for display only; the confirm button enforces a positive
         // net separately.

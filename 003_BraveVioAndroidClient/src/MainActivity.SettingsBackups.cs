@@ -377,10 +377,10 @@ ActionButton("اختيار ملف التحديث",()=>
     private static long UpdateVersion(PackageInfo package)=>OperatingSystem.IsAndroidVersionAtLeast(28)?package.LongVersionCode:package.VersionCode;
     private static byte[][] UpdateSignatures(PackageInfo package)
     {
-        var apk=OperatingSystem.IsAndroidVersionAtLeast(28)? package.SigningInfo?.GetApkContentsSigners():package.Signatures;
+        var signers=OperatingSystem.IsAndroidVersionAtLeast(28)? package.SigningInfo?.GetApkContentsSigners():package.Signatures;
         // Each signer certificate is reduced to its SHA-256 digest. A missing SigningInfo or
         // Signatures yields an empty array, which the caller treats as a rejection.
-        return apk?.Select(s=>SHA256.HashData(s.ToByteArray())).ToArray()??[];
+        return signers?.Select(s=>SHA256.HashData(s.ToByteArray())).ToArray()??[];
     }
     private bool HasPreviousLocalSchool()
     {return System.IO.File.Exists(System.IO.Path.Combine(FilesDir!.AbsolutePath,"school",AppIdentity.DatabaseFileName));}

@@ -99,9 +99,9 @@ public partial class MainActivity : Activity
     /// <summary>
     /// First() throws if the notice has been deleted, and the catch shows that as an alert.
     /// </summary>
-    void MarkOne(DataRecord row, Action refresh) { if (TabAllowsAction("notifications", "تعليم كمقروء")) ActionButton("تعليم كمقروء", async () => { try { await RunOnlineAtomicAsync(() => { var rows = Rows("notifications"); rows.First(item => item.Id == row.Id)["status"] = "مقروء"; SaveRows("notifications", rows); Audit("قراءة إشعار", "notifications", row["message"]); }); refresh(); } catch (Exception ex) { Alert(ex.Message); } }); }
+    void AddMarkReadAction(DataRecord row, Action refresh) { if (TabAllowsAction("notifications", "تعليم كمقروء")) ActionButton("تعليم كمقروء", async () => { try { await RunOnlineAtomicAsync(() => { var rows = Rows("notifications"); rows.First(item => item.Id == row.Id)["status"] = "مقروء"; SaveRows("notifications", rows); Audit("قراءة إشعار", "notifications", row["message"]); }); refresh(); } catch (Exception ex) { Alert(ex.Message); } }); }
 
-    /// <summary>The cashbox settings form (general manager only): CashRow's fields, saved by TabSaveCashboxSettings.</summary>
+    /// <summary>The cashbox settings form (general manager only): CashboxSettingsForm's fields, saved by TabSaveCashboxSettings.</summary>
     void ShowCashboxSettings(DataRecord? original = null)
     {
         if (!IsAdmin) { Alert("إنشاء الصناديق وإعدادها خاص بالمدير العام."); return; }
@@ -109,12 +109,12 @@ public partial class MainActivity : Activity
         var admin = Store.Data.Settings.GetValueOrDefault("defaultUser", "admin");
         // A new cashbox starts with the manager alone allowed to view, deposit and spend.
         var snapshot = original?.Clone() ?? TabRow(("status", "نشط"), ("spendingAllowed", "نعم"), ("function", "مدفوعات التلاميذ"), ("receiveSources", "student-payments,registrations,external"), ("viewUsers", admin), ("depositUsers", admin), ("spendUsers", admin));
-        Screen(original is null ? "إضافة صندوق" : "إعداد الصندوق • " + original["name"], () => CashRow(original, snapshot, TabCashboxAccounts(), Rows("teachers"), Rows("employees")), true);
+        Screen(original is null ? "إضافة صندوق" : "إعداد الصندوق • " + original["name"], () => CashboxSettingsForm(original, snapshot, TabCashboxAccounts(), Rows("teachers"), Rows("employees")), true);
     }
 
     private static string UserOption(DataRecord user) => user["displayName"] + " • " + user["username"];
 
-    void CashRow(DataRecord? original, DataRecord snapshot, List<DataRecord> users, IEnumerable<DataRecord> teachers, IEnumerable<DataRecord> employees)
+    void CashboxSettingsForm(DataRecord? original, DataRecord snapshot, List<DataRecord> users, IEnumerable<DataRecord> teachers, IEnumerable<DataRecord> employees)
     {
         List<(string Id, string Label, string Kind)> custodians = teachers
             .Select(person => (Id: $"teacher:{TabId(person)}", Label: $"{Display(person)} • أستاذ", Kind: "أستاذ"))
@@ -122,14 +122,14 @@ public partial class MainActivity : Activity
             .ToList();
 
         var name = Input("اسم الصندوق", snapshot["name"]);
-        var owner = Choices("أمين الصندوق", [.. custodians.Select(choice => choice.Label)]);
+        var custodianChoice = Choices("أمين الصندوق", [.. custodians.Select(choice => choice.Label)]);
         var matchingCustodian = custodians.FindIndex(choice =>
             choice.Id.Equals(snapshot["custodianRef"], StringComparison.OrdinalIgnoreCase) ||
             choice.Id.Equals(snapshot["custodian"], StringComparison.OrdinalIgnoreCase));
         // A stored custodian that matches no teacher or employee (index -1) falls back to the
         // first entry; with no teachers and no employees at all, the save handler asks for a
         // custodian instead of saving.
-        owner.SetSelection(Math.Max(0, matchingCustodian));
+        custodianChoice.SetSelection(Math.Max(0, matchingCustodian));
         var linkedUser = Choices("حساب أمين الصندوق المرتبط",
             ["بدون حساب مرتبط", .. users.Select(UserOption)]);
         // The +1 lines up with the "no linked account" entry at position 0, so a username that is
@@ -194,8 +194,8 @@ public partial class MainActivity : Activity
         ActionButton("حفظ الصندوق", async () =>
         {
             if (string.IsNullOrWhiteSpace(name.Text)) { Text("اسم الصندوق مطلوب."); return; }
-            if (owner.SelectedItemPosition < 0 || owner.SelectedItemPosition >= custodians.Count) { Text("أمين الصندوق مطلوب."); return; }
-            var selectedCustodian = custodians[owner.SelectedItemPosition];
+            if (custodianChoice.SelectedItemPosition < 0 || custodianChoice.SelectedItemPosition >= custodians.Count) { Text("أمين الصندوق مطلوب."); return; }
+            var selectedCustodian = custodians[custodianChoice.SelectedItemPosition];
             var custodian = selectedCustodian.Label;
             // The -1 undoes the leading "no linked account" entry, so position 0 gives null and
             // every other position maps back onto users.
@@ -301,7 +301,7 @@ public partial class MainActivity : Activity
             catch (Exception ex) { Alert(ex.Message); }
         });
 #else
-        ActionButton("حفظ الصندوق", () => TabSaveCashboxSettings(original, custodians, users, functions, name, owner, linkedUser, function, status, spending, notes, unrestrictedSources, unrestrictedTargets, sourceChecks, targetChecks, permissions));
+        ActionButton("حفظ الصندوق", () => TabSaveCashboxSettings(original, custodians, users, functions, name, custodianChoice, linkedUser, function, status, spending, notes, unrestrictedSources, unrestrictedTargets, sourceChecks, targetChecks, permissions));
 #endif
     }
     async void RecordLibraryLoan(DataRecord current, DataRecord student, DateTime loanDate, DateTime dueDate, EditText note)

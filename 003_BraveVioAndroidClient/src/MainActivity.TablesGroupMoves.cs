@@ -27,7 +27,7 @@ public partial class MainActivity : global::Android.App.Activity
 {
     /// <summary>
     /// Module keys whose groups take students; any other module sends
-    /// ShowCreateGroupInAnotherModule back to the registration screen.
+    /// AddStudentToGroup back to the registration screen.
     /// </summary>
     private static readonly string[] LearningModules = ["rotations", "monthly-groups", "formations", "extra-sessions", "waiting-list"];
     private static readonly string[] TabGroupKeys = ["rotations", "monthly-groups", "formations"];
@@ -69,7 +69,7 @@ public partial class MainActivity : global::Android.App.Activity
         }
     }
 
-    private async void ShowCreateGroupInAnotherModule(DataRecord student, string module, DataRecord group)
+    private async void AddStudentToGroup(DataRecord student, string module, DataRecord group)
     {
         try
         {
