@@ -72,7 +72,7 @@ internal static class CashboxWorkspaces
         // A box is visible to managers, to holders of the view-all extra permission, to its
         // custodian (by either the "custodian" or the "custodianUser" field), or to anyone listed
         // in any of the four per-box user lists. Comparisons ignore case.
-        bool CanSee(DataRecord box) => IsAdmin() || PermissionRuntime.HasExtra("cashbox:view-all") ||
+        bool CanSee(DataRecord box) => IsCashboxManager() || PermissionRuntime.HasExtra("cashbox:view-all") ||
                                        box["custodian"].Equals(currentUser, StringComparison.OrdinalIgnoreCase) ||
                                        box["custodianUser"].Equals(currentUser, StringComparison.OrdinalIgnoreCase) ||
                                        new[] { "viewUsers", "depositUsers", "spendUsers", "transferUsers" }.Any(field => SplitUsers(box[field]).Contains(currentUser));
@@ -158,7 +158,7 @@ internal static class CashboxWorkspaces
             RenderCashboxCards();
             RenderSelectedCashboxDetails();
         }
-        // The card selection takes precedence over the grid selection. Edit, Disable, Delete and
+        // The card selection takes precedence over the grid selection. Edit, ToggleActive, Delete and
         // SetPermissions all act on this box.
         DataRecord? SelectedBox() => selectedCashbox ?? boxGrid.SelectedItem as DataRecord;
         // excludedId lets an edited box match its own code and name. With the default of 0, every
@@ -179,7 +179,7 @@ internal static class CashboxWorkspaces
         }
         void Add(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin()) return;
+            if (!IsCashboxManager()) return;
             var records = store.GetRecords(module.Key);
             // The suggested code is based on the record count. After a deletion it can repeat an
             // existing code, which Validate will then reject.
@@ -192,7 +192,7 @@ internal static class CashboxWorkspaces
         }
         void Edit(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin() || SelectedBox() is not { } selected) return;
+            if (!IsCashboxManager() || SelectedBox() is not { } selected) return;
             // The dialog edits a clone so that a cancel or a failed validation leaves the
             // displayed record unchanged.
             var draft = selected.Clone();
@@ -205,9 +205,9 @@ internal static class CashboxWorkspaces
             actual.Values = new Dictionary<string, string>(draft.Values, StringComparer.OrdinalIgnoreCase);
             store.SetRecords(module.Key, records); audit("تعديل صندوق", actual["name"]); Refresh();
         }
-        void Disable(object? s, RoutedEventArgs e)
+        void ToggleActive(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin() || SelectedBox() is not { } selected) return;
+            if (!IsCashboxManager() || SelectedBox() is not { } selected) return;
             var records = store.GetRecords(module.Key);
             var actual = records.First(box => box.Id == selected.Id);
             // This toggles between active and disabled. Any status that BoxActive treats as
@@ -217,7 +217,7 @@ internal static class CashboxWorkspaces
         }
         void Delete(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin() || SelectedBox() is not { } selected) return;
+            if (!IsCashboxManager() || SelectedBox() is not { } selected) return;
             // The main box is protected by either its code or its type.
             if (selected["code"].Equals("MAIN", StringComparison.OrdinalIgnoreCase) || selected["type"].Equals("رئيسي", StringComparison.OrdinalIgnoreCase))
             { Warn(owner, "لا يمكن حذف الصندوق الرئيسي."); return; }
@@ -246,7 +246,7 @@ internal static class CashboxWorkspaces
         }
         void SetPermissions(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin() || SelectedBox() is not { } selected) return;
+            if (!IsCashboxManager() || SelectedBox() is not { } selected) return;
             // Only users whose "active" flag is not "no" are offered for the permission lists.
             var users = store.GetRecords("users").Where(user => !user["active"].Equals("لا", StringComparison.OrdinalIgnoreCase)).ToList();
             var editor = new CashboxPermissionsWindow(owner, selected, users);
@@ -262,7 +262,7 @@ internal static class CashboxWorkspaces
         // To use a box, it must be active and the user must hold the action's global permission.
         // Non-managers must also be named in the box's list for that action.
         bool CanUse(DataRecord box, string action, string field) =>
-            BoxActive(box) && BoxPermitted(action) && (IsAdmin() || SplitUsers(box[field]).Contains(currentUser));
+            BoxActive(box) && BoxPermitted(action) && (IsCashboxManager() || SplitUsers(box[field]).Contains(currentUser));
         void Operation(string type)
         {
             var action = type == "صرف" ? "spend" : "deposit"; var field = type == "صرف" ? "spendUsers" : "depositUsers";
@@ -407,8 +407,8 @@ internal static class CashboxWorkspaces
             // The deposit and spend buttons here check only the extra permissions. Operation
             // applies the per-box checks.
             var tab = TabWithActions(WorkspaceUi.DataGridFor(movementModule, selectedMovements),
-                ("＋ إيداع", "#FF4D9D78", (_, _) => Operation("إيداع"), IsAdmin() || PermissionRuntime.HasExtra("cashbox:deposit")),
-                ("− صرف", "#FFD9534F", (_, _) => Operation("صرف"), IsAdmin() || PermissionRuntime.HasExtra("cashbox:spend")),
+                ("＋ إيداع", "#FF4D9D78", (_, _) => Operation("إيداع"), IsCashboxManager() || PermissionRuntime.HasExtra("cashbox:deposit")),
+                ("− صرف", "#FFD9534F", (_, _) => Operation("صرف"), IsCashboxManager() || PermissionRuntime.HasExtra("cashbox:spend")),
                 ("▣ طباعة كشف الصندوق", "#FF4A72A8", (_, _) => WorkspaceUi.PrintRecords(owner, "حركة صندوق " + box["name"], movementModule, selectedMovements), true));
             Grid.SetRow(tab, 2);
             panel.Children.Add(tab);
@@ -417,8 +417,8 @@ internal static class CashboxWorkspaces
         void Transfer(object? s, RoutedEventArgs e)
         {
             // Only managers get past this check, so the pending status set below is reached only
-            // when IsAdmin is false.
-            if (!IsAdmin()) { Warn(owner, "التحويل بين الصناديق من صلاحية المدير العام فقط."); return; }
+            // when IsCashboxManager is false.
+            if (!IsCashboxManager()) { Warn(owner, "التحويل بين الصناديق من صلاحية المدير العام فقط."); return; }
             var boxesAll = store.GetRecords(module.Key).Where(box => CanUse(box, "transfer", "transferUsers")).ToList();
             var from = WorkspaceUi.ChooseRecord(owner, "التحويل: اختر الصندوق المصدر", boxesAll.Select(record => ("من", record)));
             if (from is null) { Warn(owner, "لا توجد صلاحية تحويل من أي صندوق نشط."); return; }
@@ -445,7 +445,7 @@ internal static class CashboxWorkspaces
             initial["from"] = from["name"]; initial["to"] = to["name"];
             // Approval is immediate for managers and for holders of the approve extra permission.
             // Everyone else creates a pending transfer.
-            initial["requestedBy"] = currentUser; initial["status"] = IsAdmin() || PermissionRuntime.HasExtra("cashbox:approve") ? "معتمد" : "بانتظار الاعتماد";
+            initial["requestedBy"] = currentUser; initial["status"] = IsCashboxManager() || PermissionRuntime.HasExtra("cashbox:approve") ? "معتمد" : "بانتظار الاعتماد";
             if (initial["status"] == "معتمد") { initial["approvedBy"] = currentUser; initial["approvedAt"] = DateTime.Now.ToString("O", CultureInfo.InvariantCulture); }
             CashboxOnlineWorkflow.PostTransfer(store, initial, from.Id, to.Id, currentUser);
             audit("تحويل بين الصناديق", $"{from["name"]} ← {to["name"]} • {amount:N2} دج • {initial["status"]}"); Refresh();
@@ -453,7 +453,7 @@ internal static class CashboxWorkspaces
         void DecideTransfer(string decision)
         {
             // Only pending transfers can be decided. Any other status is silently ignored.
-            if (!IsAdmin() || transferGrid.SelectedItem is not DataRecord selected || selected["status"] != "بانتظار الاعتماد") return;
+            if (!IsCashboxManager() || transferGrid.SelectedItem is not DataRecord selected || selected["status"] != "بانتظار الاعتماد") return;
             var records = store.GetRecords(TransfersKey);
             var stored = records.First(record => record.Id == selected.Id);
             if (decision == "معتمد")
@@ -469,7 +469,7 @@ internal static class CashboxWorkspaces
         }
         void AddCategory(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin()) return;
+            if (!IsCashboxManager()) return;
             var initial = new DataRecord { ["direction"] = "دخول", ["status"] = "نشط", ["fixed"] = "لا" };
             var moduleForDialog = WorkspaceUi.SubModule("cashbox-category-input", "مصدر/مخرج مال", module.Color,
                 new FieldDefinition("name", "الاسم", "text"), new FieldDefinition("direction", "الاتجاه", "text"),
@@ -492,7 +492,7 @@ internal static class CashboxWorkspaces
         }
         void DeleteCategory(object? s, RoutedEventArgs e)
         {
-            if (!IsAdmin() || categoryGrid.SelectedItem is not DataRecord selected) return;
+            if (!IsCashboxManager() || categoryGrid.SelectedItem is not DataRecord selected) return;
             if (selected["fixed"].Equals("نعم", StringComparison.OrdinalIgnoreCase))
             { Warn(owner, "هذا مصدر ثابت في النظام ولا يمكن حذفه."); return; }
             string code = selected["code"];
@@ -527,21 +527,21 @@ internal static class CashboxWorkspaces
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, FlowDirection = FlowDirection.RightToLeft };
         var addButton = WorkspaceUi.ActionButton("＋ إضافة صندوق", module.Color, Add, 145);
         var editButton = WorkspaceUi.ActionButton("✎ تعديل صندوق", "#FF4C7A7D", Edit, 145);
-        var toggleButton = WorkspaceUi.ActionButton("⊘ تعطيل/تفعيل", "#FFD9534F", Disable, 145);
+        var toggleButton = WorkspaceUi.ActionButton("⊘ تعطيل/تفعيل", "#FFD9534F", ToggleActive, 145);
         var deleteBoxButton = WorkspaceUi.ActionButton("× حذف صندوق", "#FFB23A48", Delete, 145);
         var permissionsButton = WorkspaceUi.ActionButton("⚿ صلاحيات الصندوق", "#FF7652A7", SetPermissions, 175);
         foreach (var adminButton in new[] { addButton, editButton, toggleButton, deleteBoxButton, permissionsButton })
-            adminButton.Visibility = IsAdmin() ? Visibility.Visible : Visibility.Collapsed;
+            adminButton.Visibility = IsCashboxManager() ? Visibility.Visible : Visibility.Collapsed;
         toolbar.Children.Add(addButton); toolbar.Children.Add(editButton); toolbar.Children.Add(toggleButton); toolbar.Children.Add(deleteBoxButton); toolbar.Children.Add(permissionsButton);
         Grid.SetRow(toolbar, 2);
         panelGrid.Children.Add(toolbar);
         Grid.SetRow(cashboxDetailsHost, 3); panelGrid.Children.Add(cashboxDetailsHost);
 
         var cashboxesTab = new TabItem { Header = "الصناديق", Content = panelGrid };
-        var categoryTab = TabWithActions(categoryGrid, ("＋ إضافة مصدر/مخرج", module.Color, AddCategory, IsAdmin()),
-            ("× حذف مصدر/مخرج", "#FFD9534F", DeleteCategory, IsAdmin()), ("▣ طباعة القائمة", "#FF4A72A8", (_, _) => WorkspaceUi.PrintRecords(owner, "مصادر الأموال ومخارجها", categoryModule, categories), true));
+        var categoryTab = TabWithActions(categoryGrid, ("＋ إضافة مصدر/مخرج", module.Color, AddCategory, IsCashboxManager()),
+            ("× حذف مصدر/مخرج", "#FFD9534F", DeleteCategory, IsCashboxManager()), ("▣ طباعة القائمة", "#FF4A72A8", (_, _) => WorkspaceUi.PrintRecords(owner, "مصادر الأموال ومخارجها", categoryModule, categories), true));
         var movementTab = TabWithActions(movementGrid, ("＋ إيداع", "#FF4D9D78", (_, _) => Operation("إيداع"), BoxPermitted("deposit")), ("− صرف", "#FFD9534F", (_, _) => Operation("صرف"), BoxPermitted("spend")), ("▣ طباعة كشف", "#FF4A72A8", (_, _) => WorkspaceUi.PrintRecords(owner, "حركات الصناديق", movementModule, movements), true));
-        var transferTab = TabWithActions(transferGrid, ("⇆ تحويل", module.Color, Transfer, IsAdmin()), ("✓ اعتماد تحويل", "#FF4D9D78", (_, _) => DecideTransfer("معتمد"), IsAdmin()), ("× رفض تحويل", "#FFD9534F", (_, _) => DecideTransfer("مرفوض"), IsAdmin()));
+        var transferTab = TabWithActions(transferGrid, ("⇆ تحويل", module.Color, Transfer, IsCashboxManager()), ("✓ اعتماد تحويل", "#FF4D9D78", (_, _) => DecideTransfer("معتمد"), IsCashboxManager()), ("× رفض تحويل", "#FFD9534F", (_, _) => DecideTransfer("مرفوض"), IsCashboxManager()));
         var permissionTab = new Grid { Margin = new Thickness(10) };
         permissionTab.Children.Add(permissionGrid);
         var reportTab = TabWithActions(reportGrid, ("▣ طباعة كشف", "#FF4A72A8", (_, _) => WorkspaceUi.PrintRecords(owner, "تقرير أرصدة الصناديق", reportModule, reports), true));
@@ -549,7 +549,7 @@ internal static class CashboxWorkspaces
         tabs.Items.Add(new TabItem { Header = "مصادر الأموال ومخارجها", Content = categoryTab });
         tabs.Items.Add(new TabItem { Header = "حركات الصندوق", Content = movementTab });
         tabs.Items.Add(new TabItem { Header = "التحويلات", Content = transferTab });
-        tabs.Items.Add(new TabItem { Header = "صلاحيات الصناديق", Content = permissionTab, Visibility = IsAdmin() ? Visibility.Visible : Visibility.Collapsed });
+        tabs.Items.Add(new TabItem { Header = "صلاحيات الصناديق", Content = permissionTab, Visibility = IsCashboxManager() ? Visibility.Visible : Visibility.Collapsed });
         tabs.Items.Add(new TabItem { Header = "تقرير الأرصدة", Content = reportTab });
         Refresh();
         return tabs;
@@ -613,8 +613,8 @@ internal static class CashboxWorkspaces
     /// </summary>
     private static decimal Number(string value) => decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed) ? parsed : 0;
     private static void Warn(Window owner, string message) => OnlineMessageBox.Show(owner, message, "الصناديق", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
-    internal static bool IsAdmin() => PermissionRuntime.IsAdministrator || PermissionRuntime.HasExtra("cashbox:manage");
-    internal static bool BoxPermitted(string action) => PermissionRuntime.IsAdministrator || IsAdmin() || PermissionRuntime.HasExtra($"cashbox:{action}");
+    internal static bool IsCashboxManager() => PermissionRuntime.IsAdministrator || PermissionRuntime.HasExtra("cashbox:manage");
+    internal static bool BoxPermitted(string action) => PermissionRuntime.IsAdministrator || IsCashboxManager() || PermissionRuntime.HasExtra($"cashbox:{action}");
     /// <summary>
     /// Any status that contains "disabled" or that equals "no" means the box is inactive. Empty or
     /// other values count as active.
