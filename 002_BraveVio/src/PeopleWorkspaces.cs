@@ -21,7 +21,7 @@ internal static class PeopleWorkspaces
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(7) });
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(54, GridUnitType.Star) });
 
-        var students = new RecordListPanel(owner, store, module, audit, showPrint: false);
+        var students = new RecordListPanel(owner, store, module, audit, standardActions: false);
         page.Children.Add(students);
 
         var vertical = new GridSplitter
@@ -94,9 +94,9 @@ internal static class PeopleWorkspaces
                 // The chosen record carries no source key, so the key is recovered by finding
                 // which of the three lists holds its Id. First throws if none does, and if two
                 // lists share an Id the earliest key in this order wins.
-                string teacherKey = new[] { "monthly-groups", "rotations", "formations" }.First(key =>
+                string targetModuleKey = new[] { "monthly-groups", "rotations", "formations" }.First(key =>
                     store.GetRecords(key).Any(record => record.Id == target.Id));
-                if (!FinancialWorkflow.TransferStudentPayment(store, receipt, target, teacherKey, "تحويل من ملف التلميذ"))
+                if (!FinancialWorkflow.TransferStudentPayment(store, receipt, target, targetModuleKey, "تحويل من ملف التلميذ"))
                     return;
                 audit("تحويل دفع تلميذ", $"{WorkspaceUi.Display(student)} ← {WorkspaceUi.Display(target)}");
                 payments.ItemsSource = store.GetRelated(student.Id, "student-payment", "student-payments");
@@ -171,10 +171,10 @@ internal static class PeopleWorkspaces
             new FieldDefinition("type", "النوع", "text"),
             new FieldDefinition("details", "التفاصيل", "text"));
 
-        var radiation = new RecordListPanel(owner, store, radiationModule, audit, showPrint: false);
-        var blacklist = new RecordListPanel(owner, store, blacklistModule, audit, showPrint: false);
-        var insurance = new RecordListPanel(owner, store, insuranceModule, audit, showPrint: false);
-        var archive = new RecordListPanel(owner, store, archiveModule, audit, showPrint: false);
+        var radiation = new RecordListPanel(owner, store, radiationModule, audit, standardActions: false);
+        var blacklist = new RecordListPanel(owner, store, blacklistModule, audit, standardActions: false);
+        var insurance = new RecordListPanel(owner, store, insuranceModule, audit, standardActions: false);
+        var archive = new RecordListPanel(owner, store, archiveModule, audit, standardActions: false);
 
         // Builds the action rail shared by the groups and courses grids. Removing a link always
         // uses the "student-group" relation, which covers monthly groups, rotations and formations
@@ -402,8 +402,8 @@ internal static class PeopleWorkspaces
                 ["status"] = "مشطوب",
                 ["parentId"] = student.Id.ToString()
             };
-            var property = new RecordDialog(owner, radiationModule, record, true);
-            if (!property.ShowDialog().GetValueOrDefault()) return;
+            var dialog = new RecordDialog(owner, radiationModule, record, true);
+            if (!dialog.ShowDialog().GetValueOrDefault()) return;
             // The removal record is built and confirmed in a dialog of its own rather than through
             // the panel, so it has to be inserted at the top of the list and saved by hand.
             radiation.Records.Insert(0, record);
@@ -527,7 +527,7 @@ internal static class PeopleWorkspaces
         var root = new Grid { Margin = new Thickness(12) };
         root.ColumnDefinitions.Add(new ColumnDefinition());
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
-        var list = new RecordListPanel(owner, store, module, audit, showPrint: false);
+        var list = new RecordListPanel(owner, store, module, audit, standardActions: false);
         list.AddPortalAction("＋ إضافة F1", module.Color, (_, _) => list.Add(), 145);
         root.Children.Add(list);
         var previewTitle = WorkspaceUi.Label("لم تُحدّد بطاقة", 22, FontWeights.SemiBold, Brushes.White);
@@ -599,7 +599,7 @@ internal static class PeopleWorkspaces
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(46, GridUnitType.Star) });
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(7) });
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(54, GridUnitType.Star) });
-        var people = new RecordListPanel(owner, store, module, audit, showPrint: false);
+        var people = new RecordListPanel(owner, store, module, audit, standardActions: false);
         page.Children.Add(people);
         var vertical = new GridSplitter
         {
@@ -622,7 +622,7 @@ internal static class PeopleWorkspaces
                 new FieldDefinition("date", "التاريخ", "date"), new FieldDefinition("person", "الاسم", "text"),
                 new FieldDefinition("type", "النوع", "text"), new FieldDefinition("amount", "المبلغ", "number"),
                 new FieldDefinition("status", "الحالة", "text"), new FieldDefinition("note", "ملاحظات", "multiline"));
-            var panel = new RecordListPanel(owner, store, subModule, audit, key, showPrint: false);
+            var panel = new RecordListPanel(owner, store, subModule, audit, key, standardActions: false);
             if (!teacher && title == "الحضور")
                 panel.AddPortalAction("＋ تسجيل حضور", module.Color, (_, _) =>
                 {
