@@ -255,9 +255,9 @@ internal static partial class LearningStockWorkspaces
             if (draft is null || !DateTime.TryParse(draft["date"], Inv, DateTimeStyles.None, out var date)) return;
             if (!TimeSpan.TryParse(draft["time"], Inv, out var time)) { Tell(owner, "اكتب وقت الحصة بصيغة 17:00.", title, MessageBoxImage.Warning); return; }
             var room = WorkspaceUi.ChooseRecord(owner, "قاعة الحصة (إلغاء: دون قاعة)", store.GetRecords("rooms").Select(item => ("قاعة", item)));
-            var (session, rows, error) = SessionGenerationService.GenerateSession(store, key, group, date, time, room);
+            var (session, attendanceCount, error) = SessionGenerationService.GenerateSession(store, key, group, date, time, room);
             if (session is null) { Tell(owner, error, title, MessageBoxImage.Warning); return; }
-            audit("توليد حصة", $"{WorkspaceUi.Display(group)} • {session["date"]} {session["time"]} • {rows} حضور");
+            audit("توليد حصة", $"{WorkspaceUi.Display(group)} • {session["date"]} {session["time"]} • {attendanceCount} حضور");
             RefreshTabs();
         }, 140);
         groups.AddAction("$ دفع", "#FF4D9D78", (_, _) =>

@@ -111,10 +111,10 @@ internal static class TeacherCompensationUi
         // offered, named after the group.
         if (periods.Count==0)
         {
-            var today = new DataRecord();
-            if (moduleKey=="rotations"){ today["roundNumber"]="1"; today["round"]="الجولة الحالية"; }
-            else { today["monthKey"]=DateTime.Today.ToString("yyyy-MM",System.Globalization.CultureInfo.InvariantCulture); today["month"]="الشهر الحالي"; }
-            today["name"]=WorkspaceUi.Display(group); periods.Add(today);
+            var placeholderPeriod = new DataRecord();
+            if (moduleKey=="rotations"){ placeholderPeriod["roundNumber"]="1"; placeholderPeriod["round"]="الجولة الحالية"; }
+            else { placeholderPeriod["monthKey"]=DateTime.Today.ToString("yyyy-MM",System.Globalization.CultureInfo.InvariantCulture); placeholderPeriod["month"]="الشهر الحالي"; }
+            placeholderPeriod["name"]=WorkspaceUi.Display(group); periods.Add(placeholderPeriod);
         }
         // A single period is returned without showing the picker.
         return periods.Count==1

@@ -107,17 +107,17 @@ internal sealed class PermissionTreeEditor
         _updating = true;
         // Clear everything first so ticks from an earlier load do not survive.
         foreach (var node in _all) node.Check.IsChecked = false;
-        foreach (var leaf in _all.Where(node => selected.Contains(node.Spec.Key)))
+        foreach (var storedNode in _all.Where(node => selected.Contains(node.Spec.Key)))
         {
             // A stored group key ticks its whole subtree.
-            if (leaf.Children.Count > 0) SetRecursive(leaf, true);
-            else leaf.Check.IsChecked = true;
+            if (storedNode.Children.Count > 0) SetRecursive(storedNode, true);
+            else storedNode.Check.IsChecked = true;
         }
 
-        foreach (var parent in _all.Where(node => node.Children.Count == 0
+        foreach (var storedLeaf in _all.Where(node => node.Children.Count == 0
                                                   && selected.Contains(node.Spec.Key)))
         {
-            parent.Check.IsChecked = true;
+            storedLeaf.Check.IsChecked = true;
         }
 
         // Groups are recomputed from their leaves, so a group whose children are all ticked shows

@@ -407,9 +407,9 @@ internal static class ReceptionWorkspaces
             $"حصص اليوم: {todaySessions}  •  متأخرات الدفع: {late.Count}\n" +
             $"آخر غياب: {(lastAbsence is null ? "لا يوجد" : lastAbsence["date"] + " — " + lastAbsence["group"])}\n" +
             $"ملاحظة الملف: {student["note"]}", 13));
-        DataGrid routine = WorkspaceUi.DataGridFor(LateModule(module.Color), late);
-        routine.MaxHeight = 175;
-        panel.Children.Add(routine);
+        DataGrid lateGrid = WorkspaceUi.DataGridFor(LateModule(module.Color), late);
+        lateGrid.MaxHeight = 175;
+        panel.Children.Add(lateGrid);
         return WorkspaceUi.Card(WorkspaceUi.WithActionRail(panel, (
         [
             ("$ دفع التلميذ", "#FF4D9D78", (_, _) => { ShowPayment(owner, store, student, module, audit, "دفع من لوحة الاستقبال"); refresh(); }),

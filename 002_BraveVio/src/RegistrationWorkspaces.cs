@@ -81,8 +81,8 @@ internal static class RegistrationWorkspaces
                 ["amount"] = LocalSettings.Get("registrationFee", "500"),
                 ["discount"] = "0"
             };
-            var payment = new RecordDialog(owner, module, fee, true, store);
-            if (payment.ShowDialog() != true) return;
+            var feeDialog = new RecordDialog(owner, module, fee, true, store);
+            if (feeDialog.ShowDialog() != true) return;
             // Amount, discount and date are read from the fee record after the dialog closes, so
             // they reflect what staff entered there.
             var targetModule = TargetModule(store, target.Id);

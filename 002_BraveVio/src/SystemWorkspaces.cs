@@ -122,7 +122,7 @@ internal static class SystemWorkspaces
     {
         int Pending(IEnumerable<DataRecord> records) => records.Count(record => !record["status"].Contains("مدفوع") && !record["status"].Contains("مغلق") && !record["status"].Contains("مصدّق"));
         int Missing(string moduleKey) => store.GetRecords(moduleKey).Count(group => store.GetRecords("programmes:" + moduleKey).All(program => program["parentId"] != group.Id.ToString()));
-        var programmes = new[] { "monthly-groups", "rotations", "formations", "extra-sessions" }.SelectMany(key => store.GetRecords("sessions:" + key)).ToArray();
+        var sessions = new[] { "monthly-groups", "rotations", "formations", "extra-sessions" }.SelectMany(key => store.GetRecords("sessions:" + key)).ToArray();
         var loanDays = Math.Max(1, (double)LocalSettings.Number("libraryLoanDays", 15));
         var loans = store.GetRecords("library-loans").Count(record => !record["status"].Contains("مرجع") && DateTime.TryParse(record["date"], out var issued) && issued.AddDays(loanDays) < DateTime.Today);
         var rules = store.GetRecords("internal-rules");
@@ -136,7 +136,7 @@ internal static class SystemWorkspaces
             new LocalAlert("payments", 3, "الدفعات", "تأخر دفع الحصص الإضافية", "حصص إضافية ذات مبالغ باقية.", Pending(store.GetRecords("late:extra-sessions")), "#FFF39C3D"),
             new LocalAlert("payments", 4, "الدفعات", "تذكيرات الدفع", "تذكيرات لم تغلق بعد.", Pending(store.GetRecords("payment-reminders")), "#FFF39C3D"),
             new LocalAlert("payments", 5, "الدفعات", "تأخر دفع الأساتذة", "مستحقات أساتذة معلقة.", Pending(store.GetRecords("teachers:دفعات الأساتذة")), "#FFD9534F"),
-            new LocalAlert("learning", 0, "الأفواج والدورات", "حصص بلا حالة", "حصص تحتاج تصديقاً أو تحديد حالة.", programmes.Count(record => string.IsNullOrWhiteSpace(record["status"]) || record["status"].Contains("معلقة")), "#FFF39C3D"),
+            new LocalAlert("learning", 0, "الأفواج والدورات", "حصص بلا حالة", "حصص تحتاج تصديقاً أو تحديد حالة.", sessions.Count(record => string.IsNullOrWhiteSpace(record["status"]) || record["status"].Contains("معلقة")), "#FFF39C3D"),
             new LocalAlert("learning", 1, "الأفواج والدورات", "أفواج بلا برنامج", "أفواج بنظام الجولات لا تملك برنامجاً.", Missing("rotations"), "#FF8C5B9E"),
             new LocalAlert("learning", 2, "الأفواج والدورات", "أفواج شهرية بلا برنامج", "أفواج شهرية لا تملك برنامجاً.", Missing("monthly-groups"), "#FF8C5B9E"),
             new LocalAlert("learning", 3, "الأفواج والدورات", "دورات بلا برنامج", "دورات تدريبية لا تملك برنامجاً.", Missing("formations"), "#FF8C5B9E"),
@@ -211,7 +211,7 @@ internal static class SystemWorkspaces
         void BindSelected(object? a, SelectionChangedEventArgs b)
         {
             var u = users.Selected; title.Text = u == null ? "صلاحيات المستخدم" : "صلاحيات: " + WorkspaceUi.Display(u);
-            var tree = AgendaUserPermissionTree(u);
+            var tree = UserPermissionTree(u);
             generalTree.Load(tree); alertsTree.Load(tree); reportsTree.Load(tree); extrasTree.Load(tree);
         }
 
@@ -232,7 +232,7 @@ internal static class SystemWorkspaces
         users.SelectionChanged += BindSelected; TabControl permissionTabs = new TabControl { FlowDirection = FlowDirection.RightToLeft }; permissionTabs.Items.Add(new TabItem { Header = "الوحدات والتبويبات والأوامر", Content = generalTree.View }); permissionTabs.Items.Add(new TabItem { Header = "التنبيهات: القسم والبند", Content = alertsTree.View }); permissionTabs.Items.Add(new TabItem { Header = "مركز التحليل: التقرير", Content = reportsTree.View }); permissionTabs.Items.Add(new TabItem { Header = "الصلاحيات الإضافية", Content = extrasTree.View }); Grid.SetRow(permissionTabs, 1); right.Children.Add(permissionTabs); var save = WorkspaceUi.ActionButton("حفظ الصلاحيات", module.Color, Save, 160); save.HorizontalAlignment = HorizontalAlignment.Left; Grid.SetRow(save, 2); right.Children.Add(save);
         var card = WorkspaceUi.Card(right, new Thickness(14, 0, 0, 0)); Grid.SetColumn(card, 1); grid.Children.Add(card); return grid;
     }
-    private static string AgendaUserPermissionTree(DataRecord? user)
+    private static string UserPermissionTree(DataRecord? user)
     {
         if (user == null) return string.Empty;
         if (!string.IsNullOrWhiteSpace(user["permissionTree"])) return user["permissionTree"];
@@ -395,7 +395,7 @@ internal static class SystemWorkspaces
         RecordListPanel financial=new(owner,store,module,audit);financial.AddAction("▣ طباعة الوصل","#FF4D9D78",(_,_)=>{if(financial.Selected!=null)WorkspaceUi.PrintRecords(owner,"وصل لأجل",module,new[]{financial.Selected});},145);
         var exitModule=WorkspaceUi.SubModule("student-exits","وصولات الخروج",module.Color,new FieldDefinition("number","رقم الخروج"),new FieldDefinition("date","التاريخ","date"),new FieldDefinition("time","وقت الخروج"),new FieldDefinition("returnTime","وقت الرجوع"),new FieldDefinition("student","التلميذ"),new FieldDefinition("authorizedBy","المرخّص"),new FieldDefinition("reason","السبب","multiline"),new FieldDefinition("status","الحالة","text"));
         RecordListPanel exits=new(owner,store,exitModule,audit,"student-exits",false);
-        exits.AddPortalAction("＋ خروج تلميذ",module.Color,(_,_)=>{var pair=WorkspaceUi.ChooseRecord(owner,"اختيار التلميذ",store.GetRecords("students").Select(record=>("تلميذ",record)));if(pair==null)return;var row=new DataRecord{["studentId"]=pair.Id.ToString(),["student"]=WorkspaceUi.Display(pair),["number"]=$"OUT-{DateTime.Now:yyyyMMddHHmmss}",["date"]=DateTime.Today.ToString("yyyy-MM-dd"),["time"]=DateTime.Now.ToString("HH:mm"),["status"]="خارج المؤسسة"};var saved=exits.Add(row);if(saved!=null)store.AddRelation(pair.Id,saved.Id,"student-exit");},155);
+        exits.AddPortalAction("＋ خروج تلميذ",module.Color,(_,_)=>{var student=WorkspaceUi.ChooseRecord(owner,"اختيار التلميذ",store.GetRecords("students").Select(record=>("تلميذ",record)));if(student==null)return;var row=new DataRecord{["studentId"]=student.Id.ToString(),["student"]=WorkspaceUi.Display(student),["number"]=$"OUT-{DateTime.Now:yyyyMMddHHmmss}",["date"]=DateTime.Today.ToString("yyyy-MM-dd"),["time"]=DateTime.Now.ToString("HH:mm"),["status"]="خارج المؤسسة"};var saved=exits.Add(row);if(saved!=null)store.AddRelation(student.Id,saved.Id,"student-exit");},155);
         exits.AddAction("↩ تسجيل الرجوع","#FF4D9D78",(_,_)=>{if(exits.Selected==null)return;exits.Selected["returnTime"]=DateTime.Now.ToString("HH:mm");exits.Selected["status"]="عاد";exits.Persist("رجوع تلميذ",WorkspaceUi.Display(exits.Selected));},155);
         exits.AddAction("ⓘ ملاحظة","#FF4C7A7D",(_,_)=>{var selected=exits.Selected;if(selected==null)return;var draft=selected.Clone();var note=WorkspaceUi.SubModule("student-exits-note","ملاحظة خروج",module.Color,new FieldDefinition("reason","السبب","multiline"),new FieldDefinition("note","ملاحظات","multiline"));if(new RecordDialog(owner,note,draft,false,store).ShowDialog()!=true)return;selected["reason"]=draft["reason"];selected["note"]=draft["note"];exits.Persist("ملاحظة خروج",WorkspaceUi.Display(selected));},120);
         exits.AddAction("× حذف","#FFD9534F",(_,_)=>exits.Delete(),120);exits.AddAction("▣ طباعة","#FF59636F",(_,_)=>{if(exits.Selected!=null)WorkspaceUi.PrintRecords(owner,"وصل خروج تلميذ",exitModule,new[]{exits.Selected});},120);
