@@ -445,7 +445,7 @@ public sealed class DataStore
         if (importLegacyJson) ImportLegacyJsonOnce();
         if (seedDemo) RunAtomic(() => DemoDataSeeder.EnsureForEmptyDatabase(this));
         RepairMissingIdentifiers();
-        RepairFormationReceiptDates();
+        FillMissingFormationEndDates();
     }
 
     private StoreConnectionLease Open()
@@ -658,11 +658,11 @@ CREATE TABLE IF NOT EXISTS audit_log (
         Data.Settings.TryAdd("lastAutoBackup", string.Empty);
         Data.Settings.TryAdd("networkMode", "مقطوع دائماً");
         RebasePreviousDefaultPaths();
-        EnforceDStoragePaths();
+        KeepStoragePathsInDataDirectory();
         SaveSettings();
     }
 
-    private void RepairFormationReceiptDates()
+    private void FillMissingFormationEndDates()
     {
         var formations = GetRecords("formations");
         var sessions = GetRecords("sessions:formations");
@@ -699,7 +699,7 @@ CREATE TABLE IF NOT EXISTS audit_log (
         return $"{currentStart}/{currentStart + 1}";
     }
 
-    private void EnforceDStoragePaths()
+    private void KeepStoragePathsInDataDirectory()
     {
         foreach (var key in new[] { "photosFolder", "autoBackupPath" })
         {
@@ -1101,16 +1101,16 @@ WHERE l.target_id=$id AND l.relation_type=$type AND r.module_key=$module ORDER B
             ["module"] = module,
             ["details"] = details
         };
-        using var record = connection.CreateCommand();
-        record.Transaction = transaction;
-        record.CommandText = """
+        using var recordCommand = connection.CreateCommand();
+        recordCommand.Transaction = transaction;
+        recordCommand.CommandText = """
 INSERT INTO entity_records(module_key,code,display_name,status,data_json,created_at,updated_at)
 VALUES('audit','',$action,'',$json,$now,$now)
 """;
-        record.Parameters.AddWithValue("$action", action);
-        record.Parameters.AddWithValue("$json", JsonSerializer.Serialize(values, JsonOptions));
-        record.Parameters.AddWithValue("$now", DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
-        record.ExecuteNonQuery();
+        recordCommand.Parameters.AddWithValue("$action", action);
+        recordCommand.Parameters.AddWithValue("$json", JsonSerializer.Serialize(values, JsonOptions));
+        recordCommand.Parameters.AddWithValue("$now", DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
+        recordCommand.ExecuteNonQuery();
         transaction.Commit();
     }
 

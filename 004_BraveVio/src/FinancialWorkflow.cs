@@ -60,9 +60,9 @@ internal static class FinancialWorkflow
         // which is why the record is saved a second time after they are set. For example, Id 42
         // gives "PAY-000042". Whether it needs them is read before that save, which fills a
         // blank code with the store's own numbering.
-        var numbered = string.IsNullOrWhiteSpace(payment["code"]);
+        var needsCode = string.IsNullOrWhiteSpace(payment["code"]);
         PersistPayment(store, payment);
-        if (numbered)
+        if (needsCode)
         {
             payment["code"] = $"PAY-{payment.Id:000000}";
             payment["receipt"] = string.IsNullOrWhiteSpace(payment["receipt"]) ? $"REC-{payment.Id:000000}" : payment["receipt"];
@@ -125,9 +125,9 @@ internal static class FinancialWorkflow
         groupPayment["date"] = Date(groupPayment["date"]);
         groupPayment["status"] = string.IsNullOrWhiteSpace(groupPayment["status"]) ? "مدفوع" : groupPayment["status"];
         var groupPaymentsKey = $"group-payments:{groupModule}";
-        var numbered = string.IsNullOrWhiteSpace(groupPayment["code"]);
+        var needsCode = string.IsNullOrWhiteSpace(groupPayment["code"]);
         Persist(store, groupPaymentsKey, groupPayment);
-        if (numbered)
+        if (needsCode)
         {
             groupPayment["code"] = $"GPAY-{groupPayment.Id:000000}";
             groupPayment["receipt"] = string.IsNullOrWhiteSpace(groupPayment["receipt"]) ? $"REC-{groupPayment.Id:000000}" : groupPayment["receipt"];

@@ -34,7 +34,7 @@ internal static class SessionGenerationService
             throw new InvalidOperationException(
                 "لا يمكن توليد تاريخ مستقبلي، وهي قاعدة التوليد الموجودة في الأصل.");
         var created = new List<DataRecord>();
-        var skippedGroups = 0;
+        var skipped = 0;
         var attendance = 0;
         // Filtering by selectedGroupId happens before timetable matching; zero or a negative id
         // keeps every eligible group. ToDictionary requires unique ids and throws on a duplicate.
@@ -54,7 +54,7 @@ internal static class SessionGenerationService
             // can be counted twice.
             if (group is null || LinkedStudents(store, group, date).Count == 0
                 || FormationCompleted(store, moduleKey, group))
-                skippedGroups++;
+                skipped++;
             else if (TryTime(programme["time"], out var time))
             {
                 var room = ResolveRoom(store, programme);
@@ -63,7 +63,7 @@ internal static class SessionGenerationService
                 var result = Create(store, moduleKey, group, date, time, room,
                     programme["teacher"], "توليد تاريخ", false);
                 if (result.Session is null)
-                    skippedGroups++;
+                    skipped++;
                 else
                 {
                     created.Add(result.Session);
@@ -71,9 +71,9 @@ internal static class SessionGenerationService
                 }
             }
             else
-                skippedGroups++;
+                skipped++;
         }
-        return new(created.Count, skippedGroups, attendance, created);
+        return new(created.Count, skipped, attendance, created);
     }
 
     internal static (DataRecord? Session, int Attendance, string Error) GenerateSession(

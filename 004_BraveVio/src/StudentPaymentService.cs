@@ -164,13 +164,13 @@ internal static class StudentPaymentService
     {
         var studentId = student.Id.ToString(CultureInfo.InvariantCulture);
         var groupId = group.Id.ToString(CultureInfo.InvariantCulture);
-        var absenceMonths = store.GetRecords("late:monthly-groups").Where(item => (item["studentId"] == studentId || item["student"].Equals(WorkspaceUi.Display(student), StringComparison.OrdinalIgnoreCase)) && (item["groupId"] == groupId || item["group"].Equals(WorkspaceUi.Display(group), StringComparison.OrdinalIgnoreCase))).Select(item => MonthKey(item["month"])).Where(value => value is not null).Cast<string>();
+        var lateMonths = store.GetRecords("late:monthly-groups").Where(item => (item["studentId"] == studentId || item["student"].Equals(WorkspaceUi.Display(student), StringComparison.OrdinalIgnoreCase)) && (item["groupId"] == groupId || item["group"].Equals(WorkspaceUi.Display(group), StringComparison.OrdinalIgnoreCase))).Select(item => MonthKey(item["month"])).Where(value => value is not null).Cast<string>();
         // Months shown are the twelve starting from the reference month, plus any month that
-        // appears in a payment or absence record. The keys are yyyy-MM strings, so sorting them as
+        // appears in a payment or late-payment record. The keys are yyyy-MM strings, so sorting them as
         // ordinal strings also sorts them by date.
         var monthKeys = Enumerable.Range(0, 12).Select(offset => reference.AddMonths(offset).ToString("yyyy-MM", CultureInfo.InvariantCulture))
             .Concat(payments.Select(payment => MonthKey(payment["month"]) ?? MonthKey(payment["period"])).Where(value => value is not null).Cast<string>())
-            .Concat(absenceMonths)
+            .Concat(lateMonths)
             .Distinct()
             .OrderBy(value => value)
             .ToList();
