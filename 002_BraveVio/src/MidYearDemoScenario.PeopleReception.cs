@@ -43,13 +43,13 @@ internal static partial class MidYearDemoScenario
         foreach (var spec in groupSets)
         foreach (var (receipt, index) in store.GetRecords("group-payments:" + spec.Module).Where(DemoDataSeeder.IsDemo).Where(x => x["code"].StartsWith($"DEMO-{spec.Prefix}GPAY-", StringComparison.Ordinal)).OrderBy(x => x["receipt"]).ToList().Select((x, i) => (x, i)))
         {
-            var student = canonical[$"DEMO-{spec.Prefix}PAY-{index + 1:000}"];
-            decimal amountValue = N(student["amount"]);
+            var studentPayment = canonical[$"DEMO-{spec.Prefix}PAY-{index + 1:000}"];
+            decimal amountValue = N(studentPayment["amount"]);
             // Relations from the group are added only when parentId parses; a receipt without one
             // still gets its ledger link.
-            if (long.TryParse(receipt["parentId"], out long groupId)) { store.AddRelation(groupId, receipt.Id, "group-payment", amountValue, "مدفوع", "2026-02"); store.AddRelation(groupId, student.Id, "group-payment", amountValue, "مدفوع", "2026-02"); }
-            if (long.TryParse(receipt["studentId"], out long studentId)) store.AddRelation(studentId, student.Id, "student-payment", amountValue, "مدفوع", "2026-02");
-            store.AddRelation(receipt.Id, student.Id, "group-payment-ledger", amountValue, "مدفوع", "");
+            if (long.TryParse(receipt["parentId"], out long groupId)) { store.AddRelation(groupId, receipt.Id, "group-payment", amountValue, "مدفوع", "2026-02"); store.AddRelation(groupId, studentPayment.Id, "group-payment", amountValue, "مدفوع", "2026-02"); }
+            if (long.TryParse(receipt["studentId"], out long studentId)) store.AddRelation(studentId, studentPayment.Id, "student-payment", amountValue, "مدفوع", "2026-02");
+            store.AddRelation(receipt.Id, studentPayment.Id, "group-payment-ledger", amountValue, "مدفوع", "");
         }
         // Maps the in-memory payments to their stored copies by code, so the cash links get
         // persisted Ids.

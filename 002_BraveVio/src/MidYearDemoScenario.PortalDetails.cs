@@ -31,7 +31,7 @@ internal static partial class MidYearDemoScenario
 
         // The reminder is active only for events whose status is the scheduled value. Every other
         // status is treated as finished.
-        var acceptance = store.GetRecords("events").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["date"]).ToList()
+        var agenda = store.GetRecords("events").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["date"]).ToList()
             .Select((item, index) => R(
                 ("code", $"DEMO-AGN-{index + 1:000}"),
                 ("date", item["date"]),
@@ -42,7 +42,7 @@ internal static partial class MidYearDemoScenario
                 ("details", item["note"]),
                 ("status", item["status"])))
             .ToList();
-        changed += DemoDataSeeder.Merge(store, "agenda", acceptance);
+        changed += DemoDataSeeder.Merge(store, "agenda", agenda);
 
         // The first four students have returned at 16:00. The fifth has an empty returnTime and is
         // still outside.

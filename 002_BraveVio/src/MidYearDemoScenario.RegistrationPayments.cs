@@ -79,7 +79,7 @@ internal static partial class MidYearDemoScenario
         }
 
         // 2) Five monthly rounds, paid per student by the first 40 students.
-        var totalRounds = new[] { "2025-10", "2025-11", "2025-12", "2026-01", "2026-02" };
+        var roundMonths = new[] { "2025-10", "2025-11", "2025-12", "2026-01", "2026-02" };
         var groupPayments = new List<DataRecord>();
         var paymentLogs = new List<DataRecord>();
 
@@ -89,14 +89,14 @@ internal static partial class MidYearDemoScenario
             // group.
             var group = rotations[index % rotations.Count];
 
-            // "day" is the round index from 0 to 4, not a calendar day.
-            for (int day = 0; day < totalRounds.Length; day++)
+            // "round" is the round index from 0 to 4, not a calendar day.
+            for (int round = 0; round < roundMonths.Length; round++)
             {
                 // Every fifth student has not paid the fifth round yet.
-                bool studentHasNotRegistered = day == 4 && index % 5 == 0;
+                bool skipsFifthRound = round == 4 && index % 5 == 0;
                 // Indexes 0, 11, 22 and 33 pay part of round 4. Index 0 matches both rules.
-                bool partialPayment = day == 3 && index % 11 == 0;
-                if (studentHasNotRegistered) continue;
+                bool partialPayment = round == 3 && index % 11 == 0;
+                if (skipsFifthRound) continue;
 
                 decimal full = N(group["fee"]);
                 // A fee of 3000 gives 2000. A fee of 1200 gives 1500 - 1000 capped up to 500...
@@ -104,19 +104,19 @@ internal static partial class MidYearDemoScenario
                 decimal amount = partialPayment ? Math.Max(500, full - 1000) : full;
                 // Round 1 codes carry no round suffix. Later rounds add it, e.g. index 4, round 3
                 // gives "DEMO-SPAY-005-03".
-                string packageCode = day == 0 ? $"DEMO-SPAY-{index + 1:000}" : $"DEMO-SPAY-{index + 1:000}-{day + 1:00}";
-                string leaseCode = day == 0 ? $"DEMO-GPAY-{index + 1:000}" : $"DEMO-GPAY-{index + 1:000}-{day + 1:00}";
+                string studentPaymentCode = round == 0 ? $"DEMO-SPAY-{index + 1:000}" : $"DEMO-SPAY-{index + 1:000}-{round + 1:00}";
+                string groupPaymentCode = round == 0 ? $"DEMO-GPAY-{index + 1:000}" : $"DEMO-GPAY-{index + 1:000}-{round + 1:00}";
                 // The day of month is 5 + index % 18, so it ranges from 5 to 22 and is valid in
                 // every month.
-                DateTime date = new(int.Parse(totalRounds[day][..4], Inv), int.Parse(totalRounds[day][5..], Inv), 5 + index % 18);
+                DateTime date = new(int.Parse(roundMonths[round][..4], Inv), int.Parse(roundMonths[round][5..], Inv), 5 + index % 18);
 
-                string roundCode = $"ROUND-{day + 1}";
-                string roundLabel = $"الجولة {day + 1}";
+                string roundCode = $"ROUND-{round + 1}";
+                string roundLabel = $"الجولة {round + 1}";
                 string status = partialPayment ? "دفع جزئي" : "مدفوع";
-                string receipt = $"REC-{index + 1:000}-{day + 1:00}";
+                string receipt = $"REC-{index + 1:000}-{round + 1:00}";
 
                 groupPayments.Add(R(
-                    ("code", leaseCode),
+                    ("code", groupPaymentCode),
                     ("parentId", group.Id.ToString(Inv)),
                     ("studentId", student.Id.ToString(Inv)),
                     ("date", date.ToString("yyyy-MM-dd", Inv)),
@@ -126,11 +126,11 @@ internal static partial class MidYearDemoScenario
                     ("receipt", receipt),
                     ("period", roundCode),
                     ("periodLabel", roundLabel),
-                    ("roundNumber", (day + 1).ToString(Inv)),
+                    ("roundNumber", (round + 1).ToString(Inv)),
                     ("status", status)));
 
                 paymentLogs.Add(R(
-                    ("code", packageCode),
+                    ("code", studentPaymentCode),
                     ("date", date.ToString("yyyy-MM-dd", Inv)),
                     ("student", Display(student)),
                     ("studentId", student.Id.ToString(Inv)),
@@ -142,7 +142,7 @@ internal static partial class MidYearDemoScenario
                     ("receipt", receipt),
                     ("period", roundCode),
                     ("periodLabel", roundLabel),
-                    ("roundNumber", (day + 1).ToString(Inv)),
+                    ("roundNumber", (round + 1).ToString(Inv)),
                     ("status", status),
                     ("collectedBy", "بلقاسم نذير"),
                     ("collectorName", "بلقاسم نذير"),
@@ -186,7 +186,7 @@ internal static partial class MidYearDemoScenario
             .ToList());
 
         // Late fees are derived from late rounds, not attached to the registration fee.
-        var lateGroup = students.Take(40).Select((student, index) =>
+        var lateRecords = students.Take(40).Select((student, index) =>
         {
             var group = rotations[index % rotations.Count];
 
@@ -228,11 +228,11 @@ internal static partial class MidYearDemoScenario
             return null;
         }).Where(item => item != null).Cast<DataRecord>().ToList();
 
-        changed += DemoDataSeeder.Merge(store, "late:rotations", lateGroup);
+        changed += DemoDataSeeder.Merge(store, "late:rotations", lateRecords);
 
         // Reminders are numbered over the late list only. Positions 0, 3, 6 and so on get the
         // contacted status.
-        var reminders = lateGroup.Select((item, index) => R(
+        var reminders = lateRecords.Select((item, index) => R(
             ("code", $"DEMO-REM-{index + 1:000}"),
             ("date", Day.ToString("yyyy-MM-dd", Inv)),
             ("student", item["student"]),

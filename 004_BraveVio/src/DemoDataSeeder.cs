@@ -112,7 +112,7 @@ internal static class DemoDataSeeder
         var groups = Merge(store, "rotations", GroupSamples(store));
         var waiting = Merge(store, "waiting-list", WaitingSamples(store));
         var cashboxes = Merge(store, "cashboxes", CashboxSamples());
-        var operationsBeforeLinks = BuildLinkedScenario(store) + BuildCashboxScenario(store)
+        var operations = BuildLinkedScenario(store) + BuildCashboxScenario(store)
             + MidYearDemoScenario.Build(store);
         // Clears demo-tagged records from this module on every load. It is not part of
         // AllDemoModules, so Remove does not clear it.
@@ -126,7 +126,7 @@ internal static class DemoDataSeeder
         store.Data.Settings["demoDataLastLoaded"] = DateTime.Now.ToString("O", CultureInfo.InvariantCulture);
         // A single save covers all the settings written above.
         store.Save();
-        return new DemoDataSummary(students, teachers, employees, groups, waiting, cashboxes, users, operationsBeforeLinks);
+        return new DemoDataSummary(students, teachers, employees, groups, waiting, cashboxes, users, operations);
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ internal static class DemoDataSeeder
     private static IEnumerable<DataRecord> StudentSamples()
     {
         // Registration date is five months before the scenario date: 2025-09-15.
-        var today = ScenarioDate.AddMonths(-5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var registrationDate = ScenarioDate.AddMonths(-5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         string[] lastNames =
         [
             "بن علي", "قاسمي", "عيساوي", "بوزيد", "منصوري", "شريف", "حمودي", "سعيدي", "مزيان", "زيتوني",
@@ -273,7 +273,7 @@ internal static class DemoDataSeeder
             var day = 1 + index % 27;
             yield return Student(suffix, lastName, firstName,
                 $"{year:0000}-{month:00}-{day:00}", levels[(index - 1) % levels.Length],
-                $"ولي {lastName}", $"0000 300 {suffix}", today);
+                $"ولي {lastName}", $"0000 300 {suffix}", registrationDate);
         }
     }
 
@@ -291,14 +291,14 @@ internal static class DemoDataSeeder
 
     private static IEnumerable<DataRecord> TeacherSamples()
     {
-        var today = ScenarioDate.AddMonths(-5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        yield return Teacher("001", "مرابط", "سمية", "الرياضيات", "2500", today);
-        yield return Teacher("002", "زروقي", "خالد", "العلوم الفيزيائية", "2500", today);
-        yield return Teacher("003", "بلقاسم", "نادية", "اللغة العربية", "2200", today);
-        yield return Teacher("004", "عماري", "وليد", "اللغة الإنجليزية", "2300", today);
-        yield return Teacher("005", "رحماني", "أسماء", "علوم الطبيعة والحياة", "2400", today);
-        yield return Teacher("006", "بن يوسف", "أمين", "اللغة الفرنسية", "2300", today);
-        yield return Teacher("007", "صالح", "ريم", "الإعلام الآلي", "2600", today);
+        var registrationDate = ScenarioDate.AddMonths(-5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        yield return Teacher("001", "مرابط", "سمية", "الرياضيات", "2500", registrationDate);
+        yield return Teacher("002", "زروقي", "خالد", "العلوم الفيزيائية", "2500", registrationDate);
+        yield return Teacher("003", "بلقاسم", "نادية", "اللغة العربية", "2200", registrationDate);
+        yield return Teacher("004", "عماري", "وليد", "اللغة الإنجليزية", "2300", registrationDate);
+        yield return Teacher("005", "رحماني", "أسماء", "علوم الطبيعة والحياة", "2400", registrationDate);
+        yield return Teacher("006", "بن يوسف", "أمين", "اللغة الفرنسية", "2300", registrationDate);
+        yield return Teacher("007", "صالح", "ريم", "الإعلام الآلي", "2600", registrationDate);
     }
 
     private static DataRecord Teacher(
