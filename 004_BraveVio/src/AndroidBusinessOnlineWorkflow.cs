@@ -91,11 +91,11 @@ internal static class AndroidBusinessOnlineWorkflow
         // Lines are copied at most once. The invoice must have no lines yet, and the sale must not
         // already feed a different invoice.
         if(lines.Any(r=>r["parentId"]==invoice.Id.ToString())||invoices.Any(r=>r.Id!=invoice.Id&&r["sourceSaleId"]==sale.Id.ToString()))throw new InvalidOperationException("هذه الفاتورة تحتوي بنودًا أو البيع مرتبط بفاتورة أخرى.");
-        var copy=store.GetRecords("lines:sales").Where(r=>r["parentId"]==sale.Id.ToString()).ToList();
-        if(copy.Count==0)throw new InvalidOperationException("البيع لا يحتوي بنودًا.");
+        var saleLines=store.GetRecords("lines:sales").Where(r=>r["parentId"]==sale.Id.ToString()).ToList();
+        if(saleLines.Count==0)throw new InvalidOperationException("البيع لا يحتوي بنودًا.");
         // Id 0 marks a new record, as SaveDocumentHeader treats Id > 0 as existing. sourceLineId
         // keeps the link back to the sale line.
-        foreach(var row in copy){var next=row.Clone();next.Id=0;next["parentId"]=invoice.Id.ToString();next["sourceLineId"]=row.Id.ToString();lines.Add(next);}
+        foreach(var row in saleLines){var next=row.Clone();next.Id=0;next["parentId"]=invoice.Id.ToString();next["sourceLineId"]=row.Id.ToString();lines.Add(next);}
         store.SetRecords("lines:invoices",lines);liveInvoice["sourceSaleId"]=sale.Id.ToString();
         // Totals come from the sale header as stored, not from the copied lines.
         foreach(string f in new[]{"customer","total","paid","remaining"})liveInvoice[f]=liveSale[f];

@@ -16,9 +16,9 @@ internal static partial class MidYearDemoScenario
         {
             var batch = new List<DataRecord>();
             var groups = store.GetRecords(spec.Item1).Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).ToList();
-            for (int group = 0; group < groups.Count; group++)
+            for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++)
             {
-                foreach (var student in store.GetRelated(groups[group].Id, "student-group", "students")
+                foreach (var student in store.GetRelated(groups[groupIndex].Id, "student-group", "students")
                     .Where(DemoDataSeeder.IsDemo))
                 {
                     // The sequence counts across every group of this spec, not per group, so codes
@@ -28,14 +28,14 @@ internal static partial class MidYearDemoScenario
                     // Fee falls back to "amount", then to 1200, and is divided by the spec divisor
                     // with a floor of 500. For example, a formation fee of 1200 gives 1200 / 2 =
                     // 600, and a fee of 800 gives 400, which is raised to 500.
-                    decimal amount = Math.Max(500m, N(Value(groups[group], "fee", Value(groups[group], "amount", "1200"))) / spec.Item3);
+                    decimal amount = Math.Max(500m, N(Value(groups[groupIndex], "fee", Value(groups[groupIndex], "amount", "1200"))) / spec.Item3);
                     batch.Add(R(
                         ("code", $"DEMO-{spec.Item2}GPAY-{sequence + 1:000}"),
-                        ("parentId", groups[group].Id.ToString(Inv)),
+                        ("parentId", groups[groupIndex].Id.ToString(Inv)),
                         ("studentId", student.Id.ToString(Inv)),
                         ("date", Day.AddDays(-4 - sequence % 12).ToString("yyyy-MM-dd", Inv)),
                         ("student", Display(student)),
-                        ("group", Display(groups[group])),
+                        ("group", Display(groups[groupIndex])),
                         ("amount", amount.ToString("0.##", Inv)),
                         ("receipt", $"{spec.Item2}-REC-{sequence + 1:000}"),
                         ("period", "2026-02"),
@@ -46,7 +46,7 @@ internal static partial class MidYearDemoScenario
                         ("student", batch[^1]["student"]),
                         ("studentId", student.Id.ToString(Inv)),
                         ("group", batch[^1]["group"]),
-                        ("groupId", groups[group].Id.ToString(Inv)),
+                        ("groupId", groups[groupIndex].Id.ToString(Inv)),
                         ("kind", spec.Item1 == "extra-sessions" ? "حصة إضافية" : "دفع فوج/دورة"),
                         ("amount", amount.ToString("0.##", Inv)),
                         ("method", "نقداً"),
@@ -85,19 +85,19 @@ internal static partial class MidYearDemoScenario
                 // sort in the same order as their sequence numbers, which the three-digit padding
                 // keeps true up to 999 rows. The indexer throws if the matching student payment is
                 // missing.
-                var audit = canonical[$"DEMO-{spec.Item2}PAY-{sequence + 1:000}"];
-                decimal amount = N(audit["amount"]);
+                var studentPayment = canonical[$"DEMO-{spec.Item2}PAY-{sequence + 1:000}"];
+                decimal amount = N(studentPayment["amount"]);
                 // Group relations are added only when parentId parses as a number. A non-numeric
                 // value silently skips both links.
                 if (long.TryParse(source["parentId"], out var groupId))
                 {
                     store.AddRelation(groupId, source.Id, "group-payment", amount, "مدفوع", "2026-02");
-                    store.AddRelation(groupId, audit.Id, "group-payment", amount, "مدفوع", "2026-02");
+                    store.AddRelation(groupId, studentPayment.Id, "group-payment", amount, "مدفوع", "2026-02");
                 }
                 if (long.TryParse(source["studentId"], out var studentId))
-                { store.AddRelation(studentId, audit.Id, "student-payment", amount, "مدفوع", "2026-02"); }
+                { store.AddRelation(studentId, studentPayment.Id, "student-payment", amount, "مدفوع", "2026-02"); }
                 // This ties each group payment to its ledger entry, with an empty period.
-                store.AddRelation(source.Id, audit.Id, "group-payment-ledger", amount, "مدفوع", "");
+                store.AddRelation(source.Id, studentPayment.Id, "group-payment-ledger", amount, "مدفوع", "");
             }
         }
         // The stored records are passed instead of the locally built ones so that the cash links

@@ -200,13 +200,13 @@ internal static partial class MidYearDemoScenario
         // Only the first four waiting entries get a pending-course row.
         count += DemoDataSeeder.Merge(store, "waiting-list:الدورات المنتظرة", waiting.Take(4).Select((item, index) => R(("code", $"DEMO-WAITFRM-{index + 1:000}"), ("date", item["date"]), ("group", item["requested"]), ("amount", item["fee"]), ("status", item["status"]), ("note", item["teacher"]))));
         count += DemoDataSeeder.Merge(store, "waiting-list:حالة الدورة", waiting.Select((item, index) => R(("code", $"DEMO-WAITSTATE-{index + 1:000}"), ("date", Day.ToString("yyyy-MM-dd", Inv)), ("student", item["name"]), ("group", item["requested"]), ("amount", item["fee"]), ("status", item["status"]), ("note", "متابعة قائمة الانتظار"))));
-        var articles = store.GetRecords("lines:sales").Where(DemoDataSeeder.IsDemo).ToList();
+        var saleLines = store.GetRecords("lines:sales").Where(DemoDataSeeder.IsDemo).ToList();
         var invoiceLines = new List<DataRecord>();
-        // Invoice i takes articles 2i and 2i+1. For example, the second invoice takes articles 2
-        // and 3. An invoice past the end of the article list gets no lines.
+        // Invoice i takes sale lines 2i and 2i+1. For example, the second invoice takes sale lines 2
+        // and 3. An invoice past the end of the sale line list gets no lines.
         foreach (var (invoice, index) in store.GetRecords("invoices").Where(DemoDataSeeder.IsDemo).OrderBy(item => item["code"]).Select((item, i) => (item, i)))
-            foreach (var article in articles.Skip(index * 2).Take(2))
-                invoiceLines.Add(R(("code", $"DEMO-INVL-{index + 1:000}-{invoiceLines.Count % 2 + 1:00}"), ("parentId", invoice.Id.ToString(Inv)), ("articleId", article["articleId"]), ("article", article["article"]), ("quantity", article["quantity"]), ("price", article["price"]), ("total", article["total"]), ("status", "معتمد")));
+            foreach (var saleLine in saleLines.Skip(index * 2).Take(2))
+                invoiceLines.Add(R(("code", $"DEMO-INVL-{index + 1:000}-{invoiceLines.Count % 2 + 1:00}"), ("parentId", invoice.Id.ToString(Inv)), ("articleId", saleLine["articleId"]), ("article", saleLine["article"]), ("quantity", saleLine["quantity"]), ("price", saleLine["price"]), ("total", saleLine["total"]), ("status", "معتمد")));
         count += DemoDataSeeder.Merge(store, "lines:invoices", invoiceLines);
         foreach (var record in store.GetRecords("lines:invoices").Where(DemoDataSeeder.IsDemo))
             if (long.TryParse(record["parentId"], out var invoiceId)) store.AddRelation(invoiceId, record.Id, "document-line", N(record["total"]), "معتمد");

@@ -63,16 +63,16 @@ internal static partial class MidYearDemoScenario
                 var amount = partial ? Math.Max(500, fee - 1000) : fee;
                 // Round 1 keeps the bare code and later rounds add the round number, e.g. index 6
                 // in round 3 gives DEMO-SPAY-007-03.
-                var receipt = m == 0 ? $"DEMO-SPAY-{(index + 1):000}" : $"DEMO-SPAY-{(index + 1):000}-{(m + 1):00}";
-                var batch = m == 0 ? $"DEMO-GPAY-{(index + 1):000}" : $"DEMO-GPAY-{(index + 1):000}-{(m + 1):00}";
+                var studentPaymentCode = m == 0 ? $"DEMO-SPAY-{(index + 1):000}" : $"DEMO-SPAY-{(index + 1):000}-{(m + 1):00}";
+                var groupPaymentCode = m == 0 ? $"DEMO-GPAY-{(index + 1):000}" : $"DEMO-GPAY-{(index + 1):000}-{(m + 1):00}";
                 // Payment day runs from 5 to 22 depending on the student index, so it is always a
                 // valid day in every month.
                 var paymentDate = new DateTime(int.Parse(months[m][..4], Inv), int.Parse(months[m][5..], Inv), 5 + (index % 18));
                 var roundLabel = $"الجولة {(m + 1)}";
                 var status = partial ? "دفع جزئي" : "مدفوع";
                 var payReceipt = $"REC-{(index + 1):000}-{(m + 1):00}";
-                rotationPayments.Add(R(("code", batch), ("parentId", rotation.Id.ToString(Inv)), ("studentId", student.Id.ToString(Inv)), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("group", Display(rotation)), ("amount", amount.ToString("0.##", Inv)), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status)));
-                studentPayments.Add(R(("code", receipt), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("studentId", student.Id.ToString(Inv)), ("group", Display(rotation)), ("groupId", rotation.Id.ToString(Inv)), ("kind", "دفع فوج"), ("amount", amount.ToString("0.##", Inv)), ("method", "نقداً"), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status), ("collectedBy", "سليم بن عمر"), ("collectorName", "سليم بن عمر"), ("collectorUser", "registration")));
+                rotationPayments.Add(R(("code", groupPaymentCode), ("parentId", rotation.Id.ToString(Inv)), ("studentId", student.Id.ToString(Inv)), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("group", Display(rotation)), ("amount", amount.ToString("0.##", Inv)), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status)));
+                studentPayments.Add(R(("code", studentPaymentCode), ("date", paymentDate.ToString("yyyy-MM-dd", Inv)), ("student", Display(student)), ("studentId", student.Id.ToString(Inv)), ("group", Display(rotation)), ("groupId", rotation.Id.ToString(Inv)), ("kind", "دفع فوج"), ("amount", amount.ToString("0.##", Inv)), ("method", "نقداً"), ("receipt", payReceipt), ("period", $"ROUND-{(m + 1)}"), ("periodLabel", roundLabel), ("roundNumber", (m + 1).ToString(Inv)), ("status", status), ("collectedBy", "سليم بن عمر"), ("collectorName", "سليم بن عمر"), ("collectorUser", "registration")));
             }
         }
         d += DemoDataSeeder.Merge(store, "group-payments:rotations", rotationPayments);
@@ -83,7 +83,7 @@ internal static partial class MidYearDemoScenario
         {
             var studentPayment = savedStudentPayments[item["code"]];
             // Rotation and student payment codes share the same suffix, so swapping the prefix
-            // finds the matching batch record, e.g. DEMO-SPAY-007-03 maps to DEMO-GPAY-007-03.
+            // finds the matching group payment record, e.g. DEMO-SPAY-007-03 maps to DEMO-GPAY-007-03.
             var rotationPayment = savedRotationPayments[item["code"].Replace("DEMO-SPAY-", "DEMO-GPAY-", StringComparison.OrdinalIgnoreCase)];
             var student = students.First(x => x.Id.ToString(Inv) == studentPayment["studentId"]);
             var rotation = rotations.First(x => x.Id.ToString(Inv) == studentPayment["groupId"]);

@@ -73,10 +73,10 @@ internal static partial class MidYearDemoScenario
         changes += DemoDataSeeder.Merge(store, "programmes:" + moduleKey, programmes);
         // Records are read back after the merge so the relations use stored ids rather than the
         // ids of the unsaved records built above.
-        var savedGroups = store.GetRecords("programmes:" + moduleKey).Where(DemoDataSeeder.IsDemo).ToDictionary(item => item["code"]);
+        var savedProgrammes = store.GetRecords("programmes:" + moduleKey).Where(DemoDataSeeder.IsDemo).ToDictionary(item => item["code"]);
         foreach (var programme in programmes)
         {
-            var saved = savedGroups[programme["code"]];
+            var saved = savedProgrammes[programme["code"]];
             var group = groups.First(item => item.Id == long.Parse(saved["parentId"], Inv));
             var room = rooms.First(item => item.Id == long.Parse(saved["roomId"], Inv));
             store.AddRelation(group.Id, saved.Id, "group-programme");
@@ -115,8 +115,8 @@ internal static partial class MidYearDemoScenario
         changes += DemoDataSeeder.Merge(store, "attendance:" + moduleKey, attendance);
         // ToDictionary throws on duplicate codes, so attendance codes must stay unique per module.
         var savedAttendance = store.GetRecords("attendance:" + moduleKey).Where(DemoDataSeeder.IsDemo).ToDictionary(item => item["code"]);
-        foreach (var absence in attendance)
-        { var saved=savedAttendance[absence["code"]]; if(long.TryParse(saved["studentId"],out var studentId))store.AddRelation(studentId,saved.Id,"student-attendance",0,saved["presence"]); if(long.TryParse(saved["sessionId"],out var sessionId))store.AddRelation(sessionId,saved.Id,"session-attendance",0,saved["presence"]); }
+        foreach (var mark in attendance)
+        { var saved=savedAttendance[mark["code"]]; if(long.TryParse(saved["studentId"],out var studentId))store.AddRelation(studentId,saved.Id,"student-attendance",0,saved["presence"]); if(long.TryParse(saved["sessionId"],out var sessionId))store.AddRelation(sessionId,saved.Id,"session-attendance",0,saved["presence"]); }
         return changes;
     }
 }
