@@ -76,10 +76,10 @@ static class Setup {
       // Both executables are checked before the existing install is touched.
       if(!File.Exists(Path.Combine(staging,"BraveVio.exe")) || !File.Exists(Path.Combine(staging,"Uninstall.exe"))) throw new InvalidDataException("حزمة التثبيت ناقصة.");
       if(Directory.Exists(InstallFolder)) {
-        var running=Path.Combine(InstallFolder,"BraveVio.exe");
+        var installedExe=Path.Combine(InstallFolder,"BraveVio.exe");
         // Opening the executable with FileShare.None throws while the program is running, so the
         // install stops before the old copy is moved.
-        if(File.Exists(running)) using(var locked=new FileStream(running,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) { }
+        if(File.Exists(installedExe)) using(var locked=new FileStream(installedExe,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) { }
         Directory.Move(InstallFolder,rollback);
       }
       try { Directory.Move(staging,InstallFolder); }
