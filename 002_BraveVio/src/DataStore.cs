@@ -976,10 +976,10 @@ WHERE l.target_id=$id AND l.relation_type=$type AND r.module_key=$module ORDER B
             throw new InvalidOperationException("الدخول إلى المدرسة يتطلب مصادقة الخادم.");
         var normalized = username.Trim();
         if (string.Equals(normalized, Data.Settings["defaultUser"], StringComparison.OrdinalIgnoreCase) &&
-            password == Data.Settings["defaultPassword"]) return true;
+            AndroidClient.MobilePassword.Verify(password, Data.Settings["defaultPassword"])) return true;
         return GetRecords("users").Any(user =>
             string.Equals(user["username"], normalized, StringComparison.OrdinalIgnoreCase) &&
-            user["password"] == password &&
+            AndroidClient.MobilePassword.Verify(password, user["password"]) &&
             !user["active"].Equals("لا", StringComparison.OrdinalIgnoreCase) &&
             !user["active"].Equals("false", StringComparison.OrdinalIgnoreCase) &&
             !user["status"].Contains("محظور", StringComparison.OrdinalIgnoreCase));

@@ -83,7 +83,8 @@ internal sealed class RecordDialog : Window
                 return (check, () => check.IsChecked == true ? "نعم" : "لا");
             case "password":
                 var secret = new PasswordBox { Height = 36, Password = value, VerticalContentAlignment = VerticalAlignment.Center };
-                return (secret, () => secret.Password);
+                // A new password is kept as its hash; an unchanged or empty one stays as it is.
+                return (secret, () => secret.Password.Length == 0 || secret.Password == value ? secret.Password : AndroidClient.MobilePassword.Hash(secret.Password));
             case "number":
                 var number = new TextBox { Height = 36, Text = value, VerticalContentAlignment = VerticalAlignment.Center, FlowDirection = FlowDirection.LeftToRight };
                 return (number, () =>

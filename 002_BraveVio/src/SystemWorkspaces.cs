@@ -556,10 +556,10 @@ internal static class SystemWorkspaces
             var users = store.GetRecords("users");
             var row = users.FirstOrDefault(record=>record["username"].Equals(currentUser,StringComparison.OrdinalIgnoreCase));
             var expected = isDefault ? store.Data.Settings["defaultPassword"] : row?["password"] ?? string.Empty;
-            if (currentPasswordBox.Password != expected) { OnlineMessageBox.Show(owner, "كلمة المرور الحالية غير صحيحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            if (!AndroidClient.MobilePassword.Verify(currentPasswordBox.Password, expected)) { OnlineMessageBox.Show(owner, "كلمة المرور الحالية غير صحيحة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             if (newPasswordBox.Password.Length < 4 || newPasswordBox.Password != confirmPasswordBox.Password) { OnlineMessageBox.Show(owner, "تحقق من كلمة المرور الجديدة والتأكيد (4 أحرف على الأقل).", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            if (isDefault) { store.Data.Settings["defaultPassword"] = newPasswordBox.Password; store.Save(); }
-            else if (row != null) { row["password"] = newPasswordBox.Password; store.SetRecords("users", users); }
+            if (isDefault) { store.Data.Settings["defaultPassword"] = AndroidClient.MobilePassword.Hash(newPasswordBox.Password); store.Save(); }
+            else if (row != null) { row["password"] = AndroidClient.MobilePassword.Hash(newPasswordBox.Password); store.SetRecords("users", users); }
             audit("تغيير كلمة المرور", "الحساب المحلي"); currentPasswordBox.Clear(); newPasswordBox.Clear(); confirmPasswordBox.Clear(); OnlineMessageBox.Show(owner, "تم تغيير كلمة المرور محليا.", "تم");
         }
         var button = WorkspaceUi.ActionButton("✓ حفظ في الخادم", module.Color, Save, 150); Grid.SetRow(button, 4); button.HorizontalAlignment = HorizontalAlignment.Left; form.Children.Add(button);

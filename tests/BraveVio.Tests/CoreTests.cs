@@ -57,6 +57,15 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void APasswordStoredAsItsHashSignsItsUserIn()
+    {
+        var store = Open();
+        store.SetRecords("users", [new DataRecord { ["username"] = "nadia", ["password"] = BraveVio.AndroidClient.MobilePassword.Hash("secret-pass") }]);
+        Assert.True(store.ValidateLogin("nadia", "secret-pass"));
+        Assert.False(store.ValidateLogin("nadia", "wrong-pass"));
+    }
+
+    [Fact]
     public void ABackupRestoresTheRecordsItHeld()
     {
         var store = Open();
