@@ -150,7 +150,7 @@ internal static class SystemWorkspaces
             new LocalAlert("settings", 2, "الإعدادات", "مجلد الصور", "حدد مجلداً محلياً صالحاً للصور.", Directory.Exists(LocalSettings.Get("photosFolder", "")) ? 0 : 1, "#FFF39C3D"),
             new LocalAlert("settings", 3, "الإعدادات", "بيانات المؤسسة", "استكمل الاسم والشعار والهاتف.", missingSettings, "#FFF39C3D"),
             new LocalAlert("settings", 4, "الإعدادات", "القانون الداخلي", "أدخل بنود القانون الداخلي.", !rules.Any(record => !record["category"].Contains("وصل")) ? 1 : 0, "#FFF39C3D"),
-            new LocalAlert("settings", 5, "الإعدادات", "شروط الوصل", "أدخل شروط الوصل والطباعة.", !rules.Any(record => record["category"].Contains("وصل")) ? 1 : 0, "#FFF39C3D"),
+            new LocalAlert("settings", 5, "الإعدادات", "شروط الوصل", "أدخل شروط الوصل والطباعة.", !rules.Any(record => record["category"].Contains("وصل")) && store.GetRecords("internal-rules:شروط الوصل").Count == 0 ? 1 : 0, "#FFF39C3D"),
             new LocalAlert("settings", 6, "الإعدادات", "حجم قاعدة البيانات", "تجاوزت قاعدة SQLite المحلية واحد غيغابايت.", size >= 1024L * 1024L * 1024L ? 1 : 0, "#FFD9534F")
         };
     }
