@@ -95,7 +95,7 @@ public partial class MainActivity : Activity {
     var rows=records.ToList(); var definition=RowDefinition(dataModule,rows);
     Screen(title,()=>{
       Text($"{rows.Count} سجل");
-      if(editable)ActionButton("إضافة",()=>EditRecord(dataModule,null,definition,_=>Refresh()));
+      if(editable)ActionButton("إضافة",()=>EditRecord(dataModule,null,definition,saved=>{rows.Insert(0,saved);Back();}));
       RenderRecords(definition,rows,record=>{if(editable)ShowRecord(dataModule,record);else ShowReadOnlyRecord(definition,record);});
       ActionButton("طباعة",()=>PrintRecords(title,definition,rows));
       ActionButton("تصدير",()=>ExportRecords(title,definition,rows));

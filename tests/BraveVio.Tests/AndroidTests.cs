@@ -92,6 +92,16 @@ public sealed class AndroidTests : AndroidSession
     }
 
     [Fact]
+    public void PaymentAddedFromTheAmountsListIsListedThere()
+    {
+        DemoLogIn();
+        Do("tap المبالغ", "tap دفعات التلاميذ", "tap إضافة", "type 1 700", "type 14 جديد أمين");
+        var list = Do("tap حفظ", "type 1 جديد أمين");
+        Assert.Contains("1 نتيجة", list);
+        Assert.Contains("[جديد أمين]", list);
+    }
+
+    [Fact]
     public void EditedStudentIsStillThereAfterARestart()
     {
         DemoLogIn("registration", "register123");
